@@ -1,0 +1,15 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace ProfileUnity.WindowsManagement.Exceptions
+{
+	/// <summary>
+	/// Carries only the caller's message.
+	/// </summary>
+	[ExcludeFromCodeCoverage]
+	public class CertificateException : Exception
+	{
+
+		public CertificateException(string message) : base (message) {; }
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace ProfileUnity.WindowsManagement.Exceptions
+{
+	/// <summary>
+	/// Has no message argument, so it carries the default exception text.
+	/// </summary>
+	[ExcludeFromCodeCoverage]
+	public class CommandNameNotSetException : Exception
+	{
+		public CommandNameNotSetException() { }
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace ProfileUnity.WindowsManagement.Exceptions
+{
+	/// <summary>
+	/// Carries only the caller's message.
+	/// </summary>
+	[ExcludeFromCodeCoverage]
+	public class CommandPreflighCheckException : Exception
+	{
+		public CommandPreflighCheckException(string message) : base(message) { }
+	}
+}

@@ -1,0 +1,14 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+
+namespace ProfileUnity.WindowsManagement.Exceptions
+{
+	[ExcludeFromCodeCoverage]
+	public class DomainIsNotSpecifiedException : Exception
+	{
+		/// <summary>
+		/// Has no message argument, so it carries the default exception text.
+		/// </summary>
+		public DomainIsNotSpecifiedException() { }
+	}
+}

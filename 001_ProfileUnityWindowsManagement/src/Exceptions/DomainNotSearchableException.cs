@@ -1,0 +1,33 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.Serialization;
+
+namespace ProfileUnity.WindowsManagement.Exceptions
+{
+	/// <summary>
+	/// Marked Serializable and provides all the standard exception constructors.
+	/// </summary>
+	[ExcludeFromCodeCoverage]
+	[Serializable]
+	internal class DomainNotSearchableException : Exception
+	{
+		public DomainNotSearchableException()
+		{
+		}
+
+		public DomainNotSearchableException(string message) : base(message)
+		{
+		}
+
+		public DomainNotSearchableException(string message, Exception innerException) : base(message, innerException)
+		{
+		}
+
+		/// <summary>
+		/// Serialization constructor that rebuilds the exception from SerializationInfo.
+		/// </summary>
+		protected DomainNotSearchableException(SerializationInfo info, StreamingContext context) : base(info, context)
+		{
+		}
+	}
+}

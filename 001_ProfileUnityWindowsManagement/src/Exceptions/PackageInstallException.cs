@@ -1,0 +1,16 @@
+using ProfileUnity.Localization.Properties;
+using System;
+using ProfileUnity.Public.Extensions;
+using System.Diagnostics.CodeAnalysis;
+
+namespace ProfileUnity.WindowsManagement.Exceptions
+{
+	[ExcludeFromCodeCoverage]
+	public class PackageInstallException : Exception
+	{
+		/// <summary>
+		/// A null e throws while the message is built. e is kept as the inner exception.
+		/// </summary>
+		public PackageInstallException(string packageName, Exception e) : base(Res.PackageInstallExceptionOne.F(packageName, e.Message), e) { }
+	}
+}

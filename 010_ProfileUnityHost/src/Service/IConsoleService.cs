@@ -1,0 +1,8 @@
+namespace ProfileUnity.Host.Service
+{
+    interface IConsoleService
+    {
+        void Run();
+        void Run(string consoleArgs);
+    }
+}

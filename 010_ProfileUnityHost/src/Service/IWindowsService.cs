@@ -1,0 +1,7 @@
+namespace ProfileUnity.Host.Service
+{
+    interface IWindowsService
+    {
+        void Run();
+    }
+}

@@ -1,0 +1,23 @@
+using ProfileUnity.Public.Interfaces.FlexDisk;
+
+namespace ProfileUnity.AspNet.Model.FlexDisk.Disk
+{
+    /// <summary>
+    /// A mirrored copy of a disk on another datastore, with lock, sync and use state.
+    /// </summary>
+    public class DiskMirror : IDiskMirror
+    {
+        public string Id { get; set; }
+        public string MirrorId { get; set; }
+        public string DiskPath { get; set; }
+        public string VirtualCenterId { get; set; }
+        public string VirtualCenter { get; set; }
+        public string DsType { get; set; }
+        public string DsMoRef { get; set; }
+        public string DcMoRef { get; set; }
+        public int BucketSize { get; set; }
+        public bool Locked { get; set; }
+        public bool OutOfSync { get; set; }
+        public bool InUse { get; set; }
+    }
+}

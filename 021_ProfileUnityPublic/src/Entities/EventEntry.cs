@@ -1,0 +1,9 @@
+namespace ProfileUnity.Public.Entities;
+
+/// <summary>
+/// Empty base type for event records.
+/// </summary>
+public abstract class EventEntry
+{
+    
+}

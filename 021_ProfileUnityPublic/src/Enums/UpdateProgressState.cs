@@ -1,0 +1,16 @@
+using System;
+
+namespace ProfileUnity.Public.Enums
+{
+    /// <summary>
+    /// Serializable; renaming or reordering members changes persisted values.
+    /// </summary>
+    [Serializable]
+    public enum UpdateProgressState
+    {
+        Idle,
+        Running,
+        Success,
+        Failed
+    }
+}

@@ -1,0 +1,20 @@
+using ProfileUnity.Public.Attributes;
+
+namespace ProfileUnity.Public.Enums
+{
+	/// <summary>
+	/// Explicit 0 and 1, so Expandable is the default.
+	/// </summary>
+	public enum VirtualDiskType
+	{
+		[EnumDescription(
+			Name = "Expandable",
+			Description = "")]
+		Expandable = 0,
+
+		[EnumDescription(
+			Name = "Fixed",
+			Description = "")]
+		Fixed = 1
+	}
+}

@@ -1,0 +1,18 @@
+using System;
+
+namespace ProfileUnity.Public.Enums
+{
+    /// <summary>
+    /// Serializable; the members are implicit, so adding one in the middle shifts stored values.
+    /// </summary>
+    [Serializable]
+    public enum WebServiceMode
+    {
+        Main,
+        Maintenance,
+        DatabaseDown,
+        ServiceStarting,
+        AmazonDown,
+        CACImproperAccount
+    }
+}

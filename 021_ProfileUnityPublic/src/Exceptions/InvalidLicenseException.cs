@@ -1,0 +1,14 @@
+using System;
+
+namespace ProfileUnity.Public.Exceptions
+{
+    /// <summary>
+    /// Parameterless only; Message is the framework's default text.
+    /// </summary>
+    public class InvalidLicenseException : Exception
+    {
+        public InvalidLicenseException()
+        {
+        }
+    }
+}

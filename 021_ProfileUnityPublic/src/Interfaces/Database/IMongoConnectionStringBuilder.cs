@@ -1,0 +1,15 @@
+using LW.Public;
+using System.Security.Cryptography.X509Certificates;
+
+namespace ProfileUnity.Public.Interfaces.Database
+{
+    /// <summary>
+    /// Builds mongo connection strings and can check one with client certificates before use.
+    /// </summary>
+    public interface IMongoConnectionStringBuilder : IConnectionStringBuilder<IMongoConnectionStringParams>
+    {
+        bool UseSsl { get; set; }
+
+        void VerifyConnectionString(string connectionString, X509Certificate[] clientCertificates);
+    }
+}
