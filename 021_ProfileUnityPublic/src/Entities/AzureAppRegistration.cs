@@ -1,10 +1,11 @@
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;
+using ProfileUnity.Public.Interfaces.Cloud.Azure;
 using ProfileUnity.Public.Interfaces.Object;
 
 namespace ProfileUnity.Public.Entities;
 
-public class AzureAppRegistration : ProuEntity, ISameAs<AzureAppRegistration>
+public class AzureAppRegistration : ProuEntity, ISameAs<AzureAppRegistration>, IAzureAppRegistration
 {
     private string tenantName;
     public string TenantName
@@ -17,6 +18,13 @@ public class AzureAppRegistration : ProuEntity, ISameAs<AzureAppRegistration>
     public string TenantId { get; set; }
     public string ClientId { get; set; }
     public string ClientSecret { get; set; }
+
+    public void WithClientId(string clientId) => ClientId = clientId;
+    public void WithClientSecret(string clientSecret) => ClientSecret = clientSecret;
+    public void WithTenantId(string tenantId) => TenantId = tenantId;
+    public void WithTenantName(string tenantName) => TenantName = tenantName;
+
+    public bool IsConfigured() => ClientId.IsNotEmpty() && ClientSecret.IsNotEmpty() && TenantId.IsNotEmpty() && TenantName.IsNotEmpty();
 
     public bool SameAs(AzureAppRegistration o)
     {

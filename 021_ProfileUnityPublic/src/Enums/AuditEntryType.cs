@@ -3,31 +3,31 @@ using ProfileUnity.Public.Attributes;
 namespace ProfileUnity.Public.Enums;
 
 /// <summary>
-/// Members are numbered implicitly from 0 up to EntityLockDenied at 18, so inserting one in the
+/// Members are numbered implicitly from 0 up to LockAlreadyExists at 18, so inserting one in the
 /// middle renumbers every stored entry after it.
 /// </summary>
 public enum AuditEntryType
 {
 	[EnumDescription(Name = "Record Updated")]
-	RecordUpdate,
+	Modification,
 	[EnumDescription(Name = "Record Added")]
-	RecordAdd,
+	Addition,
 	[EnumDescription(Name = "Record Deleted")]
-	RecordDelete,
+	Deletion,
 	[EnumDescription(Name = "User Login")]
-	UserLogin,
+	Create,
 	[EnumDescription(Name = "User Logout")]
-	UserLogout,
+	Expire,
 	[EnumDescription(Name = "FlexDisk Call")]
-	FlexDiskCall,
+	API,
 	[EnumDescription(Name = "Configuration Created")]
-	ConfigCreated,
+	ConfigMgmt_Save,
 	[EnumDescription(Name = "Configuration Deleted")]
-	ConfigDeleted,
+	ConfigMgmt_Delete,
 	[EnumDescription(Name = "Configuration Copied")]
-	ConfigCopied,
+	ConfigMgmt_Clone,
 	[EnumDescription(Name = "Configuration Edited")]
-	ConfigEdited,
+	ConfigMgmt_Update,
 	[EnumDescription(Name = "Configuration Deployed")]
 	ConfigDeployed,
 	[EnumDescription(Name = "Configuration Pdf Downloaded")]
@@ -39,13 +39,13 @@ public enum AuditEntryType
 	[EnumDescription(Name = "Configuration INI Downloaded")]
 	ConfigToIni,
 	[EnumDescription(Name = "Entity Lock Opened")]
-	EntityLockAdded,
+	LockCreated,
 	[EnumDescription(Name = "Entity Lock Closed")]
-	EntityLockRemoved,
+	LockRemoved,
 	[EnumDescription(Name = "Entity Lock Timed Out")]
-	EntityLockTimeout,
+	LockExpired,
 	[EnumDescription(Name = "Entity Lock In Use")]
-	EntityLockDenied,
+	LockAlreadyExists,
 	/// <summary>
 	/// Pinned to 30, which leaves 19 to 29 unused. Later members continue from 31.
 	/// </summary>

@@ -10,5 +10,5 @@ public enum AzureEntraCloudType
 	[EnumDescription(Name = "Global", Description = "")]
     Global = 0,
 	[EnumDescription(Name = "US GOV - GCC HIGH", Description = "")]
-    USGov = 1,
+    UsGov = 1,
 }

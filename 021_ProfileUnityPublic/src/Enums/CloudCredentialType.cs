@@ -15,5 +15,8 @@ public enum CloudCredentialType
 	[EnumDescription(Name = "Microsoft Azure", Description = "")]
 	MicrosoftAzure = 1,
 	[EnumDescription(Name = "Google Cloud Platform", Description = "")]
-	GoogleCloudPlatform = 2
+	GoogleCloudPlatform = 2,
+	AmazonS3Cloud = AmazonS3, S3CredentialService = AmazonS3,
+	Azure = MicrosoftAzure, AzureCloud = MicrosoftAzure, AzureBlobContainer = MicrosoftAzure,
+	GoogleCloud = GoogleCloudPlatform
 }

@@ -18,5 +18,9 @@ public enum CommunicationType
 	[EnumDescription(Name = "FlexDisk VMDK ProfileDisk And FlexApp")]
 	CsMonitor = 2,
 	[EnumDescription(Name = "FlexDisk VMDK FlexApp Only")]
-	DesktopConnection = 3
+	DesktopConnection = 3,
+	RabbitMQ = LicensingOnly, Database = LicensingOnly,
+	ProfileDisk = VhdOnly, MessageQueueing = VhdOnly,
+	FlexDisk = CsMonitor,
+	FlexDiskNoCsMonitor = DesktopConnection
 }

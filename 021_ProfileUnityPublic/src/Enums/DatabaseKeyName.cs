@@ -25,5 +25,13 @@ public enum DatabaseKeyName
     /// Pull the value from whatever key is actually in the database.  Needed for fetching the Status key which is in neither Local nor Global.
     /// This is how we get serializable JSON in the client.
     /// </summary>
-    CustomKeyName
+    CustomKeyName,
+
+    /// <summary>
+    /// Names the callers use; anything but LocalSettings and GlobalSettings saves both parts.
+    /// </summary>
+    MachineSettings = LocalSettings,
+    Current = LocalAndGlobalSettings, Settings = LocalAndGlobalSettings, Secondary = LocalAndGlobalSettings, Server = LocalAndGlobalSettings,
+    Root = LocalAndGlobalSettings, Cluster = LocalAndGlobalSettings, Notification = LocalAndGlobalSettings, ConnectionString = LocalAndGlobalSettings,
+    ProuLicenseSettings = LocalAndGlobalSettings, WebPortAndCertificates = LocalAndGlobalSettings
 }

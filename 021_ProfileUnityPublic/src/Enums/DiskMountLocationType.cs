@@ -18,5 +18,5 @@ public enum DiskMountLocationType
 	/// applications that could hard-code the path.
 	/// </summary>
 	[EnumDescription(Name = "Mount to Path", Description = "")]
-	Path = 1
+	MountPath = 1
 }

@@ -16,6 +16,7 @@ namespace ProfileUnity.Public.Enums
         [EnumDescription(Name = "Disconnect", Description = "")]
         Disconnect,
         [EnumDescription(Name = "Disconnect All", Description = "")]
-        DisconnectAll
+        DisconnectAll,
+        SharedVhdFile
     }
 }

@@ -7,6 +7,7 @@ namespace ProfileUnity.Public.Enums
     {
         Configured = 1,
         NotConfigured = 2,
-        Updated = 4
+        Updated = 4,
+        None = NotConfigured, Encrypted = Updated
     }
 }

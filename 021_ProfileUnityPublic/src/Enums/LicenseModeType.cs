@@ -5,7 +5,7 @@ using ProfileUnity.Public.Attributes;
 namespace ProfileUnity.Public.Enums
 {
     /// <summary>
-    /// Values are explicit 0 to 5, so adding a mode mid-list would not shift the others. NamedUser
+    /// Values are explicit 0 to 6, so adding a mode mid-list would not shift the others. NamedUser
     /// = 0 is the default.
     /// </summary>
     public enum LicenseModeType
@@ -21,6 +21,10 @@ namespace ProfileUnity.Public.Enums
         [EnumDescription(Name = "Legacy", Description = "")]
         Legacy = 4,
         [EnumDescription(Name = "Amazon", Description = "")]
-        Amazon = 5
+        Amazon = 5,
+        [EnumDescription(Name = "Calculate Only", Description = "")]
+        CalculateOnly = 6,
+        Named = NamedUser, User = NamedUser, ByMachine = Machine, Concurrent = ConcurrentUser,
+        Evaluation = Trial, Aws = Amazon, AmazonWebService = Amazon
     }
 }

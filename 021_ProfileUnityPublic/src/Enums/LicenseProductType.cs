@@ -15,6 +15,8 @@ namespace ProfileUnity.Public.Enums
         [EnumDescription(Name = "FlexApp Only", Description = "")]
         FlexApp = 2,
         [EnumDescription(Name = "ProU+FlexApp", Description = "")]
-        ProUFlexApp = 3
+        ProUFlexApp = 3,
+        ProfileUnity = ProU, Dia = FlexApp, Both = ProUFlexApp, ProfileUnityAndFlexApp = ProUFlexApp, Unknown = NotAvailable,
+        Amazon = 4
     }
 }

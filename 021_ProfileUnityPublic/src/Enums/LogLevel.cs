@@ -12,6 +12,9 @@ namespace ProfileUnity.Public.Enums
         ERROR = 2,
         WARNING = 4,
         INFO = 8,
-        DEBUG = 16
+        DEBUG = 16,
+        Fatal = FATAL, Error = ERROR, Warning = WARNING, Warn = WARNING, WARN = WARNING,
+        Information = INFO, Info = INFO, Debug = DEBUG,
+        AllExceptDebug = FATAL | ERROR | WARNING | INFO
     }
 }

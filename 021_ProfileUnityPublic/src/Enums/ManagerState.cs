@@ -11,6 +11,13 @@ namespace ProfileUnity.Public.Enums
         Started = 2,
         Starting = 3,
         RetryStarting = 4,
-        Aborted = 5
+        Aborted = 5,
+        // Names the managers use for the same states.
+        STOPPED = Stopped, NOT_STARTED = Stopped, Idle = Stopped,
+        STOP_PENDING = Stopping, Aborting = Stopping,
+        STARTED = Started, Running = Started, Loaded = Started,
+        START_PENDING = Starting, Restarting = Starting,
+        Retrying = RetryStarting,
+        Error = Aborted
     }
 }

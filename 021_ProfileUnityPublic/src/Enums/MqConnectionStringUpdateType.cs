@@ -1,12 +1,13 @@
 namespace ProfileUnity.Public.Enums
 {
     /// <summary>
-    /// Values are implicit: Add is 0 and the default, and Update is 2.
+    /// Values are implicit: AddHost is 0 and the default, and UpdateAll is 2.
     /// </summary>
     public enum MqConnectionStringUpdateType
     {
-        Add,
-        Remove,
-        Update
+        AddHost,
+        RemoveHost,
+        UpdateAll,
+        Added = AddHost, Removed = RemoveHost
     }
 }

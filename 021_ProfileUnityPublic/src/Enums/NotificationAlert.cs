@@ -8,6 +8,7 @@ namespace ProfileUnity.Public.Enums
     public enum NotificationAlert
     {
         [EnumDescription(Name = "Cluster Outage", Description = "Notifies on cluster service outage and recovery")]
-        ClusterOutage = 0
+        ClusterOutage = 0,
+        ServiceDown = ClusterOutage
     }
 }

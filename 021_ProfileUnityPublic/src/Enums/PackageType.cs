@@ -26,6 +26,9 @@ namespace ProfileUnity.Public.Enums
         LwCloud,
 
         [EnumDescription(Name = "VHDX Optimized", Description = "")]
-        VhdxO
+        VhdxO,
+        Flex = FlexDisk, Inventory = FlexDisk,
+        FlexApp = Cloud,
+        CaldeRio = LwCloud, INSTALLFILE = LwCloud
     }
 }

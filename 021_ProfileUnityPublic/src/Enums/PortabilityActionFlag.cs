@@ -14,6 +14,7 @@ namespace ProfileUnity.Public.Enums
         Save = 1,
 
         [EnumDescription(Name = "Restore", Description = "")]
-        Restore = 2
+        Restore = 2,
+        Delayed = 4
     }
 }

@@ -13,6 +13,6 @@ namespace ProfileUnity.Public.Enums
         CurrentUser,
 
         [EnumDescription(Name = "HKLM", Description = "")]
-        LocalMachine
+        Local
     }
 }

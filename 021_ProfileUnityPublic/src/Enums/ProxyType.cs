@@ -16,6 +16,7 @@ namespace ProfileUnity.Public.Enums
         AutoDetect,
 
         [EnumDescription(Name = "Manual Proxy Configuration", Description = "")]
-        ManualSet
+        ManualSet,
+        Manual = ManualSet
     }
 }

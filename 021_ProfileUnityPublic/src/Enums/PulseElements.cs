@@ -19,6 +19,8 @@ namespace ProfileUnity.Public.Enums
         Database,
 
         [EnumDescription(Name = "License Server")]
-        LicenseServer
+        LicenseServer,
+        RabbitMQ = MessageQueuing, License = LicenseServer,
+        Assignments = 4
     }
 }

@@ -4,7 +4,7 @@ using ProfileUnity.Public.Attributes;
 namespace ProfileUnity.Public.Enums
 {
     /// <summary>
-    /// FullScreen is pinned at 6, leaving 5 unnamed, so it stays 6 even if sizes are added before
+    /// CurrentDesktopSizes (full screen) is pinned at 6, leaving 5 unnamed, so it stays 6 even if sizes are added before
     /// it.
     /// </summary>
     [Serializable]
@@ -26,6 +26,6 @@ namespace ProfileUnity.Public.Enums
         D1600X1200,
 
         [EnumDescription(Name = "Full Screen", Description = "")]
-        FullScreen = 6
+        CurrentDesktopSizes = 6
     }
 }

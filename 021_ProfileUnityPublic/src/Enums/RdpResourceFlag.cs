@@ -4,7 +4,7 @@ using ProfileUnity.Public.Attributes;
 namespace ProfileUnity.Public.Enums
 {
     /// <summary>
-    /// Each resource is its own bit, so selections combine; for example, Clipboard | Printers is 4
+    /// Each resource is its own bit, so selections combine; for example, OpenClipboard | OpenPrinters is 4
     /// + 16 = 20. No member is 0, so an empty selection is 0.
     /// </summary>
     [Serializable]
@@ -12,24 +12,24 @@ namespace ProfileUnity.Public.Enums
     public enum RdpResourceFlag
     {
         [EnumDescription(Name = "Disk Drives", Description = "")]
-        DiskDrives = 1,
+        OpenDrives = 1,
 
         [EnumDescription(Name = "Serial Ports", Description = "")]
-        SerialPorts = 2,
+        OpenPorts = 2,
 
         [EnumDescription(Name = "Clipboard", Description = "")]
-        Clipboard = 4,
+        OpenClipboard = 4,
 
         [EnumDescription(Name = "WePOS Devices", Description = "")]
-        WeposDevices = 8,
+        OpenPointOfService = 8,
 
         [EnumDescription(Name = "Printers", Description = "")]
-        Printers = 16,
+        OpenPrinters = 16,
 
         [EnumDescription(Name = "Smart Cards", Description = "")]
-        SmartCards = 32,
+        OpenSmartCards = 32,
 
         [EnumDescription(Name = "Plug and Play Devices", Description = "")]
-        PlugAndPlayDevices = 64
+        OpenPlugAndPlay = 64
     }
 }

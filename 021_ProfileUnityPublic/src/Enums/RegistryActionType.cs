@@ -11,7 +11,7 @@ namespace ProfileUnity.Public.Enums
     public enum RegistryActionType
     {
         [EnumDescription(Name = "Add Value", Description = "")]
-        WriteValue = 0,
+        Create = 0,
 
         [EnumDescription(Name = "Delete Value", Description = "")]
         DeleteValue = 1,

@@ -16,6 +16,7 @@ namespace ProfileUnity.Public.Enums
         Replace,
 
         [EnumDescription(Name = "Exclude", Description = "")]
-        Exclude
+        Exclude,
+        Include = Merge
     }
 }

@@ -44,5 +44,8 @@ namespace ProfileUnity.Public.Enums
 
         [EnumDescription(Name = "All Users Start Menu", Description = "")]
         AllUsersStartMenu = 10,
+
+        [EnumDescription(Name = "Command Line", Description = "")]
+        CommandLine = 11,
     }
 }

@@ -14,6 +14,6 @@ namespace ProfileUnity.Public.Enums
         WebLink = 1,
 
         [EnumDescription(Name = "Pinned item", Description = "")]
-        PinnedItem = 2
+        PinnedToTaskbar = 2
     }
 }

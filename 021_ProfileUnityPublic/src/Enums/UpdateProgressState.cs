@@ -8,9 +8,9 @@ namespace ProfileUnity.Public.Enums
     [Serializable]
     public enum UpdateProgressState
     {
-        Idle,
+        Unknown,
         Running,
-        Success,
+        Complete,
         Failed
     }
 }

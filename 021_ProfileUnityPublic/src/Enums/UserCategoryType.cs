@@ -1,11 +1,12 @@
 namespace ProfileUnity.Public.Enums
 {
 	/// <summary>
-	/// Implicit values, User 0 and Group 1.
+	/// Implicit values, Local 0 and Group 1.
 	/// </summary>
 	public enum UserCategoryType
 	{
-		User,
-		Group
+		Local,
+		Group,
+		ActiveDirectory = Group, ActiveDirectoryUser = Group, prouGroup = Group
 	}
 }

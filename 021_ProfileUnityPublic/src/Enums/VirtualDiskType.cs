@@ -3,14 +3,14 @@ using ProfileUnity.Public.Attributes;
 namespace ProfileUnity.Public.Enums
 {
 	/// <summary>
-	/// Explicit 0 and 1, so Expandable is the default.
+	/// Explicit 0 and 1, so Dynamic (expandable) is the default.
 	/// </summary>
 	public enum VirtualDiskType
 	{
 		[EnumDescription(
 			Name = "Expandable",
 			Description = "")]
-		Expandable = 0,
+		Dynamic = 0,
 
 		[EnumDescription(
 			Name = "Fixed",

@@ -5,10 +5,11 @@ namespace ProfileUnity.Public.Enums
     /// </summary>
     public enum WebMessageType
     {
-        info = 0,
-        error = 1,
-        success = 2,
-        alert = 3,
-        invalidform = 4
+        Info = 0,
+        Error = 1,
+        Success = 2,
+        Alert = 3,
+        InvalidForm = 4,
+        Successful = Success
     }
 }

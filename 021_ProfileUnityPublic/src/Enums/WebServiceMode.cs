@@ -8,11 +8,11 @@ namespace ProfileUnity.Public.Enums
     [Serializable]
     public enum WebServiceMode
     {
-        Main,
+        Normal,
         Maintenance,
-        DatabaseDown,
-        ServiceStarting,
-        AmazonDown,
+        DatabaseDead,
+        Uninitialized,
+        LicenseNoAllocation,
         CACImproperAccount
     }
 }

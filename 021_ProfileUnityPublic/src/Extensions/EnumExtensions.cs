@@ -15,6 +15,14 @@ namespace ProfileUnity.Public.Extensions {
 
 	public static class EnumExtensions {
 		/// <summary>
+		/// The first declared member with this value, so a name added for the same value reads the
+		/// attributes of the member it stands for.
+		/// </summary>
+		private static FieldInfo GetDeclaredField(Enum value) {
+			return value.GetType().GetFields(BindingFlags.Public | BindingFlags.Static).FirstOrDefault(f => f.GetValue(null).Equals(value));
+		}
+
+		/// <summary>
 		/// Gets an enum description
 		/// </summary>
 		/// <param name="value">The enum field</param>
@@ -22,7 +30,7 @@ namespace ProfileUnity.Public.Extensions {
 		public static string GetDescription(this Enum value) {
 			// Looks up the field by the value's name and reads only attributes declared directly
 			// on it. Without one, the plain member name is returned.
-			if (!(value.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
+			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
 				return value.ToString();
 			}
 
@@ -35,7 +43,7 @@ namespace ProfileUnity.Public.Extensions {
 		/// <param name="value">The enum field</param>
 		/// <returns>The example</returns>
 		public static string GetExample(this Enum value) {
-			if (!(value.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
+			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
 				return value.ToString();
 			}
 
@@ -63,7 +71,7 @@ namespace ProfileUnity.Public.Extensions {
 			// Declared values read their own attribute. Any other value, such as a flag
 			// combination, is split into flags and the names are joined.
 			if (Enum.IsDefined(value.GetType(), value)) {
-				var fieldInfo = value.GetType().GetField(value.ToString());
+				var fieldInfo = GetDeclaredField(value);
 				if (fieldInfo == null) {
 					return String.Empty;
 				}
@@ -96,7 +104,7 @@ namespace ProfileUnity.Public.Extensions {
 
 			var e = value as Enum;
 			if (Enum.IsDefined(value.GetType(), value)) {
-				var fieldInfo = value.GetType().GetField(value.ToString(CultureInfo.InvariantCulture));
+				var fieldInfo = GetDeclaredField(e);
 				if (fieldInfo == null) {
 					return String.Empty;
 				}
@@ -118,7 +126,7 @@ namespace ProfileUnity.Public.Extensions {
 		/// <param name="value">The enum field</param>
 		/// <returns>The order</returns>
 		public static int GetOrder(this Enum value) {
-			if (!(value.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
+			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
 				// 0 when the field has no EnumDescriptionAttribute.
 				return 0;
 			}
@@ -133,7 +141,7 @@ namespace ProfileUnity.Public.Extensions {
 		/// <returns>True if disabled</returns>
 		public static bool IsDisabled(this Enum value) {
 			// False when the field has no EnumDescriptionAttribute.
-			return value.GetType().GetField(value.ToString()).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi && fi.Length != 0 && fi[0].Disabled;
+			return GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi && fi.Length != 0 && fi[0].Disabled;
 		}
 
 		/// <summary>

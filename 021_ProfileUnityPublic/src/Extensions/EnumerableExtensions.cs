@@ -220,6 +220,48 @@ namespace ProfileUnity.Public.Extensions {
 		}
 
 		/// <summary>
+		/// Returns true if the IEnumerable holds, in the same order, items that are the same as
+		/// those of the target IEnumerable
+		/// </summary>
+		/// <param name="source">The source IEnumerable in the comparison</param>
+		/// <param name="target">The target IEnumerable in the comparison</param>
+		/// <returns>True if the IEnumerables are the same</returns>
+		public static bool SameAs<T>(this IEnumerable<T> source, IEnumerable<T> target) where T : Interfaces.Object.ISameAs<T> {
+			if (source == null && target == null) {
+				return true;
+			}
+
+			if (source == null || target == null) {
+				return false;
+			}
+
+			if (ReferenceEquals(source, target)) {
+				return true;
+			}
+
+			using (var sourceEnumerator	= source.GetEnumerator()) {
+				using (var targetEnumerator = target.GetEnumerator()) {
+					while (true) {
+						bool sourceNext = sourceEnumerator.MoveNext();
+						bool targetNext = targetEnumerator.MoveNext();
+						if (sourceNext != targetNext) {
+							return false;
+						}
+
+						if (!sourceNext) {
+							return true;
+						}
+
+						// As for strings, a null item on either side counts as a difference.
+						if (!Utility.Compare.SameAs(sourceEnumerator.Current, targetEnumerator.Current)) {
+							return false;
+						}
+					}
+				}
+			}
+		}
+
+		/// <summary>
 		/// Returns true if the dictionaries are identical to the target dictionary
 		/// </summary>
 		/// <param name="source">The source dictionary being compared to the target</param>

@@ -117,6 +117,15 @@ namespace ProfileUnity.Public.Extensions
             return source.Equals(target, StringComparison.InvariantCultureIgnoreCase);
         }
 
+        /// <summary>
+        /// Percent-escapes what a URI may not hold as it is (spaces, '%', non-ASCII); reserved
+        /// characters such as ':', '/' and '@' stay as they are.
+        /// </summary>
+        public static string EscapeUriString(this string value)
+        {
+            return Uri.EscapeUriString(value);
+        }
+
         public static string F(this string s, params object[] args)
         {
             // With no args the text is returned untouched, so literal braces survive. With args,
@@ -747,6 +756,14 @@ namespace ProfileUnity.Public.Extensions
                 result = null;
                 return false;
             }
+        }
+
+        /// <summary>
+        /// Decodes every percent-escape, so "p%40ss" gives "p@ss".
+        /// </summary>
+        public static string UnescapeUriString(this string value)
+        {
+            return Uri.UnescapeDataString(value);
         }
 
         /// <summary>

@@ -86,6 +86,19 @@ public partial class CloneManager : ICloneManager
 
     private static readonly TypeAdapterConfig SharedConfig = BuildSharedConfig();
 
+    /// <summary>
+    /// The shared rules, plus: on the key's type pair, only destination members that carry one of
+    /// the key's attributes are copied.
+    /// </summary>
+    private static TypeAdapterConfig BuildAttributeFilteredConfig(ConfigKey key)
+    {
+        var config = BuildSharedConfig();
+        config.ForType(key.Source, key.Destination).IgnoreMember((member, side) =>
+            side == MemberSide.Destination &&
+            !member.GetCustomAttributes(true).Any(a => key.TargetAttributes.Any(t => t.IsInstanceOfType(a))));
+        return config;
+    }
+
     private static readonly ConcurrentDictionary<ConfigKey, TypeAdapterConfig> AttributeFilteredConfigs = new();
 
     /// <summary>

@@ -1,6 +1,6 @@
 using System.Net;
 using System.Text;
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using ProfileUnity.Public.Enums;
 
 namespace ProfileUnity.Public.Entities.KeyValueTypes

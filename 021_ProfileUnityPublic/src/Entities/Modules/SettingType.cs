@@ -11,5 +11,6 @@ public enum SettingType
 	User,
 	Machine,
 	Both,
-	Unknown
+	Unknown,
+	Computer = Machine
 }

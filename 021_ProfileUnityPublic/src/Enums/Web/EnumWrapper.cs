@@ -40,7 +40,7 @@ namespace ProfileUnity.Public.Enums.Web
             // t must be an enum whose underlying type is int, or GetValues or the (int) unbox
             // throws. Members where IsDisabled is true are dropped. OrderBy is stable, so equal
             // Order keeps value order.
-            return Enum.GetValues(t).Cast<object>().Select(val => new
+            return Enum.GetValues(t).Cast<object>().Distinct().Select(val => new
             {
                 val,
                 e = (Enum.Parse(t, val.ToString(), true)) as Enum

@@ -1,12 +1,12 @@
 namespace ProfileUnity.Public.Interfaces.Cluster
 {
     /// <summary>
-    /// Implicit values: Add 0, Remove 1, Update 2.
+    /// Implicit values: Added 0, Removed 1, Changed 2.
     /// </summary>
     public enum UpdateType
     {
-        Add,
-        Remove,
-        Update
+        Added,
+        Removed,
+        Changed
     }
 }

@@ -8,7 +8,7 @@ namespace ProfileUnity.Public.Interfaces.Commands
     /// Base contract for running an external tool. Setters return the command so options chain, and
     /// Run executes it with whatever has been set so far.
     /// </summary>
-    public interface ICommand
+    public interface ICommand : IDisposable
     {
         string Filename { get; }
 

@@ -6,7 +6,6 @@ using ProfileUnity.Public.EventArgs;
 using ProfileUnity.Public.Interfaces.HeartBeat;
 using ProfileUnity.Public.Interfaces.Manager;
 using ProfileUnity.Public.Interfaces.Settings;
-using ProfileUnity.Public.Security.Wrap;
 using System;
 using System.Collections.Generic;
 

@@ -1,4 +1,4 @@
-using LW.Public;
+using ProfileUnity.Public.Interfaces.ConnectionString;
 using System.Security.Cryptography.X509Certificates;
 
 namespace ProfileUnity.Public.Interfaces.Database

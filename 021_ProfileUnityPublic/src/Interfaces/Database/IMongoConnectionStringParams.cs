@@ -1,4 +1,4 @@
-using LW.Public;
+using ProfileUnity.Public.Interfaces.ConnectionString;
 
 namespace ProfileUnity.Public.Interfaces.Database
 {

@@ -1,4 +1,5 @@
 using MongoDB.Driver;
+using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Utility;
 using System.Collections.Generic;
 
@@ -47,6 +48,11 @@ namespace ProfileUnity.Public.Interfaces.Database
         IList<TType> GetAll<TType>(out long totalCount, IQueryFilter queryFilter, FilterDefinition<TType> filter = null,
             IList<IMongoFieldSearch> fieldSearch = null,
             bool activateServiceIfDown = true);
+
+        /// <summary>
+        /// Updates the stored records of each user's SID with that user's login state.
+        /// </summary>
+        void BulkUpdateManyLicenseUsers(IEnumerable<LicenseUser> licenseUsers);
 
         string GetLogFilePath();
 

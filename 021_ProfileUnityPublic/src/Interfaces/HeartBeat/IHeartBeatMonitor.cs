@@ -1,3 +1,5 @@
+using ProfileUnity.Public.Interfaces.Manager;
+using ProfileUnity.Public.Interfaces.Settings;
 using System;
 using System.Collections.Generic;
 using ProfileUnity.Public.Enums;
@@ -41,5 +43,9 @@ namespace ProfileUnity.Public.Interfaces.HeartBeat
         /// Raised when a summary is collected.
         /// </summary>
         event EventHandler<TPulseSummary> SummaryCollected;
+    }
+
+    public interface IHeartBeatMonitor : IHeartBeatMonitor<ISelfPulseSummary, IPulseSummary>, IProuServiceManager<IHeartBeatMonitorProuSettings>
+    {
     }
 }

@@ -11,4 +11,8 @@ namespace ProfileUnity.Public.Interfaces.HeartBeat
         /// </summary>
         bool IsLocal { get; set; }
     }
+
+    public interface IPulseSummary : ISelfPulseSummary, IPulseSummary<IPulse>
+    {
+    }
 }

@@ -34,4 +34,8 @@ namespace ProfileUnity.Public.Interfaces.HeartBeat
         /// <returns></returns>
         PulseState this[string name] { get; }
     }
+
+    public interface ISelfPulseSummary : ISelfPulseSummary<IPulse>
+    {
+    }
 }

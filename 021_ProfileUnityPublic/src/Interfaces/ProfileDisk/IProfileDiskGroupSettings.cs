@@ -22,4 +22,8 @@ namespace ProfileUnity.Public.Interfaces.ProfileDisk
         int SizeInGb { get; set; }
         VirtualDiskType Type { get; set; }
     }
+
+    public interface IProfileDiskGroupSettings : IProfileDiskGroupSettings<IList<IProfileDiskGroup>>
+    {
+    }
 }

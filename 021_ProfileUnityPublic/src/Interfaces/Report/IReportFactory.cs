@@ -18,6 +18,21 @@ namespace ProfileUnity.Public.Interfaces.Report
         System.IO.Stream Run();
     }
 
+    /// <summary>
+    /// Report kinds a caller asks the factory for.
+    /// </summary>
+    public interface ICsvReport : IReport
+    {
+    }
+
+    public interface IPdfReport : IReport
+    {
+    }
+
+    public interface ITextReport : IReport
+    {
+    }
+
     public interface IReportFactory
     {
         /// <summary>

@@ -17,4 +17,11 @@ namespace ProfileUnity.Public.Interfaces.Script
         /// </summary>
         string Run(bool encrypt);
     }
+
+    /// <summary>
+    /// Writes a configuration as a legacy login script.
+    /// </summary>
+    public interface ILegacyScriptWriter : IScriptWriter
+    {
+    }
 }

@@ -1,3 +1,4 @@
+using ProfileUnity.Public.Interfaces.Directory;
 #region
 
 using System.Collections;
@@ -5,7 +6,6 @@ using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
 using ProfileUnity.Public.EventArgs;
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Validation;
 
 #endregion
 
@@ -42,5 +42,9 @@ namespace ProfileUnity.Public.Interfaces.Settings
         /// the list be removed, and the result tells whether anything changed.
         /// </summary>
         bool MergeSearchableDomains(IEnumerable<string> domainNames, bool allowPrune = true);
+    }
+
+    public interface IActiveDirectoryProuSettings : IActiveDirectoryProuSettings<ISearchableDomain>
+    {
     }
 }

@@ -1,6 +1,5 @@
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Validation;
 using System.ComponentModel.DataAnnotations;
 
 namespace ProfileUnity.Public.Interfaces.Settings

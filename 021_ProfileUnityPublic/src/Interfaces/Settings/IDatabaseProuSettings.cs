@@ -1,7 +1,6 @@
 #region
 
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Validation;
 using System;
 using System.ComponentModel.DataAnnotations;
 

@@ -39,4 +39,8 @@ namespace ProfileUnity.Public.Interfaces.Settings
         void ClearList();
         void RemoveFromList(string id);
     }
+
+    public interface INotificationProuSettings : INotificationProuSettings<INotificationList>
+    {
+    }
 }

@@ -24,4 +24,8 @@ namespace ProfileUnity.Public.Interfaces.Settings
 #pragma warning restore CS0108, CS0114 // Member hides inherited member; missing new keyword
 
     }
+
+    public interface IProfileDiskProuSettings : IProfileDiskProuSettings<IList<IProfileDiskGroupSettings>>
+    {
+    }
 }

@@ -1,5 +1,4 @@
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Validation;
 using System;
 using System.ComponentModel.DataAnnotations;
 

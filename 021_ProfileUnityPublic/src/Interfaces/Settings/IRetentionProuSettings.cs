@@ -1,6 +1,5 @@
 #region
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Validation;
 using System.ComponentModel.DataAnnotations;
 
 #endregion

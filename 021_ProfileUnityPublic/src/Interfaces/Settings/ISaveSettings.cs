@@ -1,5 +1,4 @@
 using ProfileUnity.Public.EventArgs;
-using ProfileUnity.Public.Interfaces.Validation;
 using System;
 using Enums = ProfileUnity.Public.Enums;
 

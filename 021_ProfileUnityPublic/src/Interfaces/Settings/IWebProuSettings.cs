@@ -2,7 +2,6 @@
 
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Validation;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;

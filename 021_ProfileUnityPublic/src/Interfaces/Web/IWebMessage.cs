@@ -18,4 +18,7 @@ namespace ProfileUnity.Public.Interfaces.Web
         TTag Tag { get; set; }
     }
 
+    public interface IWebMessage : IWebMessage<object>
+    {
+    }
 }

@@ -24,4 +24,11 @@ namespace ProfileUnity.Public.Interfaces.Security.Authentication
     {
         bool IsUserDisabled(string username);
     }
+
+    /// <summary>
+    /// Windows (domain) account variant.
+    /// </summary>
+    public interface IWindowsCredentialValidationService : ICredentialValidationService<IWindowsCredentials>
+    {
+    }
 }

@@ -41,4 +41,11 @@ namespace ProfileUnity.Public.Interfaces.Security.Credentials
         /// </summary>
         void ParseDomainAndUser(string stringToParse, out string username, out string domain);
     }
+
+    /// <summary>
+    /// Credentials of a SAML sign-in: a username and the resolved directory user.
+    /// </summary>
+    public interface ISamlCredentials : IDirectoryCredentials
+    {
+    }
 }

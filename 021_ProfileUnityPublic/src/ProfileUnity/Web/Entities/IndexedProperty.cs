@@ -1,6 +1,6 @@
 using System;
 
-namespace ProfileUnity.Web.Entities {
+namespace ProfileUnity.Public.Entities {
 	/*
 	*
 	* IndexedProperty class which can be use to implement indexers at the class level

@@ -1,0 +1,8 @@
+using ProfileUnity.Public.Entities;
+
+namespace ProfileUnity.Public.Interfaces.Entity.Managers
+{
+    public interface IGroupManager : IEntityManager<Group>
+    {
+    }
+}

@@ -1,0 +1,31 @@
+using ProfileUnity.Public.Entities;
+using ProfileUnity.Public.Extensions;
+
+namespace ProfileUnity.Tests.Public
+{
+    public class ConfigurationChangeAndMaskTests
+    {
+        private static Configuration WithPath(string fullPath)
+        {
+            var configuration = new Configuration { Name = "Office" };
+            configuration.Paths.Add(new ProfileUnity.Public.Entities.Modules.Path { FullPath = fullPath, Sequence = 1 });
+            return configuration;
+        }
+
+        [Fact]
+        public void ConfigurationSaveSeesAChangeInsideAModuleList()
+        {
+            // Saving a configuration keeps a revision only when SameAs finds a change.
+            Assert.True(WithPath(@"C:\Tools").SameAs(WithPath(@"C:\Tools")));
+            Assert.False(WithPath(@"C:\Tools").SameAs(WithPath(@"D:\Tools")));
+        }
+
+        [Fact]
+        public void ConnectionStringShownToUsersHidesOnlyThePassword()
+        {
+            var masked = "mongodb://prou:s3cr3t@db1.example.local:27017/ProfileUnity".MaskUri("<masked_pwd>");
+
+            Assert.Equal("mongodb://prou:<masked_pwd>@db1.example.local:27017/ProfileUnity", masked);
+        }
+    }
+}
