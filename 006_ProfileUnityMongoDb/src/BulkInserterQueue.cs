@@ -1,4 +1,3 @@
-using ProfileUnity.Mongo.Db.Interfaces;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;

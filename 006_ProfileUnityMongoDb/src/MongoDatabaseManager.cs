@@ -203,7 +203,7 @@ namespace ProfileUnity.Mongo.Db
 			TType Clone()
 			{
 				var collection = Database.GetCollection<TType>(Collections[typeof(TType)]);
-				var item = collection.Find(e => e.Id == id).FirstOrDefaultAsync().Result.ToBson().FromBson<TType>();
+				var item = BsonSerializer.Deserialize<TType>(collection.Find(e => e.Id == id).FirstOrDefaultAsync().Result.ToBson());
 				if (item != null)
 					item.Id = null;
 
@@ -441,6 +441,23 @@ namespace ProfileUnity.Mongo.Db
 			}
 		}
 
+
+		/// <summary>
+		/// Updates every stored record of each user's SID with that user's login state.
+		/// </summary>
+		public void BulkUpdateManyLicenseUsers(IEnumerable<LicenseUser> licenseUsers)
+		{
+			var collection = Database.GetCollection<LicenseUser>(Collections[typeof(LicenseUser)]);
+			var models = licenseUsers.Select(user => new UpdateManyModel<LicenseUser>(Builders<LicenseUser>.Filter.Eq(x => x.UserSid, user.UserSid),
+				Builders<LicenseUser>.Update.Set(x => x.ComputerName, user.ComputerName)
+				                            .Set(x => x.ComputerBiosUuid, user.ComputerBiosUuid)
+				                            .Set(x => x.LastLoginDate, user.LastLoginDate)
+				                            .Set(x => x.LastLogoutDate, user.LastLogoutDate)
+				                            .Set(x => x.LastStatusUpdate, user.LastStatusUpdate)
+				                            .Set(x => x.IsDeleted, user.IsDeleted)
+				                            .Set(x => x.DateLastModified, DateTime.UtcNow)));
+			collection.BulkWrite(models);
+		}
 
 		public async void BulkUpdateAsync<TType>(IEnumerable<TType> entities) where TType : MongoEntity
 		{
@@ -718,7 +735,7 @@ namespace ProfileUnity.Mongo.Db
 			return retVal;
 		}
 
-		internal IList<TType> InternalGetAll<TType>(out long totalCount, FilterDefinition<TType> filter)
+		internal IList<TType> InternalGetAll<TType>(out long totalCount, FilterDefinition<TType> filter = null)
 		{
 			var type = IsValidMongoEntityType<TType>();
 
@@ -759,9 +776,9 @@ namespace ProfileUnity.Mongo.Db
 		internal IList<TResults> InternalAggregateQuery<TType, TResults>(params string[] queries)
 		{
 			var type = IsValidMongoEntityType<TType>();
-			var querable = Database.GetCollection<TResults>(Collections[type])
-			                       .Aggregate()
-			                       .Aggregate(queries, (current, query) => current.AppendStage<TResults>(BsonDocument.Parse(query)));
+			var querable = queries.Aggregate(Database.GetCollection<TResults>(Collections[type])
+			                       .Aggregate(),
+			                       (current, query) => current.AppendStage<TResults>(BsonDocument.Parse(query)));
 			return querable.ToListAsync().Result;
 		}
 		public IList<TResults> AggregateQuery<TType, TResults>(params string[] queries)
@@ -1120,16 +1137,15 @@ namespace ProfileUnity.Mongo.Db
 		/// <returns></returns>
 		protected FilterDefinition<T> EntityListOfId<T>(List<T> entities) where T : MongoEntity
 		{
-			var listOfIds = entities.Select(entity => ObjectId.Parse(entity.Id)).ToList();
-			var filter    = Builders<T>.Filter.In("_id", listOfIds);
+			var listOfIds = entities.Select(entity => entity.Id).ToList();
+			var filter    = Builders<T>.Filter.In(entity => entity.Id, listOfIds);
 			return filter;
 
 		}
 
 		protected FilterDefinition<T> EntityListOfId<T>(List<string> ids) where T : MongoEntity
 		{
-			var listOfIds = ids.Select(ObjectId.Parse).ToList();
-			var filter    = Builders<T>.Filter.In("_id", listOfIds);
+			var filter    = Builders<T>.Filter.In(entity => entity.Id, ids);
 			return filter;
 		}
 

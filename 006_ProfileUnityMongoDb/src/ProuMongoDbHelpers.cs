@@ -11,14 +11,11 @@ using ProfileUnity.Public.Interfaces.Certificate;
 using ProfileUnity.Public.Interfaces.Database;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Utility;
-using ProfileUnity.Public.Utility.Constants;
-using ProfileUnity.Public.Utility.LangExtensions;
 using YamlDotNet.Serialization;
 using YamlDotNet.Serialization.NamingConventions;
 
 using Microsoft.Win32;
 using System.Diagnostics;
-using ProfileUnity.Public.Navigation;
 using System.Security;
 
 namespace ProfileUnity.Mongo.Db

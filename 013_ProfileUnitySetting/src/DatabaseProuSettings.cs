@@ -4,7 +4,7 @@ using ProfileUnity.Public.EventArgs;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Utility;
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using ProfileUnity.Public.Enums;
 
 // ReSharper disable once CheckNamespace

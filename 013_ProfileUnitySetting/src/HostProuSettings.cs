@@ -113,7 +113,7 @@ public class HostProuSettings : IHostProuSettings
         if (propagate)
         {
             // Broadcast settings change if needed
-            ThreadUtility.Start(() => { _rabbitMqManager.PublishSettings(updateCaches: false); });
+            ThreadUtility.Start(() => { _rabbitMqManager.PublishSettings(); });
         }
 
         // Restart ProU services with new settings

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Text.Json.Serialization;
 using System.Xml.Serialization;
+using ProfileUnity.Notification;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Notification;
@@ -90,18 +91,6 @@ namespace ProfileUnity.Setting
             public string SubjectPrefix { get; set; }
 
             public int TimeoutInSeconds { get; set; } = 60;
-
-            public class NotificationList : INotificationList
-            {
-                public string Addresses { get; set; }
-                private string _id;
-                /// <summary>
-                /// Created lazily, so a list read without an id gets a new one on first access and
-                /// keeps it after that.
-                /// </summary>
-                public string Id { get => _id ?? (_id = Guid.NewGuid().ToString()); set => _id = value; }
-                public string Name { get; set; }
-            }
         }
 
         public class ProfileDiskSettingsXml
@@ -312,7 +301,7 @@ namespace ProfileUnity.Setting
         }
 
         [IgnoreDataMember]
-        public List<NotificationSettingsXml.NotificationList> NotificationLists { get; set; }
+        public List<NotificationList> NotificationLists { get; set; }
 
         [IgnoreDataMember]
         public bool NotificationEnable { get; set; }

@@ -7,7 +7,6 @@ using EventArgs = ProfileUnity.Public.EventArgs;
 
 
 using ProfileUnity.Public.Enums;
-using ProfileUnity.Public.Interfaces.Configuration;
 
 namespace ProfileUnity.Setting
 {

@@ -6,7 +6,6 @@ using EventArgs = ProfileUnity.Public.EventArgs;
 
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.ProfileDisk;
-using ProfileUnity.Public.Interfaces.Configuration;
 using ProfileUnity.Public.Interfaces.Settings;
 
 namespace ProfileUnity.Setting

@@ -9,7 +9,6 @@ using EventArgs = ProfileUnity.Public.EventArgs;
 
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.ProfileDisk;
-using ProfileUnity.Public.Interfaces.Configuration;
 using System.Linq;
 
 namespace ProfileUnity.Setting

@@ -41,8 +41,9 @@ namespace ProfileUnity.Logger
         private const LogLevel WARNING = Public.Enums.LogLevel.Warning | ERROR;
         private const LogLevel INFO = Public.Enums.LogLevel.Information | WARNING;
         /// <summary>
-        /// The public methods pass these cumulative values, so the switches in WriteMessage only
-        /// match a plain enum member when the combined value equals it.
+        /// GetLogLevel turns the configured name into one of these cumulative values; messages are
+        /// written at a plain level, so the level's flag is found in every configured level at or
+        /// below its severity.
         /// </summary>
         private const LogLevel DEBUG = Public.Enums.LogLevel.Debug | INFO;
 
@@ -76,17 +77,17 @@ namespace ProfileUnity.Logger
 
         public void Debug(Exception exception)
         {
-            WriteMessage(DEBUG, exception);
+            WriteMessage(Public.Enums.LogLevel.Debug, exception);
         }
 
         public void Debug(string message, params object[] args)
         {
-            WriteMessage(DEBUG, message, args);
+            WriteMessage(Public.Enums.LogLevel.Debug, message, args);
         }
 
         public void Debug(Exception exception, string message, params object[] args)
         {
-            WriteMessage(DEBUG, exception, message, args);
+            WriteMessage(Public.Enums.LogLevel.Debug, exception, message, args);
         }
 
         #endregion Debug
@@ -96,17 +97,17 @@ namespace ProfileUnity.Logger
 
         public void Error(Exception exception)
         {
-            WriteMessage(ERROR, exception);
+            WriteMessage(Public.Enums.LogLevel.Error, exception);
         }
 
         public void Error(string message, params object[] args)
         {
-            WriteMessage(ERROR, message, args);
+            WriteMessage(Public.Enums.LogLevel.Error, message, args);
         }
 
         public void Error(Exception exception, string message, params object[] args)
         {
-            WriteMessage(ERROR, exception, message, args);
+            WriteMessage(Public.Enums.LogLevel.Error, exception, message, args);
         }
 
         #endregion Error
@@ -136,17 +137,17 @@ namespace ProfileUnity.Logger
 
         public void Info(Exception exception)
         {
-            WriteMessage(INFO, exception);
+            WriteMessage(Public.Enums.LogLevel.Information, exception);
         }
 
         public void Info(string message, params object[] args)
         {
-            WriteMessage(INFO, message, args);
+            WriteMessage(Public.Enums.LogLevel.Information, message, args);
         }
 
         public void Info(Exception exception, string message, params object[] args)
         {
-            WriteMessage(INFO, exception, message, args);
+            WriteMessage(Public.Enums.LogLevel.Information, exception, message, args);
         }
 
         #endregion Info
@@ -205,12 +206,12 @@ namespace ProfileUnity.Logger
         #region ReadLastLines
 
         /// <summary>
-        /// Reads the file in the log folder named after the executable, which is the same path as
-        /// the rolling file except that the rolling file name is lowercased.
+        /// Reads the file in the log folder named after the executable, the same lowercased path
+        /// the rolling file writes to.
         /// </summary>
         public string ReadLastLines(int numberOfLinesFromEnd)
         {
-            return FileUtility.ReadEndTokens(Path.Combine(LogPath, EnvironmentUtility.ExecutableFilename + ".log"), numberOfLinesFromEnd, Encoding.UTF8, Environment.NewLine);
+            return FileUtility.ReadEndTokens(Path.Combine(LogPath, EnvironmentUtility.ExecutableFilename + ".log").ToLower(), numberOfLinesFromEnd, Encoding.UTF8, Environment.NewLine);
         }
 
         #endregion ReadLastLines
@@ -220,17 +221,17 @@ namespace ProfileUnity.Logger
 
         public void Warn(Exception exception)
         {
-            WriteMessage(WARNING, exception);
+            WriteMessage(Public.Enums.LogLevel.Warning, exception);
         }
 
         public void Warn(string message, params object[] args)
         {
-            WriteMessage(WARNING, message, args);
+            WriteMessage(Public.Enums.LogLevel.Warning, message, args);
         }
 
         public void Warn(Exception exception, string message, params object[] args)
         {
-            WriteMessage(WARNING, exception, message, args);
+            WriteMessage(Public.Enums.LogLevel.Warning, exception, message, args);
         }
 
         #endregion Warn
@@ -515,9 +516,9 @@ namespace ProfileUnity.Logger
         {
             lock (_logWriteLock)
             {
-                // A message passes when every flag in its cumulative value is present in the
-                // configured level; for example WARNING (Warning|Error|Fatal) passes under INFO
-                // but not under ERROR.
+                // A message passes when its level's flag is present in the configured level; for
+                // example Warning passes under INFO (Information|Warning|Error|Fatal) but not
+                // under ERROR.
                 if (!LogLevel.HasFlag(logLevel))
                 {
                     return;

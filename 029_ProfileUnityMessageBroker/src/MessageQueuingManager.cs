@@ -8,8 +8,9 @@ using System.Text.RegularExpressions;
 using System.Threading;
 using System.Threading.Tasks;
 using EasyNetQ;
-using EasyNetQ.DI;
-using EasyNetQ.Logging;
+using EasyNetQ.Persistent;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using GARRETEC.Public;
 using GARRETEC.Public.Extensions;
 using Messages;
@@ -27,7 +28,7 @@ using ProfileUnity.Public.Interfaces.MessageBroker;
 using ProfileUnity.Public.Interfaces.Services;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Utility;
-using IRabbitConnectionStringParams = GARRETEC.Public.IRabbitConnectionStringParams;
+using IRabbitConnectionStringParams = ProfileUnity.Public.Interfaces.MessageBroker.IRabbitConnectionStringParams;
 
 namespace ProfileUnity.MessageBroker
 {
@@ -39,12 +40,13 @@ namespace ProfileUnity.MessageBroker
         private readonly string _queueFile = $"{EnvironmentUtility.ExecutableDirectory}\\mq.queue";
         private readonly object _queueLock = new object();
         private readonly object _serviceLock = new object();
-        private readonly IDictionary<Type, IDisposable> _subscriptions = new Dictionary<Type, IDisposable>();
+        private readonly IDictionary<Type, IAsyncDisposable> _subscriptions = new Dictionary<Type, IAsyncDisposable>();
         private readonly IMongoConnectionStringBuilder _mongoConnectionStringBuilder;
         private readonly IWindowsServiceManager _windowsServiceManager;
         private bool _abortForStop;
         private EventWaitHandle _abortStart;
         private IBus _bus;
+        private ServiceProvider _busServices;
         private SecureString _cachedConnectionString;
         private ManagerState _state;
 
@@ -80,7 +82,7 @@ namespace ProfileUnity.MessageBroker
         {
             try
             {
-                if (_bus != null && _bus.IsConnected)
+                if (_bus != null && _bus.Advanced.GetConnectionStatus(PersistentConnectionType.Consumer).State == PersistentConnectionState.Connected)
                 {
                     return PulseState.Level2;
                 }
@@ -260,7 +262,7 @@ namespace ProfileUnity.MessageBroker
                     if (_bus != null)
                     {
                         ClearSubscriptions();
-                        _bus.Dispose();
+                        _busServices.DisposeAsync().AsTask().Wait();
                     }
                 }
                 catch (RabbitMQ.Client.Exceptions.OperationInterruptedException ex)
@@ -346,10 +348,8 @@ namespace ProfileUnity.MessageBroker
                                 cc = MessageQueuingConnectionStringBuilder.GetConnectionStringParams(newConnectionString).GetConnectionConfiguration();
                             }
 
-                            // Each connection attempt waits 20 seconds between host tries;
-                            // Validate then checks the configuration before the bus is created.
+                            // Each connection attempt waits 20 seconds between host tries.
                             cc.ConnectIntervalAttempt = new TimeSpan(0, 0, 20);
-                            cc.Validate();
 
                             Log.Info("Connecting to message queue  with: {0}".F(connectionString.MaskUri()));
 
@@ -412,7 +412,7 @@ namespace ProfileUnity.MessageBroker
                             );
 
                             
-                            LogProvider.SetCurrentLogProvider(new EasyNetQLogger(Log));
+                            var services = new ServiceCollection().AddLogging(logging => logging.AddProvider(new EasyNetQLogger(Log)));
 
                             cc.Product = "ProfileUnity Host";
 
@@ -422,10 +422,9 @@ namespace ProfileUnity.MessageBroker
                             }
 
                             // Start bus.
-                            _bus = RabbitHutch.CreateBus(cc, serviceRegister =>
-                                                                 {
-                                                                     serviceRegister.Register<AdvancedBusEventHandlers>(handlers);
-                                                                 });
+                            _busServices = services.AddEasyNetQ(_ => cc).UseLegacyConventions().Services.AddSingleton(handlers).BuildServiceProvider();
+                            _bus = _busServices.GetRequiredService<IBus>();
+                            _bus.Advanced.EnsureConnectedAsync(PersistentConnectionType.Consumer, CancellationToken.None).GetAwaiter().GetResult();
                             // Exit the retry loop once the bus object exists; reconnects after
                             // this are driven by the bus and reported through the handlers.
                             break;
@@ -484,11 +483,11 @@ namespace ProfileUnity.MessageBroker
                                 continue;
                             }
 
-                            // Reset under _abortLock so a Set from Stop cannot be lost between the
-                            // reset and the wait. Stop ends the 10 second wait early.
+                            // Reset under _abortLock, and not once a stop is asked for, so a Set
+                            // from Stop is not lost. Stop ends the 10 second wait early.
                             lock (_abortLock)
                             {
-                                _abortStart.Reset();
+                                if (!_abortForStop && !AbortForShutdown) _abortStart.Reset();
                             }
                             _abortStart.WaitOne(TimeSpan.FromMilliseconds(waitInMilliseconds));
                         }
@@ -551,7 +550,7 @@ namespace ProfileUnity.MessageBroker
             {
                 foreach (var subscription in _subscriptions.Values.Where(subscription => subscription != null))
                 {
-                    subscription.Dispose();
+                    subscription.DisposeAsync().AsTask().Wait();
                 }
 
                 _subscriptions.Clear();
@@ -577,22 +576,22 @@ namespace ProfileUnity.MessageBroker
                             // The subscription id is the machine name, so each node gets its own
                             // queue per message type and every node receives each published
                             // message.
-                            _subscriptions.Add(typeof(ClusterNodes), _bus.Subscribe<ClusterNodes>(EnvironmentUtility.MachineName, HandleProfileUnityMessage));
+                            _subscriptions.Add(typeof(ClusterNodes), _bus.PubSub.SubscribeAsync<ClusterNodes>(EnvironmentUtility.MachineName, HandleProfileUnityMessage).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(ConnectionStrings)))
                         {
-                            _subscriptions.Add(typeof(ConnectionStrings), _bus.Subscribe<ConnectionStrings>(EnvironmentUtility.MachineName, HandleProfileUnityMessage));
+                            _subscriptions.Add(typeof(ConnectionStrings), _bus.PubSub.SubscribeAsync<ConnectionStrings>(EnvironmentUtility.MachineName, HandleProfileUnityMessage).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(Settings)))
                         {
-                            _subscriptions.Add(typeof(Settings), _bus.Subscribe<Settings>(EnvironmentUtility.MachineName, HandleProfileUnityMessage));
+                            _subscriptions.Add(typeof(Settings), _bus.PubSub.SubscribeAsync<Settings>(EnvironmentUtility.MachineName, HandleProfileUnityMessage).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(TestMessage)))
                         {
-                            _subscriptions.Add(typeof(TestMessage), _bus.Subscribe<TestMessage>(EnvironmentUtility.MachineName, HandleProfileUnityMessage));
+                            _subscriptions.Add(typeof(TestMessage), _bus.PubSub.SubscribeAsync<TestMessage>(EnvironmentUtility.MachineName, HandleProfileUnityMessage).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(LicenseRefresh)))
@@ -600,42 +599,42 @@ namespace ProfileUnity.MessageBroker
                             // Licence messages are handled on a separate task. A fault rethrows as
                             // EasyNetQException so the bus treats the message as failed and moves
                             // it to its error queue.
-                            _subscriptions.Add(typeof(LicenseRefresh), _bus.SubscribeAsync<LicenseRefresh>(EnvironmentUtility.MachineName, m => Task.Factory.StartNew(() => HandleProfileUnityAsyncMessage(m)).ContinueWith(task =>
+                            _subscriptions.Add(typeof(LicenseRefresh), _bus.PubSub.SubscribeAsync<LicenseRefresh>(EnvironmentUtility.MachineName, m => Task.Factory.StartNew(() => HandleProfileUnityAsyncMessage(m)).ContinueWith(task =>
                                                                                             {
                                                                                                 if (!task.IsCompleted || task.IsFaulted)
                                                                                                 {
                                                                                                     throw new EasyNetQException("Message processing exception on LicenseRefresh - look in the default error queue (broker)");
                                                                                                 }
-                                                                                            })));
+                                                                                            })).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(LicenseUserRefresh)))
                         {
-                            _subscriptions.Add(typeof(LicenseUserRefresh), _bus.SubscribeAsync<LicenseUserRefresh>(EnvironmentUtility.MachineName, m => Task.Factory.StartNew(() => HandleProfileUnityAsyncMessage(m)).ContinueWith(task =>
+                            _subscriptions.Add(typeof(LicenseUserRefresh), _bus.PubSub.SubscribeAsync<LicenseUserRefresh>(EnvironmentUtility.MachineName, m => Task.Factory.StartNew(() => HandleProfileUnityAsyncMessage(m)).ContinueWith(task =>
                                                                                             {
                                                                                                 if (!task.IsCompleted || task.IsFaulted)
                                                                                                 {
                                                                                                     throw new EasyNetQException("Message processing exception on LicenseUserRefresh - look in the default error queue (broker)");
                                                                                                 }
-                                                                                            })));
+                                                                                            })).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(LicenseLogoutRequest)))
                         {
-                            _subscriptions.Add(typeof(LicenseLogoutRequest), _bus.SubscribeAsync<LicenseLogoutRequest>(EnvironmentUtility.MachineName, m => Task.Factory.StartNew(() => HandleProfileUnityAsyncMessage(m)).ContinueWith(task =>
+                            _subscriptions.Add(typeof(LicenseLogoutRequest), _bus.PubSub.SubscribeAsync<LicenseLogoutRequest>(EnvironmentUtility.MachineName, m => Task.Factory.StartNew(() => HandleProfileUnityAsyncMessage(m)).ContinueWith(task =>
                                                                                             {
                                                                                                 if (!task.IsCompleted || task.IsFaulted)
                                                                                                 {
                                                                                                     throw new EasyNetQException("Message processing exception on LicenseLogoutRequest - look in the default error queue (broker)");
                                                                                                 }
-                                                                                            })));
+                                                                                            })).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(LicenseLoginRequest)))
                         {
                             // The reply waits up to 30 seconds for a login handler to be assigned.
                             // If none appears, the reply is null.
-                            _subscriptions.Add(typeof(LicenseLoginRequest), _bus.RespondAsync<LicenseLoginRequest, LicenseLoginResponse>(request => Task.Factory.StartNew(() =>
+                            _subscriptions.Add(typeof(LicenseLoginRequest), _bus.Rpc.RespondAsync<LicenseLoginRequest, LicenseLoginResponse>(request => Task.Factory.StartNew(() =>
                             {
                                 var request2 = new BrokerMessage
                                 {
@@ -649,14 +648,14 @@ namespace ProfileUnity.MessageBroker
                                 }
 
                                 return HandleLoginFunc.Invoke(request2).Message as LicenseLoginResponse;
-                            })));
+                            })).Result);
                         }
 
                         if (!_subscriptions.ContainsKey(typeof(LicenseStatusRequest)))
                         {
                             // Status requests follow the same rule: up to 30 seconds for
                             // HandleStatusFunc, then a null reply.
-                            _subscriptions.Add(typeof(LicenseStatusRequest), _bus.RespondAsync<LicenseStatusRequest, LicenseStatusResponse>(request => Task.Factory.StartNew(() =>
+                            _subscriptions.Add(typeof(LicenseStatusRequest), _bus.Rpc.RespondAsync<LicenseStatusRequest, LicenseStatusResponse>(request => Task.Factory.StartNew(() =>
                             {
                                 var request2 = new BrokerMessage
                                 {
@@ -670,7 +669,7 @@ namespace ProfileUnity.MessageBroker
                                 }
 
                                 return HandleStatusFunc.Invoke(request2).Message as LicenseStatusResponse;
-                            })));
+                            })).Result);
                         }
 
                         // Return only after all types are subscribed; any exception loops and
@@ -830,7 +829,7 @@ namespace ProfileUnity.MessageBroker
                 return;
             }
 
-            if (!_bus.IsConnected)
+            if (_bus.Advanced.GetConnectionStatus(PersistentConnectionType.Consumer).State != PersistentConnectionState.Connected)
             {
                 Log.Info("Message Queuing bus is not connected.  Message could not be sent.");
                 if (queue)
@@ -846,7 +845,7 @@ namespace ProfileUnity.MessageBroker
             {
                 // The publish is not awaited. Faults are only logged in the continuation, so
                 // callers never see a send failure.
-                _bus.PublishAsync(message).ContinueWith(task =>
+                _bus.PubSub.PublishAsync(message).ContinueWith(task =>
                 {
                     Log.Debug(" >>>> [{0}] Message Queuing message sent: {1}", DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss.fff"), message);
                     if (task.IsFaulted)

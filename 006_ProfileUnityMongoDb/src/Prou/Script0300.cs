@@ -1,4 +1,5 @@
 using ProfileUnity.Public.Entities;
+using ProfileUnity.Public.Entities.Modules;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;
@@ -13,9 +14,9 @@ namespace ProfileUnity.Mongo.Db.Prou
         {
             #region Change FlexAppDia paths (%systemdrive%\\flexappdia-temp\\vhdwrites\\%username% to %systemdrive%\\FADIA-T\\VHDW\\%username%)
 
-            const OperatingSystemFlag all = OperatingSystemFlag.Windows8 | OperatingSystemFlag.Windows10 | OperatingSystemFlag.Windows11 | OperatingSystemFlag.WindowsServer2008R2 | OperatingSystemFlag.WindowsServer2012 | OperatingSystemFlag.WindowsServer2012R2 | OperatingSystemFlag.WindowsServer2016 | OperatingSystemFlag.WindowsServer2019 | OperatingSystemFlag.WindowsServer2022;
+            const OperatingSystemFlag all = OperatingSystemFlag.Win8 | OperatingSystemFlag.Win10 | OperatingSystemFlag.Win11 | OperatingSystemFlag.Win2008 | OperatingSystemFlag.Win2012 | OperatingSystemFlag.Win2012R2 | OperatingSystemFlag.Win2016 | OperatingSystemFlag.Win2019 | OperatingSystemFlag.Win2022;
             // oldAll is the same set as all plus Windows7.
-            const OperatingSystemFlag oldAll = all | OperatingSystemFlag.Windows7;
+            const OperatingSystemFlag oldAll = all | OperatingSystemFlag.Win7;
             long count;
 
             // Only filters whose OS set exactly equals all or oldAll gain WindowsServer2025, so
@@ -28,7 +29,7 @@ namespace ProfileUnity.Mongo.Db.Prou
                     return false;
                 }
 
-                filter.OperatingSystems |= OperatingSystemFlag.WindowsServer2025;
+                filter.OperatingSystems |= OperatingSystemFlag.Win2025;
                 return true;
             };
 

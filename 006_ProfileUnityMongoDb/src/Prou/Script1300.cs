@@ -35,7 +35,7 @@ namespace ProfileUnity.Mongo.Db.Prou
                     {
                         // Azure AD group rules with no ClientId take the first registration's
                         // ClientId. Rules that already have a ClientId keep it.
-                        if (filterRule.ConditionType == Public.Enums.FilterConditionType.AzureADGroup)
+                        if (filterRule.ConditionType == Public.Enums.FilterConditionType.AzureGroupMembership)
                         {
                             if (filterRule.ClientId == null)
                             {

@@ -41,7 +41,7 @@ namespace ProfileUnity.Mongo.Db.Prou
                         {
                             // Only Azure AD group rules without a ClientId are changed, and each
                             // change saves the whole filter.
-                            if (filterRule.ConditionType == FilterConditionType.AzureADGroup)
+                            if (filterRule.ConditionType == FilterConditionType.AzureGroupMembership)
                             {
                                 if (filterRule.ClientId == null)
                                 {

@@ -39,6 +39,8 @@ namespace ProfileUnity.Public.Utility
         public DisposableFile(Stream stream, string pathName, string fileName)
         {
             _fileName = Path.Combine(pathName, fileName);
+            // The folder is made when missing: the host clears its temp folder at every start.
+            Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(FileName)));
             // Any existing file is overwritten. The handle is closed right after copying, so the
             // file stays on disk until Dispose deletes it.
             _file = File.Create(FileName);

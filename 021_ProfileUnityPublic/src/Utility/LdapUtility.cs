@@ -28,7 +28,7 @@ namespace ProfileUnity.Public.Utility
 		/// </summary>
 		/// <param name="dn">DN to escape.</param>
 		/// <returns>Escaped distinguished name.</returns>
-		public static string EscapeDistinquishedName(string dn)
+		public static string EscapeDistinquishedName(this string dn)
 		{
 			var retval = new StringBuilder();
 

@@ -1,0 +1,6 @@
+namespace Messages
+{
+    public class ClusterModification : ProfileUnityMessage
+    {
+    }
+}

@@ -1,0 +1,17 @@
+namespace Messages
+{
+    public class LicenseLoginRequest : ProfileUnityMessage
+    {
+        public string UserSid { get; set; }
+
+        public string UserName { get; set; }
+
+        public string Domain { get; set; }
+
+        public string ComputerName { get; set; }
+
+        public string ComputerBiosUuid { get; set; }
+
+        public bool IsLaptop { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Messages
+{
+    public class TestMessage : ProfileUnityMessage
+    {
+        public string Message { get; set; }
+    }
+}

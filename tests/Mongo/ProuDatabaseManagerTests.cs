@@ -1,0 +1,108 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Threading;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using ProfileUnity.Logger;
+using ProfileUnity.Mongo.Db.Prou;
+using ProfileUnity.Public.Entities;
+using ProfileUnity.Public.Enums;
+using ProfileUnity.Public.Interfaces.Database;
+using ProfileUnity.Setting;
+
+namespace ProfileUnity.Tests.Mongo
+{
+    /// <summary>
+    /// Each test starts the product database manager, as the host does, on an empty MongoDB
+    /// stand-in (stubs/mongod) of its own, whatever other tests left in the shared one.
+    /// </summary>
+    public class ProuDatabaseManagerTests : IDisposable
+    {
+        private readonly Process _mongod;
+        private readonly LogManager _logManager;
+        private readonly ProuDatabaseManager _database;
+
+        public ProuDatabaseManagerTests()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+
+            _mongod = Process.Start("node", new[] { Path.Combine(SourceFolder(), "..", "..", "stubs", "mongod", "server.js"), port.ToString() });
+            for (var i = 0; i < 50; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) break; }
+                catch (SocketException) { Thread.Sleep(200); }
+            }
+
+            _logManager = new LogManager(new LoggingProuSettings { Path = Directory.CreateTempSubdirectory("h006-log").FullName });
+            var settings = new DatabaseProuSettings(false);
+            settings.SetConnectionString($"mongodb://127.0.0.1:{port}");
+            _database = new ProuDatabaseManager(_logManager, null, settings, null, null);
+            _database.Start();
+        }
+
+        private static string SourceFolder([CallerFilePath] string path = null) => Path.GetDirectoryName(path);
+
+        public void Dispose()
+        {
+            _database.Stop();
+            _database.Dispose();
+            _logManager.Stop();
+            _mongod.Kill();
+            _mongod.Dispose();
+        }
+
+        [Fact]
+        public void StartSeedsAnEmptyDatabaseAndSavedEntitiesAreFoundByFilter()
+        {
+            Assert.Equal(ManagerState.Started, _database.State);
+            var groups = _database.GetAll<Group>();
+            var administrators = Assert.Single(groups, g => g.Name == "Administrators");
+            Assert.Contains(groups, g => g.Name == "Users");
+            Assert.Equal(administrators.Id, Assert.Single(_database.GetAll<User>(), u => u.Name == "admin").GroupId);
+
+            _database.Save(new FlexDiskServer { Name = "h006 server", Address = "h006.example", Port = 4443 });
+
+            var found = _database.GetByField(Builders<FlexDiskServer>.Filter.Eq(s => s.Name, "h006 server"));
+            Assert.Equal("h006.example", found.Address);
+            Assert.Equal(2, _database.GetAll<FlexDiskServer>().Count);
+        }
+
+        [Fact]
+        public void BulkDeleteRemovesOnlyTheListedEntities()
+        {
+            var kept = _database.Save(new LicenseUser { UserSid = "S-1-5-21-1" });
+            var deleted = _database.Save(new LicenseUser { UserSid = "S-1-5-21-2" });
+
+            _database.BulkDelete(new[] { deleted });
+
+            Assert.Equal(kept.Id, Assert.Single(_database.GetAll<LicenseUser>()).Id);
+        }
+
+        [Fact]
+        public void AggregateQueryMatchesTheSearchTermAndSortsByTheFilter()
+        {
+            var search = _database.AggregateQuery<Group, BsonDocument>(new QueryFilter { SearchTerm = "administrators" });
+            var sorted = _database.AggregateQuery<Group, BsonDocument>(new QueryFilter { SortBy = "Name", SortOrder = "desc" });
+
+            Assert.Equal("Administrators", Assert.Single(search)["Name"].AsString);
+            Assert.Equal(new[] { "Users", "Administrators" }, sorted.Select(g => g["Name"].AsString));
+        }
+
+        private class QueryFilter : IQueryFilter
+        {
+            public string SearchTerm { get; set; }
+            public string SortBy { get; set; }
+            public string SortOrder { get; set; }
+            public int CurrentPage { get; set; }
+            public int ItemsPerPage { get; set; }
+        }
+    }
+}
