@@ -1,6 +1,6 @@
 namespace ProfileUnity.NetFramework.CustomActions
 {
-    public class LicenseInfo
+    public partial class LicenseInfo
     {
         public string RegisteredTo { get; set; }
         public string LicenseMode { get; set; }

@@ -15,6 +15,7 @@ using Amazon.Util;
 using Microsoft.Win32;
 using ProfileUnity.Licensing.Properties;
 using ProfileUnity.Mongo.Db;
+using ProfileUnity.NetFramework.CustomActions;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Exceptions;

@@ -41,7 +41,7 @@ namespace ProfileUnity.Licensing
                 }
                 catch (Exception ex)
                 {
-                    Log.Error(ex);
+                    _log.Error(ex);
                 }
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using ProfileUnity.NetFramework.CustomActions;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;

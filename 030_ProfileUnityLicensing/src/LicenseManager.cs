@@ -137,6 +137,21 @@ namespace ProfileUnity.Licensing
 			return	_prouDatabaseManager.GetAll<LicenseUser>(out totalCount, queryFilter, filter, fieldSearch).ToList<ILicenseUser>();
 		}
 
+		public IList<ILicense> Search(string userId, IQueryFilter queryFilter, out long count)
+		{
+			return _prouDatabaseManager.Search<License>(out count, queryFilter).ToList<ILicense>();
+		}
+
+		public IList<ILicenseUser> SearchUsers(string userId, IQueryFilter queryFilter, out long count)
+		{
+			return _prouDatabaseManager.Search<LicenseUser>(out count, queryFilter).ToList<ILicenseUser>();
+		}
+
+		public IList<IFailedLicenseUser> SearchFailedUsers(string userId, IQueryFilter queryFilter, out long count)
+		{
+			return _prouDatabaseManager.Search<FailedLicenseUser>(out count, queryFilter).ToList<IFailedLicenseUser>();
+		}
+
 		public void DeleteUser(string userId, string id)
 		{
 			_modeController.ForceRemoveUsers(new List<string> {id});
@@ -452,9 +467,12 @@ namespace ProfileUnity.Licensing
 				throw new LicenseException("This license has already been added.");
 			}
 
-			// Throws LicenseException on a bad signature or a wrong activation code, before the
-			// mode controller sees the license.
-			VerifyServerLicense(license);
+			// Throws LicenseException on a bad signature or a wrong activation code, or when the
+			// license can't be verified, before the mode controller sees the license.
+			if (!VerifyServerLicense(license))
+			{
+				throw new LicenseException("Unable to verify the license.");
+			}
 
 			License licenseToAdd = (ProfileUnity.Public.Entities.License)license;
 			var licenseAdded = _modeController.AddLicense(licenseToAdd);
@@ -688,7 +706,10 @@ namespace ProfileUnity.Licensing
 
 								_logManager.Info("Verifying License");
 
-								VerifyServerLicense(license);
+								if (!VerifyServerLicense(license))
+								{
+									throw new LicenseException("Unable to verify the license.");
+								}
 							}
 							catch (LicenseException exc)
 							{

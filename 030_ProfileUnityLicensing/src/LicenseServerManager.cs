@@ -1,4 +1,4 @@
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;

@@ -1,7 +1,9 @@
 using Microsoft.Win32;
 using ProfileUnity.Licensing.Properties;
+using ProfileUnity.NetFramework.CustomActions;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
+using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;
 using ProfileUnity.Public.Interfaces.License;
 using ProfileUnity.Public.Interfaces.Logger;

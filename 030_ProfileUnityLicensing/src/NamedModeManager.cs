@@ -8,7 +8,7 @@ using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.Database;
 using ProfileUnity.Public.Interfaces.Logger;
-using ProfileUnity.Public.Utilities;
+using ProfileUnity.Public.Utility;
 
 namespace ProfileUnity.Licensing
 {
