@@ -123,7 +123,7 @@ public class AppCatalogManager : IAppCatalogManager {
         foreach (var package in _flexAppPackageManager.GetAll(null, installFileFilter)) {
             Expression<Func<Configuration, bool>> configFilter = c =>
                 c.FlexAppDias.Any(d => d.FlexAppPackages.Any(p => p.FlexAppPackageId == package.Id));
-            var configurations = _configurationManager.GetAllIgnoreHidden(null, null, configFilter, null, ref totalCount);
+            var configurations = _configurationManager.GetAllIgnoreHidden(null, null, configFilter, null, out totalCount);
             if (configurations.Count > 0) {
                 var configNames = string.Join(", ", configurations);
                 _logManager.Info($"Skipping removal of {package.Name}, it is being used by configuration(s): {configNames}.");

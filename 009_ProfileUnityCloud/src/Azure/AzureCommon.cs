@@ -1,4 +1,4 @@
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using Microsoft.Identity.Client;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
@@ -119,7 +119,7 @@ public class AzureCommon : IAzureCommon
         if (!string.IsNullOrEmpty(ClientId))
         {
             // A ClientId that is not registered falls back to the public cloud endpoint.
-            var appRegistration = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>().AppRegistrations.FirstOrDefault(x => x.ClientId == ClientId);
+            var appRegistration = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings").AppRegistrations.FirstOrDefault(x => x.ClientId == ClientId);
 
             if (appRegistration != null)
             {
@@ -265,7 +265,7 @@ public class AzureCommon : IAzureCommon
     public string GetAccessToken(string clientId)
     {
         // Get the app reg
-        var appRegistration = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>().AppRegistrations.FirstOrDefault(x => x.ClientId == clientId);
+        var appRegistration = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings").AppRegistrations.FirstOrDefault(x => x.ClientId == clientId);
 
         // If there's not appRegs, return null
         if (appRegistration == null)
@@ -318,7 +318,7 @@ public class AzureCommon : IAzureCommon
     public IEnumerable<AzureAppRegistration> GetAppRegistrations(out long totalCount, IQueryFilter queryFilter = null, bool mask = false)
     {
         // Get AzureAD settings which contains a list of AzureADAppRegistrations
-        var azureAdSettings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(mask: mask);
+        var azureAdSettings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings", mask);
 
         // If settings do not exist, return null
         if (azureAdSettings == null)
@@ -346,7 +346,7 @@ public class AzureCommon : IAzureCommon
     public IEnumerable<AzureAppRegistration> GetAppRegistrations(string clientId = null, bool mask = false)
     {
         // Get AzureAD settings which contains a list of AzureADAppRegistrations
-        var azureAdSettings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(mask: mask);
+        var azureAdSettings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings", mask);
 
         // If settings do not exist, return null
         if (azureAdSettings == null || azureAdSettings.AppRegistrations == null ||
@@ -441,7 +441,7 @@ public class AzureCommon : IAzureCommon
         // missing or empty, so a fresh settings object holding only this registration is written.
         if (appRegistrations == null)
         {
-            _keyValueManager.SetByKey(settings: new Public.Entities.KeyValueTypes.AzureADSettings
+            _keyValueManager.SetByKey(null, "azure-ad-settings", new Public.Entities.KeyValueTypes.AzureADSettings
             {
                 AppRegistrations = new List<AzureAppRegistration>
                 {
@@ -453,10 +453,10 @@ public class AzureCommon : IAzureCommon
         {
             // Settings are re-read without masking so the stored secrets of the other
             // registrations are saved back unchanged.
-            var settings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>();
+            var settings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings");
             settings.AppRegistrations.Add(appRegistration);
 
-            _keyValueManager.SetByKey(settings: settings);
+            _keyValueManager.SetByKey(null, "azure-ad-settings", settings);
         }
     }
 
@@ -469,7 +469,7 @@ public class AzureCommon : IAzureCommon
             throw new ArgumentException($"Unable to update application: ClientId {appRegistration.ClientId} not found.");
         }
 
-        var settings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>();
+        var settings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings");
         var curApp = settings.AppRegistrations.Where(x => x.ClientId.Equals(appRegistration.ClientId, StringComparison.CurrentCultureIgnoreCase));
 
         foreach (var app in curApp)
@@ -489,7 +489,7 @@ public class AzureCommon : IAzureCommon
             }
         }
 
-        _keyValueManager.SetByKey(settings: settings);
+        _keyValueManager.SetByKey(null, "azure-ad-settings", settings);
     }
 
     private static bool IsMasked(string s)
@@ -513,11 +513,11 @@ public class AzureCommon : IAzureCommon
             throw new ArgumentException($"Unable to delete application: ClientId {clientId} was not found in the database.");
         }
 
-        var settings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>();
+        var settings = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings");
         // Removes every registration whose ClientId matches ignoring case, so duplicates are
         // deleted together.
         settings.AppRegistrations = settings.AppRegistrations.Where(x => !x.ClientId.Equals(clientId, StringComparison.CurrentCultureIgnoreCase)).ToList();
 
-        _keyValueManager.SetByKey(settings: settings);
+        _keyValueManager.SetByKey(null, "azure-ad-settings", settings);
     }
 }

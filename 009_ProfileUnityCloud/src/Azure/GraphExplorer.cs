@@ -4,6 +4,7 @@ using GARRETEC.Public.Extensions;
 
 using Microsoft.Identity.Client;
 
+using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Cloud.Azure;
 

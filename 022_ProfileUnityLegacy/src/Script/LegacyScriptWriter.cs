@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Entities.Modules;
 using ProfileUnity.Public.Enums;
@@ -3161,7 +3161,7 @@ namespace ProfileUnity.Legacy.Script
             {
                 // Original paths are matched ignoring case; the first override that changes the
                 // path wins, and no further ones are applied.
-                var newPath = StringExtensions.Replace(source, pathOverride.OriginalPath, pathOverride.ReplacementPath, StringComparison.InvariantCultureIgnoreCase, false);
+                var newPath = ProfileUnity.Public.Extensions.StringExtensions.Replace(source, pathOverride.OriginalPath, pathOverride.ReplacementPath, StringComparison.InvariantCultureIgnoreCase, false);
                 if (!newPath.Equals(source))
                     return newPath;
             }

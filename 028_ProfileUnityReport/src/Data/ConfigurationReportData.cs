@@ -14,6 +14,7 @@ using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Utility;
 using ProfileUnity.Setting;
 using GARRETEC.Public.Extensions;
+using Path = ProfileUnity.Public.Entities.Modules.Path;
 
 namespace ProfileUnity.Report.Data
 {

@@ -1,6 +1,10 @@
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.Rendering;
+using MigraDocCore.DocumentObjectModel.MigraDoc.DocumentObjectModel.Shapes;
+using PdfSharpCore.Drawing;
+using PdfSharpCore.Utils;
+using SixLabors.ImageSharp.PixelFormats;
 using System.IO;
 using System;
 using System.Reflection;
@@ -15,6 +19,12 @@ namespace ProfileUnity.Report.Pdf
         private readonly IReportData _reportData;
         protected Document Document;
         private readonly Assembly _assembly = Assembly.GetAssembly(typeof(PdfReport));
+
+        static PdfReport()
+        {
+            // MigraDocCore loads images through the image source set here; it has none of its own.
+            ImageSource.ImageSourceImpl ??= new ImageSharpImageSource<Rgba32>();
+        }
 
         public PdfReport(IReportData reportData)
         {
@@ -35,7 +45,7 @@ namespace ProfileUnity.Report.Pdf
                 AddStyle();
                 AddHeaderFooterContent(imgFile.FileName);
                 AddDocumentInfo();
-                var pdfRenderer = new PdfDocumentRenderer(false, PdfSharp.Pdf.PdfFontEmbedding.Always) { Document = Document };
+                var pdfRenderer = new PdfDocumentRenderer(false) { Document = Document };
                 Document.Info.Title = EnvironmentUtility.AssemblyProduct;
                 Document.Info.Subject = "{0} - {1}".F(_reportData.ReportName, _reportData.SubjectName);
                 Document.Info.Author = EnvironmentUtility.AssemblyCompany;
@@ -93,7 +103,7 @@ namespace ProfileUnity.Report.Pdf
                         // The key column is sized to the widest key measured in the Normal font
                         // plus both 5 pt paddings, e.g. a 60 pt key gives 70 pt, then 80 pt after
                         // the extra 10 below.
-                        var width = new TextMeasurement(docSection.Document.Styles["Normal"].Font).MeasureString(key).Width +
+                        var width = (float)new TextMeasurement(XGraphics.CreateMeasureContext(new XSize(Document.DefaultPageSetup.PageWidth.Point, Document.DefaultPageSetup.PageHeight.Point), XGraphicsUnit.Point, XPageDirection.Downwards), docSection.Document.Styles["Normal"].Font).MeasureString(key).Width +
                         (float)table.LeftPadding + (float)table.RightPadding;
                         if (width > greatestWidth)
                             greatestWidth = width;
@@ -122,7 +132,7 @@ namespace ProfileUnity.Report.Pdf
             // null default.
             if (imgFileName.IsNotEmpty())
             {
-                var img = header.AddImage(imgFileName);
+                var img = header.AddImage(ImageSource.FromFile(imgFileName));
                 img.ScaleHeight = 0.4;
             }
             header.Format.Font.Size = 12;
