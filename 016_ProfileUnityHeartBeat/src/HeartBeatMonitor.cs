@@ -43,7 +43,7 @@ namespace ProfileUnity.HeartBeat
         /// Snapshot taken on each Initialize so a restart can show the last known summary for a
         /// node until its first new pulse lands.
         /// </summary>
-        private KeyValuePair<string, IPulseSummary>[] _oldPulseSummaries;
+        private System.Collections.Generic.KeyValuePair<string, IPulseSummary>[] _oldPulseSummaries;
         private ManagerState _state;
 
         public HeartBeatMonitor(ILogManager logManager, IHeartBeatMonitorProuSettings heartBeatMonitorProuSettings,
@@ -351,7 +351,7 @@ namespace ProfileUnity.HeartBeat
                     }
                     _monitors.Clear();
                     // Copied before Clear so AddPulseSummary can restore the previous values.
-                    _oldPulseSummaries = new KeyValuePair<string, IPulseSummary>[_pulseSummaries.Count];
+                    _oldPulseSummaries = new System.Collections.Generic.KeyValuePair<string, IPulseSummary>[_pulseSummaries.Count];
                     _pulseSummaries.CopyTo(_oldPulseSummaries, 0);
                     _pulseSummaries.Clear();
 

@@ -190,12 +190,12 @@ namespace ProfileUnity.Notification
                     body = Res.NotificationTypeTestEmailBody.F(EnvironmentUtility.MachineName);
                     return;
                 case NotificationType.ClusterServiceDown:
-                    notificationAlert = NotificationAlert.ServiceDown;
+                    notificationAlert = NotificationAlert.ClusterOutage;
                     subject = Res.NotificationTypeClusterServiceDownSubject;
                     body = Res.NotificationTypeClusterServiceDownBody;
                     break;
                 case NotificationType.ClusterServiceRecovery:
-                    notificationAlert = NotificationAlert.ServiceDown;
+                    notificationAlert = NotificationAlert.ClusterOutage;
                     subject = Res.NotificationTypeClusterServiceRecoverySubject;
                     body = Res.NotificationTypeClusterServiceRecoveryBody;
                     break;

@@ -288,16 +288,17 @@ namespace ProfileUnity.Logger
 
         /// <summary>
         /// Maps the configured level name to its cumulative flag value; whitespace is trimmed and
-        /// case is ignored by uppercasing.
+        /// case is ignored, as in the settings' own check of the name.
         /// </summary>
         public LogLevel GetLogLevel(string logLevelString)
         {
             // An unknown name is reported through Error and falls back to INFO rather than
             // throwing.
-            if (!Enum.TryParse(logLevelString.Trim().ToUpper(), out LogLevel logLevel))
+            if (!Enum.TryParse(logLevelString.Trim(), true, out LogLevel logLevel))
             {
                 // This Error call goes through WriteMessage, which reads LogLevel and so calls
-                // this method again; it loops only if the fallback level itself fails to parse.
+                // this method again with the same name; it loops unless the settings only hold
+                // names that parse here.
                 Error(NonTranslateRes.LogLevelCouldNotBeSet.F(logLevelString));
                 return INFO;
             }

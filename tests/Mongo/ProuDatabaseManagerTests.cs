@@ -1,11 +1,6 @@
 using System;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Threading;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using ProfileUnity.Logger;
@@ -14,6 +9,7 @@ using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.Database;
 using ProfileUnity.Setting;
+using ProfileUnity.Tests.Support;
 
 namespace ProfileUnity.Tests.Mongo
 {
@@ -23,39 +19,26 @@ namespace ProfileUnity.Tests.Mongo
     /// </summary>
     public class ProuDatabaseManagerTests : IDisposable
     {
-        private readonly Process _mongod;
+        private readonly MongodStandIn _mongod;
         private readonly LogManager _logManager;
         private readonly ProuDatabaseManager _database;
 
         public ProuDatabaseManagerTests()
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            _mongod = Process.Start("node", new[] { Path.Combine(SourceFolder(), "..", "..", "stubs", "mongod", "server.js"), port.ToString() });
-            for (var i = 0; i < 50; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", port)) break; }
-                catch (SocketException) { Thread.Sleep(200); }
-            }
+            _mongod = new MongodStandIn();
 
             _logManager = new LogManager(new LoggingProuSettings { Path = Directory.CreateTempSubdirectory("h006-log").FullName });
             var settings = new DatabaseProuSettings(false);
-            settings.SetConnectionString($"mongodb://127.0.0.1:{port}");
+            settings.SetConnectionString($"mongodb://127.0.0.1:{_mongod.Port}");
             _database = new ProuDatabaseManager(_logManager, null, settings, null, null);
             _database.Start();
         }
-
-        private static string SourceFolder([CallerFilePath] string path = null) => Path.GetDirectoryName(path);
 
         public void Dispose()
         {
             _database.Stop();
             _database.Dispose();
             _logManager.Stop();
-            _mongod.Kill();
             _mongod.Dispose();
         }
 

@@ -8,7 +8,6 @@ namespace ProfileUnity.Public.Enums
     public enum NotificationAlert
     {
         [EnumDescription(Name = "Cluster Outage", Description = "Notifies on cluster service outage and recovery")]
-        ClusterOutage = 0,
-        ServiceDown = ClusterOutage
+        ClusterOutage = 0
     }
 }

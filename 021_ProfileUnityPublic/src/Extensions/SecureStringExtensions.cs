@@ -35,5 +35,13 @@ namespace ProfileUnity.Public.Extensions
         {
             return PtrToStringBstr(SecureStringToBstr(secureString));
         }
+
+        /// <summary>
+        /// Overwrites, in place, the characters of a string copied out of a secret with zeros.
+        /// </summary>
+        public static void ZeroSensitiveString(this string value)
+        {
+            MemoryMarshal.AsMemory(value.AsMemory()).Span.Clear();
+        }
     }
 }

@@ -1,0 +1,40 @@
+using System.IO;
+using ProfileUnity.Logger;
+using ProfileUnity.Public.Enums;
+using ProfileUnity.Setting;
+
+namespace ProfileUnity.Tests.Logger
+{
+    public class LogManagerTests
+    {
+        [Fact]
+        public void LevelChangeTakesEffectOnTheNextMessage()
+        {
+            var folder = Directory.CreateTempSubdirectory("h013-log").FullName;
+            var settings = new LoggingProuSettings { Path = folder, Level = "Error" };
+            var logManager = new LogManager(settings);
+
+            logManager.Info("written only at info level");
+            logManager.Error("written at error level");
+            settings.Level = "Debug";
+            logManager.Debug("written after the change to debug");
+            logManager.Stop();
+
+            var text = logManager.ReadLastLines(50);
+            Assert.DoesNotContain("written only at info level", text);
+            Assert.Contains("ERROR - written at error level", text);
+            Assert.Contains("DEBUG - written after the change to debug", text);
+        }
+
+        [Fact]
+        public void EveryLevelNameTheSettingsAcceptIsUnderstood()
+        {
+            var settings = new LoggingProuSettings { Path = Directory.CreateTempSubdirectory("h013-log").FullName, Level = "Information" };
+            var logManager = new LogManager(settings);
+
+            Assert.Equal(LogLevel.AllExceptDebug, logManager.LogLevel);
+            Assert.Equal(LogLevel.FATAL | LogLevel.ERROR | LogLevel.WARNING, logManager.GetLogLevel("warn"));
+            logManager.Stop();
+        }
+    }
+}
