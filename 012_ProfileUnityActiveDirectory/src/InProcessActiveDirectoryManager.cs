@@ -30,7 +30,6 @@ using System.Threading.Tasks;
 using LogLevel = ProfileUnity.Public.Enums.LogLevel;
 using SearchScope = System.DirectoryServices.SearchScope;
 using Group = ProfileUnity.Public.Entities.Directory.Group;
-using ProfileUnity.Public.Interfaces.Settings.Directory;
 using ProfileUnity.Public.Interfaces.Security.Impersonation;
 using ProfileUnity.Impersonation;
 using ProfileUnity.Public.Interfaces.Manager;
@@ -796,8 +795,8 @@ namespace ProfileUnity.ActiveDirectory
                             Name = tri.SourceName,
                             Target = tri.TargetName,
                             IsCurrent = false,
-                            TrustDirection = tri.TrustDirection,
-                            TrustType = tri.TrustType
+                            TrustDirection = (Public.Enums.TrustDirection)tri.TrustDirection,
+                            TrustType = (Public.Enums.TrustType)tri.TrustType
                         });
                     }
                     if (!trustedDomain.Any(x => x.Name.Equals(tri.TargetName, StringComparison.InvariantCultureIgnoreCase)))
@@ -808,8 +807,8 @@ namespace ProfileUnity.ActiveDirectory
                             Name = tri.TargetName,
                             Target = tri.SourceName,
                             IsCurrent = false,
-                            TrustDirection = tri.TrustDirection,
-                            TrustType = tri.TrustType
+                            TrustDirection = (Public.Enums.TrustDirection)tri.TrustDirection,
+                            TrustType = (Public.Enums.TrustType)tri.TrustType
                         });
                     }
                 }
@@ -837,8 +836,8 @@ namespace ProfileUnity.ActiveDirectory
                             Name = tri.SourceName,
                             Target = tri.TargetName,
                             IsCurrent = false,
-                            TrustDirection = tri.TrustDirection,
-                            TrustType = tri.TrustType
+                            TrustDirection = (Public.Enums.TrustDirection)tri.TrustDirection,
+                            TrustType = (Public.Enums.TrustType)tri.TrustType
                         });
                     }
                     if (!trustedDomain.Any(x => x.Name.Equals(tri.TargetName, StringComparison.InvariantCultureIgnoreCase)))
@@ -849,8 +848,8 @@ namespace ProfileUnity.ActiveDirectory
                             Name = tri.TargetName,
                             Target = tri.SourceName,
                             IsCurrent = false,
-                            TrustDirection = tri.TrustDirection,
-                            TrustType = tri.TrustType
+                            TrustDirection = (Public.Enums.TrustDirection)tri.TrustDirection,
+                            TrustType = (Public.Enums.TrustType)tri.TrustType
                         });
                     }
                     // The forest children are read once for each forest trust. A failure for one
@@ -1419,7 +1418,7 @@ namespace ProfileUnity.ActiveDirectory
                 // The global catalog retry runs only when the realm has no resolvable domain
                 // controller. A realm that does publish one has already been searched by the
                 // readers above.
-                if (upnRealm.IsNotEmpty() && samName.IsNotEmpty() && !DomainControllerResolver.TryGetDomainControllerDnsName(upnRealm, ref upnDcName))
+                if (upnRealm.IsNotEmpty() && samName.IsNotEmpty() && !DomainControllerResolver.TryGetDomainControllerDnsName(upnRealm, out upnDcName))
                 {
                     phaseStopwatch.Restart();
                     var account = UpnAccountResolver.FindByUpn($"{samName}@{upnRealm}", m => _logManager.Debug(m));
@@ -1988,7 +1987,7 @@ namespace ProfileUnity.ActiveDirectory
             throw new NotSupportedException();
         }
 
-        private IDirectoryNode BuildAdNodeFromDirectoryEntry(DirectoryEntry entry)
+        private IActiveDirectoryNode BuildAdNodeFromDirectoryEntry(DirectoryEntry entry)
         {
             var node = new DirectoryNode(new DirectoryObject { ObjectGuid = entry.Guid.ToString(), Path = entry.Path, Name = entry.Name });
             return node;

@@ -18,6 +18,8 @@ using ProfileUnity.Public.Interfaces.Security.Impersonation;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.ActiveDirectory.Internal;
+using DomainController = ProfileUnity.ActiveDirectory.Internal.DomainController;
+using Group = ProfileUnity.Public.Entities.Directory.Group;
 #endregion
 
 namespace ProfileUnity.ActiveDirectory

@@ -6,6 +6,7 @@ using GARRETEC.Public.Extensions;
 using System.Diagnostics;
 using System.Security;
 using ProfileUnity.ActiveDirectory;
+using ProfileUnity.Public.Entities.Credentials;
 using ProfileUnity.Public.Entities.Directory;
 using ProfileUnity.Public.Interfaces.Security.Credentials;
 using ProfileUnity.ActiveDirectory.Internal;
@@ -67,12 +68,12 @@ namespace ProfileUnity.ActiveDirectory
                     // Arguments are evaluated left to right, so args[i++] inside one call binds to
                     // the parameters in declaration order.
                     manager
-                        .CreateGroup(args[i++], args[i++], args[i++]);
+                        .CreateGroup(args[i++], args[i++], args[i++], null);
                 }
                 else if (methodName.Equals("GetAllGroups", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetAllGroups(args[i++], bool.Parse(args[i++]), args[i++], bool.Parse(args[i++]));
+                        .GetAllGroups(args[i++], bool.Parse(args[i++]), args[i++], bool.Parse(args[i++]), null);
                     // The cast to the concrete type lets the serializer see the full object; a
                     // null result is written as the JSON literal null.
                     string json = JsonConvert.SerializeObject(data?.Cast<Group>().ToList());
@@ -80,21 +81,21 @@ namespace ProfileUnity.ActiveDirectory
                 }
                 else if (methodName.Equals("GetGroup", StringComparison.OrdinalIgnoreCase))
                 {
-                    var data = manager.GetGroup(args[i++], args[i++]);
+                    var data = manager.GetGroup(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject((Group)data);
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetComputers", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetComputers(args[i++], args[i++]);
+                        .GetComputers(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject(data?.Cast<Computer>().ToList());
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetDomainControllers", StringComparison.OrdinalIgnoreCase))
                 {
                     var results = manager
-                        .GetDomainControllers();
+                        .GetDomainControllers(null);
                     string json = JsonConvert.SerializeObject(results?.Cast<DomainController>().ToList());
                     Console.Out.WriteLine(json);
                 }
@@ -109,27 +110,27 @@ namespace ProfileUnity.ActiveDirectory
                              StringComparison.OrdinalIgnoreCase))
                 {
                     manager
-                        .CreateOrganizationalUnitByDistinguishedName(args[i++], args[i++]);
+                        .CreateOrganizationalUnitByDistinguishedName(args[i++], args[i++], null);
                 }
                 else if (methodName.Equals("GetOrganizationalUnitByDistinguishedName",
                              StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetOrganizationalUnitByDistinguishedName(args[i++], args[i++]);
+                        .GetOrganizationalUnitByDistinguishedName(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject((Ou)data);
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetOrganizationalUnitByName", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetOrganizationalUnitByName(args[i++], args[i++]);
+                        .GetOrganizationalUnitByName(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject((Ou)data);
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetOrganizationalUnits", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetOrganizationalUnits(args[i++], args[i++]);
+                        .GetOrganizationalUnits(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject(data?.Cast<Ou>().ToList());
                     Console.Out.WriteLine(json);
                 }
@@ -138,7 +139,7 @@ namespace ProfileUnity.ActiveDirectory
                     // An empty credential argument makes Decrypt return null, and the manager is
                     // then called with no credentials.
                     var credentials = Decrypt(args[i++]);
-                    var data = manager.GetUser(credentials: credentials);
+                    var data = manager.GetUser(credentials, null);
                     string json = JsonConvert.SerializeObject((User)data);
                     Console.Out.WriteLine(json);
                 }
@@ -152,13 +153,13 @@ namespace ProfileUnity.ActiveDirectory
                 else if (methodName.Equals("GetUserByUsername", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetUserByUsername(args[i++], args[i++], bool.Parse(args[i++]));
+                        .GetUserByUsername(args[i++], args[i++], bool.Parse(args[i++]), null);
                     string json = JsonConvert.SerializeObject((User)data);
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetUserImage", StringComparison.OrdinalIgnoreCase))
                 {
-                    var data = manager.GetUserImage(args[i++], args[i++]);
+                    var data = manager.GetUserImage(args[i++], args[i++], null);
                     // Image bytes are sent as a Base64 JSON string, or as null when there is no
                     // image.
                     string json = JsonConvert.SerializeObject(data == null ? null : Convert.ToBase64String(data));
@@ -167,14 +168,14 @@ namespace ProfileUnity.ActiveDirectory
                 else if (methodName.Equals("GetUsers", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetUsers(args[i++], args[i++]);
+                        .GetUsers(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject(data?.Cast<User>().ToList());
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetUsersFromGroup", StringComparison.OrdinalIgnoreCase))
                 {
                     var data = manager
-                        .GetUsersFromGroup(args[i++], bool.Parse(args[i++]), args[i++]);
+                        .GetUsersFromGroup(args[i++], bool.Parse(args[i++]), args[i++], null);
                     string json = JsonConvert.SerializeObject(data?.Cast<User>().ToList());
                     Console.Out.WriteLine(json);
                 }
@@ -183,7 +184,7 @@ namespace ProfileUnity.ActiveDirectory
                     // A null argument is replaced by the empty string before decoding, which
                     // decodes to an empty byte array.
                     manager
-                        .UploadUserImage(args[i++], args[i++], Convert.FromBase64String(args[i++] ?? ""), bool.Parse(args[i++]));
+                        .UploadUserImage(args[i++], args[i++], Convert.FromBase64String(args[i++] ?? ""), bool.Parse(args[i++]), null);
                 }
                 else if (methodName.Equals("GetMembers", StringComparison.OrdinalIgnoreCase))
                 {
@@ -206,13 +207,13 @@ namespace ProfileUnity.ActiveDirectory
                 }
                 else if (methodName.Equals("GetAdTree", StringComparison.OrdinalIgnoreCase))
                 {
-                    var t = manager.GetAdTree(args[i++]);
+                    var t = manager.GetAdTree(args[i++], null);
                     string json = JsonConvert.SerializeObject((DirectoryNode)t);
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("SearchAdObjects", StringComparison.OrdinalIgnoreCase))
                 {
-                    var t = manager.SearchAdObjects(args[i++], args[i++]);
+                    var t = manager.SearchAdObjects(args[i++], args[i++], null);
                     string json = JsonConvert.SerializeObject(t);
                     Console.Out.WriteLine(json);
                 }

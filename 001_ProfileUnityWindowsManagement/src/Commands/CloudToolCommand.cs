@@ -4,7 +4,7 @@ using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Exceptions;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Commands;
-using ProfileUnity.Public.Models;
+using ProfileUnity.Public.Entities.Directory;
 
 namespace ProfileUnity.WindowsManagement.Commands
 {

@@ -24,7 +24,7 @@ internal static class DomainControllerSearcher
         // controllers holding the PDC role come after the others, each group ordered by round-trip
         // time.
         var controllers =
-            domain.DomainControllers.Cast<DomainController>()
+            domain.DomainControllers.Cast<System.DirectoryServices.ActiveDirectory.DomainController>()
                 .Select(c => new { c, responseTime = Pinger(c.Name) })
                 .Where(a => a.responseTime >= 0)
                 .Select(a => new { a, pdcStatus = a.c.Roles.Contains(ActiveDirectoryRole.PdcRole) })

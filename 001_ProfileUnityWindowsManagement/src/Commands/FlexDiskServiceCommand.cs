@@ -1,0 +1,66 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using ProfileUnity.Public.Extensions;
+using ProfileUnity.Public.Interfaces.Commands;
+using ProfileUnity.Public.Interfaces.Logger;
+
+namespace ProfileUnity.WindowsManagement.Commands
+{
+    /// <summary>
+    /// The class used when calling the FlexDiskService command.
+    /// </summary>
+    public class FlexDiskServiceCommand : Command, IFlexDiskServiceCommand
+    {
+        /// <summary>
+        /// Static, so the path found by the first constructor is reused by every later instance,
+        /// and later prouDirectory values are ignored.
+        /// </summary>
+        private static string _file;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="FlexDiskServiceCommand"/> class.
+        /// </summary>
+        /// <param name="logManager">The log manager.</param>
+        /// <param name="prouDirectory">The path to the directory in which to search.</param>
+        public FlexDiskServiceCommand(ILogManager logManager, string prouDirectory) : base(logManager)
+        {
+            if (_file.IsEmpty())
+            {
+                _file = SearchForCommand("flexdiskservice.exe", Path.Combine(prouDirectory, "flexdisk"));
+            }
+
+            SetCommand(_file);
+        }
+
+        /// <summary>
+        /// Specify database connection string.
+        /// </summary>
+        /// <param name="connectionString">A MongoDB connection string.</param>
+        /// <returns>A <see cref="ICommand"/> object with the result.</returns>
+        public ICommand SetDbConnectionString(string connectionString)
+        {
+            Arguments.Append(StringExtensions.F("\"/db:{0}\" ", connectionString));
+            return this;
+        }
+
+        /// <summary>
+        /// Gets the masked arguments. 
+        /// This will replace the user credentials in the  connection strings with *'s.
+        /// </summary>
+        /// <value>
+        /// The masked arguments.
+        /// </value>
+        protected override string MaskedArguments
+        {
+            get
+            {
+                string retval = Regex.Replace(base.MaskedArguments, @"((?:/db|/mq):(?:mongodb|amqp)://[^:]+:)[^@]+(@)", "$1<masked_pwd>$2", RegexOptions.IgnoreCase);
+                // Anchored at the start, so it only fires when the arguments begin with /mq:host.
+                // Everything after password= up to the end of the line is masked.
+                retval = Regex.Replace(retval, @"(^/mq:host.*password=)(.*)(.*)", "$1<masked_pwd>$3", RegexOptions.IgnoreCase);
+                return retval;
+            }
+        }
+    }
+}

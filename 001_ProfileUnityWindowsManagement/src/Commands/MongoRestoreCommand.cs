@@ -1,0 +1,206 @@
+using System;
+using System.IO;
+using System.Text.RegularExpressions;
+using ProfileUnity.Public.Extensions;
+using ProfileUnity.Public.Interfaces.Commands;
+using ProfileUnity.Public.Interfaces.Logger;
+
+namespace ProfileUnity.WindowsManagement.Commands
+{
+    /// <summary>
+    /// The class used when calling the MongoRestore command.
+    /// </summary>
+    public class MongoRestoreCommand : Command, IMongorestoreCommand
+    {
+        private static string _file;
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="MongoRestoreCommand"/> class.
+        /// </summary>
+        /// <param name="logManager">The log manager.</param>
+        /// <param name="directoryToSearch">The directory in which to search.</param>
+        public MongoRestoreCommand(ILogManager logManager, string directoryToSearch) : base(logManager)
+        {
+            // Static per class, so the mongorestore.exe found by the first constructor serves
+            // every later instance, whatever directoryToSearch they pass.
+            if (_file == null)
+            {
+                _file = SearchForCommand(
+                    "mongorestore.exe",
+                    Path.Combine(ProgramFiles, "mongodb"), directoryToSearch);
+            }
+            SetCommand(_file);
+        }
+
+        /// <summary>
+        /// Specify the name of the host to connect to. Mongorestore assumes that the mongod is running on the default port (27017).
+        /// </summary>
+        /// <param name="address">The name of the host running MongoDB</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Address(string address)
+        {
+            // Skipped when empty, which leaves the tool's own default host.
+            if (address.IsNotEmpty())
+                Arguments.Append(StringExtensions.F("--host {0} ", address));
+
+            return this;
+        }
+
+        /// <summary>
+        /// Specify the port number of the target mongod instance.
+        /// </summary>
+        /// <param name="port">The port number</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Port(int port)
+        {
+            // Always appended, even for 0, so call this only when a port is wanted.
+            Arguments.Append(StringExtensions.F("--port {0} ", port));
+
+            return this;
+        }
+
+        /// <summary>
+        /// Specify the database to restore (disabled by default).
+        /// </summary>
+        /// <param name="database">Name of the database.</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Database(string database)
+        {
+            if (database.IsNotEmpty())
+                Arguments.Append(StringExtensions.F("--db {0} ", database));
+
+            return this;
+        }
+
+        /// <summary>
+        /// Enables the inclusion filter.
+        /// </summary>
+        /// <returns></returns>
+        public IMongorestoreCommand NsInclude()
+        {
+            // Adds the flag with no pattern of its own. Whatever text is appended next follows it
+            // directly and becomes its value on the command line.
+            Arguments.Append("--nsInclude ");
+            return this;
+        }
+
+        /// <summary>
+        /// Sets the mongo username.
+        /// </summary>
+        /// <param name="username">The username.</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand MongoUsername(string username)
+        {
+            if (username.IsNotEmpty())
+                Arguments.Append(StringExtensions.F("--username {0} ", username));
+
+            return this;
+        }
+
+        /// <summary>
+        /// Sets the mongo password.
+        /// </summary>
+        /// <param name="password">The password.</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand MongoPassword(string password)
+        {
+            // Sent on the command line in double quotes, so a password containing a double quote
+            // breaks that quoting. MaskedArguments keeps it out of logs.
+            if (password.IsNotEmpty())
+                Arguments.Append(StringExtensions.F("--password \"{0}\" ", password));
+
+            return this;
+        }
+
+        /// <summary>
+        /// Sets the mongo authentication database.
+        /// </summary>
+        /// <param name="authDb">The authentication database</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand AuthenticationDb(string authDb)
+        {
+            if (authDb.IsNotEmpty())
+                Arguments.Append(StringExtensions.F("--authenticationDatabase {0} ", authDb));
+
+            return this;
+        }
+
+        /// <summary>
+        /// Drop each collection before import
+        /// </summary>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Drop()
+        {
+            // Each target collection is dropped before import, so documents that are not in the
+            // dump are lost.
+            Arguments.Append("--drop ");
+
+            return this;
+        }
+
+        /// <summary>
+        /// Sets the mongo input directory to restore from.
+        /// </summary>
+        /// <param name="inputDirectory">The input directory.</param>
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand InputDirectory(string inputDirectory)
+        {
+            if (inputDirectory.IsNotEmpty())
+                Arguments.Append(StringExtensions.F(" \"{0}\" ", inputDirectory));
+
+            return this;
+        }
+
+        #region Masking
+
+        /// <summary>
+        /// Gets the masked arguments. This will replace the password and logon user with *'s.
+        /// </summary>
+        /// <value>
+        /// The masked arguments.
+        /// </value>
+        protected override string MaskedArguments
+        {
+            get
+            {
+                // Same masking as the dump command: the token after --username and the quoted
+                // password value are both replaced.
+                string retval = Regex.Replace(base.MaskedArguments, @"(--username )(\S*)", "$1<masked_user>", RegexOptions.IgnoreCase);
+                retval = Regex.Replace(retval, @"(--password \"")(.*)(\"" )", "$1<masked_pwd>$3", RegexOptions.IgnoreCase);
+                return retval;
+            }
+        }
+
+        #endregion
+
+
+        /// <summary>
+        /// Mongorestore produces real errors which can be spotted by the word "Failed:".
+        /// </summary>
+        /// <param name="outputString">The string that is the standard output of the command.</param>
+        /// <param name="errorString">The string that is the standard error of the command.</param>
+        protected override void ParseOutputForException(string outputString, string errorString)
+        {
+            // Replaces the base check rather than extending it. Only stderr containing the
+            // case-sensitive "Failed:" throws; everything else is ignored.
+            if (errorString.IsNotEmpty() && errorString.Contains("Failed:"))
+            {
+                throw new Exception(errorString);
+            }
+        }
+
+        /// <summary>
+        /// Performs the pre-flight check. 
+        /// Check for file existance.
+        /// </summary>
+        protected override void PreflightCheck()
+        {
+            base.PreflightCheck();
+
+            // Runs after the base check and fails before the process starts when the search found
+            // no existing file.
+            if (!File.Exists(Filename))
+                throw new FileNotFoundException(StringExtensions.F("File not found: {0}", Filename));
+        }
+    }
+}

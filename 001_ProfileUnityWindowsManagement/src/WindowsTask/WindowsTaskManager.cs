@@ -1,0 +1,6 @@
+namespace ProfileUnity.WindowsManagement.WindowsTask
+{
+    public class WindowsTaskManager : IWindowsTaskManager
+    {
+    }
+}
