@@ -3,7 +3,7 @@ using System.IO;
 using GARRETEC.Public.Extensions;
 using ProfileUnity.ActiveDirectory;
 
-namespace ProfileUnity.Tests.Directory
+namespace ProfileUnity.Tests.ActiveDirectory
 {
     /// <summary>
     /// The directory helper program (012) run as the host runs it: the verb, the common header

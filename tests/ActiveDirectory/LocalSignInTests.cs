@@ -12,7 +12,7 @@ using ProfileUnity.Tests.Support;
 using ProfileUnity.WindowsManagement.Security.Authentication;
 using ProfileUnity.WindowsManagement.Security.Credentials;
 
-namespace ProfileUnity.Tests.Directory
+namespace ProfileUnity.Tests.ActiveDirectory
 {
     /// <summary>
     /// Console users signing in against the users the database manager keeps, on a MongoDB
