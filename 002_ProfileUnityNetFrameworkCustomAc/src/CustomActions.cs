@@ -14,6 +14,7 @@ using Newtonsoft.Json.Linq;
 using System.Collections;
 using System.ComponentModel;
 using System.ServiceProcess;
+using ProfileUnity.Installer.CustomActions;
 namespace ProfileUnity.NetFramework.CustomActions
 {
     public class CustomActions

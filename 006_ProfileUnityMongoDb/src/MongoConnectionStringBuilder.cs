@@ -207,11 +207,11 @@ namespace ProfileUnity.Mongo.Db
             }
             else if (parameters.Servers.Length == 1)
             {
-                builder.Server = new MongoServerAddress(parameters.Servers[0]);
+                builder.Server = MongoServerAddress.Parse(parameters.Servers[0]);
             }
             else
             {
-                var servers = parameters.Servers.ConvertAll(x => new MongoServerAddress(x));
+                var servers = parameters.Servers.ConvertAll(x => MongoServerAddress.Parse(x));
                 builder.Servers = servers;
             }
 

@@ -2018,7 +2018,7 @@ namespace ProfileUnity.Cluster
                 this.Settings.ClusterConfiguration.Version + 1; //Up the cluster version so other nodes know
             this.Settings.Save();
 
-            _hostProuSettings.Save(refresh: false);
+            _hostProuSettings.Save(broadcastUpdates: false);
 
             _logManager.Info(" ** CLUSTER:: Notifying all nodes of update via fabric OR API.");
             if (_rabbitMqManager.IsRabbitInstalled())
@@ -2224,9 +2224,9 @@ namespace ProfileUnity.Cluster
 
             _logManager.Info(" ** CLUSTER:: Change Taking Effect ** ");
 
-            // The count check is read before the work starts and is passed to maintenance mode as
-            // its restart flag, so this call's own setup never changes the decision for this same
-            // call.
+            // The count check is read before the work starts and decides whether the callback run
+            // when maintenance mode ends restarts the service, so this call's own setup never
+            // changes the decision for this same call.
             bool needsRestart = HasExceededClusterSetups();
 
             _maintenanceManager.RunInMaintenanceMode(() =>
@@ -2237,7 +2237,7 @@ namespace ProfileUnity.Cluster
 
                 //Changing the cluster setup restarts services - Do not attemt to publish
                 //to rabbitmq after that point
-                _rabbitMqManager.Stop(stopConfigurationManager: false);
+                _rabbitMqManager.Stop(shuttingDown: false);
                 // We can't stop Mongo yet because it manages the UI
 
                 _logManager.Debug(" ** CLUSTER:: Connection string (masked): " + (_databaseProuSettings.ConnectionString?.MaskUri() ?? "(null)"));
@@ -2319,7 +2319,7 @@ namespace ProfileUnity.Cluster
                     if (!clusterSetup.RabbitMQOnly)
                         clusterSetup.MongoRestart -= OnMongoRestart;
                 }
-            }, needsRestart);
+            }, _ => { if (needsRestart) CheckIfOurServiceNeedsToRestart(); });
         }
 
         private void SettingsUpdateOnRemoteNodeAdd(string address, int groupIndex, IMongoConnectionStringParams mp, IRabbitConnectionStringParams rp)
@@ -2414,7 +2414,7 @@ namespace ProfileUnity.Cluster
             var userCertHashBefore = _webServiceManager.Settings.UserCertificateHash;
             _logManager.Debug(" ** CLUSTER:: Preserving UserCertificateHash before save: " + (userCertHashBefore.IsEmpty() ? "(empty)" : userCertHashBefore));
             var globalLastModifiedBeforeSave = _hostProuSettings.DatabaseSettings.GlobalLastModified;
-            _hostProuSettings.Save(refresh: false);
+            _hostProuSettings.Save(broadcastUpdates: false);
             
             if (!userCertHashBefore.IsEmpty() && _webServiceManager.Settings.UserCertificateHash.IsEmpty())
             {

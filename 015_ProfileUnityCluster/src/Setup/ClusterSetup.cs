@@ -7,7 +7,7 @@ using System.Linq;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.RegularExpressions;
 using System.Threading;
-using GARRETEC.Public;
+using ProfileUnity.Public.Interfaces.MessageBroker;
 using ProfileUnity.Mongo.Db;
 using ProfileUnity.Public;
 using ProfileUnity.Public.Entities;
@@ -32,6 +32,37 @@ using ProfileUnity.Settings;
 
 namespace ProfileUnity.Cluster.Setup
 {
+    public interface IClusterSetup
+    {
+        /// <summary>
+        /// The configuration argument is optional and may be null.
+        /// </summary>
+        void Run(IClusterConfigurationSetup clusterConfiguration = null);
+        bool RabbitMQOnly { get; set; }
+        bool IsRabbitInstalled { get; set; }
+        event EventHandler MongoRestart;
+    }
+
+    public interface IResetClusterSetup : IClusterSetup
+    {
+        /// <summary>
+        /// Reset runs with supplied credentials instead of a configuration.
+        /// </summary>
+        void Run(string username, string password);
+    }
+
+    public interface IInitialClusterSetup : IClusterSetup
+    {
+    }
+
+    public interface IStandaloneClusterSetup : IClusterSetup
+    {
+    }
+
+    public interface IRemoteNodeClusterSetup : IClusterSetup
+    {
+    }
+
     public abstract class ClusterSetup : IClusterSetup
     {
         public bool RabbitMQOnly { get; set; }

@@ -1,7 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
-using GARRETEC.Public;
+using ProfileUnity.Public.Interfaces.MessageBroker;
 using ProfileUnity.Cluster.Exceptions;
 using ProfileUnity.Cluster.Extensions;
 using ProfileUnity.Mongo.Db;
@@ -248,7 +248,7 @@ namespace ProfileUnity.Cluster.Setup
 
       // The replica set commands below need the database up, so this throws early if the service
       // did not start.
-      ThrowExceptionIfMongoIsDown();
+      ThrowExceptionIfMongoIsDown(15);
 
       OnMongoRestart();
 
@@ -257,7 +257,7 @@ namespace ProfileUnity.Cluster.Setup
       EnsureOnlySingleNode();
 
       LogManager.Debug("RemoteNodeSetup string cs = GetNewDbConnectionString(replicaSetName);");
-      var cs = GetNewDbConnectionString(ClusterProuSettings.ReplicaSetName, host: EnvironmentUtility.Fqdn.ToUri().Host);
+      var cs = GetNewDbConnectionString(ClusterProuSettings.ReplicaSetName, servers: EnvironmentUtility.Fqdn.ToUri().Host);
       LogManager.Debug("RemoteNodeSetup string cs = GetNewDbConnectionString(replicaSetName);: " + cs.MaskUri());
 
       // The connection is tested before it is saved, so a string that does not work is never

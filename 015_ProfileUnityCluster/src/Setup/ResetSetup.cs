@@ -10,13 +10,12 @@ using ProfileUnity.Public.Interfaces.Firewall;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Services;
 using ProfileUnity.Public.Interfaces.Settings;
-using ProfileUnity.Public.Interfaces.Variables;
 using ProfileUnity.Public.Interfaces.Web;
 using ProfileUnity.Public.Interfaces.Certificate;
 using ProfileUnity.Public.Utility;
 using System;
 using System.Threading;
-using GARRETEC.Public;
+using ProfileUnity.Public.Interfaces.MessageBroker;
 using ProfileUnity.Mongo.Db;
 
 namespace ProfileUnity.Cluster.Setup

@@ -15,7 +15,7 @@ using ProfileUnity.Public.Interfaces.FlexDisk;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Services;
 using ProfileUnity.Public.Utility;
-using GARRETEC.Public;
+using ProfileUnity.Public.Interfaces.MessageBroker;
 
 namespace ProfileUnity.Cluster.Setup
 {
@@ -48,7 +48,7 @@ namespace ProfileUnity.Cluster.Setup
             // database.
             StatDatabaseManager.Stop();
 
-            UpdateLocalLicenseServerConnectionString();
+            UpdateLocalLicenseServerConnectionString("");
 
             ProuDatabaseManager.Stop();
 
