@@ -171,7 +171,7 @@ public partial class ProuHost
             {
                 ValidateIssuerSigningKey = true,
                 IssuerSigningKeyResolver = (token, _, _, _) => IssuerSigningKeyResolver(token,
-                    Kernel?.Get<IProuUserManager>(), Kernel?.Get<IPurgeCacheService>(), logManager),
+                    Kernel?.Get<IUserManager>(), logManager),
                 ValidateIssuer = false,
                 ValidateAudience = false,
                 ValidateLifetime = true,

@@ -3,7 +3,6 @@ using ProfileUnity.Logger;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.GroupPolicy;
 using ProfileUnity.Public.Interfaces.Logger;
-using ProfileUnity.Public.Models;
 using ProfileUnity.Public.Utility;
 using System;
 using System.IO;
@@ -205,28 +204,28 @@ namespace ProfileUnity.GpoUtility
         private static void ShowHelp()
         {
             Console.WriteLine("USAGE:");
-            Console.WriteLine(@"\t{0} {{ create | import | delete | backup | link }}", EnvironmentUtility.ExecutableFilename);
+            Console.WriteLine("\t{0} {{ create | import | delete | backup | link }}", EnvironmentUtility.ExecutableFilename);
             Console.WriteLine();
-            Console.WriteLine(@"\tCREATE options:");
-            Console.WriteLine(@"\t\t[/dn:gpo display name]");
+            Console.WriteLine("\tCREATE options:");
+            Console.WriteLine("\t\t[/dn:gpo display name]");
             Console.WriteLine();
-            Console.WriteLine(@"\tIMPORT options:");
-            Console.WriteLine(@"\t\t[/id:gpo id to import into]");
-            Console.WriteLine(@"\t\t[/dir:directory to import from]");
+            Console.WriteLine("\tIMPORT options:");
+            Console.WriteLine("\t\t[/id:gpo id to import into]");
+            Console.WriteLine("\t\t[/dir:directory to import from]");
             Console.WriteLine();
-            Console.WriteLine(@"\tDELETE options:");
-            Console.WriteLine(@"\t\t[/id:gpo id to delete]");
+            Console.WriteLine("\tDELETE options:");
+            Console.WriteLine("\t\t[/id:gpo id to delete]");
             Console.WriteLine();
-            Console.WriteLine(@"\tBACKUP options:");
-            Console.WriteLine(@"\t\t[/id:gpo id to backup]");
-            Console.WriteLine(@"\t\t[/dir:directory to backup to]");
+            Console.WriteLine("\tBACKUP options:");
+            Console.WriteLine("\t\t[/id:gpo id to backup]");
+            Console.WriteLine("\t\t[/dir:directory to backup to]");
             Console.WriteLine();
-            Console.WriteLine(@"\tLINK options:");
-            Console.WriteLine(@"\t\t[/id:gpo id to link]");
-            Console.WriteLine(@"\t\t[/ou:organizational unit to link to]");
+            Console.WriteLine("\tLINK options:");
+            Console.WriteLine("\t\t[/id:gpo id to link]");
+            Console.WriteLine("\t\t[/ou:organizational unit to link to]");
             Console.WriteLine();
-            Console.WriteLine(@"\tGENERAL options:");
-            Console.WriteLine(@"\t\t[/log:<fatal|error|warning|info|debug>]");
+            Console.WriteLine("\tGENERAL options:");
+            Console.WriteLine("\t\t[/log:<fatal|error|warning|info|debug>]");
         }
     }
 }

@@ -63,6 +63,9 @@ namespace ProfileUnity.DatabaseBackup
                 }
                 if(!string.IsNullOrEmpty(databaseBackup.CloudId))
                 {
+                    // The credential is stored in the product database, which nothing else
+                    // starts in this tool.
+                    _prouDatabaseManager.Start();
                     // CloudId may be stored encrypted or plain; when decryption fails the raw
                     // value is used as the id.
                     if(SecurityExtensions.TryDecrypt(databaseBackup.CloudId, true, out string decryptedId))
@@ -78,10 +81,10 @@ namespace ProfileUnity.DatabaseBackup
                 // forward slashes.
                 var cloudCredentialType = DatabaseUtility.GetCloudCredentialType(databaseBackup.Path);
                 var folderDate = DateTime.UtcNow.ToFilename();
-                var userPath = databaseBackup.Path + @"\" + folderDate;
+                var userPath = Path.Combine(databaseBackup.Path, folderDate);
                 // The dump always goes to the local backups folder first, whatever path the user
                 // chose.
-                var path = @"backups\" + folderDate;
+                var path = Path.Combine(@"backups\", folderDate);
 
                 var backupPath = userPath;
                 if (cloudCredentialType != null)
@@ -162,7 +165,7 @@ namespace ProfileUnity.DatabaseBackup
 
                     // The archive is written inside the folder it compresses, so the dump and the
                     // zip share one location.
-                    string name = $"{path}\\{compressionFilename}";
+                    string name = Path.Combine(path, compressionFilename);
                     _compressionManager.CompressDirectory(path,
                         name,
                         OutArchiveFormat.Zip
@@ -170,7 +173,7 @@ namespace ProfileUnity.DatabaseBackup
 
                     if (credential != null)
                     {
-                        _cloudManager.FileUpload(credential, databaseBackup.Path, compressionFilename, name);
+                        _cloudManager.FileUpload(credential, databaseBackup.Path, compressionFilename, name, true);
                         // After upload only the local zip is removed; the dump folder stays, and a
                         // .cloud marker records credential id, target path and file name on three
                         // lines.
@@ -180,17 +183,17 @@ namespace ProfileUnity.DatabaseBackup
                             .AppendLine()
                             .AppendLine(databaseBackup.Path)
                             .Append(compressionFilename);
-                        File.WriteAllText($"{path}\\{".cloud"}", builder.ToString());
+                        File.WriteAllText(Path.Combine(path, ".cloud"), builder.ToString());
                     }
                     else if (databaseBackup.Path.TrimEnd('\\') != @"backups\".TrimEnd('\\'))
                     {
                         Directory.CreateDirectory(databaseBackup.Path);
-                        var fullName = databaseBackup.Path + @"\" + compressionFilename;
+                        var fullName = Path.Combine(databaseBackup.Path, compressionFilename);
                         FileInfo info = new FileInfo(name);
                         info.MoveTo(fullName);
 
                         string text = databaseBackup.Path + Environment.NewLine + compressionFilename;
-                        File.WriteAllText($"{path}\\{".path"}", text);
+                        File.WriteAllText(Path.Combine(path, ".path"), text);
                     }
                     else
                     {

@@ -107,6 +107,7 @@ namespace ProfileUnity.Host.Service
         /// </summary>
         public void Run(string consoleArgs)
         {
+            SetWindowSize(consoleArgs);
             _initializeService.Run(ExitConsoleWithError);
             Console.WriteLine(NonTranslateRes.TypeQuitToExitConsoleService);
 

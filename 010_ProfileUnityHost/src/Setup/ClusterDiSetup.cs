@@ -12,7 +12,7 @@ using ProfileUnity.Cluster;
 using ProfileUnity.Cluster.Setup;
 using ProfileUnity.FlexDisk.Managers;
 using ProfileUnity.HeartBeat;
-using ProfileUnity.Host.Serializer;
+using ProfileUnity.Public.Serializer;
 using ProfileUnity.Host.Service;
 using ProfileUnity.Impersonation;
 using ProfileUnity.Inventory;
@@ -110,7 +110,7 @@ namespace ProfileUnity.Host.Setup
             Bind<IGraphExplorer>().To<GraphExplorer>().InSingletonScope();
             Bind<IAdManager>().To<AdManager>().InSingletonScope();
             Bind<IARManager>().To<ARManager>().InSingletonScope();
-            Bind<IConfigManager>().To<ConfigManager>().InSingletonScope();
+            Bind<IConfigManager>().To<ProfileUnity.AspNet.Controllers.Api.Server.Report.Application.Managers.ConfigManager>().InSingletonScope();
             // The grouped helpers run in this order, and BindSettings must follow the serializer
             // and clone bindings above. The log and connection-string bindings come after it, so
             // nothing that BindSettings resolves eagerly may depend on them.
@@ -244,7 +244,7 @@ namespace ProfileUnity.Host.Setup
         {
             // BindWebServices runs last in Load, after every manager the web layer may inject has
             // been bound.
-            Bind<IProfileUnityUserMapper>().To<ProfileUnityUserMapper>().InSingletonScope();
+            Bind<IProfileUnityUserMapper>().To<ProfileUnity.AspNet.ProfileUnityUserMapper>().InSingletonScope();
             Bind<IWebServiceManager>().To<WebServiceManager>().InSingletonScope();
         }
     }

@@ -5,7 +5,6 @@ using Ninject;
 using ProfileUnity.AspNet.Controllers.Api.Server.Report.Application;
 using ProfileUnity.AspNet.Manager;
 using ProfileUnity.AspNet.Manager.Config;
-using ProfileUnity.AspNet.Manager.Status;
 using ProfileUnity.AspNet.Model;
 using ProfileUnity.Audit;
 using ProfileUnity.Cloud;
@@ -16,7 +15,7 @@ using ProfileUnity.Compression;
 using ProfileUnity.FlexDisk.Managers;
 using ProfileUnity.HeartBeat;
 using ProfileUnity.Host.Logger;
-using ProfileUnity.Host.Serializer;
+using ProfileUnity.Public.Serializer;
 using ProfileUnity.Host.Service;
 using ProfileUnity.Host.Service.Initialize;
 using ProfileUnity.Host.Update;
@@ -158,14 +157,13 @@ namespace ProfileUnity.Host.Setup
             Bind<IAzureCommon>().To<AzureCommon>().InSingletonScope();
             Bind<IAzureResource>().To<AzureResource>().InSingletonScope();
             Bind<IAzureAppAttach>().To<AzureAppAttach>().InSingletonScope();
-            Bind<IFlexAppPackageIconExtractorUtility>().To<Public.Utility.FlexAppPackageIconExtractorUtility>().InSingletonScope();
-            Bind<IAzureAppRegistration>().To<AzureAppRegistration>().InSingletonScope();
+            Bind<IAzureAppRegistration>().To<Public.Entities.AzureAppRegistration>().InSingletonScope();
             Bind<IGraphExplorer>().To<GraphExplorer>().InSingletonScope();
             Bind<IGraphExplorerAuthenticated>().To<GraphExplorerAuthenticated>().InSingletonScope();
             Bind<IAdManager>().To<AdManager>().InSingletonScope();
             Bind<IARCache>().To<ARCache>().InSingletonScope();
             Bind<IARManager>().To<ARManager>().InSingletonScope();
-            Bind<IConfigManager>().To<ProfileUnity.AspNet.Controllers.Api.Server.Report.Application.ConfigManager>().InSingletonScope();
+            Bind<IConfigManager>().To<ProfileUnity.AspNet.Controllers.Api.Server.Report.Application.Managers.ConfigManager>().InSingletonScope();
 
 
             // The grouped bindings run after the flat list, so the eager resolves in BindSettings
@@ -299,7 +297,7 @@ namespace ProfileUnity.Host.Setup
 
         private void BindWebServices()
         {
-            Bind<IProfileUnityUserMapper>().To<ProfileUnityUserMapper>().InSingletonScope();
+            Bind<IProfileUnityUserMapper>().To<ProfileUnity.AspNet.ProfileUnityUserMapper>().InSingletonScope();
             Bind<IWebServiceManager>().To<WebServiceManager>().InSingletonScope();
         }
 

@@ -5,7 +5,7 @@ using ProfileUnity.Public.Interfaces.Database;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Setting;
 using Messages.Broker;
-using GARRETEC.Public;
+using ProfileUnity.Public.Interfaces.MessageBroker;
 
 namespace ProfileUnity.Host.Setup
 {

@@ -1,7 +1,7 @@
 using Ninject;
 using Ninject.Modules;
-using ProfileUnity.Host.Logger;
-using ProfileUnity.Host.Serializer;
+using ProfileUnity.AspNet.Manager;
+using ProfileUnity.Public.Serializer;
 using ProfileUnity.Logger;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Clone;

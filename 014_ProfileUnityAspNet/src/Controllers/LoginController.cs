@@ -5,9 +5,7 @@ using System.Security;
 using System.Threading.Tasks;
 using ComponentSpace.Saml2;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
-using ProfileUnity.AspNet.AspNetCustomization.Filters.Attributes;
 using ProfileUnity.AspNet.Model.Login;
-using ProfileUnity.Localization.Resource;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
@@ -338,7 +336,7 @@ namespace ProfileUnity.AspNet.Controllers
                     var principal = _userMapper.GetUserFromIdentifier(session.Id);
                     // The token and the cookie expiry both use WebSessionTimeoutInMinutes. With a
                     // value of 30, for example, the cookie expires 30 minutes after this login.
-                    var token = GenerateJwtToken(principal, _webServiceManager.Settings.WebSessionTimeoutInMinutes);
+                    var token = GenerateJwtToken(principal, (int)_webServiceManager.Settings.WebSessionTimeoutInMinutes);
 
                     // HttpOnly keeps the token from scripts, Secure limits it to HTTPS, and Lax
                     // still sends it on top-level navigations from other sites.

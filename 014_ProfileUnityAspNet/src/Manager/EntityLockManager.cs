@@ -12,6 +12,7 @@ using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Utility;
 using System.Timers;
+using Timer = System.Timers.Timer;
 
 namespace ProfileUnity.AspNet.Manager
 {

@@ -41,7 +41,7 @@ namespace ProfileUnity.AspNet.Manager
         {
             // When the setting is off, the caller's filter is passed through untouched and catalog
             // packages are listed.
-            if (!_miscellaneousSettings.HideCaldeRio)
+            if (!_miscellaneousSettings.HideLwAppCatalog)
             {
                 return base.GetAll(userId, queryFilter, filter, fieldSearch, out totalCount);
             }
@@ -181,7 +181,7 @@ namespace ProfileUnity.AspNet.Manager
             // come back shorter than requested.
             IList<FlexAppPackage> flexAppPackages = base.Search(userId, queryFilter, fieldSearch, out totalCount);
 
-            if (_miscellaneousSettings.HideCaldeRio)
+            if (_miscellaneousSettings.HideLwAppCatalog)
             {
                 flexAppPackages = flexAppPackages.Where(fap => fap.PackageType != PackageType.CaldeRio).ToArray();
             }

@@ -7,6 +7,7 @@ using MongoDB.Driver;
 using ProfileUnity.AspNet.Manager.Config;
 using ProfileUnity.Localization.Properties;
 using ProfileUnity.Public.Entities;
+using Group = ProfileUnity.Public.Entities.Group;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;
 using ProfileUnity.Public.Interfaces.Entity.Managers;

@@ -9,6 +9,7 @@ using ProfileUnity.AspNet.Manager.Config;
 using ProfileUnity.AspNet.Model.Login;
 using ProfileUnity.Localization.Properties;
 using ProfileUnity.Public.Entities;
+using Group = ProfileUnity.Public.Entities.Group;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;
@@ -20,7 +21,7 @@ using ProfileUnity.Public.Interfaces.Security.Authentication;
 using ProfileUnity.Public.Interfaces.Security.Credentials;
 using ProfileUnity.Public.Interfaces.Security.Impersonation;
 using ProfileUnity.Public.Interfaces.Settings;
-using ProfileUnity.Public.Utility.Roles;
+using static ProfileUnity.Public.Utility.Roles;
 
 namespace ProfileUnity.AspNet.Manager
 {

@@ -1,5 +1,7 @@
 using ComponentSpace.Saml2.Configuration;
 using ComponentSpace.Saml2.Configuration.Resolver;
+using ComponentSpace.Saml2.Metadata;
+using ComponentSpace.Saml2.Metadata.Import;
 using Microsoft.Extensions.Configuration;
 using ProfileUnity.Public.Entities.KeyValueTypes;
 using ProfileUnity.Public.Interfaces.Certificate;
@@ -11,6 +13,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml;
 
 namespace ProfileUnity.AspNet.Manager;
 
@@ -134,6 +137,26 @@ public class SamlConfigurationManager : AbstractSamlConfigurationResolver, ISaml
                 _cachedConfig = null;
             }
         }
+    }
+
+    /// <summary>
+    /// Takes the given configurations as the current ones; the stored settings, when there are
+    /// any, replace them again at the next refresh.
+    /// </summary>
+    public SamlConfiguration UpdateSamlConfig(SamlConfigurations newConfig)
+    {
+        _cachedConfig = newConfig;
+        return newConfig?.Configurations?.FirstOrDefault();
+    }
+
+    /// <summary>
+    /// Takes the configuration an identity provider's metadata describes as the current one.
+    /// </summary>
+    public SamlConfiguration UpdateSamlConfig(XmlDocument metadataXml)
+    {
+        var configuration = new MetadataToConfiguration().Import(new EntityDescriptor(metadataXml.DocumentElement));
+        UpdateSamlConfig(new SamlConfigurations { Configurations = new List<SamlConfiguration> { configuration } });
+        return configuration;
     }
 
     #region IConfigurationResolver

@@ -8,6 +8,7 @@ using ProfileUnity.Mongo.Db;
 using ProfileUnity.Public.EventArgs;
 using ProfileUnity.Public.Interfaces.Directory.ActiveDirectory;
 using ProfileUnity.AspNet.Exceptions;
+using ProfileUnity.WindowsManagement.Exceptions;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Entities.KeyValueTypes;
 using ProfileUnity.Public.Enums;
@@ -21,7 +22,7 @@ using ProfileUnity.Public.Interfaces.Security.Impersonation;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Interfaces.Web;
 using ProfileUnity.Public.Utility;
-using ProfileUnity.Public.Utility.Roles;
+using static ProfileUnity.Public.Utility.Roles;
 
 namespace ProfileUnity.AspNet.Manager
 {
@@ -290,7 +291,7 @@ namespace ProfileUnity.AspNet.Manager
                         // If neither lookup finds a user, a console user is created from the
                         // directory user. Any directory user that reaches this point therefore
                         // ends with a stored user.
-                        dbUser = _prouDatabaseManager.GetByField<User>(filterName) ?? _userManager.CreateUser(user: user); // Create if user doesn't exist
+                        dbUser = _prouDatabaseManager.GetByField<User>(filterName) ?? _userManager.CreateUser(null, user); // Create if user doesn't exist
 
                         _logManager.Debug("SessionManger::Create=> if (dbUser == null && user != null) " + name + " " + user.Email);
                     }
@@ -352,7 +353,7 @@ namespace ProfileUnity.AspNet.Manager
                             // group membership. When that check passes, dbUser stays null and the
                             // login is still refused at DBU2.
                             if (samlSettings.AutoAddUser)
-                                dbUser = _userManager.CreateUser(user: user);
+                                dbUser = _userManager.CreateUser(null, user);
                             else if (!ValidateGroups(user.GroupSids))
                                 throw new UserAccessDeniedException("The user name or password is incorrect (SAMLGRP1).");
                         }
@@ -556,7 +557,7 @@ namespace ProfileUnity.AspNet.Manager
                     Builders<User>.Filter.Eq(u => u.Type, UserCategoryType.prouGroup),
                     Builders<User>.Filter.Eq(u => u.Disabled, false)
                 );
-                var query = _userManager.GetAll(filter: filter).Select(g =>
+                var query = _userManager.GetAll(null, filter).Select(g =>
                 {
                     //LDAP linked may have sid populated
                     if (g.Tags != null && g.Tags.ContainsKey("sid"))

@@ -2,6 +2,7 @@ using System.Linq;
 using MongoDB.Driver;
 using ProfileUnity.AspNet.Manager.Config;
 using ProfileUnity.Public.Entities;
+using Group = ProfileUnity.Public.Entities.Group;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;

@@ -20,5 +20,6 @@ namespace ProfileUnity.FlexDisk.Proxies
         public string Objects { get; set; }
         public string Result { get; set; }
         public string Tag { get; set; }
+        public string VcServerName { get; set; }
     }
 }

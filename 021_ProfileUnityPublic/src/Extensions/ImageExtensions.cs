@@ -52,7 +52,7 @@ namespace ProfileUnity.Public.Extensions
         
         [SupportedOSPlatform("windows")]
         public static bool IsValidImage(
-            string base64String
+            this string base64String
         )
         {
             // Every exception returns false here, including FormatException from malformed base64.

@@ -12,6 +12,8 @@ namespace ProfileUnity.Public.Extensions
             return SecureStringToString(value);
         }
 
+        public static bool IsEmpty(this SecureString value) => value == null || value.Length == 0;
+
 
         /// <summary>
         /// The string is read before the BSTR is zeroed and freed. Reversing these steps would read

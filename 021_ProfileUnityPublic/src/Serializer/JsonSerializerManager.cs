@@ -80,7 +80,9 @@ namespace ProfileUnity.Public.Serializer
 
             protected override IList<JsonProperty> CreateProperties(Type type, MemberSerialization memberSerialization)
             {
-                var typeProps = type.GetProperties().ToList();
+                // Properties marked with the System.Text.Json JsonIgnore attribute (the settings
+                // classes use it) are left out, even though Newtonsoft does the writing.
+                var typeProps = type.GetProperties().Where(p => !p.IsDefined(typeof(System.Text.Json.Serialization.JsonIgnoreAttribute))).ToList();
                 if (_attributes != null && _attributes.Length > 0)
                 {
                     typeProps.Clear();

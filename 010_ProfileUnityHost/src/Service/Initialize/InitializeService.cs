@@ -2,12 +2,9 @@ using Newtonsoft.Json;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
 using ProfileUnity.Host.Prerequisite;
 using ProfileUnity.MessageBroker;
-using ProfileUnity.Mongo.Db.Upgrade;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Entities.Directory;
-using ProfileUnity.Public.Entities.Workspace;
 using ProfileUnity.Public.Extensions;
-using ProfileUnity.Public.FileWrapper;
 using ProfileUnity.Public.Interfaces.Audit;
 using ProfileUnity.Public.Interfaces.Cloud;
 using ProfileUnity.Public.Interfaces.Commands;
@@ -23,7 +20,6 @@ using ProfileUnity.Public.Interfaces.Notification;
 using ProfileUnity.Public.Interfaces.Remote;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Interfaces.Web;
-using ProfileUnity.Public.Localization;
 using ProfileUnity.Public.Utility;
 using ProfileUnity.WindowsManagement.WindowsFeature;
 using System;
@@ -336,7 +332,28 @@ namespace ProfileUnity.Host.Service.Initialize
         }
 
         /// <summary>
-        /// Read by the start-up thread between steps; nothing in this class sets it.
+        /// Halts the start-up sequence before its next step and stops the subsystems in the
+        /// reverse order of their start.
+        /// </summary>
+        public void Stop()
+        {
+            _servicesStopping = true;
+            _logManager.Info(" **** STOPPING INTERNAL SERVICES **** ");
+
+            _webServiceManager.Stop();
+            _inventoryManager.Stop();
+            _statDatabaseManager.Stop();
+            _remoteManager.Stop();
+            _notificationManager.Stop();
+            _messageQueuingManager.Stop();
+            _heartBeatMonitor.Stop();
+            _licenseManager.Stop();
+            _auditManager.Stop();
+            _prouDatabaseManager.Stop();
+        }
+
+        /// <summary>
+        /// Read by the start-up thread between steps; set by Stop.
         /// </summary>
         private bool _servicesStopping;
     }

@@ -346,7 +346,7 @@ namespace ProfileUnity.Host.Service.Initialize
                 var iniFiles = builder.ElemMatch(configuration => configuration.IniFiles, Builders<IniFile>.Filter.Eq(m => m.FilterId, id));
                 var iex = builder.ElemMatch(configuration => configuration.InternetExplorers, Builders<InternetExplorer>.Filter.Eq(m => m.FilterId, id));
                 var ip = builder.ElemMatch(configuration => configuration.InternetProxies, Builders<InternetProxy>.Filter.Eq(m => m.FilterId, id));
-                var ivs = builder.ElemMatch(configuration => configuration.Inventories, Builders<Inventory>.Filter.Eq(m => m.FilterId, id));
+                var ivs = builder.ElemMatch(configuration => configuration.Inventories, Builders<ProfileUnity.Public.Entities.Modules.Inventory>.Filter.Eq(m => m.FilterId, id));
                 var mp = builder.ElemMatch(configuration => configuration.MapiProfiles, Builders<MapiProfile>.Filter.Eq(m => m.FilterId, id));
                 var mb = builder.ElemMatch(configuration => configuration.MessageBoxes, Builders<MessageBox>.Filter.Eq(m => m.FilterId, id));
                 var ofl = builder.ElemMatch(configuration => configuration.OfficeFileLocations, Builders<OfficeFileLocation>.Filter.Eq(m => m.FilterId, id));

@@ -6,7 +6,7 @@ using ProfileUnity.Cluster;
 using ProfileUnity.Cluster.Setup;
 using ProfileUnity.Compression;
 using ProfileUnity.FlexDisk.Managers;
-using ProfileUnity.Host.Serializer;
+using ProfileUnity.Public.Serializer;
 using ProfileUnity.Host.Service;
 using ProfileUnity.HeartBeat;
 using ProfileUnity.Impersonation;
@@ -56,19 +56,18 @@ using GARRETEC.Public;
 using Ninject;
 using Ninject.Modules;
 using ProfileUnity.Public.Interfaces.Audit;
-using ProfileUnity.Public.Interfaces.Entity.Managers.Config;
 using ProfileUnity.Public.Interfaces.Inventory;
 using ProfileUnity.Public.Interfaces.Manager;
-using ProfileUnity.Public.Interfaces.Standalone;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Interfaces.Web;
 using ProfileUnity.Public.Utility;
 using ProfileUnity.Public.Extensions;
 using Microsoft.Deployment.WindowsInstaller;
-using Enums = ProfileUnity.Public.Enums;
 
 namespace ProfileUnity.Host.Setup.Installer
 {
+    using Enums = ProfileUnity.Public.Enums;
+
     /// <summary>
     /// Builds the container used to perform an installer only project (one that will not leverage the service at all).
     /// We simply want to provide a clean way to acquire the SERVICE PARAMS that we store the settings as JSON.
@@ -244,7 +243,7 @@ namespace ProfileUnity.Host.Setup.Installer
 
         private void BindWebServices()
         {
-            Bind<IProfileUnityUserMapper>().To<ProfileUnityUserMapper>().InSingletonScope();
+            Bind<IProfileUnityUserMapper>().To<ProfileUnity.AspNet.ProfileUnityUserMapper>().InSingletonScope();
             Bind<IWebServiceManager>().To<WebServiceManager>().InSingletonScope();
         }
 

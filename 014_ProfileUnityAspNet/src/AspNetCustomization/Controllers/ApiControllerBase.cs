@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.IdentityModel.Tokens;
 using ProfileUnity.AspNet.Exceptions;
-using ProfileUnity.AspNet.Interfaces.Util.Licensing;
 using ProfileUnity.AspNet.Model;
 using ProfileUnity.Public.Entities.Web;
 using ProfileUnity.Public.Extensions;
@@ -11,7 +10,7 @@ using ProfileUnity.Public.Interfaces.Entity.Managers;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Security.Credentials;
 using ProfileUnity.Public.Interfaces.Web;
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -40,6 +39,10 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
         internal static CookieOptions AuthCookieOptions { get; set; }
         public static string AuthCookieName => "_ncfa";
         protected readonly ILogManager aaa;
+        protected ILogManager Logger => aaa;
+        protected ILogManager Log => aaa;
+        protected ILogManager _log => aaa;
+        protected ILogManager _logManager => aaa;
         protected readonly IRoleManager _roleManager;
         protected readonly ISessionManager _sessionManager;
         protected readonly IWebMessageFactory _webMessageFactory;
@@ -107,16 +110,16 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
 
             try
             {
-                if (File.Exists(file))
+                if (System.IO.File.Exists(file))
                 {
-                    var encryptedText = File.ReadAllText(file);
+                    var encryptedText = System.IO.File.ReadAllText(file);
                     return encryptedText.AesDecrypt();
                 }
                 else
                 {
                     string newKeyString = GenerateSecureKeyString();
                     string toStore = newKeyString.AesEncrypt();
-                    File.WriteAllText(file, toStore);
+                    System.IO.File.WriteAllText(file, toStore);
                     return newKeyString;
                 }
             }
@@ -142,7 +145,7 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
                 try
                 {
                     string toStore = newKeyString.AesEncrypt();
-                    File.WriteAllText(file, toStore);
+                    System.IO.File.WriteAllText(file, toStore);
                 }
                 catch (Exception ex)
                 {

@@ -9,7 +9,6 @@ using ProfileUnity.Public.Interfaces.Entity.Managers;
 using ProfileUnity.Public.Interfaces.License;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Web;
-using ProfileUnity.Public.Jwt;
 using ProfileUnity.Mongo.Db;
 using ProfileUnity.Public.Enums;
 using AppLogger = ProfileUnity.Sdk.AppLogger;

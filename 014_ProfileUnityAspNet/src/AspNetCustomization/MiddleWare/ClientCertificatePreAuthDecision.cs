@@ -6,13 +6,11 @@ using Microsoft.AspNetCore.Authorization.Policy;
 using Microsoft.Extensions.Configuration;
 using Microsoft.IdentityModel.Tokens;
 using ProfileUnity.Cloud;
-using ProfileUnity.Mongo.Db.Services;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Security;
 using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Interfaces.Web;
-using ProfileUnity.Public.Jwt;
 using AppLogger = ProfileUnity.Sdk.AppLogger;
 
 namespace ProfileUnity.AspNet.AspNetCustomization.MiddleWare

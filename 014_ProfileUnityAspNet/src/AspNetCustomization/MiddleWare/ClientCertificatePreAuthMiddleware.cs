@@ -69,7 +69,7 @@ namespace ProfileUnity.AspNet.AspNetCustomization.MiddleWare
             var decision = ClientCertificatePreAuthPolicy.Evaluate(
                 enforceClientCertificate: settings.EnforceClientCertificate,
                 isAuthenticated: context.User?.Identity?.IsAuthenticated == true,
-                govMode: settings.GovMode,
+                isGovMode: settings.GovMode,
                 hasClientCertificate: clientCertificate != null,
                 hasServiceAccount: serviceAccount != null);
 

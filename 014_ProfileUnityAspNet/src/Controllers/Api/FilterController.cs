@@ -6,8 +6,6 @@ using Microsoft.OpenApi;
 using MongoDB.Driver;
 using Newtonsoft.Json.Linq;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
-using ProfileUnity.AspNet.Caching;
-using ProfileUnity.AspNet.Cloud;
 using ProfileUnity.AspNet.Exceptions;
 using ProfileUnity.AspNet.Extensions;
 using ProfileUnity.AspNet.Model;

@@ -10,7 +10,6 @@ using ProfileUnity.Public.Interfaces.Entity.Managers;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.MessageBroker;
 using ProfileUnity.Public.Interfaces.Services;
-using ProfileUnity.Public.Interfaces.Testing;
 using ProfileUnity.Public.Interfaces.Web;
 using ProfileUnity.Public.Utility;
 using GARRETEC.Public;

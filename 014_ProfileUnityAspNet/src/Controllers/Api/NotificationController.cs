@@ -3,22 +3,14 @@ using System.Collections.Generic;
 using ProfileUnity.AspNet.AspNetCustomization;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
 using ProfileUnity.AspNet.Exceptions;
-using ProfileUnity.AspNet.Model.CbtResultsModal;
-using ProfileUnity.AspNet.Model.Error;
 using ProfileUnity.AspNet.Model.Notification;
-using ProfileUnity.Enums;
 using ProfileUnity.Public.Entities.Web;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Entity.Managers;
 using ProfileUnity.Public.Interfaces.Logger;
-using ProfileUnity.Public.Interfaces.Machine.Inventory;
 using ProfileUnity.Public.Interfaces.Notification;
-using ProfileUnity.Public.Interfaces.Notification.Phases;
-using ProfileUnity.Public.Interfaces.Phases;
 using ProfileUnity.Public.Interfaces.Security.Credentials;
 using ProfileUnity.Public.Interfaces.Web;
-using ProfileUnity.Ranks;
-using ProfileUnity.Utilities;
 
 namespace ProfileUnity.AspNet.Controllers.Api
 {

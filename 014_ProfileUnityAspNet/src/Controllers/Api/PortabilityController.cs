@@ -449,12 +449,12 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 if (reportFormat == ReportFormatType.Pdf)
                 {
                     reportExtension = ".pdf";
-                    reportStream = _reportFactory.CreateReport<IPdfReport>(entity, null, null, null, _webServiceManager.Settings.GovMode).Run();
+                    reportStream = _reportFactory.CreateReport<IPdfReport>(entity, null, null, null, _webServiceManager.Settings.GovMode, null).Run();
                 }
                 else
                 {
                     reportExtension = ".txt";
-                    reportStream = _reportFactory.CreateReport<ITextReport>(entity, null, null, null, _webServiceManager.Settings.GovMode).Run();
+                    reportStream = _reportFactory.CreateReport<ITextReport>(entity, null, null, null, _webServiceManager.Settings.GovMode, null).Run();
                 }
 
                 var name = FileUtility.CleanFilename("Portability-{0}{1}".F(entity.Name, reportExtension));

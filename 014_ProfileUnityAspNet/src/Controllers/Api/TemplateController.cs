@@ -204,7 +204,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
         }
 
         [HttpPost("{id}/deploy")]
-        public WebMessage PostTemplateDeploy([FromRoute]string id, List<KeyValuePair<string, string>> variables)
+        public WebMessage PostTemplateDeploy([FromRoute]string id, List<System.Collections.Generic.KeyValuePair<string, string>> variables)
         {
             WebMessage retVal = CreateSuccessMessage();
             try

@@ -1,10 +1,7 @@
 using System.Collections.Generic;
 using System.Security.AccessControl;
-using ProfileUnity.Public.Entities.Interfaces;
 using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Extensions;
-using ProfileUnity.Public.Interfaces.Configuration;
-using ProfileUnity.Public.Interfaces.Repository;
 using ProfileUnity.Public.Interfaces.Resouce;
 
 namespace ProfileUnity.AspNet.Manager.Config

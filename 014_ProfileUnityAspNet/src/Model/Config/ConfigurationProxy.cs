@@ -1,10 +1,8 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Web;
-using ProfileUnity.AspNet.Common;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
-using ProfileUnity.AspNet.Model.Config.Modules;
 
 namespace ProfileUnity.AspNet.Model.Config
 {

@@ -1,6 +1,7 @@
 using System;
 using System.Linq;
 using ProfileUnity.Public.Entities.Modules;
+using Path = ProfileUnity.Public.Entities.Modules.Path;
 using ProfileUnity.Public.Enums;
 
 namespace ProfileUnity.AspNet.Model.Config

@@ -6,6 +6,10 @@ using ProfileUnity.Public.Utility;
 
 namespace ProfileUnity.AspNet.Model.Config
 {
+	// The entities, not the sibling namespaces ProfileUnity.AspNet.Model.Filter and .Template.
+	using Filter = ProfileUnity.Public.Entities.Filter;
+	using Template = ProfileUnity.Public.Entities.Template;
+
 	/// <summary>
 	/// Export bundle: lists of configurations, filters, portability rulesets and templates, plus a
 	/// timestamp and product version.

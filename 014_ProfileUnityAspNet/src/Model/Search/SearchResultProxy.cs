@@ -30,7 +30,7 @@ namespace ProfileUnity.AspNet.Model.Search
             Content = entity.Notes;
         }
 
-        public SearchResultProxy(Filter entity) : this((ProuEntity) entity)
+        public SearchResultProxy(Public.Entities.Filter entity) : this((ProuEntity) entity)
         {
             Name = entity.Name;
             Content = entity.Comments;
@@ -43,7 +43,7 @@ namespace ProfileUnity.AspNet.Model.Search
         }
 
 
-        public SearchResultProxy(FlexAppPackage entity) : this((ProuEntity) entity)
+        public SearchResultProxy(Public.Entities.FlexAppPackage entity) : this((ProuEntity) entity)
         {
             Name = entity.Name;
             Content = entity.VhdPath;

@@ -14,7 +14,7 @@ namespace ProfileUnity.Public.Interfaces.Cloud
         /// <summary>
         /// Unlike the other methods, bucket has no default here.
         /// </summary>
-        string FileReadAllTextWithFilename(CloudCredential cloudCredential, string url, string filename, string bucket);
+        string FileReadAllTextWithFilename(CloudCredential cloudCredential, string url, string filename, string bucket = "");
 
         string FileReadAllTextWithFullUrl(CloudCredential cloudCredential, string urlAndFilename, string bucket = "");
 

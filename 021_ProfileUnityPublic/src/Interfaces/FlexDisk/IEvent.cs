@@ -52,5 +52,7 @@ namespace ProfileUnity.Public.Interfaces.FlexDisk
         /// The tag value of the event if applicable
         /// </summary>
         string Tag { get; set; }
+
+        string VcServerName { get; set; }
     }
 }

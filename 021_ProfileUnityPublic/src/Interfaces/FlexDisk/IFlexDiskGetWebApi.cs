@@ -37,7 +37,7 @@ namespace ProfileUnity.Public.Interfaces.FlexDisk
         /// <param name="diskId">diskId represents the ID of the disk that has the name to remove</param>
         /// <param name="resultsFilter">An instance containing the criteria for the owning Disks to filter by</param>
         /// <returns>A list of assignee(name)s owning the specified disk</returns>
-        IList<IAssignee> Assignees(string diskId, IResultsFilter resultsFilter);
+        IList<IAssignee> Assignees(string diskId, IResultsFilter resultsFilter = null);
 
         /// <summary>
         /// Retrives a vmDataAtore that the correspondingd disk has access to on it's Hyper Visior.

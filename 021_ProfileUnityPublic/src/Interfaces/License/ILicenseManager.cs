@@ -151,7 +151,7 @@ namespace ProfileUnity.Public.Interfaces.License
         /// <param name="count"></param>
         /// <param name="fieldSearch"></param>
         /// <returns></returns>
-        IList<ILicense> GetAll(IQueryFilter queryFilter, out long count, IList<IMongoFieldSearch> fieldSearch);
+        IList<ILicense> GetAll(IQueryFilter queryFilter, out long count, IList<IMongoFieldSearch> fieldSearch = null);
         
 
         /// <summary>

@@ -5,7 +5,7 @@ using ProfileUnity.Public.Interfaces.Settings;
 
 namespace ProfileUnity.Public.Interfaces.Web
 {
-    public interface IWebServiceManager : IProuServiceManager<IWebProuSettings>
+    public interface IWebServiceManager : IProuServiceManager<IWebProuSettings>, IManagerRestartRequired
     {
 
         Uri BaseUri { get; }

@@ -10,7 +10,6 @@ using ProfileUnity.Public.Interfaces.Entity.Managers;
 using ProfileUnity.Public.Interfaces.FlexDisk;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Web;
-using static ProfileUnity.Public.Web.WebMessageCreator;
 using ISessionManager = ProfileUnity.Public.Interfaces.Web.ISessionManager;
 
 

@@ -103,7 +103,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 thisHost = colon == -1 ? thisHost : thisHost.Substring(0, colon); // Not including port number
 
                 // Add this certificate to the licence servers SSL trusted certificates list
-                var licenseServers = _prouDatabaseManager.GetLicenseServersFromMongo(Logger, addClustersIntoList: true)
+                var licenseServers = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, Logger, true)
                                                          .Where(x => x.ServerAddress.ToLower() != address.ParseServerNameFromUri().ToLower()
                                                                   && x.ServerAddress.ToLower() != thisHost);
                 foreach (var ls in licenseServers)

@@ -8,15 +8,14 @@ using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading;
-using LW.Public;
-using LW.Public.Extensions;
+using ProfileUnity.Public.Interfaces.MessageBroker;
+using GARRETEC.Public.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using MongoDB.Driver;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
 using ProfileUnity.AspNet.Extensions;
 using ProfileUnity.AspNet.Model.Server.Deploy;
-using ProfileUnity.AspNet.Utility;
 using ProfileUnity.Localization.Properties;
 using ProfileUnity.Public;
 using ProfileUnity.Public.Entities;
@@ -131,7 +130,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             encoding = encoding ?? "";
 
             var configuration = _configurationManager.GetById(CurrentUserId(), id, false).PopulateAll(_prouDatabaseManager);
-            var fileName = (configuration.Name + ".ini").CleanFilename();
+            var fileName = FileUtility.CleanFilename(configuration.Name + ".ini");
 
             if (!bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["EnableIniEncryption"] ?? "", out var encryptIni))
             {
@@ -281,7 +280,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                         configuration.OverrideDeploymentPath;
                 }
 
-                var fileName = (configuration.Name + ".ini").CleanFilename();
+                var fileName = FileUtility.CleanFilename(configuration.Name + ".ini");
 
 
                 if (!bool.TryParse(System.Configuration.ConfigurationManager.AppSettings["EnableIniEncryption"] ?? "", out var encryptIni))

@@ -33,6 +33,9 @@ using ProfileUnity.Public.Utility.Web;
 
 namespace ProfileUnity.AspNet.Controllers.Api.Server
 {
+    // Ahead of the file's usings: KeyValuePair is the BCL one, not ProfileUnity.Public.Utility's.
+    using System.Collections.Generic;
+
     [Route("api/server/licensing")]
     [ApiController]
     public class LicenseController : ApiControllerBase
@@ -711,7 +714,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 {
                     var reportTime = Convert.ToDateTime(time.ToString()).ToUniversalTime();
                     var groups = systemData.GroupBy(x => x.Timestamp.Date);
-                    var dates = groups.Select(g => new z<DateTime, int>(g.Key, (int)g.Average(s => s.UserCount))).ToList();
+                    var dates = groups.Select(g => new TimestampedValue<DateTime, int>(g.Key, (int)g.Average(s => s.UserCount))).ToList();
                     var lastDateTimestamp = DateTime.MinValue.Date;
                     foreach (var g in systemData)
                     {
@@ -973,7 +976,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                             BackgroundQueue q = new BackgroundQueue();
                             var task = q.QueueTask(() =>
                             {
-                                _rabbitMqManager.PublishLicenseRefresh(response.License.RawLicense);
+                                _rabbitMqManager.PublishLicenseRefresh(response.License.RawLicense, true);
                             });
                             // Wait upto 1 seconds for completion, else continue wih UI
                             var taskCompleted = task.Wait(1000);

@@ -4,8 +4,6 @@ using System.Linq;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
-using ProfileUnity.AspNet.AspNetCustomization.Web;
-using ProfileUnity.AspNet.Contexts;
 using ProfileUnity.AspNet.Exceptions;
 using ProfileUnity.AspNet.Model;
 using ProfileUnity.Public.Entities;
@@ -19,7 +17,7 @@ using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Security.Credentials;
 using ProfileUnity.Public.Interfaces.Security.Impersonation;
 using ProfileUnity.Public.Interfaces.Web;
-using ProfileUnity.Public.Utility.Roles;
+using static ProfileUnity.Public.Utility.Roles;
 
 namespace ProfileUnity.AspNet.Controllers.Api.Server
 {

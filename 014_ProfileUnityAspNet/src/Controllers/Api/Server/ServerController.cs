@@ -438,7 +438,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 printers = printers.OrderBy(p => p).ToList();
 
-                results.Tag = WrapGridResults(printers.Select(x => new PrinterProxy()
+                results.Tag = WrapGridResults(printers.Select(x => new Model.Server.Server.PrinterProxy()
                 {
                     Name = x
                 }).ToList(), printers.Count, 1, printers.Count);

@@ -13,7 +13,6 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
     using Exceptions;
     using Extensions;
     using GARRETEC.Public.Extensions;
-    using GARRETEC.Public.Utility;
     using Localization.Properties;
     using Microsoft.AspNetCore.Http;
     using Microsoft.AspNetCore.Hosting;
@@ -36,7 +35,6 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
     using Public.Interfaces.Security.Impersonation;
     using Public.Interfaces.Web;
     using AspNetCustomization.Controllers;
-    using AspNetCustomization.Externsions;
     using Public.Enums;
     using Public.Extensions;
     using Public.Utility;
@@ -274,12 +272,12 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             // The fallback picture is always images/user256.png under the web root; a missing file
             // throws instead of returning an empty stream.
             var path = Path.Combine(webRootPath, "images", "user256.png");
-            if (!File.Exists(path))
+            if (!System.IO.File.Exists(path))
             {
                 throw new FileNotFoundException(path);
             }
 
-            var file = File.OpenRead(path);
+            var file = System.IO.File.OpenRead(path);
 
             return file;
         }

@@ -1,4 +1,3 @@
-using ProfileUnity.Public.FlexDisk.BusinessLogic;
 using ProfileUnity.Public.Interfaces.FlexDisk;
 
 namespace ProfileUnity.AspNet.Model.FlexDisk.Assignment

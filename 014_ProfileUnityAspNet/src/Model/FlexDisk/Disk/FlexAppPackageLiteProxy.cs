@@ -14,9 +14,9 @@ namespace ProfileUnity.AspNet.Model.FlexDisk.Disk
         /// Wrapped entity; every property below reads through to it, so values follow later changes
         /// to the entity.
         /// </summary>
-        protected readonly FlexAppPackage FlexAppPackage;
+        protected readonly Public.Entities.FlexAppPackage FlexAppPackage;
 
-        public FlexAppPackageLiteProxy(FlexAppPackage flexAppPackage) : base(flexAppPackage)
+        public FlexAppPackageLiteProxy(Public.Entities.FlexAppPackage flexAppPackage) : base(flexAppPackage)
         {
             FlexAppPackage = flexAppPackage;
         }
@@ -39,7 +39,7 @@ namespace ProfileUnity.AspNet.Model.FlexDisk.Disk
         public string FlexDiskId => FlexAppPackage.FlexDiskId;
         public string History => FlexAppPackage.History;
         public string InstallerNamesAndPaths => FlexAppPackage.InstallerNamesAndPaths;
-        public IList<Link> Links => FlexAppPackage.Links;
+        public IList<Public.Entities.Link> Links => FlexAppPackage.Links;
         public string Name => FlexAppPackage.Name;
         /// <summary>
         /// Raw enum name, while PackageTypeName uses the GetName extension for a display form.

@@ -1,7 +1,6 @@
 using ProfileUnity.Public.Interfaces.FlexDisk;
 using System.Collections.Generic;
 using ProfileUnity.Public.Extensions;
-using ProfileUnity.Public.FlexDisk.BusinessLogic;
 
 namespace ProfileUnity.AspNet.Model.FlexDisk.Disk
 {

@@ -1,8 +1,6 @@
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Xml.Serialization;
-using Fs = ProfileUnity.Public.Entities.FlexDisk.FlexDisk;
-using Pd = ProfileUnity.Public.Entities.ProfileDisk;
 
 namespace ProfileUnity.AspNet.Model.Server.Deploy
 {

@@ -1,5 +1,4 @@
 using ProfileUnity.Public.Extensions;
-using ProfileUnity.Public.Objects;
 
 namespace ProfileUnity.AspNet.Model.Server.License
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Timers;
+using Timer = System.Timers.Timer;
 using ProfileUnity.Public.Interfaces.Logger;
 
 namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application

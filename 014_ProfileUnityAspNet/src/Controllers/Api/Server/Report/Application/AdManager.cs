@@ -118,7 +118,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
 
                             // Only IsMemberOf conditions name groups worth loading; other filter
                             // conditions add nothing to the cache.
-                            if (FilterCondition.IsMemberOf != filterRule.Condition)
+                            if (FilterRuleConditionType.GroupMembership != filterRule.Condition)
                             {
                                 continue;
                             }
@@ -428,7 +428,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
             // more than one filter.
             groups = groups.Distinct().ToList();
 
-            aggregateType = aggregateType ?? FilterAggregateType.AND;
+            aggregateType = aggregateType ?? FilterAggregateType.And;
 
             if (groups?.Count == 0)
             {

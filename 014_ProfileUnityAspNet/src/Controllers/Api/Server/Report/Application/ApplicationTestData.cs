@@ -1,6 +1,5 @@
 using Newtonsoft.Json.Linq;
 using Newtonsoft.Json;
-using ProfileUnity.AspNet.Controllers.Api.Server.Reports;
 
 namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
 {

@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using ProfileUnity.AspNet.Controllers.Api.Server.Reports;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Exceptions;
 using ProfileUnity.Public.Interfaces.Database;

@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class CloudCredentialException : Exception
+    {
+        public CloudCredentialException(string message) : base(message) { }
+    }
+}

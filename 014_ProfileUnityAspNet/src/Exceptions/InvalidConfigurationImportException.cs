@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class InvalidConfigurationImportException : Exception
+    {
+        public InvalidConfigurationImportException(string message) : base(message) { }
+    }
+}

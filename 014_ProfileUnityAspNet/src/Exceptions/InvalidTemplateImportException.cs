@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class InvalidTemplateImportException : Exception
+    {
+        public InvalidTemplateImportException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class PasswordDoesNotMeetComplexityRulesException : Exception
+    {
+        public PasswordDoesNotMeetComplexityRulesException(string message) : base(message) { }
+    }
+}

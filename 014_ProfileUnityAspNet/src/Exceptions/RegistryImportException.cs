@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class RegistryImportException : Exception
+    {
+        public RegistryImportException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class RolePermissionsException : Exception
+    {
+        public RolePermissionsException(string message) : base(message) { }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class ServiceAccountException : Exception
+    {
+        public ServiceAccountException(string message) : base(message) { }
+    }
+}

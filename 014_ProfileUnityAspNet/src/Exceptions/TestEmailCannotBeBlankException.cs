@@ -1,0 +1,9 @@
+using System;
+
+namespace ProfileUnity.AspNet.Exceptions
+{
+    public class TestEmailCannotBeBlankException : Exception
+    {
+        public TestEmailCannotBeBlankException() { }
+    }
+}
