@@ -16,6 +16,9 @@ using Process = System.Diagnostics.Process;
 using System.IO;
 using System.Diagnostics;
 using Newtonsoft.Json;
+using ClusterUpdateStatus = ProfileUnity.Installer.CustomActions.ClusterUpdateStatus;
+using MsiSession = ProfileUnity.Installer.CustomActions.MsiSession;
+using ProUService = ProfileUnity.Installer.CustomActions.ProUService;
 
 namespace ProfileUnity.Installer.Tools
 {
@@ -435,7 +438,7 @@ namespace ProfileUnity.Installer.Tools
             try
             {
                 var proudir = GetProuDirectoryProperty(session, "InstallProUService");
-                using (var proUService = new ProUService(session))
+                using (var proUService = new ProUService(new MsiSession(session.Handle.ToString())))
                 {
                     proUService.Install(proudir);
                 }
@@ -461,7 +464,7 @@ namespace ProfileUnity.Installer.Tools
             session.Log("Begin UninstallProUService");
             try
             {
-                using (var proUService = new ProUService(session))
+                using (var proUService = new ProUService(new MsiSession(session.Handle.ToString())))
                 {
                     proUService.Uninstall();
                 }
@@ -486,7 +489,7 @@ namespace ProfileUnity.Installer.Tools
             session.Log("Begin IsProuRunningAsLocalSystem");
             try
             {
-                using (var proUService = new ProUService(session))
+                using (var proUService = new ProUService(new MsiSession(session.Handle.ToString())))
                 {
                     // A service account other than LocalSystem asks the user to confirm. OK
                     // continues the install, and any other answer exits as a user cancel.

@@ -1,4 +1,4 @@
-using ProfileUnity.Cluster;
+using ProfileUnity.Settings;
 using Microsoft.Deployment.WindowsInstaller;
 using Microsoft.Win32;
 using System;
@@ -28,14 +28,14 @@ using ProfileUnity.Installer.Tools.Commands;
 using System.ServiceProcess;
 using Newtonsoft.Json;
 using System.Xml.Linq;
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using Ninject;
 using ProfileUnity.Public.Extensions;
 using YamlDotNet.Serialization.NamingConventions;
 using YamlDotNet.Serialization;
-using ProfileUnity.Public.Utility.Attributes;
 using System.Xml.Serialization;
 using ProfileUnity.Setting;
+using ClusterUpdateStatus = ProfileUnity.Installer.CustomActions.ClusterUpdateStatus;
 
 namespace ProfileUnity.Installer.Tools
 {
@@ -279,11 +279,11 @@ namespace ProfileUnity.Installer.Tools
             _session.Log("NewSetup-> Removing any old LW Certificates");
             // Earlier certificates are cleared first so the lookups by subject later find only the
             // ones made in this run.
-            _certManager.RemoveAllLwLCertificates(false);
+            _certManager.RemoveAllBrisaTecCertificates(false);
 
             _session.Log("NewSetup-> Ensuring certificate installed");
             _webServiceManager = _kernel.Get<IWebServiceManager>();
-            _webServiceManager.EnsureCertificateInstalled(true);
+            _certManager.EnsureCertificateInstalled(true);
 
             _session.Log("NewSetup-> Ensuring Mongo certificate installed");
             // The Mongo certificate is created after the web certificate. Its thumbprint is passed
@@ -576,7 +576,7 @@ namespace ProfileUnity.Installer.Tools
 
             string zipFile = _session.CustomActionData["zip"];
             var compressionManager = _kernel.Get<ICompressionManager>();
-            compressionManager.SetLibraryPath(zipFile);
+            SevenZip.SevenZipCompressor.SetLibraryPath(zipFile);
 
             // Need to make sure we have mongod.cfg
             if (GetConfigFile(mongoDirectory) == null)
@@ -646,7 +646,7 @@ namespace ProfileUnity.Installer.Tools
             if (canUpgradeMongoPast5)
             {
                 Version mongo60Version = new Version(6, 0);
-                UpgradeMongoVersion( compressionManager, mongoDirectory, mongo60Version, "zip60", ref currentMongoVersion, hasClusterNodes: hasClusterNodes);
+                UpgradeMongoVersion( compressionManager, mongoDirectory, mongo60Version, "zip60", ref currentMongoVersion, isCluster: hasClusterNodes);
                 Utility.IncrementProgressBar(_session, 3);
                 
                 //Both 6.0 and 7.0 require the cert be "kosher" for client auth as server auth for the "new" (mar 2025?) 6,7 mongo build
@@ -654,7 +654,7 @@ namespace ProfileUnity.Installer.Tools
                 RecreateMongoCertificateWithClientAuthSetting(mongoDirectory);
 
                 Version mongo70Version = new Version(7, 0, MONGO_7_0_BuildVersion);
-                UpgradeMongoVersion( compressionManager, mongoDirectory, mongo70Version, "zip70", ref currentMongoVersion, hasClusterNodes : hasClusterNodes);
+                UpgradeMongoVersion( compressionManager, mongoDirectory, mongo70Version, "zip70", ref currentMongoVersion, isCluster: hasClusterNodes);
                 Utility.IncrementProgressBar(_session, 3);
 
                 //we must  restart the ProULicense so it can pick up any certificate changes
@@ -843,7 +843,7 @@ namespace ProfileUnity.Installer.Tools
             string zipFile = _session.CustomActionData["zip"];
             _session.Log("zip field for archives: " + zipFile);
             var compressionManager = _kernel.Get<ICompressionManager>();
-            compressionManager.SetLibraryPath(zipFile);
+            SevenZip.SevenZipCompressor.SetLibraryPath(zipFile);
 
             //Add mongo tools (one time op)
             UpgradeAdd_MongoTools(compressionManager, mongoDirectory);
@@ -1367,9 +1367,8 @@ namespace ProfileUnity.Installer.Tools
 
                 _certManager = _kernel.Get<ICertificateManager>();
                 _session.Log($"NewSetup-> Is CertManager Null {_certManager == null}");
-                // The certificate is looked up without a config, so this shows what the manager
-                // finds by default.
-                thumbprint = _certManager.GetMongoCurrentCertificate()?.Thumbprint;
+                // The certificate is the one mongod.cfg selects.
+                thumbprint = _certManager.GetMongoCurrentCertificate(GetConfigFile(mongoDirectory))?.Thumbprint;
 
                 _session.Log("TestThumb-> ** Mongo:: Found Mongo Cert - thumbPrint: " + thumbprint);
             }
@@ -1469,6 +1468,7 @@ namespace ProfileUnity.Installer.Tools
             _session.Log("CreateConfig-> Config location: " + _cfgFile);
             // The config is always rewritten from scratch, so settings added by hand to mongod.cfg
             // are lost.
+            MongoConfigFile currentConfig = File.Exists(_cfgFile) ? GetConfigFile(mongoDirectory) : null;
             if (File.Exists(_cfgFile))
             {
                 _session.Log("CreateConfig-> Config file exists: delete it.");
@@ -1492,7 +1492,7 @@ namespace ProfileUnity.Installer.Tools
                 // certificate.
                 if (string.IsNullOrEmpty(certHash))
                 {
-                    X509Certificate2 mongoCert = _certManager.GetMongoCurrentCertificate();
+                    X509Certificate2 mongoCert = _certManager.GetMongoCurrentCertificate(currentConfig);
                     if (mongoCert == null) throw new Exception("Mongo Certificate NOT Found!");
                     thumbprint = "thumbprint=" + mongoCert.Thumbprint;
                 }

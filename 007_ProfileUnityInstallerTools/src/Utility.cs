@@ -10,23 +10,18 @@ using System.ServiceProcess;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Microsoft.Deployment.WindowsInstaller;
+using ProfileUnity.Public.Utility;
 using System.Windows.Forms;
 using System.Net.NetworkInformation;
 
 namespace ProfileUnity.Installer.Tools
 {
     /// <summary>
-    /// Host, FQDN and domain are cached in static fields on first use, so later network changes are
-    /// not seen.
+    /// Host, FQDN and domain come from EnvironmentUtility, which caches them on first use, so later
+    /// network changes are not seen.
     /// </summary>
     internal static class Utility
     {
-
-        private static string _hostName;
-        private static string _fqdn;
-        private static string _domain;
-        private static string _entryAssemblyLocation;
-
         /// <summary>
         /// Sends ActionData so the installer UI shows the status text. DoEvents lets the form
         /// repaint during long steps.
@@ -90,12 +85,12 @@ namespace ProfileUnity.Installer.Tools
 
         public static string UserDir
         {
-            get { return Environment.GetEnvironmentVariable("userprofile");}
+            get { return EnvironmentUtility.UserDir; }
         }
 
         public static string WinDir
         {
-            get { return Environment.GetEnvironmentVariable("windir"); }
+            get { return EnvironmentUtility.WinDir; }
         }
 
         public static string SystemProfile
@@ -118,108 +113,38 @@ namespace ProfileUnity.Installer.Tools
 
         public static string AppData
         {
-            get { return Environment.GetEnvironmentVariable("appdata"); }
+            get { return EnvironmentUtility.AppData; }
         }
 
         public static string ExecutableDirectory
         {
-            // Built on ExecutableFullPath, so each call walks the stack again.
+            // Built on ExecutableFullPath, so each call looks the executable up again.
             get { return Directory.GetParent(ExecutableFullPath).FullName; }
         }
 
         public static string ExecutableFilename
         {
-            // Strips the directory prefix from the full path. For example, C:\a\b.exe gives b.exe.
-            get { return ExecutableFullPath.Replace(ExecutableDirectory + "\\", ""); }
+            get { return EnvironmentUtility.ExecutableFilename; }
         }
 
         public static string DomainName
         {
-            get
-            {
-                if (_domain == null)
-                {
-                    // The domain is the FQDN without the leading host label. For example, host
-                    // "pc1" with FQDN "pc1.corp.local" gives "corp.local". If the two are equal
-                    // the domain is empty.
-                    _domain = (Fqdn == HostName) ? "" : Fqdn.Replace(HostName + ".", "");
-                }
-                return _domain;
-            }
+            get { return EnvironmentUtility.DomainName; }
         }
 
-        /// <summary>
-        /// Finds the entry assembly by scanning the current stack for a static Main that returns
-        /// void, int, Task or Task&lt;int&gt;. If none is found, it falls back to the frame before
-        /// the first reflection invoke, and then to the outermost frame.
-        /// </summary>
         public static string ExecutableFullPath
         {
-            get
-            {
-                var stackTrace = new StackTrace();
-                MethodBase[] methodBases = stackTrace.GetFrames().Select(t => t.GetMethod()).ToArray();
-                MethodBase entryMethod = null;
-                var firstInvokeIndex = 0;
-                for (int index = 0; index < methodBases.Length; index++)
-                {
-                    var methodInfo = methodBases[index] as MethodInfo;
-                    if (methodInfo == null)
-                        continue;
-
-                    // The loop keeps going after a match, so the outermost matching Main wins.
-                    if (methodInfo.IsStatic && methodInfo.Name == "Main")
-                    {
-                        if (methodInfo.ReturnType == typeof(void) ||
-                            methodInfo.ReturnType == typeof(int) ||
-                            methodInfo.ReturnType == typeof(Task) ||
-                            methodInfo.ReturnType == typeof(Task<int>))
-                        {
-                            entryMethod = methodInfo;
-                            continue;
-                        }
-                    }
-                    // This covers the case where Main is an async method -  the Main method will usually show up as
-                    // MoveNext in the stack trace, so we need to look for the first StateMachine invoke and then get the
-                    // method before it InvokeMethod.
-                    if (firstInvokeIndex == 0 &&
-                        methodInfo.IsStatic &&
-                        methodInfo.Name == "InvokeMethod" &&
-                        methodInfo.DeclaringType == typeof(RuntimeMethodHandle))
-                    {
-                        firstInvokeIndex = index;
-                    }
-                }
-                if (entryMethod == null)
-                {
-                    entryMethod = (firstInvokeIndex != 0) ? methodBases[firstInvokeIndex - 1] : methodBases.Last();
-                }
-                return entryMethod.Module.Assembly.Location;
-            }
+            get { return EnvironmentUtility.ExecutableFullPath; }
         }
 
         public static string Fqdn
         {
-            get
-            {
-                if (_fqdn != null)
-                    return _fqdn;
-                // GetHostEntry("") resolves the local host. The result is lowercased and trimmed
-                // so it compares equal to HostName.
-                _fqdn = Dns.GetHostEntry("").HostName.ToLower().Trim();
-                return _fqdn;
-            }
+            get { return EnvironmentUtility.Fqdn; }
         }
 
         public static string HostName
         {
-            get
-            {
-                if (_hostName != null)
-                    return _hostName;
-                _hostName = Dns.GetHostName().ToLower().Trim();
-                return _hostName;
-            }
+            get { return EnvironmentUtility.HostName; }
         }
 
         public static string ProgramFiles
@@ -241,82 +166,27 @@ namespace ProfileUnity.Installer.Tools
 
         public static string MachineName
         {
-            get { return Environment.MachineName; }
+            get { return EnvironmentUtility.MachineName; }
         }
 
-        /// <summary>
-        /// Creates the missing parent folders first, because File.WriteAllText does not create
-        /// them.
-        /// </summary>
         public static void WriteAllText(string path, string contents)
         {
-            FileInfo file = new FileInfo(path);
-            if (false == Directory.Exists(file.DirectoryName))
-            {
-                Directory.CreateDirectory(file.DirectoryName);
-            }
-
-            File.WriteAllText(path, contents);
+            FileUtility.WriteAllText(path, contents);
         }
 
-        /// <summary>
-        /// Returns the first match in directory order, or null. Folders that cannot be read are
-        /// skipped instead of throwing.
-        /// </summary>
         public static string FindFirst(string filenamePattern, params string[] directoriesToSearch)
         {
-            return directoriesToSearch.SelectMany(directory => SafeEnumerateFiles(directory, filenamePattern, SearchOption.AllDirectories)).FirstOrDefault();
+            return FileUtility.FindFirst(filenamePattern, directoriesToSearch);
         }
 
-        /// <summary>
-        /// Clears the read-only flag on the source before copying, then puts it back on both source
-        /// and destination. Any other source attributes are replaced by Normal and are not
-        /// restored.
-        /// </summary>
         public static void CopyReadOnlyFile(string sourceFileName, string destFileName, bool overwrite = false)
         {
-            var fileInfo = new FileInfo(sourceFileName);
-            var needReset = fileInfo.IsReadOnly;
-            if (needReset)
-            {
-                File.SetAttributes(sourceFileName, FileAttributes.Normal); 
-            }
-            File.Copy(sourceFileName, destFileName, overwrite);
-            if (needReset == false)
-                return;
-            File.SetAttributes(sourceFileName, FileAttributes.ReadOnly);
-                //this would throw file not found if the import thinks the file is copying...
-            File.SetAttributes(destFileName, FileAttributes.ReadOnly);
+            FileUtility.CopyReadOnlyFile(sourceFileName, destFileName, overwrite);
         }
 
         public static void DeleteReadOnlyFile(string path)
         {
-            var fileInfo = new FileInfo(path);
-            if (fileInfo.Exists == false)
-                return;
-            if (fileInfo.IsReadOnly)
-                File.SetAttributes(path, FileAttributes.Normal);
-            File.Delete(path);
-        }
-
-        /// <summary>
-        /// Lists subfolder files before files in the folder itself. An access, missing-folder or
-        /// path-length error on any folder yields nothing for that folder only.
-        /// </summary>
-        private static IEnumerable<string> SafeEnumerateFiles(string path, string searchPattern, SearchOption searchOpt)
-        {
-            try
-            {
-                var subDirs = Enumerable.Empty<string>();
-                if (searchOpt == SearchOption.AllDirectories)
-                    subDirs = Directory.GetDirectories(path).AsEnumerable()
-                                       .SelectMany(x => SafeEnumerateFiles(x, searchPattern, searchOpt));
-
-                return subDirs.Concat(Directory.GetFiles(path, searchPattern).AsEnumerable());
-            }
-            catch (UnauthorizedAccessException) { return Enumerable.Empty<string>(); }
-            catch (DirectoryNotFoundException) { return Enumerable.Empty<string>(); }
-            catch (PathTooLongException) { return Enumerable.Empty<string>(); }
+            FileUtility.DeleteReadOnlyFile(path);
         }
 
         /// <summary>
@@ -394,11 +264,7 @@ namespace ProfileUnity.Installer.Tools
         /// </summary>
         static readonly Regex _cloudUrlParse = new Regex("((?:gs|azure|s3)://)((?:.*):)(.*)@(.*)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-        /// <summary>
-        /// Group 1 runs to the colon after the user name, which contains no dot or colon. Group 2
-        /// is the password and group 3 starts at the last @.
-        /// </summary>
-        static readonly Regex UrlParse = new Regex("(^(?:.*:)//[^:|.]*:)(.*)(@.*)", RegexOptions.Compiled);
+        static readonly Regex UrlParse = GARRETEC.Public.Extensions.StringExtensions.UrlParse;
 
         /// <summary>
         /// Three alternatives cover a quoted value, a value followed by a space, and a value at a

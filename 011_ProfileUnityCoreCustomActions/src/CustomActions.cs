@@ -8,6 +8,7 @@ namespace ProfileUnity.Core.CustomActions
     using System.Xml;
     using System.Linq;
     using System.ServiceProcess;
+    using ProfileUnity.Installer.CustomActions;
 
     /* Custom actions must always Trace the start and end of the function.
      * Explicit Trace statements should be liberally sprinkled throughout to diagnose custom action issues.

@@ -974,9 +974,9 @@ namespace ProfileUnity.Installer.CustomActions
                 // Create a kernel with the installer-only settings
                 using (var kernel = new Ninject.StandardKernel(new ProfileUnity.Host.Setup.Installer.InstallerOnlySetup(true)))
                 {
-                    // The cast yields null if the bound log manager is some other type, and the
-                    // next line would then throw into the general catch.
-                    InstallerSessionLogManager logManager = kernel.Get<ILogManager>() as InstallerSessionLogManager;
+                    // The kernel binds ILogManager to the host's installer logger; this session's
+                    // logger is resolved by its own type.
+                    InstallerSessionLogManager logManager = kernel.Get<InstallerSessionLogManager>();
                     logManager.Session = session;
 
                     // License Manager to determine if we're clustered
@@ -1157,7 +1157,7 @@ namespace ProfileUnity.Installer.CustomActions
 
                 // settings from the old config win over the defaults of the new one
                 var mergedSettings = new Dictionary<string, string>(currentSettings);
-                foreach (KeyValuePair<string, string> setting in legacySettings)
+                foreach (System.Collections.Generic.KeyValuePair<string, string> setting in legacySettings)
                 {
                     if (mergedSettings.ContainsKey(setting.Key))
                     {
@@ -1277,7 +1277,7 @@ namespace ProfileUnity.Installer.CustomActions
                     }
                 }
 
-                foreach (KeyValuePair<string, string> setting in settings)
+                foreach (System.Collections.Generic.KeyValuePair<string, string> setting in settings)
                 {
                     XmlElement addElement = document.CreateElement("add");
                     XmlAttribute keyAttribute = document.CreateAttribute("key");

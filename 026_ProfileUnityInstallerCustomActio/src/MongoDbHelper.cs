@@ -43,7 +43,7 @@ namespace ProfileUnity.Installer.CustomActions
     /// releases the Ninject kernel; each entry point that builds a kernel replaces `_kernel`, so
     /// call one entry point per instance.
     /// </summary>
-    internal class MongoDbHelper : IDisposable
+    internal partial class MongoDbHelper : IDisposable
     {
 
         const string MONGODB_SERVICE_NAME = "MongoDB";
@@ -242,7 +242,7 @@ namespace ProfileUnity.Installer.CustomActions
                 ProuUtility.ApplicationIdOverride = assemblyId;
 
                 /* initialize the Ninject kernel which manages all the dependency injection. */
-                _kernel = new StandardKernel(new InstallerOnlySetup());
+                _kernel = new StandardKernel(new InstallerOnlySetup(true));
                 _log = _kernel.Get<InstallerSessionLogManager>();
                 _log.Session = _session;
                 _certManager = _kernel.Get<ICertificateManager>();
@@ -251,7 +251,7 @@ namespace ProfileUnity.Installer.CustomActions
                 _session.Log("NewSetup-> Removing any old GARRETEC Certificates", MsiSession.InstallMessage.INFO);
                 // Old certificates are cleared before new ones are created, so the thumbprint
                 // handed to the config is the only current one.
-                _certManager.RemoveAllLwLCertificates(false);
+                _certManager.RemoveAllBrisaTecCertificates(false);
 
                 _session.Log("NewSetup-> Ensuring certificate installed", MsiSession.InstallMessage.INFO);
                 _certManager.EnsureCertificateInstalled(true);
@@ -383,7 +383,7 @@ namespace ProfileUnity.Installer.CustomActions
             try
             {
                 /* initialize the Ninject kernel which manages all the dependency injection. */
-                _kernel = new StandardKernel(new InstallerOnlySetup());
+                _kernel = new StandardKernel(new InstallerOnlySetup(true));
                 var om = _kernel.Get<IProuDatabaseManager>();
                 ConnectionString = om.Settings.GetConnectionString();
 
@@ -487,7 +487,7 @@ namespace ProfileUnity.Installer.CustomActions
             bool canContinueUpgrade;
             try
             {
-                _kernel = new StandardKernel(new InstallerOnlySetup());
+                _kernel = new StandardKernel(new InstallerOnlySetup(true));
                 prouDbManager = _kernel.Get<IProuDatabaseManager>();
                 flexDiskDatabaseManager = _kernel.Get<IFlexDiskDatabaseManager>();
                 ConnectionString = prouDbManager.Settings.GetConnectionString();
@@ -875,7 +875,7 @@ namespace ProfileUnity.Installer.CustomActions
                 // other folder through the host manager.
                 if (dInfo.Name.Contains("flexdisk"))
                 {
-                    flexDiskDatabaseManager.RestoreDatabase(connectionString, dInfo.FullName, force: true);
+                    flexDiskDatabaseManager.RestoreDatabase(connectionString, dInfo.FullName, true);
                 }
                 else
                 {
@@ -1227,6 +1227,7 @@ namespace ProfileUnity.Installer.CustomActions
             _session.Log("CreateConfig-> Config location: " + _cfgFile, MsiSession.InstallMessage.INFO);
 
             bool configFileExists = IO.File.Exists(_cfgFile);
+            MongoConfigFile currentConfig = configFileExists ? GetConfigFile(mongoDirectory) : null;
             if (configFileExists)
             {
                 _session.Log("CreateConfig-> Config file exists: delete it.", MsiSession.InstallMessage.INFO);
@@ -1254,7 +1255,7 @@ namespace ProfileUnity.Installer.CustomActions
                 // starting.
                 if (string.IsNullOrEmpty(certHash))
                 {
-                    var cert = _certManager.GetMongoCurrentCertificate();
+                    var cert = _certManager.GetMongoCurrentCertificate(currentConfig);
 
                     if (cert == null) throw new Exception("Mongo Certificate NOT Found!");
 
@@ -1944,7 +1945,7 @@ namespace ProfileUnity.Installer.CustomActions
         internal void UpdateLicenseServerFile()
         {
             /* initialize the Ninject kernel which manages all the dependency injection. */
-            _kernel = new StandardKernel(new InstallerOnlySetup());
+            _kernel = new StandardKernel(new InstallerOnlySetup(true));
 
             _mongoConnectionStringBuilder = _kernel.Get<IMongoConnectionStringBuilder>();
 

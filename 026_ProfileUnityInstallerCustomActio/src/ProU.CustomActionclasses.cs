@@ -74,7 +74,7 @@ namespace ProfileUnity.Installer.CustomActions
         {
             using (var kernel = new StandardKernel(new InstallerOnlySetup(false)))
             {
-                var log = kernel.Get<ILogManager>() as InstallerSessionLogManager;
+                var log = kernel.Get<InstallerSessionLogManager>();
                 // Set before the first message so every log line goes to this installer session.
                 log.Session = _session;
                 var windowsServiceManager = kernel.Get<IWindowsServiceManager>();
@@ -136,7 +136,7 @@ namespace ProfileUnity.Installer.CustomActions
             // this call.
             using (var kernel = new StandardKernel(new InstallerOnlySetup(false)))
             {
-                var log = kernel.Get<ILogManager>() as InstallerSessionLogManager;
+                var log = kernel.Get<InstallerSessionLogManager>();
                 log.Session = _session;
                 var windowsServiceManager = kernel.Get<IWindowsServiceManager>();
 

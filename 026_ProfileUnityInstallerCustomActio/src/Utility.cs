@@ -10,89 +10,12 @@ using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using ProfileUnity.Installer.CustomActions.Commands;
 using Microsoft.Win32;
+using ProfileUnity.Public.Utility;
 
 namespace ProfileUnity.Installer.CustomActions
 {
-	internal static class Utility
+	internal static partial class Utility
 	{
-		private static string _hostName;
-		private static string _fqdn;
-		private static string _domain;
-		private static string _entryAssemblyLocation;
-
-		/// <summary>
-		/// Windows Installer message types passed to MsiProcessMessage: ActionStart, then Progress.
-		/// </summary>
-		private const uint ActionStartMessage = 0x08000000;
-		private const uint ProgressMessage = 0x0A000000;
-
-		/// <summary>
-		/// Sends an ActionStart message to the installer UI. The record holds the action name, its
-		/// description and a template; "[1]" and "[2]" in the template are filled in by later
-		/// ActionData messages.
-		/// </summary>
-		internal static void StatusMessage(MsiSession session, string status)
-		{
-			int handle = session.CreateRecord(3);
-
-			try
-			{
-				session.RecordSetString(handle, 1, "callAddProgressInfo");
-				session.RecordSetString(handle, 2, status);
-				session.RecordSetString(handle, 3, "Incrementing tick [1] of [2]");
-				session.MsiProcessMessage(ActionStartMessage, handle);
-			}
-			finally
-			{
-				if (handle != 0)
-				{
-					session.MsiCloseHandle(handle);
-				}
-			}
-		}
-
-		internal static uint IncrementProgressBar(MsiSession session, int progressPercentage)
-		{
-			int handle = session.CreateRecord(3);
-			try
-			{
-				// Progress record field 1 = 2 means "increment": the bar advances by field 2
-				// ticks. Field 3 is unused for this type and stays 0.
-				session.RecordSetInteger(handle, 1, 2);
-				session.RecordSetInteger(handle, 2, progressPercentage);
-				session.RecordSetInteger(handle, 3, 0);
-				return session.MsiProcessMessage(ProgressMessage, handle);
-			}
-			finally
-			{
-				if (handle != 0)
-				{
-					session.MsiCloseHandle(handle);
-				}
-			}
-		}
-
-		internal static uint ResetProgressBar(MsiSession session, int totalStatements)
-		{
-			int handle = session.CreateRecord(3);
-			try
-			{
-				// Field 1 = 0 resets the bar. Field 2 sets the total tick count, and field 3 = 0
-				// makes the bar fill forward. Later increments are measured against this total.
-				session.RecordSetInteger(handle, 1, 0);
-				session.RecordSetInteger(handle, 2, totalStatements);
-				session.RecordSetInteger(handle, 3, 0);
-				return session.MsiProcessMessage(ProgressMessage, handle);
-			}
-			finally
-			{
-				if (handle != 0)
-				{
-					session.MsiCloseHandle(handle);
-				}
-			}
-		}
-
 		/// <summary>
 		/// Waits at most 90 seconds for msiexec. The exit code is read right after that wait.
 		/// </summary>
@@ -131,13 +54,13 @@ namespace ProfileUnity.Installer.CustomActions
 		/// UserDir, possibly Home directory.
 		/// </summary>
 		/// <value>The userdir.</value>
-		public static string UserDir => Environment.GetEnvironmentVariable("userprofile");
+		public static string UserDir => EnvironmentUtility.UserDir;
 
 		/// <summary>
 		/// Gets the windir.
 		/// </summary>
 		/// <value>The windir.</value>
-		public static string WinDir => Environment.GetEnvironmentVariable("windir");
+		public static string WinDir => EnvironmentUtility.WinDir;
 
 		/// <summary>
 		/// Gets the system profile directory.
@@ -154,7 +77,7 @@ namespace ProfileUnity.Installer.CustomActions
 		/// Gets the appdata.
 		/// </summary>
 		/// <value>The appdata.</value>
-		public static string AppData => Environment.GetEnvironmentVariable("appdata");
+		public static string AppData => EnvironmentUtility.AppData;
 
 		/// <summary>
 		/// Gets the directory of the running executable.
@@ -166,81 +89,31 @@ namespace ProfileUnity.Installer.CustomActions
 		/// Gets the name of the executable file.
 		/// </summary>
 		/// <value>The name of the executable file.</value>
-		public static string ExecutableFilename => Path.GetFileName(ExecutableFullPath);
+		public static string ExecutableFilename => EnvironmentUtility.ExecutableFilename;
 
 		/// <summary>
 		/// Current domain the machine is a part of. Or, empty string it it is not a part of AD.
 		/// </summary>
 		/// <value>The name of the domain.</value>
-		public static string DomainName => _domain ?? (_domain = Fqdn == HostName ? "" : Fqdn.Replace(HostName + @".", ""));
+		public static string DomainName => EnvironmentUtility.DomainName;
 
 		/// <summary>
 		/// The executable full path.
 		/// </summary>
 		/// <value>The executable full path.</value>
-		public static string ExecutableFullPath
-		{
-			get
-			{
-				try
-				{
-					// Frames run from innermost to outermost. Each later static Main overwrites
-					// the earlier one, so the outermost Main wins. InvokeMethodIndex keeps only
-					// the first (innermost) reflection InvokeMethod frame.
-					MethodBase[] methods = new StackTrace().GetFrames().Select(f => f.GetMethod()).ToArray();
-					MethodBase MainMethod = null;
-					int InvokeMethodIndex = 0;
-					for (int index = 0; index < methods.Length; ++index)
-					{
-						MethodInfo methodInfo = methods[index] as MethodInfo; //get the 'last' InvokeMethod or the 'first' Main
-						if (methodInfo != null)
-						{
-							if (methodInfo.IsStatic && methodInfo.Name == "Main"
-								&& (methodInfo.ReturnType == typeof(void) || methodInfo.ReturnType == typeof(int)
-									|| methodInfo.ReturnType == typeof(Task)/*async*/ || methodInfo.ReturnType == typeof(Task<int>)))
-							{
-								MainMethod = methodInfo;
-								continue;
-							}
-
-							if (InvokeMethodIndex == 0 && methodInfo.IsStatic && methodInfo.Name == "InvokeMethod"
-								&& methodInfo.DeclaringType == typeof(RuntimeMethodHandle))
-							{
-								InvokeMethodIndex = index; //index of the right most (i.e. first) of the framework helper methods in the stack
-							}
-						}
-					}
-
-					// With no Main on the stack, the frame just before the reflection invoke is
-					// used: that is the method being invoked. With no invoke either, the outermost
-					// frame is used.
-					if (MainMethod == null)
-					{
-						MainMethod = InvokeMethodIndex != 0 ? methods[InvokeMethodIndex - 1] : methods.Last();
-					}
-
-					var entryAssembly = MainMethod.Module.Assembly;
-					return entryAssembly.Location;
-				}
-				catch
-				{
-					// Only this fallback is cached. The stack walk above runs again on every read.
-					return _entryAssemblyLocation ?? (_entryAssemblyLocation = Assembly.GetEntryAssembly()?.Location ?? Assembly.GetExecutingAssembly().Location);
-				}
-			}
-		}
+		public static string ExecutableFullPath => EnvironmentUtility.ExecutableFullPath;
 
 		/// <summary>
 		/// Gets the fqdn.  Fully-qualified domain name.
 		/// </summary>
 		/// <value>The fqdn.</value>
-		public static string Fqdn => _fqdn ?? (_fqdn = Dns.GetHostEntry("").HostName.ToLower().Trim());
+		public static string Fqdn => EnvironmentUtility.Fqdn;
 
 		/// <summary>
 		/// Gets the name of the host.
 		/// </summary>
 		/// <value>The name of the host.</value>
-		public static string HostName => _hostName ?? (_hostName = Dns.GetHostName().ToLower().Trim());
+		public static string HostName => EnvironmentUtility.HostName;
 
 		/// <summary>
 		/// Program Files x64 path.
@@ -263,111 +136,26 @@ namespace ProfileUnity.Installer.CustomActions
 		/// <summary>
 		/// Name of the Machine
 		/// </summary>
-		public static string MachineName => Environment.MachineName;
+		public static string MachineName => EnvironmentUtility.MachineName;
 
 		/// <summary>
 		/// Creates any missing parent folders first, so File.WriteAllText does not fail on a new
 		/// path.
 		/// </summary>
-		public static void WriteAllText(string path, string contents)
-		{
-			var parentDirectoryInfo = new FileInfo(path);
-			if (!Directory.Exists(parentDirectoryInfo.DirectoryName))
-			{
-				Directory.CreateDirectory(parentDirectoryInfo.DirectoryName);
-			}
-
-			File.WriteAllText(path, contents);
-		}
+		public static void WriteAllText(string path, string contents) => FileUtility.WriteAllText(path, contents);
 
 		/// <summary>
 		/// Directories are searched in the order given. Returns null when nothing matches anywhere.
 		/// </summary>
-		public static string FindFirst(string filenamePattern, params string[] directoriesToSearch)
-		{
-			return
-				directoriesToSearch.SelectMany(directory => SafeEnumerateFiles(directory, filenamePattern, SearchOption.AllDirectories))
-					.FirstOrDefault();
-		}
+		public static string FindFirst(string filenamePattern, params string[] directoriesToSearch) => FileUtility.FindFirst(filenamePattern, directoriesToSearch);
 
-		public static void CopyReadOnlyFile(string sourceFileName, string destFileName, bool overwrite = false)
-		{
-			// Copy carries the source attributes over. The read-only flag is cleared first and
-			// restored on both files afterwards. SetAttributes replaces all attributes, so any
-			// other flags on the source are dropped.
-			var prouFile = new FileInfo(sourceFileName);
-			var isReadOnly = prouFile.IsReadOnly;
-			if (isReadOnly)
-			{
-				File.SetAttributes(sourceFileName, FileAttributes.Normal);
-			}
-
-			File.Copy(sourceFileName, destFileName, overwrite);
-
-			if (!isReadOnly)
-			{
-				return;
-			}
-
-			File.SetAttributes(sourceFileName, FileAttributes.ReadOnly);
-			File.SetAttributes(destFileName, FileAttributes.ReadOnly);
-		}
+		public static void CopyReadOnlyFile(string sourceFileName, string destFileName, bool overwrite = false) => FileUtility.CopyReadOnlyFile(sourceFileName, destFileName, overwrite);
 
 		/// <summary>
 		/// Same as File.Delete(), but removes the read only attribute first
 		/// </summary>
 		/// <param name="path"></param>
-		public static void DeleteReadOnlyFile(string path)
-		{
-			var fileInfo = new FileInfo(path);
-			if (!fileInfo.Exists)
-			{
-				return;
-			}
-
-			if (fileInfo.IsReadOnly)
-			{
-				File.SetAttributes(path, FileAttributes.Normal);
-			}
-
-			File.Delete(path);
-		}
-
-		/// <summary>
-		/// Inaccessible, missing or over-long folders yield no files instead of throwing. Each
-		/// recursive call has its own try, because subfolders are only enumerated later through
-		/// SelectMany.
-		/// </summary>
-		private static IEnumerable<string> SafeEnumerateFiles(string path, string searchPattern, SearchOption searchOpt)
-		{
-			try
-			{
-				var subDirs = Enumerable.Empty<string>();
-				if (searchOpt == SearchOption.AllDirectories)
-				{
-					subDirs =
-						Directory.GetDirectories(path)
-							.AsEnumerable()
-							.SelectMany(x => SafeEnumerateFiles(x, searchPattern, searchOpt));
-				}
-
-				// Subfolder results come before this folder's own files. FindFirst therefore
-				// prefers the deepest matches in each directory tree.
-				return subDirs.Concat(Directory.GetFiles(path, searchPattern).AsEnumerable());
-			}
-			catch (UnauthorizedAccessException)
-			{
-				return Enumerable.Empty<string>();
-			}
-			catch (DirectoryNotFoundException)
-			{
-				return Enumerable.Empty<string>();
-			}
-			catch (PathTooLongException)
-			{
-				return Enumerable.Empty<string>();
-			}
-		}
+		public static void DeleteReadOnlyFile(string path) => FileUtility.DeleteReadOnlyFile(path);
 
 		/// <summary>
 		/// Only the top level of the folder is searched. The session may be null; deletion still
@@ -488,7 +276,7 @@ namespace ProfileUnity.Installer.CustomActions
 		private static readonly Regex _cloudUrlParse =
 			new Regex("((?:gs|azure|s3)://)((?:.*):)(.*)@(.*)", RegexOptions.Compiled | RegexOptions.IgnoreCase);
 
-		private static readonly Regex UrlParse = new Regex("(^(?:.*:)//[^:|.]*:)(.*)(@.*)", RegexOptions.Compiled);
+		private static readonly Regex UrlParse = GARRETEC.Public.Extensions.StringExtensions.UrlParse;
 
 		internal static string MaskUri(this string value, string mask = "<masked_pwd>")
 		{

@@ -8,6 +8,8 @@ using System.Security.Principal;
 using System.Text;
 using System.Text.RegularExpressions;
 using ProfileUnity.Public.Enums;
+using ProfileUnity.Public.Interfaces.Commands;
+using ProfileUnity.Public.Interfaces.Security.Impersonation;
 
 namespace ProfileUnity.Installer.Tools.Commands
 {
@@ -201,6 +203,13 @@ namespace ProfileUnity.Installer.Tools.Commands
 
         protected internal Microsoft.Deployment.WindowsInstaller.Session LogManager { get; set; }
 
+        protected IImpersonator Impersonator { get; set; }
+
+        /// <summary>
+        /// Text written to the process's standard input once it runs; RunWithOutput sends it.
+        /// </summary>
+        protected string StandardInputPayload { get; set; }
+
         /// <summary>
         /// Set the arguments to be passed to running process.
         /// </summary>
@@ -280,6 +289,12 @@ namespace ProfileUnity.Installer.Tools.Commands
             return this;
         }
 
+        public ICommand RunAs(IImpersonator impersonator)
+        {
+            Impersonator = impersonator;
+            return this;
+        }
+
         /// <summary>
         /// Allows the command to return output to the Run() method, as well as
         /// uses asynchronous read and write streams.
@@ -306,6 +321,18 @@ namespace ProfileUnity.Installer.Tools.Commands
             // Runs before either path, so a subclass can reject a missing tool before any process
             // starts.
             PreflightCheck();
+            if (Impersonator == null || Impersonator.IsImpersonationDisabled)
+            {
+                return RunProcess();
+            }
+
+            string result = null;
+            Impersonator.Impersonate(token => result = RunProcess());
+            return result;
+        }
+
+        private string RunProcess()
+        {
             if (_expectOutput)
             {
                 return RunWithOutput(RunAsync);
@@ -508,6 +535,11 @@ namespace ProfileUnity.Installer.Tools.Commands
                 // fills one pipe cannot block while the other is being read.
                 process.BeginOutputReadLine();
                 process.BeginErrorReadLine();
+
+                if (StandardInputPayload != null && !ProfileUnity.Public.Utility.ProcessStandardInput.WriteAndClose(process, StandardInputPayload))
+                {
+                    LogManager.Log("Process '{0}' closed its input before the payload was written.", Filename);
+                }
 
                 if (!runAsync)
                 {

@@ -1,4 +1,7 @@
 using System;
+using ProfileUnity.Public.Interfaces.Commands;
+using ProfileUnity.Installer.CustomActions;
+using CustomActionCommands = ProfileUnity.Installer.CustomActions.Commands;
 
 namespace ProfileUnity.Installer.Tools.Commands
 {
@@ -17,9 +20,10 @@ namespace ProfileUnity.Installer.Tools.Commands
             return new FlexDiskServiceCommand(session, prouPath);
         }
 
-        public IMongoRestoreCommand CreateMongoRestoreCommand(Microsoft.Deployment.WindowsInstaller.Session session, string directoryToSearch)
+        public IMongorestoreCommand CreateMongoRestoreCommand(Microsoft.Deployment.WindowsInstaller.Session session, string directoryToSearch)
         {
-            return new MongoRestoreCommand(session, directoryToSearch);
+            // the restore and sc commands are 026's, run on the same installer session handle
+            return new CustomActionCommands.MongoRestoreCommand(new MsiSession(session.Handle.ToString()), directoryToSearch);
         }
 
         public IMongodumpCommand CreateMongoDumpCommand(Microsoft.Deployment.WindowsInstaller.Session session, string directoryToSearch)
@@ -40,9 +44,9 @@ namespace ProfileUnity.Installer.Tools.Commands
             return new MongoCommand(session, directoryToSearch, useLegacyShell);
         }
 
-        public IScCommand CreateScCommand(Microsoft.Deployment.WindowsInstaller.Session session)
+        public CustomActionCommands.ScCommand CreateScCommand(Microsoft.Deployment.WindowsInstaller.Session session)
         {
-            return new ScCommand(session);
+            return new CustomActionCommands.ScCommand(new MsiSession(session.Handle.ToString()));
         }
 
         public IMongoDCommand CreateMongoDCommand(Microsoft.Deployment.WindowsInstaller.Session session, string directoryToSearch)

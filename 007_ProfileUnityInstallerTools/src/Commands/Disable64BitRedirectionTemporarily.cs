@@ -1,4 +1,5 @@
 using System;
+using ProfileUnity.Installer.CustomActions.Commands;
 
 namespace ProfileUnity.Installer.Tools.Commands
 {

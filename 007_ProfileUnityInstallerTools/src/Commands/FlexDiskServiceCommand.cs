@@ -5,6 +5,7 @@ using System.Text.RegularExpressions;
 using Microsoft.Deployment.WindowsInstaller;
 using ProfileUnity.Mongo.Db;
 using ProfileUnity.Public;
+using ProfileUnity.Public.Interfaces.Commands;
 
 namespace ProfileUnity.Installer.Tools.Commands
 {

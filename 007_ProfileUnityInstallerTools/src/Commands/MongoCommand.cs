@@ -5,6 +5,7 @@ using Microsoft.Deployment.WindowsInstaller;
 using ProfileUnity.Mongo.Db;
 using ProfileUnity.Public;
 using Session = Microsoft.Deployment.WindowsInstaller.Session;
+using ProfileUnity.Public.Interfaces.Commands;
 
 namespace ProfileUnity.Installer.Tools.Commands
 {
@@ -103,6 +104,17 @@ namespace ProfileUnity.Installer.Tools.Commands
                 // The script is appended as given, so the caller supplies any quoting it needs.
                 Arguments.Append(Utility.F("--quiet --eval {0} ", evaluate));
             }
+            return this;
+        }
+
+        /// <summary>
+        /// The script goes to the shell on standard input rather than the command line; run it with
+        /// ExpectOutput().
+        /// </summary>
+        public IMongoCommand EvaluateFromStdin(string script)
+        {
+            StandardInputPayload = ProfileUnity.Public.Utility.ProcessStandardInput.WrapMongoScript(script);
+            Arguments.Append("--quiet ");
             return this;
         }
 

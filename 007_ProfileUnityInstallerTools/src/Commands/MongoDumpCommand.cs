@@ -4,6 +4,7 @@ using Microsoft.Deployment.WindowsInstaller;
 using ProfileUnity.Public;
 using Session = Microsoft.Deployment.WindowsInstaller.Session;
 using System;
+using ProfileUnity.Public.Interfaces.Commands;
 
 namespace ProfileUnity.Installer.Tools.Commands
 {

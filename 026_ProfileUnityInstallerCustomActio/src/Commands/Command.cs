@@ -8,6 +8,8 @@ using static ProfileUnity.Installer.CustomActions.MsiSession.InstallMessage;
 using System.Collections.Generic;
 using System.Text;
 using System.Text.RegularExpressions;
+using ProfileUnity.Public.Interfaces.Commands;
+using ProfileUnity.Public.Interfaces.Security.Impersonation;
 
 namespace ProfileUnity.Installer.CustomActions.Commands
 {
@@ -158,6 +160,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 		/// </summary>
 		protected internal MsiSession LogManager { get; set; }
 
+		protected IImpersonator Impersonator { get; set; }
+
 		public ICommand SetArguments(string arguments)
 		{
 			Arguments.Append(arguments);
@@ -206,6 +210,12 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 			return this;
 		}
 
+		public ICommand RunAs(IImpersonator impersonator)
+		{
+			Impersonator = impersonator;
+			return this;
+		}
+
 		public ICommand ExpectOutput()
 		{
 			_expectOutput = true;
@@ -223,6 +233,18 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 			// Runs before either path, so a command with no file fails before any process starts.
 			PreflightCheck();
 
+			if (Impersonator == null || Impersonator.IsImpersonationDisabled)
+			{
+				return RunProcess();
+			}
+
+			string result = null;
+			Impersonator.Impersonate(token => result = RunProcess());
+			return result;
+		}
+
+		private string RunProcess()
+		{
 			if (_expectOutput)
 			{
 				return RunWithOutput(RunAsync);
@@ -534,7 +556,7 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 			return new FlexDiskServiceCommand(session, prouPath);
 		}
 
-		public IMongoRestoreCommand CreateMongoRestoreCommand(MsiSession session, string directoryToSearch)
+		public IMongorestoreCommand CreateMongoRestoreCommand(MsiSession session, string directoryToSearch)
 		{
 			return new MongoRestoreCommand(session, directoryToSearch);
 		}

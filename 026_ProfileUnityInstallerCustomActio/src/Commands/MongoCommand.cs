@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using ProfileUnity.Public.Utility;
+using ProfileUnity.Public.Interfaces.Commands;
 
 namespace ProfileUnity.Installer.CustomActions.Commands
 {

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using ProfileUnity.Public.Interfaces.Commands;
 
 namespace ProfileUnity.Installer.CustomActions.Commands
 {

@@ -1,13 +1,14 @@
 using System;
 using System.IO;
 using System.Text.RegularExpressions;
+using ProfileUnity.Public.Interfaces.Commands;
 
 namespace ProfileUnity.Installer.CustomActions.Commands
 {
     /// <summary>
     /// The class used when calling the MongoRestore command.
     /// </summary>
-    public class MongoRestoreCommand : Command, IMongoRestoreCommand
+    public class MongoRestoreCommand : Command, IMongorestoreCommand
     {
         private static string _file;
 
@@ -33,8 +34,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Specify the name of the host to connect to. Mongorestore assumes that the mongod is running on the default port (27017).
         /// </summary>
         /// <param name="address">The name of the host running MongoDB</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand Address(string address)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Address(string address)
         {
             // Skipped when empty, which leaves the tool's own default host.
             if (Utility.IsNotEmpty(address))
@@ -47,8 +48,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Specify the port number of the target mongod instance.
         /// </summary>
         /// <param name="port">The port number</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand Port(int port)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Port(int port)
         {
             // Always appended, even for 0, so call this only when a port is wanted.
             Arguments.Append(Utility.F("--port {0} ", port));
@@ -60,8 +61,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Specify the database to restore (disabled by default).
         /// </summary>
         /// <param name="database">Name of the database.</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand Database(string database)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Database(string database)
         {
             if (Utility.IsNotEmpty(database))
                 Arguments.Append(Utility.F("--db {0} ", database));
@@ -73,7 +74,7 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Enables the inclusion filter.
         /// </summary>
         /// <returns></returns>
-        public IMongoRestoreCommand NsInclude()
+        public IMongorestoreCommand NsInclude()
         {
             // Adds the flag with no pattern of its own. Whatever text is appended next follows it
             // directly and becomes its value on the command line.
@@ -85,8 +86,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Sets the mongo username.
         /// </summary>
         /// <param name="username">The username.</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand MongoUsername(string username)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand MongoUsername(string username)
         {
             if (Utility.IsNotEmpty(username))
                 Arguments.Append(Utility.F("--username {0} ", username));
@@ -98,8 +99,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Sets the mongo password.
         /// </summary>
         /// <param name="password">The password.</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand MongoPassword(string password)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand MongoPassword(string password)
         {
             // Sent on the command line in double quotes, so a password containing a double quote
             // breaks that quoting. MaskedArguments keeps it out of logs.
@@ -113,8 +114,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Sets the mongo authentication database.
         /// </summary>
         /// <param name="authDb">The authentication database</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand AuthenticationDb(string authDb)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand AuthenticationDb(string authDb)
         {
             if (Utility.IsNotEmpty(authDb))
                 Arguments.Append(Utility.F("--authenticationDatabase {0} ", authDb));
@@ -125,8 +126,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// <summary>
         /// Drop each collection before import
         /// </summary>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand Drop()
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand Drop()
         {
             // Each target collection is dropped before import, so documents that are not in the
             // dump are lost.
@@ -139,8 +140,8 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         /// Sets the mongo input directory to restore from.
         /// </summary>
         /// <param name="inputDirectory">The input directory.</param>
-        /// <returns>A <see cref="IMongoRestoreCommand"/> object with the result.</returns>
-        public IMongoRestoreCommand InputDirectory(string inputDirectory)
+        /// <returns>A <see cref="IMongorestoreCommand"/> object with the result.</returns>
+        public IMongorestoreCommand InputDirectory(string inputDirectory)
         {
             if (Utility.IsNotEmpty(inputDirectory))
                 Arguments.Append(Utility.F(" \"{0}\" ", inputDirectory));

@@ -1,3 +1,5 @@
+using ProfileUnity.Public.Interfaces.Commands;
+
 namespace ProfileUnity.Installer.CustomActions.Commands
 {
     /// <summary>
@@ -78,6 +80,46 @@ namespace ProfileUnity.Installer.CustomActions.Commands
             // example reset= "86400" actions= "restart/60000/restart/60000".
             Arguments.Append(Utility.F("failure {0} reset= \"{1}\" actions= \"{2}\"", serviceName, resetFailInSeconds,
                 actions));
+            return this;
+        }
+
+        public ICommand Start(string serviceName)
+        {
+            Arguments.Append(Utility.F("start {0}", serviceName));
+            return this;
+        }
+
+        public ICommand Stop(string serviceName)
+        {
+            Arguments.Append(Utility.F("stop {0}", serviceName));
+            return this;
+        }
+
+        public ICommand ConfigStartMode_Disabled(string serviceName)
+        {
+            Arguments.Append(Utility.F("config {0} start= disabled", serviceName));
+            return this;
+        }
+
+        public ICommand ConfigStartMode_AutomaticDelayed(string serviceName)
+        {
+            Arguments.Append(Utility.F("config {0} start= delayed-auto", serviceName));
+            return this;
+        }
+
+        public ICommand QueryService(string serviceName)
+        {
+            Arguments.Append(Utility.F("query {0}", serviceName));
+            return this;
+        }
+
+        /// <summary>
+        /// Sets the command line the service runs; binPath is passed on as given, so its quotes must
+        /// already be escaped for sc.
+        /// </summary>
+        public ICommand ConfigureBinPath(string serviceName, string binPath)
+        {
+            Arguments.Append(Utility.F("config {0} binPath= \"{1}\"", serviceName, binPath));
             return this;
         }
     }
