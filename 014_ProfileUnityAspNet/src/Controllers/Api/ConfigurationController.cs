@@ -170,42 +170,6 @@ namespace ProfileUnity.AspNet.Controllers.Api
             return message;
         }
 
-        [HttpGet("{id}/disable")]
-        public WebMessage GetConfigurationDisable([FromRoute] string id)
-        {
-            var message = CreateSuccessMessage();
-            try
-            {
-                var configuration = _configurationManager.GetById(CurrentUserId(), id);
-                aaa.Info("Disabling Configuration '{0}'", configuration.Name);
-                configuration.Disabled = true;
-                _configurationManager.Update(CurrentUserId(), configuration);
-            }
-            catch (Exception ex)
-            {
-                message = CreateErrorMessage(ex);
-            }
-            return message;
-        }
-
-        [HttpGet("{id}/enable")]
-        public WebMessage GetConfigurationEnable([FromRoute] string id)
-        {
-            var message = CreateSuccessMessage();
-            try
-            {
-                var configuration = _configurationManager.GetById(CurrentUserId(), id);
-                aaa.Info("Enabling Configuration '{0}'", configuration.Name);
-                configuration.Disabled = false;
-                _configurationManager.Update(CurrentUserId(), configuration);
-            }
-            catch (Exception ex)
-            {
-                message = CreateErrorMessage(ex);
-            }
-            return message;
-        }
-
         [HttpGet("{id}/download")]
         public FileStreamResult GetConfigurationDownload([FromRoute] string id, [FromQuery] string encoding)
         {

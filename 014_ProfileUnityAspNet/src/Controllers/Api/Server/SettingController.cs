@@ -289,7 +289,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 IList<Template> templates = _templateManager.GetAll(CurrentUserId());
                 IList<RolePermission> rolePermissions = _roleManager.GetAll(CurrentUserId());
-                AzureADSettings directoryService = _keyValueManager.GetByKey<AzureADSettings>(CurrentUserId(), "azure-ad-settings", false);
+                // A server with no directory service stored reports an empty one.
+                AzureADSettings directoryService = _keyValueManager.GetByKey<AzureADSettings>(CurrentUserId(), "azure-ad-settings", false) ?? new AzureADSettings();
                 IList<User> users = _userManager.GetAll(CurrentUserId());
                 IList<Group> userGroups = _groupManager.GetAll(CurrentUserId());
                 IList<ILicense> licenses = _licenseManager.GetAll(null, out _, null);

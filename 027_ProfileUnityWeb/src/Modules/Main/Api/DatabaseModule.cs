@@ -1,4 +1,4 @@
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using Nancy;
 using Nancy.ModelBinding;
 using Nancy.Security;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
-using LW.Public.Extensions;
+using GARRETEC.Public.Extensions;
 using Nancy;
 using Nancy.ModelBinding;
 using Nancy.Security;

@@ -1,0 +1,149 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Http;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using Newtonsoft.Json.Linq;
+using Ninject;
+using ProfileUnity.AspNet;
+using ProfileUnity.Host.Service.Initialize;
+using ProfileUnity.Public.Interfaces.Certificate;
+using ProfileUnity.Public.Interfaces.Database;
+using ProfileUnity.Public.Interfaces.License;
+using ProfileUnity.Public.Interfaces.Logger;
+using ProfileUnity.Public.Interfaces.Settings;
+using ProfileUnity.Public.Utility;
+using ProfileUnity.Tests.Host;
+
+namespace ProfileUnity.Tests.AspNet
+{
+    /// <summary>
+    /// The web API started as in SignInTests, with the seeded admin signed in once for the class.
+    /// </summary>
+    public sealed class SignedInConsole : IDisposable
+    {
+        private readonly FieldInfo _cachedCertificateManager = typeof(ProuHost).GetField("_cachedCertificateManager", BindingFlags.NonPublic | BindingFlags.Static);
+        private readonly IProuDatabaseManager _database;
+        private readonly HostUnderTest _host;
+        private readonly string _cookie;
+
+        public SignedInConsole()
+        {
+            using var rsa = RSA.Create(2048);
+            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+            SignInTests.TestCertificateManager.Certificate = X509CertificateLoader.LoadPkcs12(
+                request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
+            _cachedCertificateManager.SetValue(null, DispatchProxy.Create<ICertificateManager, SignInTests.TestCertificateManager>());
+
+            _host = new HostUnderTest();
+            _database = _host.Kernel.Get<IProuDatabaseManager>();
+            _host.Kernel.Get<IHostProuSettings>().Refresh(false);
+            _database.Start();
+            UpgradeScripts.Process(_host.Kernel.Get<ILogManager>(), _database, _host.Kernel.Get<IHostProuSettings>());
+            _host.Kernel.Get<ILicenseManager>().Start();
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            ProuHost.Run([], (uint)port, false);
+
+            Client = new HttpClient(new HttpClientHandler { UseCookies = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true })
+            {
+                BaseAddress = new Uri($"https://127.0.0.1:{port}/")
+            };
+            using var signIn = Client.PostAsync("authenticate", new StringContent(@"{""username"":""admin"",""password"":""""}")).GetAwaiter().GetResult();
+            _cookie = signIn.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith("_ncfa=")).Split(';')[0];
+        }
+
+        public HttpClient Client { get; }
+
+        public IKernel Kernel => _host.Kernel;
+
+        /// <summary>
+        /// Sends as the signed-in admin; the reply's JSON body, or null when it has none.
+        /// </summary>
+        public JToken Send(HttpMethod method, string uri, object body = null)
+        {
+            using var request = new HttpRequestMessage(method, uri) { Headers = { { "Cookie", _cookie } } };
+            if (body != null) request.Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
+            using var response = Client.SendAsync(request).GetAwaiter().GetResult();
+            var text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
+            return text.Length == 0 ? null : JToken.Parse(text);
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            ProuHost.Stop(true);
+            _cachedCertificateManager.SetValue(null, null);
+            _database.Stop();
+            _host.Dispose();
+        }
+    }
+
+    public class ConfigurationSettingSummaryTests : IClassFixture<SignedInConsole>
+    {
+        private readonly SignedInConsole _console;
+
+        public ConfigurationSettingSummaryTests(SignedInConsole console)
+        {
+            _console = console;
+        }
+
+        private string[] ConfigurationNames() =>
+            _console.Send(HttpMethod.Get, "api/configuration?rows=100&page=1")["Tag"]["Rows"].Select(r => (string)r["Name"]).ToArray();
+
+        [Fact]
+        public void ConfigurationIsSavedListedAndDeleted()
+        {
+            var name = "h014b " + Guid.NewGuid();
+
+            var saved = _console.Send(HttpMethod.Post, "api/configuration", new { Name = name });
+            Assert.Equal("Success", (string)saved["Type"]);
+            Assert.Contains(name, ConfigurationNames());
+
+            var deleted = _console.Send(HttpMethod.Delete, "api/configuration/" + (string)saved["Tag"]["Id"]);
+            Assert.Equal("Success", (string)deleted["Type"]);
+            Assert.DoesNotContain(name, ConfigurationNames());
+        }
+
+        [Fact]
+        public void GlobalVariableIsSavedAndReadBackFromTheStoredSettings()
+        {
+            // The reply's type is left aside: after the save it restarts the host's services, and the web service's
+            // restart stops on this machine at the Windows certificate store.
+            _console.Send(HttpMethod.Post, "api/server/setting/variables/h014bVariable?value=one");
+
+            var variables = _console.Send(HttpMethod.Get, "api/server/setting/variables?rows=50&page=1&sidx=Key&sord=asc")["Tag"]["Rows"];
+            Assert.Contains(variables, v => (string)v["Key"] == "h014bVariable" && (string)v["Value"] == "one");
+            var stored = JObject.Parse(_console.Kernel.Get<IProuDatabaseManager>().GetKeyValue(EnvironmentUtility.GlobalSettingKey));
+            Assert.Equal("one", (string)stored.SelectToken("GlobalVariable.Variables.h014bVariable"));
+        }
+
+        [Fact]
+        public void BeforeSignInOnlyTheListedSettingsAreReadable()
+        {
+            using var listed = _console.Client.GetAsync("api/server/setting/ActiveDirectory/DeploymentPath").GetAwaiter().GetResult();
+            Assert.Equal(HttpStatusCode.OK, listed.StatusCode);
+
+            using var other = _console.Client.GetAsync("api/server/setting/Web/Port").GetAwaiter().GetResult();
+            Assert.False(other.IsSuccessStatusCode);
+            Assert.Equal(JTokenType.Integer, _console.Send(HttpMethod.Get, "api/server/setting/Web/Port").Type);
+        }
+
+        [Fact]
+        public void SummaryCountsTheConfigurations()
+        {
+            var before = (int)_console.Send(HttpMethod.Get, "api/summary")["Tag"]["ConfigurationTotal"];
+            var id = (string)_console.Send(HttpMethod.Post, "api/configuration", new { Name = "h014b " + Guid.NewGuid() })["Tag"]["Id"];
+
+            Assert.Equal(before + 1, (int)_console.Send(HttpMethod.Get, "api/summary")["Tag"]["ConfigurationTotal"]);
+
+            _console.Send(HttpMethod.Delete, "api/configuration/" + id);
+        }
+    }
+}

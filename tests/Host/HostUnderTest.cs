@@ -1,0 +1,44 @@
+using System;
+using System.IO;
+using Ninject.Web.AspNetCore;
+using ProfileUnity.AspNet;
+using ProfileUnity.Host.Setup;
+using ProfileUnity.Public.Utility;
+using ProfileUnity.Tests.Support;
+
+namespace ProfileUnity.Tests.Host
+{
+    /// <summary>
+    /// The host's kernel as Main builds it, over a settings file of the test's own that points at a MongoDB stand-in
+    /// of its own.
+    /// </summary>
+    internal sealed class HostUnderTest : IDisposable
+    {
+        private readonly MongodStandIn _mongod = new();
+
+        public HostUnderTest()
+        {
+            var directory = Directory.CreateTempSubdirectory("h010-host").FullName;
+            var logs = Directory.CreateDirectory(Path.Combine(directory, "logs")).FullName;
+            File.WriteAllText(Path.Combine(directory, "settings.json"),
+                $"{{\"Database\":{{\"ConnectionString\":\"mongodb://127.0.0.1:{_mongod.Port}\"}},\"Logging\":{{\"Level\":\"Info\",\"Path\":\"{logs}\"}}}}");
+            EnvironmentUtility.ExecutableFullPathOverride = directory;
+
+            Kernel = new AspNetCoreKernel(new NinjectSetup());
+            ProuHost.Kernel = Kernel;
+        }
+
+        public AspNetCoreKernel Kernel { get; }
+
+        public string SettingsFile => EnvironmentUtility.SettingsFile;
+
+        public void Dispose()
+        {
+            ProuHost.Stop(true);
+            Kernel.Dispose();
+            ProuHost.Kernel = null;
+            EnvironmentUtility.ExecutableFullPathOverride = null;
+            _mongod.Dispose();
+        }
+    }
+}
