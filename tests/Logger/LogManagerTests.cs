@@ -10,7 +10,8 @@ namespace ProfileUnity.Tests.Logger
         [Fact]
         public void LevelChangeTakesEffectOnTheNextMessage()
         {
-            var folder = Directory.CreateTempSubdirectory("h013-log").FullName;
+            // The log manager lowercases its path, so the folder is made lower-case (this file system tells case).
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "h013-log-" + Guid.NewGuid().ToString("n"))).FullName;
             var settings = new LoggingProuSettings { Path = folder, Level = "Error" };
             var logManager = new LogManager(settings);
 
