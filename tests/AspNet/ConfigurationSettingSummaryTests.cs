@@ -94,8 +94,10 @@ namespace ProfileUnity.Tests.AspNet
             _console = console;
         }
 
-        private string[] ConfigurationNames() =>
-            _console.Send(HttpMethod.Get, "api/configuration?rows=100&page=1")["Tag"]["Rows"].Select(r => (string)r["Name"]).ToArray();
+        private string[] Names(string uri) =>
+            _console.Send(HttpMethod.Get, uri + "?rows=100&page=1")["Tag"]["Rows"].Select(r => (string)r["Name"]).ToArray();
+
+        private string[] ConfigurationNames() => Names("api/configuration");
 
         [Fact]
         public void ConfigurationIsSavedListedAndDeleted()
@@ -109,6 +111,50 @@ namespace ProfileUnity.Tests.AspNet
             var deleted = _console.Send(HttpMethod.Delete, "api/configuration/" + (string)saved["Tag"]["Id"]);
             Assert.Equal("Success", (string)deleted["Type"]);
             Assert.DoesNotContain(name, ConfigurationNames());
+        }
+
+        [Fact]
+        public void FilterIsSavedListedAndDeleted()
+        {
+            var name = "h014c " + Guid.NewGuid();
+
+            var saved = _console.Send(HttpMethod.Post, "api/filter", new { Name = name });
+            Assert.Equal("Success", (string)saved["Type"]);
+            Assert.Contains(name, Names("api/filter"));
+
+            var deleted = _console.Send(HttpMethod.Delete, "api/filter/" + (string)saved["Tag"]["Id"]);
+            Assert.Equal("Success", (string)deleted["Type"]);
+            Assert.DoesNotContain(name, Names("api/filter"));
+        }
+
+        [Fact]
+        public void PortabilityRulesetIsSavedListedAndDeleted()
+        {
+            var name = "h014c " + Guid.NewGuid();
+
+            var saved = _console.Send(HttpMethod.Post, "api/portability", new { Name = name });
+            Assert.Equal("Success", (string)saved["Type"]);
+            Assert.Contains(name, Names("api/portability"));
+
+            var deleted = _console.Send(HttpMethod.Delete, "api/portability/" + (string)saved["Tag"]["Id"]);
+            Assert.Equal("Success", (string)deleted["Type"]);
+            Assert.DoesNotContain(name, Names("api/portability"));
+        }
+
+        [Fact]
+        public void TemplateIsSavedFromAConfigurationListedAndDeleted()
+        {
+            var name = "h014c " + Guid.NewGuid();
+            var configurationId = (string)_console.Send(HttpMethod.Post, "api/configuration", new { Name = name })["Tag"]["Id"];
+
+            var saved = _console.Send(HttpMethod.Post, "api/template", new { Name = name, Configuration = configurationId });
+            Assert.Equal("Success", (string)saved["Type"]);
+            Assert.Contains(name, Names("api/template"));
+
+            var deleted = _console.Send(HttpMethod.Delete, "api/template/" + (string)saved["Tag"]["Id"]);
+            Assert.Equal("Success", (string)deleted["Type"]);
+            Assert.DoesNotContain(name, Names("api/template"));
+            _console.Send(HttpMethod.Delete, "api/configuration/" + configurationId);
         }
 
         [Fact]
