@@ -14,6 +14,9 @@ namespace ProfileUnity.Tests.Logger
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "h013-log-" + Guid.NewGuid().ToString("n"))).FullName;
             var settings = new LoggingProuSettings { Path = folder, Level = "Error" };
             var logManager = new LogManager(settings);
+            // log4net has one logger per process: a log manager that another test left running keeps its file
+            // there, so this one is restarted onto its own folder, as the host does when the log path changes.
+            logManager.Restart();
 
             logManager.Info("written only at info level");
             logManager.Error("written at error level");
