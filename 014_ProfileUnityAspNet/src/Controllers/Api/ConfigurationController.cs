@@ -305,7 +305,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 // The configuration is read with the product's JSON settings, the same way stored
                 // revisions and templates are read.
-                var configuration = ReadBody().ParseJson<Configuration>();
+                var configuration = Request.Body.ReadToString().ParseJson<Configuration>();
                 configuration = _configurationManager.Update(CurrentUserId(), configuration);
                 message.Tag = new ConfigurationLiteProxy(configuration);
             }
@@ -439,10 +439,5 @@ namespace ProfileUnity.AspNet.Controllers.Api
             return _configurationManager.Update(CurrentUserId(), configuration);
         }
 
-        private string ReadBody()
-        {
-            using var reader = new StreamReader(Request.Body);
-            return reader.ReadToEndAsync().GetAwaiter().GetResult();
-        }
     }
 }

@@ -512,7 +512,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             try
             {
-                dynamic body = ReadBody().ParseJson<ExpandoObject>();
+                dynamic body = Request.Body.ReadToString().ParseJson<ExpandoObject>();
                 string username = body.username;
                 string password = body.password;
 
@@ -587,7 +587,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             try
             {
-                var settings = ReadBody().ParseJson<ProuSettingsWriteProxy>();
+                var settings = Request.Body.ReadToString().ParseJson<ProuSettingsWriteProxy>();
 
                 var errorMessages = ValidateConfiguration(settings);
                 if (errorMessages.Any())
@@ -661,7 +661,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                     throw new SettingsException("Setting name not set.");
                 }
 
-                string body = ReadBody();
+                string body = Request.Body.ReadToString();
 
                 switch (setting.ToLower())
                 {
@@ -697,7 +697,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 bool valueAsObject = false;
                 if (value.IsEmpty())
                 {
-                    value = ReadBody();
+                    value = Request.Body.ReadToString();
                     valueAsObject = true;
                 }
 
@@ -777,7 +777,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             try
             {
-                PathOverrideSettingsProxy proxy = ReadBody().ParseJson<PathOverrideSettingsProxy>();
+                PathOverrideSettingsProxy proxy = Request.Body.ReadToString().ParseJson<PathOverrideSettingsProxy>();
                 object _ = proxy.MapTo(_hostProuSettings.PathOverrides);
                 aaa.Info("*** SAVING SETTINGS ***");
                 _hostProuSettings.PathOverrides.Save();
@@ -790,12 +790,6 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             }
 
             return message;
-        }
-
-        private string ReadBody()
-        {
-            using var reader = new StreamReader(Request.Body);
-            return reader.ReadToEndAsync().GetAwaiter().GetResult();
         }
 
         private static void MapSection(object proxy, object setting)

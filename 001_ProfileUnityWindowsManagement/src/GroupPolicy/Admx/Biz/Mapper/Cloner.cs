@@ -1,11 +1,11 @@
-using System;
-using System.Collections.Generic;
 using System.Linq;
 using AutoMapper;
 using ProfileUnity.Public.Entities.Modules;
 
 namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
 {
+    using Mapper = AutoMapper.Mapper;
+
     /// <summary>
     /// Copies setting controls through AutoMapper's static configuration; the static constructor
     /// registers a same-type map for each control type before first use.
@@ -40,17 +40,17 @@ namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
                 Mapper.CreateMap(o.GetType(), typeof(TTo));
             }
 
-            // This loop ends on a successful map; a mapping failure that is not a missing map
-            // propagates.
+            // This loop only ends on a successful map; a mapping failure that a new map does not
+            // resolve repeats indefinitely.
             while (true)
             {
                 try
                 {
                     return Mapper.Map<TTo>(o);
                 }
-                catch (AutoMapper.AutoMapperMappingException e) when (Mapper.Missing(e) is { } missing)
+                catch (AutoMapper.AutoMapperMappingException e)
                 {
-                    Mapper.CreateMap(missing.SourceType, missing.DestinationType);
+                    Mapper.CreateMap(e.Context.SourceType, e.Context.DestinationType);
                     continue;
                 }
             }
@@ -76,9 +76,9 @@ namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
 
                     return Mapper.Map(source, target);
                 }
-                catch (AutoMapper.AutoMapperMappingException e) when (Mapper.Missing(e) is { } missing)
+                catch (AutoMapper.AutoMapperMappingException e)
                 {
-                    Mapper.CreateMap(missing.SourceType, missing.DestinationType);
+                    Mapper.CreateMap(e.Context.SourceType, e.Context.DestinationType);
                     continue;
                 }
             }
@@ -93,63 +93,6 @@ namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
             if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == typeof(T) &&
                     map.DestinationType == typeof(T)) == false)
                 Mapper.CreateMap<T, T>();
-        }
-
-        /// <summary>
-        /// AutoMapper's old static API over its instance configuration: the maps created here are
-        /// kept, and the mapper is rebuilt from them after one is added.
-        /// </summary>
-        private static class Mapper
-        {
-            private static readonly object _lock = new object();
-            private static readonly List<TypeMap> _typeMaps = new List<TypeMap>();
-            private static IMapper _mapper;
-
-            public record TypeMap(Type SourceType, Type DestinationType);
-
-            public static IList<TypeMap> GetAllTypeMaps()
-            {
-                lock (_lock)
-                    return _typeMaps.ToList();
-            }
-
-            public static void CreateMap<TSource, TDestination>() => CreateMap(typeof(TSource), typeof(TDestination));
-
-            public static void CreateMap(Type sourceType, Type destinationType)
-            {
-                lock (_lock)
-                {
-                    _typeMaps.Add(new TypeMap(sourceType, destinationType));
-                    _mapper = null;
-                }
-            }
-
-            private static IMapper Current
-            {
-                get
-                {
-                    lock (_lock)
-                        return _mapper ??= new MapperConfiguration(cfg => _typeMaps.ForEach(m => cfg.CreateMap(m.SourceType, m.DestinationType))).CreateMapper();
-                }
-            }
-
-            public static TTo Map<TTo>(object source) => Current.Map<TTo>(source);
-
-            public static object Map(object source, object target) => Current.Map(source, target, source.GetType(), target.GetType());
-
-            /// <summary>
-            /// The innermost type pair of a mapping failure, when no map exists for it yet.
-            /// </summary>
-            public static TypeMap Missing(AutoMapperMappingException exception)
-            {
-                var innermost = exception;
-                while (innermost.InnerException is AutoMapperMappingException inner && inner.Types != null)
-                    innermost = inner;
-                if (innermost.Types == null)
-                    return null;
-                var pair = new TypeMap(innermost.Types.Value.SourceType, innermost.Types.Value.DestinationType);
-                return GetAllTypeMaps().Contains(pair) ? null : pair;
-            }
         }
 
     }

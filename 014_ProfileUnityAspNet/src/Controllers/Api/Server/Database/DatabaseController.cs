@@ -85,17 +85,12 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                     string outputDir = @"backups\" + timestamp;
                     var processingFile = new FileInfo(Path.Combine(@"backups\", ".processing"));
                     // A .processing marker counts as a running backup only if it was written in
-                    // the last 5 minutes. An older marker is treated as stale, and a new backup
-                    // may start.
-                    if (processingFile.Exists && DateTime.Now < processingFile.LastWriteTime.AddMinutes(5))
+                    // the last 5 minutes. An older marker is treated as stale, but this runtime
+                    // cannot abort a backup thread that is still alive, so that one is reported
+                    // as running too rather than waited for under the lock.
+                    if (processingFile.Exists && DateTime.Now < processingFile.LastWriteTime.AddMinutes(5) || _backupThreads.Any(thread => thread.IsAlive))
                     {
                         return CreateAlertMessage("Backup already running - please wait.");
-                    }
-                    // Only one backup thread is tracked at a time. This runtime cannot abort a
-                    // thread, so a live one is waited for before the new one starts.
-                    foreach (Thread thread in _backupThreads.Where(thread => thread.IsAlive))
-                    {
-                        thread.Join();
                     }
                     _backupThreads.Clear();
                     // The request returns as soon as the thread starts. Callers follow progress
@@ -326,15 +321,11 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                     string timestamp = DateTime.UtcNow.ToFilename();
                     string extractedDir = Path.Combine(@"restores\", timestamp);
                     var processingFile = new FileInfo(Path.Combine(@"backups\", ".processing"));
-                    // A restore is refused while a recent backup marker exists; a backup thread
-                    // still alive is then waited for, as GetBackup does.
-                    if (processingFile.Exists && DateTime.Now < processingFile.LastWriteTime.AddMinutes(5))
+                    // A restore is refused while a recent backup marker exists or a backup thread
+                    // is still alive, as GetBackup does.
+                    if (processingFile.Exists && DateTime.Now < processingFile.LastWriteTime.AddMinutes(5) || _backupThreads.Any(thread => thread.IsAlive))
                     {
                         return CreateAlertMessage("Backup running - please wait.");
-                    }
-                    foreach (Thread thread in _backupThreads.Where(thread => thread.IsAlive))
-                    {
-                        thread.Join();
                     }
                     _backupThreads.Clear();
 
