@@ -23,18 +23,12 @@ namespace ProfileUnity.WindowsManagement.Commands
             SetCommand(_file);
         }
 
-        private ICommand Append(string arguments)
-        {
-            Arguments.Append(arguments + " ");
-            return this;
-        }
+        public ICommand Install() => SetArguments("install ");
 
-        public ICommand Install() => Append("install");
+        public ICommand Remove() => SetArguments("remove ");
 
-        public ICommand Remove() => Append("remove");
+        public ICommand Start() => SetArguments("start ");
 
-        public ICommand Start() => Append("start");
-
-        public ICommand Stop() => Append("stop");
+        public ICommand Stop() => SetArguments("stop ");
     }
 }

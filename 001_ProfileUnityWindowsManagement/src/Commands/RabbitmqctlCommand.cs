@@ -25,36 +25,30 @@ namespace ProfileUnity.WindowsManagement.Commands
 
         private static string Node(string node) => node.Contains('@') ? node : "rabbit@" + node;
 
-        private ICommand Append(string arguments)
-        {
-            Arguments.Append(arguments + " ");
-            return this;
-        }
+        public ICommand AddUser(string username, string password) => SetArguments($"add_user {QuoteArgument(username)} {QuoteArgument(password)} ");
 
-        public ICommand AddUser(string username, string password) => Append($"add_user {QuoteArgument(username)} {QuoteArgument(password)}");
+        public ICommand JoinToClusterAsDisk(string node) => SetArguments($"join_cluster {Node(node)} ");
 
-        public ICommand JoinToClusterAsDisk(string node) => Append($"join_cluster {Node(node)}");
+        public ICommand JoinToClusterAsRam(string node) => SetArguments($"join_cluster --ram {Node(node)} ");
 
-        public ICommand JoinToClusterAsRam(string node) => Append($"join_cluster --ram {Node(node)}");
+        public ICommand RemoveClusterNode(string node, bool offline = false) => SetArguments($"forget_cluster_node {(offline ? "--offline " : "")}{Node(node)} ");
 
-        public ICommand RemoveClusterNode(string node, bool offline = false) => Append($"forget_cluster_node {(offline ? "--offline " : "")}{Node(node)}");
-
-        public ICommand Reset() => Append("reset");
+        public ICommand Reset() => SetArguments("reset ");
 
         public ICommand SetPermissions(string vhostpath, string username, string conf, string write, string read) =>
-            Append($"set_permissions -p {QuoteArgument(vhostpath)} {QuoteArgument(username)} {QuoteArgument(conf)} {QuoteArgument(write)} {QuoteArgument(read)}");
+            SetArguments($"set_permissions -p {QuoteArgument(vhostpath)} {QuoteArgument(username)} {QuoteArgument(conf)} {QuoteArgument(write)} {QuoteArgument(read)} ");
 
-        public ICommand SetUserTags(string username, string userTags) => Append($"set_user_tags {QuoteArgument(username)} {userTags}");
+        public ICommand SetUserTags(string username, string userTags) => SetArguments($"set_user_tags {QuoteArgument(username)} {userTags} ");
 
-        public ICommand StartApp() => Append("start_app");
+        public ICommand StartApp() => SetArguments("start_app ");
 
-        public ICommand ClusterStatus() => Append("cluster_status");
+        public ICommand ClusterStatus() => SetArguments("cluster_status ");
 
-        public ICommand Status() => Append("status");
+        public ICommand Status() => SetArguments("status ");
 
-        public ICommand StopApp() => Append("stop_app");
+        public ICommand StopApp() => SetArguments("stop_app ");
 
-        public ICommand Environment() => Append("environment");
+        public ICommand Environment() => SetArguments("environment ");
 
         protected override string MaskedArguments =>
             Regex.Replace(base.MaskedArguments, @"^(add_user ""(?:[^""\\]|\\.)*"" )(""(?:[^""\\]|\\.)*"")", "$1\"<masked_pwd>\"");

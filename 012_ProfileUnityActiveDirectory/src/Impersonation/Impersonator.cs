@@ -53,8 +53,16 @@ namespace ProfileUnity.Impersonation
             _logManager?.Debug($"Impersonating {_domain}\\{_username}");
             using (var handle = new SafeAccessTokenHandle(_token.InternalToken))
             {
-                WindowsIdentity.RunImpersonated(handle, () => action(_token));
-                handle.SetHandleAsInvalid();
+                try
+                {
+                    WindowsIdentity.RunImpersonated(handle, () => action(_token));
+                }
+                finally
+                {
+                    // The token stays owned by _token, also when the action throws, so only
+                    // Dispose closes it.
+                    handle.SetHandleAsInvalid();
+                }
             }
         }
 
