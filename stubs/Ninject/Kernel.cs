@@ -83,13 +83,13 @@ namespace Ninject
 
         private object Activate(BindingTarget target, Request request)
         {
+            if (target.Singleton && target.Created) return target.Instance;
             for (var parent = request.ParentContext as Context; parent?.Request != null; parent = parent.Request.ParentContext as Context)
                 if (parent.Target == target) throw new ActivationException($"Cyclic dependency on {request.Service}{Path(request)}");
             if (target.Create == null) throw new ActivationException($"The binding of {request.Service} has no target");
 
             var context = new Context(this, request, target, target.Parameters.Concat(request.Parameters).ToList());
             if (!target.Singleton) return target.Create(context);
-            if (target.Created) return target.Instance;
             lock (_singletonLock)
             {
                 if (target.Created) return target.Instance;

@@ -51,7 +51,7 @@ namespace ProfileUnity.Tests.Remote
             var settings = new RemoteProuSettings { RemoteUrl = address };
 
             new RemoteManager(logManager, settings, database).SendLocalStatistics();
-            receiving.Join();
+            Assert.True(receiving.Join(TimeSpan.FromSeconds(30)), "no statistics request arrived");
 
             Assert.Equal("/api/statistics", path);
             Assert.Contains("\"Filters\":[{\"Disabled\":true}]", body);
