@@ -51,8 +51,5 @@ public enum ConnectionFlag
 	/// is higher.
 	/// </summary>
 	[EnumDescription(Order = 109, Name = "Amazon DCV", Description = "")]
-	AwsDCV = 0x0200,
-	// Legacy script names, numbered as the legacy code table in LegacyIntExtension numbers them.
-	ADJoined = 0x0001, NotADJoined = 0x0002, AzureADJoined = 0x0040, NotAzureADJoined = 0x0080,
-	HybridAzureADJoined = 0x0100, NotHybridAzureADJoined = 0x0200
+	AwsDCV = 0x0200
 }

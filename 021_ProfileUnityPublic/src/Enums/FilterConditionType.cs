@@ -119,12 +119,6 @@ namespace ProfileUnity.Public.Enums
         TsClientIp,
         [EnumDescription(Name = "DNS Lookup", Example = "e.g. domain.com", Order = 43)]
         DNSLookup,
-        AdGroups = PrimaryGroup, AdUsers = Username, AdOrganizationalUnits = OuUser, AzureADGroup = AzureGroupMembership,
-        // Legacy script names, numbered as the legacy code table in LegacyIntExtension numbers them.
-        SecurityGroupListsGroup = 0, SecurityGroupListsUser = 1, DateGreaterLess = 2, DateBetweenExclusive = 3, GroupMember = 4, ADSite = 5,
-        NumberCompare = 6, NumberBetweenExclusive = 7, VersionCompare = 8, VariableBegins = 9, VariableExists = 10, VariableEquals = 11,
-        FileExists = 12, PathExists = 13, PathLike = 14, PathEquals = 15, PathBegins = 16, PathEnds = 17, InAdGroup = 18, InAdOU = 19,
-        InFilter = 20, InFilterGroup = 21, StringContains = 22, InSecurityGroup = 23, IPv4AddressInRange = 24, IPv4RangeOverlap = 25,
-        InADComputerGroup = 26, VersionBetweenExclusive = 42
+        AdGroups = PrimaryGroup, AdUsers = Username, AdOrganizationalUnits = OuUser, AzureADGroup = AzureGroupMembership
     }
 }

@@ -24,8 +24,6 @@ namespace ProfileUnity.Public.Enums
         [EnumDescription(Name = "Desktop", Description = "", Order = 1)]
         Desktop = 0x10,
         [EnumDescription(Name = "Laptop", Description = "", Order = 2)]
-        Laptop = 0x20,
-        // Legacy script names, numbered as the legacy code table in LegacyIntExtension numbers them.
-        Server = 0x04, VirtualMachine = 0x08, Tablet = 0x10, PDA = 0x20
+        Laptop = 0x20
     }
 }

@@ -80,9 +80,6 @@ namespace ProfileUnity.Public.Enums
         Windows7 = Win7, Windows8 = Win8, Windows81 = Win81, Windows10 = Win10, Windows11 = Win11,
         WindowsServer2008R2 = Win2008, WindowsServer2012 = Win2012, WindowsServer2012R2 = Win2012R2, WindowsServer2016 = Win2016,
         WindowsServer2019 = Win2019, WindowsServer2022 = Win2022, WindowsServer2025 = Win2025,
-        WS2003 = Win2003, WS2008 = Win2008, WS2012 = Win2012, WS2012R2 = Win2012R2, WS2016 = Win2016, WS2019 = Win2019,
-        // Legacy script names, numbered as the legacy code table in LegacyIntExtension numbers them.
-        x32 = 1, x64 = 2, Windows8orLater = 8, Windows81orLater = 256, WS2012orLater = 512, WS2012R2orLater = 32768,
-        WS2016orLater = 65536, WS2019orLater = 131072
+        WS2003 = Win2003, WS2008 = Win2008, WS2012 = Win2012, WS2012R2 = Win2012R2, WS2016 = Win2016, WS2019 = Win2019
     }
 }

@@ -17,8 +17,6 @@ namespace ProfileUnity.Public.Enums
         /// Bit 1 gives the value 2. Any new flag needs the next unused bit, 1 &lt;&lt; 2 = 4, so it
         /// does not overlap these two.
         /// </summary>
-        [EnumDescription(Name = "Trigger Points", Description = "")] TriggerPoints = 1 << 1,
-        // Legacy script names, numbered as the legacy code table in LegacyIntExtension numbers them.
-        Startup = 1 << 0, Shutdown = 1 << 1
+        [EnumDescription(Name = "Trigger Points", Description = "")] TriggerPoints = 1 << 1
     }
 }

@@ -11,6 +11,88 @@ namespace ProfileUnity.Legacy.Script
     /// </summary>
     public static class LegacyIntExtension
     {
+        #region Legacy Names
+
+        /// <summary>
+        /// Names of the legacy script codes that the current enums do not carry, each holding the
+        /// current value its legacy code stands for. Kept here, out of the shared enums, so a
+        /// current value never prints under a legacy name.
+        /// </summary>
+        private static class LegacyFilterConditionType
+        {
+            public const FilterConditionType
+                SecurityGroupListsGroup = (FilterConditionType)0,
+                SecurityGroupListsUser = (FilterConditionType)1,
+                DateGreaterLess = (FilterConditionType)2,
+                DateBetweenExclusive = (FilterConditionType)3,
+                GroupMember = (FilterConditionType)4,
+                ADSite = (FilterConditionType)5,
+                NumberCompare = (FilterConditionType)6,
+                NumberBetweenExclusive = (FilterConditionType)7,
+                VersionCompare = (FilterConditionType)8,
+                VariableBegins = (FilterConditionType)9,
+                VariableExists = (FilterConditionType)10,
+                VariableEquals = (FilterConditionType)11,
+                FileExists = (FilterConditionType)12,
+                PathExists = (FilterConditionType)13,
+                PathLike = (FilterConditionType)14,
+                PathEquals = (FilterConditionType)15,
+                PathBegins = (FilterConditionType)16,
+                PathEnds = (FilterConditionType)17,
+                InAdGroup = (FilterConditionType)18,
+                InAdOU = (FilterConditionType)19,
+                InFilter = (FilterConditionType)20,
+                InFilterGroup = (FilterConditionType)21,
+                StringContains = (FilterConditionType)22,
+                InSecurityGroup = (FilterConditionType)23,
+                IPv4AddressInRange = (FilterConditionType)24,
+                IPv4RangeOverlap = (FilterConditionType)25,
+                InADComputerGroup = (FilterConditionType)26,
+                VersionBetweenExclusive = (FilterConditionType)42;
+        }
+
+        private static class LegacyConnectionFlag
+        {
+            public const ConnectionFlag
+                ADJoined = (ConnectionFlag)0x0001,
+                NotADJoined = (ConnectionFlag)0x0002,
+                AzureADJoined = (ConnectionFlag)0x0040,
+                NotAzureADJoined = (ConnectionFlag)0x0080,
+                HybridAzureADJoined = (ConnectionFlag)0x0100,
+                NotHybridAzureADJoined = (ConnectionFlag)0x0200;
+        }
+
+        private static class LegacyOperatingSystemFlag
+        {
+            public const OperatingSystemFlag
+                x32 = (OperatingSystemFlag)1,
+                x64 = (OperatingSystemFlag)2,
+                Windows8orLater = (OperatingSystemFlag)8,
+                Windows81orLater = (OperatingSystemFlag)256,
+                WS2012orLater = (OperatingSystemFlag)512,
+                WS2012R2orLater = (OperatingSystemFlag)32768,
+                WS2016orLater = (OperatingSystemFlag)65536,
+                WS2019orLater = (OperatingSystemFlag)131072;
+        }
+
+        private static class LegacyMachineClassFlag
+        {
+            public const MachineClassFlag
+                Server = (MachineClassFlag)0x04,
+                VirtualMachine = (MachineClassFlag)0x08,
+                Tablet = (MachineClassFlag)0x10,
+                PDA = (MachineClassFlag)0x20;
+        }
+
+        private static class LegacySystemEventFlag
+        {
+            public const SystemEventFlag
+                Startup = (SystemEventFlag)(1 << 0),
+                Shutdown = (SystemEventFlag)(1 << 1);
+        }
+
+        #endregion
+
         #region Static Fields and Constants
 
         /// <summary>
@@ -36,70 +118,70 @@ namespace ProfileUnity.Legacy.Script
 
             _legacyToCurrentOffset = new Dictionary<int, Enum>
             {
-                {1, FilterConditionType.SecurityGroupListsGroup},
-                {2, FilterConditionType.SecurityGroupListsUser},
-                {3, FilterConditionType.DateGreaterLess},
-                {4, FilterConditionType.DateBetweenExclusive},
-                {5, FilterConditionType.GroupMember},
-                {6, FilterConditionType.ADSite},
-                {7, FilterConditionType.NumberCompare},
-                {8, FilterConditionType.NumberBetweenExclusive},
-                {9, FilterConditionType.VersionCompare},
-                {10, FilterConditionType.VariableBegins},
-                {11, FilterConditionType.VariableExists},
-                {84, FilterConditionType.VersionBetweenExclusive},
-                {12, FilterConditionType.VariableEquals},
-                {13, FilterConditionType.FileExists},
-                {28, FilterConditionType.PathExists},
-                {29, FilterConditionType.PathLike},
-                {30, FilterConditionType.PathEquals},
-                {33, FilterConditionType.PathBegins},
-                {34, FilterConditionType.PathEnds},
-                {35, FilterConditionType.InAdGroup},
-                {36, FilterConditionType.InAdOU},
-                {37, FilterConditionType.InFilter},
-                {38, FilterConditionType.InFilterGroup},
-                {39, FilterConditionType.StringContains},
-                {40, FilterConditionType.InSecurityGroup},
-                {41, FilterConditionType.IPv4AddressInRange},
-                {42, FilterConditionType.IPv4RangeOverlap},
-                {43, FilterConditionType.InADComputerGroup},
+                {1, LegacyFilterConditionType.SecurityGroupListsGroup},
+                {2, LegacyFilterConditionType.SecurityGroupListsUser},
+                {3, LegacyFilterConditionType.DateGreaterLess},
+                {4, LegacyFilterConditionType.DateBetweenExclusive},
+                {5, LegacyFilterConditionType.GroupMember},
+                {6, LegacyFilterConditionType.ADSite},
+                {7, LegacyFilterConditionType.NumberCompare},
+                {8, LegacyFilterConditionType.NumberBetweenExclusive},
+                {9, LegacyFilterConditionType.VersionCompare},
+                {10, LegacyFilterConditionType.VariableBegins},
+                {11, LegacyFilterConditionType.VariableExists},
+                {84, LegacyFilterConditionType.VersionBetweenExclusive},
+                {12, LegacyFilterConditionType.VariableEquals},
+                {13, LegacyFilterConditionType.FileExists},
+                {28, LegacyFilterConditionType.PathExists},
+                {29, LegacyFilterConditionType.PathLike},
+                {30, LegacyFilterConditionType.PathEquals},
+                {33, LegacyFilterConditionType.PathBegins},
+                {34, LegacyFilterConditionType.PathEnds},
+                {35, LegacyFilterConditionType.InAdGroup},
+                {36, LegacyFilterConditionType.InAdOU},
+                {37, LegacyFilterConditionType.InFilter},
+                {38, LegacyFilterConditionType.InFilterGroup},
+                {39, LegacyFilterConditionType.StringContains},
+                {40, LegacyFilterConditionType.InSecurityGroup},
+                {41, LegacyFilterConditionType.IPv4AddressInRange},
+                {42, LegacyFilterConditionType.IPv4RangeOverlap},
+                {43, LegacyFilterConditionType.InADComputerGroup},
 
                 {14, MachineClassFlag.Desktop},
                 {15, MachineClassFlag.Laptop},
-                {16, MachineClassFlag.Server},
-                {17, MachineClassFlag.VirtualMachine},
-                {61, MachineClassFlag.Tablet},
-                {62, MachineClassFlag.PDA},
+                {16, LegacyMachineClassFlag.Server},
+                {17, LegacyMachineClassFlag.VirtualMachine},
+                {61, LegacyMachineClassFlag.Tablet},
+                {62, LegacyMachineClassFlag.PDA},
 
-                {58, SystemEventFlag.Startup},
-                {59, SystemEventFlag.Shutdown},
+                {58, LegacySystemEventFlag.Startup},
+                {59, LegacySystemEventFlag.Shutdown},
 
-                {22, OperatingSystemFlag.x32},
-                {23, OperatingSystemFlag.x64},
+                {22, LegacyOperatingSystemFlag.x32},
+                {23, LegacyOperatingSystemFlag.x64},
                 {24, OperatingSystemFlag.Windows7},
-                {27, OperatingSystemFlag.Windows8orLater},
+                {27, LegacyOperatingSystemFlag.Windows8orLater},
                 {31, OperatingSystemFlag.WS2003},
                 {32, OperatingSystemFlag.WS2008},
                 {44, OperatingSystemFlag.Windows8},
-                {49, OperatingSystemFlag.Windows81orLater},
+                {49, LegacyOperatingSystemFlag.Windows81orLater},
                 {45, OperatingSystemFlag.Windows81},
-                {50, OperatingSystemFlag.WS2012orLater},
+                {50, LegacyOperatingSystemFlag.WS2012orLater},
                 {70, OperatingSystemFlag.WS2012},
-                {82, OperatingSystemFlag.WS2012R2orLater},
+                {82, LegacyOperatingSystemFlag.WS2012R2orLater},
                 {71, OperatingSystemFlag.WS2012R2},
                 {72, OperatingSystemFlag.WS2016},
                 {76, OperatingSystemFlag.Windows10},
-                {83, OperatingSystemFlag.WS2016orLater},
+                {83, LegacyOperatingSystemFlag.WS2016orLater},
                 {77, OperatingSystemFlag.WS2019},
-                {85, OperatingSystemFlag.WS2019orLater},
+                {85, LegacyOperatingSystemFlag.WS2019orLater},
 
-                {25, ConnectionFlag.ADJoined},
-                {26, ConnectionFlag.NotADJoined},
-                {73, ConnectionFlag.AzureADJoined},
-                {74, ConnectionFlag.NotAzureADJoined},
-                {75, ConnectionFlag.HybridAzureADJoined},
-                {78, ConnectionFlag.NotHybridAzureADJoined},
+                {25, LegacyConnectionFlag.ADJoined},
+                {26, LegacyConnectionFlag.NotADJoined},
+                {73, LegacyConnectionFlag.AzureADJoined},
+                {74, LegacyConnectionFlag.NotAzureADJoined},
+                {75, LegacyConnectionFlag.HybridAzureADJoined},
+                {78, LegacyConnectionFlag.NotHybridAzureADJoined},
             };
 
             // Current codes are not in declaration order: current 42 maps to legacy 84, placed
