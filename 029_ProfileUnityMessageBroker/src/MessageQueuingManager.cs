@@ -421,7 +421,9 @@ namespace ProfileUnity.MessageBroker
                                 Log.Info($"AMPQ Host: {hc.Host}:{hc.Port}, SslEnabled:{hc.Ssl.Enabled}, SslServerName:{hc.Ssl.ServerName}, {hc.Ssl.Version}");
                             }
 
-                            // Start bus.
+                            // Start bus. The provider of an attempt that failed to connect is
+                            // disposed first (disposing one that Stop already disposed does nothing).
+                            _busServices?.DisposeAsync().AsTask().Wait();
                             _busServices = services.AddEasyNetQ(_ => cc).UseLegacyConventions().Services.AddSingleton(handlers).BuildServiceProvider();
                             _bus = _busServices.GetRequiredService<IBus>();
                             _bus.Advanced.EnsureConnectedAsync(PersistentConnectionType.Consumer, CancellationToken.None).GetAwaiter().GetResult();
