@@ -3,9 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Ninject;
@@ -26,25 +23,19 @@ namespace ProfileUnity.Tests.AspNet
     /// </summary>
     public sealed class SignedInConsole : IDisposable
     {
-        private readonly FieldInfo _cachedCertificateManager = typeof(ProuHost).GetField("_cachedCertificateManager", BindingFlags.NonPublic | BindingFlags.Static);
         private readonly IProuDatabaseManager _database;
         private readonly HostUnderTest _host;
         private readonly string _cookie;
 
         public SignedInConsole()
         {
-            using var rsa = RSA.Create(2048);
-            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            SignInTests.TestCertificateManager.Certificate = X509CertificateLoader.LoadPkcs12(
-                request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
-            _cachedCertificateManager.SetValue(null, DispatchProxy.Create<ICertificateManager, SignInTests.TestCertificateManager>());
-
             _host = new HostUnderTest();
             _database = _host.Kernel.Get<IProuDatabaseManager>();
             _host.Kernel.Get<IHostProuSettings>().Refresh(false);
             _database.Start();
             UpgradeScripts.Process(_host.Kernel.Get<ILogManager>(), _database, _host.Kernel.Get<IHostProuSettings>());
             _host.Kernel.Get<ILicenseManager>().Start();
+            _host.Kernel.Get<ICertificateManager>().EnsureCertificateInstalled(false);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -79,7 +70,6 @@ namespace ProfileUnity.Tests.AspNet
         {
             Client.Dispose();
             ProuHost.Stop(true);
-            _cachedCertificateManager.SetValue(null, null);
             _database.Stop();
             _host.Dispose();
         }

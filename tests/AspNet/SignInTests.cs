@@ -3,9 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
-using System.Reflection;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 using Ninject;
@@ -22,38 +19,20 @@ namespace ProfileUnity.Tests.AspNet
 {
     /// <summary>
     /// The web API as ProuHost runs it (Kestrel, HTTPS on a free port), on the host's kernel over a MongoDB stand-in of
-    /// its own, after the database and licence steps of the host's start.
+    /// its own, after the database, licence and certificate steps of the host's start.
     /// </summary>
     public class SignInTests
     {
-        /// <summary>
-        /// The server certificate: the host's certificate manager keeps it in LocalMachine\My, a store .NET has on
-        /// Windows only, so the test hands ProuHost one of its own.
-        /// </summary>
-        public class TestCertificateManager : DispatchProxy
-        {
-            internal static X509Certificate2 Certificate;
-
-            protected override object Invoke(MethodInfo method, object[] args) =>
-                method.Name == "get_CurrentCertificate" ? Certificate : throw new NotSupportedException(method.Name);
-        }
-
         [Fact]
         public async Task SeededAdminSignsInWithTheCookieTokenAndAnAnonymousCallIsRefused()
         {
-            using var rsa = RSA.Create(2048);
-            var request = new CertificateRequest("CN=localhost", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-            TestCertificateManager.Certificate = X509CertificateLoader.LoadPkcs12(
-                request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1)).Export(X509ContentType.Pfx), null);
-            var cachedCertificateManager = typeof(ProuHost).GetField("_cachedCertificateManager", BindingFlags.NonPublic | BindingFlags.Static);
-            cachedCertificateManager.SetValue(null, DispatchProxy.Create<ICertificateManager, TestCertificateManager>());
-
             using var host = new HostUnderTest();
             var database = host.Kernel.Get<IProuDatabaseManager>();
             host.Kernel.Get<IHostProuSettings>().Refresh(false);
             database.Start();
             UpgradeScripts.Process(host.Kernel.Get<ILogManager>(), database, host.Kernel.Get<IHostProuSettings>());
             host.Kernel.Get<ILicenseManager>().Start();
+            host.Kernel.Get<ICertificateManager>().EnsureCertificateInstalled(false);
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
             var port = ((IPEndPoint)listener.LocalEndpoint).Port;
@@ -83,7 +62,6 @@ namespace ProfileUnity.Tests.AspNet
             finally
             {
                 ProuHost.Stop(true);
-                cachedCertificateManager.SetValue(null, null);
                 database.Stop();
             }
         }

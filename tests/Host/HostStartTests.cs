@@ -1,10 +1,17 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
+using System.Net;
+using System.Net.Http;
 using System.Reflection;
+using System.Threading.Tasks;
 using Ninject;
 using Ninject.Activation;
 using ProfileUnity.AspNet.Manager.Config;
+using ProfileUnity.Host.Service.Initialize;
+using ProfileUnity.Public.Enums;
 using ProfileUnity.Public.Interfaces.Resouce;
+using ProfileUnity.Public.Interfaces.Web;
 
 namespace ProfileUnity.Tests.Host
 {
@@ -23,6 +30,32 @@ namespace ProfileUnity.Tests.Host
 
             Assert.True(bound.Count > 100, $"{bound.Count} bound services found");
             Assert.All(bound, service => Assert.NotNull(host.Kernel.Get(service)));
+        }
+
+        [Fact]
+        public async Task InitializeServiceStartsEveryPartUpToTheWebApi()
+        {
+            using var host = new HostUnderTest();
+            var initialize = host.Kernel.Get<IInitializeService>();
+            var web = host.Kernel.Get<IWebServiceManager>();
+            var failed = false;
+
+            initialize.Run(() => failed = true);
+            try
+            {
+                var clock = Stopwatch.StartNew();
+                while (web.State != ManagerState.Running && !failed && clock.Elapsed < TimeSpan.FromMinutes(2))
+                    await Task.Delay(500);
+                Assert.False(failed, "the start reported a failed step");
+
+                using var client = new HttpClient(new HttpClientHandler { ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+                using var response = await client.GetAsync($"https://127.0.0.1:{web.BaseUri.Port}/api/authenticated");
+                Assert.Equal(HttpStatusCode.Unauthorized, response.StatusCode);
+            }
+            finally
+            {
+                initialize.Stop();
+            }
         }
 
         [Fact]

@@ -24,6 +24,8 @@ namespace ProfileUnity.WindowsManagement.Certificate
     /// certificate, the database's TLS certificate and the cluster and licensing certificates
     /// copied between nodes. Port bindings go through "netsh http ... sslcert". Certificates this
     /// product makes carry the organisation "ProfileUnity"; the database's "ProfileUnity-Mongo".
+    /// Where the machine stores can't be written (.NET off Windows), the current user's stores
+    /// stand in for them and are made when missing.
     /// </summary>
     public class CertificateManagerWin6 : ICertificateManager
     {
@@ -58,8 +60,9 @@ namespace ProfileUnity.WindowsManagement.Certificate
 
         private static X509Store OpenStore(string name, StoreLocation location = StoreLocation.LocalMachine, OpenFlags flags = OpenFlags.ReadWrite)
         {
-            var store = new X509Store(name, location);
-            store.Open(flags | OpenFlags.OpenExistingOnly);
+            var onWindows = OperatingSystem.IsWindows();
+            var store = new X509Store(name, onWindows ? location : StoreLocation.CurrentUser);
+            store.Open(onWindows ? flags | OpenFlags.OpenExistingOnly : flags);
             return store;
         }
 

@@ -13,7 +13,8 @@ namespace ProfileUnity.WindowsManagement.Services
 {
     /// <summary>
     /// Controls services through the service control manager; registration and removal go
-    /// through sc.exe. The Find methods return null when no service matches.
+    /// through sc.exe. The Find methods return null when no service matches; where there is no
+    /// Windows service control manager, no service is found and controlling one fails.
     /// </summary>
     public class WindowsServiceManager : IWindowsServiceManager
     {
@@ -45,7 +46,7 @@ namespace ProfileUnity.WindowsManagement.Services
 
         private INtService FindService(Func<ServiceController, bool> match)
         {
-            var services = ServiceController.GetServices();
+            var services = OperatingSystem.IsWindows() ? ServiceController.GetServices() : [];
             try
             {
                 var service = services.FirstOrDefault(match);
@@ -94,9 +95,13 @@ namespace ProfileUnity.WindowsManagement.Services
                 throw new ServiceControllerException(output);
         }
 
+        private static ServiceController Open(string serviceName) => OperatingSystem.IsWindows()
+            ? new ServiceController(serviceName)
+            : throw new ServiceControllerException($"There is no Windows service control manager to reach service {serviceName}.");
+
         public void Start(string serviceName)
         {
-            using (var service = new ServiceController(serviceName))
+            using (var service = Open(serviceName))
             {
                 try
                 {
@@ -116,7 +121,7 @@ namespace ProfileUnity.WindowsManagement.Services
 
         public void Stop(string serviceName)
         {
-            using (var service = new ServiceController(serviceName))
+            using (var service = Open(serviceName))
             {
                 try
                 {
@@ -136,7 +141,7 @@ namespace ProfileUnity.WindowsManagement.Services
 
         public bool IsServiceAutoStart(string serviceName)
         {
-            using (var service = new ServiceController(serviceName))
+            using (var service = Open(serviceName))
             {
                 return service.StartType == ServiceStartMode.Automatic;
             }

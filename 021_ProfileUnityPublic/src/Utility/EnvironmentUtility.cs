@@ -238,12 +238,14 @@ namespace ProfileUnity.Public.Utility
 
         /// <summary>
         /// Windows release name as the setup code compares it, e.g. "Windows 10" or "Windows
-        /// Server 2019"; servers are told apart by ProductType in ProductOptions.
+        /// Server 2019"; servers are told apart by ProductType in ProductOptions. Another OS
+        /// gives its own description.
         /// </summary>
         public static string OsName
         {
             get
             {
+                if (!OperatingSystem.IsWindows()) return RuntimeInformation.OSDescription;
                 string productType;
                 using (var localMachine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
                 using (var key = localMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ProductOptions"))

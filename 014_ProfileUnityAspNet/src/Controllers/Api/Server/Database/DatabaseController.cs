@@ -82,7 +82,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                 lock (_backupLock)
                 {
                     string timestamp = DateTime.UtcNow.ToFilename();
-                    string outputDir = @"backups\" + timestamp;
+                    string outputDir = Path.Combine(@"backups\", timestamp);
                     var processingFile = new FileInfo(Path.Combine(@"backups\", ".processing"));
                     // A .processing marker counts as a running backup only if it was written in
                     // the last 5 minutes. An older marker is treated as stale, but this runtime
