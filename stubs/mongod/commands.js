@@ -16,6 +16,8 @@ class CommandError extends Error {
   }
 }
 const nsNotFound = () => new CommandError(26, 'NamespaceNotFound', 'ns not found');
+// The commands a connection may send before it has signed in, when the server has accounts.
+const OPEN_COMMANDS = ['hello', 'ismaster', 'isMaster', 'ping', 'buildInfo', 'buildinfo', 'saslStart', 'saslContinue'];
 
 // $text stands for a case-insensitive word match over every string field of a document
 // (the program's text indexes cover all fields); it becomes a $where predicate for mingo.
@@ -60,6 +62,9 @@ class Commands {
     const name = Object.keys(cmd)[0];
     const handler = this.handlers[name] || this.handlers[name.toLowerCase()];
     if (!handler) throw new CommandError(59, 'CommandNotFound', `no such command: '${name}'`);
+    if (this.authRequired && !connection.user && !OPEN_COMMANDS.includes(name)) {
+      throw new CommandError(13, 'Unauthorized', `command ${name} requires authentication`);
+    }
     return { ...handler.call(this, cmd, cmd.$db, connection), ok: 1 };
   }
 

@@ -3,13 +3,17 @@
 // to MongoDB.Driver. BSON is read and written by the bson package; the commands are in
 // commands.js, the data in store.js.
 //
-//   node server.js [port] [data folder]      port defaults to 27017; without a folder the data
-//                                            lives in memory only
+//   node server.js [port] [data folder] [--user NAME --password PASSWORD]
+//                                            port defaults to 27017; without a folder the data
+//                                            lives in memory only. --user and --password give the
+//                                            account the installer creates (users.js): with it
+//                                            every connection has to sign in; without it none.
 'use strict';
 const net = require('net');
 const { serialize, deserialize } = require('bson');
 const { Store } = require('./store');
 const { Commands, CommandError } = require('./commands');
+const { startUser } = require('./users');
 
 const OP_REPLY = 1;
 const OP_QUERY = 2004;
@@ -17,8 +21,13 @@ const OP_MSG = 2013;
 const CHECKSUM_PRESENT = 1;
 const MORE_TO_COME = 2;
 
-const port = Number(process.argv[2] || 27017);
-const commands = new Commands(new Store(process.argv[3]));
+const args = process.argv.slice(2);
+const option = (name) => (args.includes(name) ? args.splice(args.indexOf(name), 2)[1] : undefined);
+const user = option('--user');
+const password = option('--password');
+const port = Number(args[0] || 27017);
+const commands = new Commands(new Store(args[1]));
+if (user || password) startUser(commands, user, password);
 let nextRequestId = 1;
 let nextConnectionId = 1;
 

@@ -17,7 +17,7 @@ namespace ProfileUnity.Tests.MessageBroker
     /// <summary>
     /// The managers talk to the RabbitMQ broker that .ci/run starts on localhost:5672. Their broker
     /// login comes, as on a new install, from the database login: guest, which the broker lets in
-    /// from this machine.
+    /// from this machine, or the login of the shipped settings.json, a broker user that .ci/run makes.
     /// </summary>
     public class RabbitMqManagerTests : IDisposable
     {
@@ -60,18 +60,15 @@ namespace ProfileUnity.Tests.MessageBroker
         [Theory]
         [InlineData("amqp://localhost")]
         [InlineData("amqp://guest:guest@localhost")]
-        public void AnEmptyOrGuestBrokerLoginIsReplacedByTheDatabaseLogin(string brokerConnectionString)
+        public void AnEmptyOrGuestBrokerLoginIsReplacedByTheDatabaseLoginThatTheBrokerLetsIn(string brokerConnectionString)
         {
-            var manager = CreateManager(brokerConnectionString, "mongodb://h029user:h029pass@127.0.0.1:27017/h029");
+            var manager = CreateManager(brokerConnectionString, "mongodb://prou_admin:Standin-Db-Pass1@127.0.0.1:27017");
 
-            // The broker refuses the copied login, so Start keeps retrying until Stop.
-            var start = new Thread(manager.Start);
-            start.Start();
-            Assert.True(SpinWait.SpinUntil(() => manager.Settings.GetConnectionString() != brokerConnectionString, 10000));
-            manager.Stop();
-            start.Join();
+            // A refused login keeps Start retrying until Dispose stops the manager.
+            new Thread(manager.Start).Start();
 
-            Assert.Equal("amqp://h029user:h029pass@localhost:5672", manager.Settings.GetConnectionString());
+            Assert.True(SpinWait.SpinUntil(() => manager.State == ManagerState.Started, 20000));
+            Assert.Equal("amqp://prou_admin:Standin-Db-Pass1@localhost:5672", manager.Settings.GetConnectionString());
         }
 
         [Fact]
