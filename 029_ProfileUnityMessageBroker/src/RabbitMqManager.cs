@@ -95,11 +95,12 @@ namespace ProfileUnity.MessageBroker
 
         /// <summary>
         /// The broker log named by the rabbitmq.config the cluster setup writes; rolled copies sit
-        /// beside it.
+        /// beside it. Empty where there is no broker log.
         /// </summary>
         public string GetLogFilePath()
         {
-            return Path.Combine(EnvironmentUtility.AppData, "RabbitMQ", "log", "rabbit.log");
+            var logFilePath = Path.Combine(EnvironmentUtility.AppData, "RabbitMQ", "log", "rabbit.log");
+            return File.Exists(logFilePath) ? logFilePath : string.Empty;
         }
 
         /// <summary>

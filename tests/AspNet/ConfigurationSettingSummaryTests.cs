@@ -191,5 +191,13 @@ namespace ProfileUnity.Tests.AspNet
 
             _console.Send(HttpMethod.Delete, "api/configuration/" + id);
         }
+
+        [Fact]
+        public void BlankTestEmailIsRefusedWithItsMessage()
+        {
+            var reply = _console.Send(HttpMethod.Post, "api/notification/test?email=");
+            Assert.Equal("Error", (string)reply["Type"]);
+            Assert.Equal("Test email cannot be blank.", (string)reply["Message"]);
+        }
     }
 }
