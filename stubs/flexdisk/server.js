@@ -160,7 +160,8 @@ function answer(res, status, body, headers = {}) {
 
 async function main() {
   const names = [...new Set(['localhost', os.hostname().toLowerCase()])];
-  const pems = await selfsigned.generate([{ name: 'commonName', value: os.hostname().toLowerCase() }], {
+  // A name of its own for each start, so that a client trusting two of them tells them apart.
+  const pems = await selfsigned.generate([{ name: 'commonName', value: os.hostname().toLowerCase() }, { shortName: 'OU', value: `FlexDisk stand-in ${crypto.randomUUID()}` }], {
     keySize: 2048, algorithm: 'sha256', notAfterDate: new Date(Date.now() + 365 * 86400000),
     extensions: [{ name: 'basicConstraints', cA: true }, { name: 'keyUsage', digitalSignature: true, keyEncipherment: true, keyCertSign: true },
       { name: 'extKeyUsage', serverAuth: true },

@@ -10,18 +10,19 @@ namespace ProfileUnity.Tests.Host
 {
     /// <summary>
     /// The host's kernel as Main builds it, over a settings file of the test's own that points at a MongoDB stand-in
-    /// of its own.
+    /// of its own (with the given database login, if any).
     /// </summary>
     internal sealed class HostUnderTest : IDisposable
     {
-        private readonly MongodStandIn _mongod = new();
+        private readonly MongodStandIn _mongod;
 
-        public HostUnderTest()
+        public HostUnderTest(string user = null, string password = null)
         {
+            _mongod = new MongodStandIn(user, password);
             var directory = Directory.CreateTempSubdirectory("h010-host").FullName;
             var logs = Directory.CreateDirectory(Path.Combine(directory, "logs")).FullName;
             File.WriteAllText(Path.Combine(directory, "settings.json"),
-                $"{{\"Database\":{{\"ConnectionString\":\"mongodb://127.0.0.1:{_mongod.Port}\"}},\"Logging\":{{\"Level\":\"Info\",\"Path\":\"{logs}\"}}}}");
+                $"{{\"Database\":{{\"ConnectionString\":\"mongodb://{(user == null ? "" : $"{user}:{password}@")}127.0.0.1:{_mongod.Port}\"}},\"Logging\":{{\"Level\":\"Info\",\"Path\":\"{logs}\"}}}}");
             EnvironmentUtility.ExecutableFullPathOverride = directory;
 
             Kernel = new AspNetCoreKernel(new NinjectSetup());
