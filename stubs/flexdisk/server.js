@@ -25,7 +25,8 @@ if (!account.username || account.password === undefined) throw new Error('--user
 // (by default the path's first name); by: only the items whose field `by` is the path's first id,
 // key: the field the path's last id matches; inside: a property of the item the path names (a
 // list, or one object); merge: the request's fields are set on the item the path names; task: a
-// change answered by a finished task; single: one object; open: answered without a session.
+// change answered by a finished task; single: one object; open: answered without a session (the
+// host's heartbeat reads api/product with no sign-in).
 const table = {
   'disks': { task: 'Create disk' }, 'disks/*': { task: 'Delete disk' }, 'disks/search': {}, 'disks/*/search': { kind: true },
   'disks/*/assignees': { coll: 'assignments', by: 'DiskId' }, 'disks/*/assignments/*': { coll: 'assignments', by: 'DiskId', key: 'Sid' },
@@ -196,7 +197,7 @@ async function main() {
       }
     });
   });
-  server.listen(port, () => console.log(`FlexDisk stand-in listening on https://${names[1]}:${port} for ${account.username}`));
+  server.listen(port, () => console.log(`FlexDisk stand-in listening on https://${os.hostname()}:${port} for ${account.username}`));
 }
 
 main();
