@@ -19,17 +19,21 @@ using ProfileUnity.Tests.Host;
 namespace ProfileUnity.Tests.AspNet
 {
     /// <summary>
-    /// The web API started as in SignInTests, with the seeded admin signed in once for the class.
+    /// The web API started as in SignInTests, on a database with a login, with the seeded admin signed in once for the
+    /// class.
     /// </summary>
     public sealed class SignedInConsole : IDisposable
     {
+        public const string DatabaseUser = "h014admin";
+        public const string DatabasePassword = "h014-Pass1";
+
         private readonly IProuDatabaseManager _database;
         private readonly HostUnderTest _host;
         private readonly string _cookie;
 
         public SignedInConsole()
         {
-            _host = new HostUnderTest();
+            _host = new HostUnderTest(DatabaseUser, DatabasePassword);
             _database = _host.Kernel.Get<IProuDatabaseManager>();
             _host.Kernel.Get<IHostProuSettings>().Refresh(false);
             _database.Start();
@@ -57,9 +61,11 @@ namespace ProfileUnity.Tests.AspNet
         /// <summary>
         /// Sends as the signed-in admin; the reply's JSON body, or null when it has none.
         /// </summary>
+        public HttpRequestMessage Request(HttpMethod method, string uri) => new(method, uri) { Headers = { { "Cookie", _cookie } } };
+
         public JToken Send(HttpMethod method, string uri, object body = null)
         {
-            using var request = new HttpRequestMessage(method, uri) { Headers = { { "Cookie", _cookie } } };
+            using var request = Request(method, uri);
             if (body != null) request.Content = new StringContent(JToken.FromObject(body).ToString(), Encoding.UTF8, "application/json");
             using var response = Client.SendAsync(request).GetAwaiter().GetResult();
             var text = response.Content.ReadAsStringAsync().GetAwaiter().GetResult();
@@ -180,6 +186,15 @@ namespace ProfileUnity.Tests.AspNet
             Assert.Equal(before + 1, (int)_console.Send(HttpMethod.Get, "api/summary")["Tag"]["ConfigurationTotal"]);
 
             _console.Send(HttpMethod.Delete, "api/configuration/" + id);
+        }
+
+        [Fact]
+        public void LogCollectionReturnsAZip()
+        {
+            using var request = _console.Request(HttpMethod.Get, "api/log/collect");
+            using var response = _console.Client.Send(request);
+            var zip = response.Content.ReadAsByteArrayAsync().GetAwaiter().GetResult();
+            Assert.Equal("PK", Encoding.ASCII.GetString(zip, 0, Math.Min(2, zip.Length)));
         }
 
         [Fact]

@@ -20,9 +20,11 @@ namespace ProfileUnity.Tests.Host
         {
             _mongod = new MongodStandIn(user, password);
             var directory = Directory.CreateTempSubdirectory("h010-host").FullName;
-            var logs = Directory.CreateDirectory(Path.Combine(directory, "logs")).FullName;
+            // The log folder in the form of the default setting ("logs\\" beside the executable), as the log collection
+            // looks for it.
+            var logs = Directory.CreateDirectory(Path.Combine(directory, "logs\\")).FullName;
             File.WriteAllText(Path.Combine(directory, "settings.json"),
-                $"{{\"Database\":{{\"ConnectionString\":\"mongodb://{(user == null ? "" : $"{user}:{password}@")}127.0.0.1:{_mongod.Port}\"}},\"Logging\":{{\"Level\":\"Info\",\"Path\":\"{logs}\"}}}}");
+                $"{{\"Database\":{{\"ConnectionString\":\"mongodb://{(user == null ? "" : $"{user}:{password}@")}127.0.0.1:{_mongod.Port}\"}},\"Logging\":{{\"Level\":\"Info\",\"Path\":\"{logs.Replace(@"\", @"\\")}\"}}}}");
             EnvironmentUtility.ExecutableFullPathOverride = directory;
 
             Kernel = new AspNetCoreKernel(new NinjectSetup());

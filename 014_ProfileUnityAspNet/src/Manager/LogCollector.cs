@@ -76,7 +76,9 @@ public class LogCollector : ILogCollector
         // The hostname and timestamp in the name keep archives from different nodes and runs
         // apart. The "ProfileUnity-Console-Logs-" prefix must match the cleanup pattern below.
         string finalZipFile = "ProfileUnity-Console-Logs-" + nodeHostname + "-" + DateTime.Now.ToFilename() + ".zip";
-        string tempDir = EnvironmentUtility.WinDir + "\\Temp";
+        // The download route reads the archive back from the same folder.
+        string tempDir = Path.Combine(EnvironmentUtility.WinDir, "Temp");
+        Directory.CreateDirectory(tempDir);
         string finalZipPath = Path.Combine(tempDir, finalZipFile);
         LogManager.Info("Generating log collection: " + finalZipFile);
 
