@@ -1,10 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
-using System.Threading;
 
 namespace ProfileUnity.Tests.Support
 {
@@ -20,21 +17,9 @@ namespace ProfileUnity.Tests.Support
 
         public FlexDiskStandIn(string user, string password)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "flexdisk", "server.js"))) dir = dir.Parent;
             var certFile = Path.Combine(Directory.CreateTempSubdirectory("h021-flexdisk").FullName, "flexdisk.pem");
-            _process = Process.Start(new ProcessStartInfo("node",
-                $"\"{Path.Combine(dir.FullName, "stubs", "flexdisk", "server.js")}\" {Port} --user {user} --password {password} --cert \"{certFile}\""));
-            for (var i = 0; i < 50; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", Port)) break; }
-                catch (SocketException) { Thread.Sleep(200); }
-            }
+            _process = NodeStandIn.Start("flexdisk", $" --user {user} --password {password} --cert \"{certFile}\"", out var port);
+            Port = port;
 
             _certificate = X509Certificate2.CreateFromPem(File.ReadAllText(certFile));
             using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);

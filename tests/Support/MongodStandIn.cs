@@ -1,9 +1,5 @@
 using System;
 using System.Diagnostics;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Threading;
 
 namespace ProfileUnity.Tests.Support
 {
@@ -18,19 +14,8 @@ namespace ProfileUnity.Tests.Support
 
         public MongodStandIn(string user = null, string password = null)
         {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var dir = new DirectoryInfo(AppContext.BaseDirectory);
-            while (!File.Exists(Path.Combine(dir.FullName, "stubs", "mongod", "server.js"))) dir = dir.Parent;
-            _process = Process.Start(new ProcessStartInfo("node", $"\"{Path.Combine(dir.FullName, "stubs", "mongod", "server.js")}\" {Port}" + (user == null ? "" : $" --user {user} --password {password}")));
-            for (var i = 0; i < 50; i++)
-            {
-                try { using (new TcpClient("127.0.0.1", Port)) break; }
-                catch (SocketException) { Thread.Sleep(200); }
-            }
+            _process = NodeStandIn.Start("mongod", user == null ? "" : $" --user {user} --password {password}", out var port);
+            Port = port;
         }
 
         public int Port { get; }
