@@ -27,7 +27,7 @@ namespace ProfileUnity.Tests.GpoUtility
         {
             var help = Run("create", "/dn:h020 policy", "/?");
 
-            Assert.StartsWith("USAGE:" + Environment.NewLine + "\tProfileUnity.GpoUtility.dll { create | import | delete | backup | link }", help);
+            Assert.StartsWith("USAGE:" + Environment.NewLine + "\tProfileUnity.GpoUtility.exe { create | import | delete | backup | link }", help);
             Assert.Contains("\tIMPORT options:" + Environment.NewLine + "\t\t[/id:gpo id to import into]" + Environment.NewLine + "\t\t[/dir:directory to import from]", help);
             Assert.Contains("\tLINK options:" + Environment.NewLine + "\t\t[/id:gpo id to link]" + Environment.NewLine + "\t\t[/ou:organizational unit to link to]", help);
         }

@@ -74,9 +74,10 @@ namespace ProfileUnity.Public.Utility
         public static string ExecutableDirectory => ExecutableFullPathOverride ?? Directory.GetParent(ExecutableFullPath).FullName;
 
         /// <summary>
-        /// Gets the name of the executable file.
+        /// Gets the name of the executable file: the entry assembly's name with ".exe", the file the
+        /// program is shipped and started as (its Location is the .dll); without one, the file found.
         /// </summary>
-        public static string ExecutableFilename => Path.GetFileName(ExecutableFullPath);
+        public static string ExecutableFilename => Assembly.GetEntryAssembly() is { } entryAssembly ? entryAssembly.GetName().Name + ".exe" : Path.GetFileName(ExecutableFullPath);
 
         /// <summary>
         /// Files written for a moment; the host clears this folder at start.
