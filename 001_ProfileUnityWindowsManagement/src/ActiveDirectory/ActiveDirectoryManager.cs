@@ -311,7 +311,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
                         if (t0.Status == TaskStatus.RanToCompletion)
                         {
                             _logManager.Debug($"GetAllGroups - Task Continue complete.");
-                            if (cachedGroups == null || cachedGroups.Count == 0)
+                            if (t0.Result == null || t0.Result.Count == 0)
                             {
                                 _logManager.Debug($"GetAllGroups - list was null or empty so will not add to cache (0)");
                                 _cachedGroups.TryRemove(cacheKey, out _);
@@ -595,7 +595,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
                 var queryAD = false;
                 var cacheKey = domain + ";" + filter;
                 Tuple<DateTime, IList<IComputer>, Task> container;
-                if (_cachedComputers.TryGetValue(cacheKey, out container))
+                if (_cachedComputers.TryGetValue(cacheKey, out container) && container != null)
                 {
                     ret = container.Item2;
                     if ((DateTime.UtcNow - container.Item1 < TimeSpan.FromMinutes(_cacheExpiration)) || (container.Item3 != null && container.Item3.Status == TaskStatus.Running))
@@ -776,7 +776,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
             try
             {
                 domain = domain.Coalesce(Settings.Domain.Coalesce(EnvironmentUtility.DomainName));
-                var filter = $"(&(objectCategory=group)(name={LdapUtility.EscapeDistinquishedName(groupName)}))";
+                var filter = $"(&(objectCategory=group)(name={EscapeLdapFilterValue(groupName)}))";
                 var searchResult = GetOneObject(filter, domain);
                 if (searchResult == null)
                 {
@@ -846,7 +846,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
             try
             {
                 domain = domain.Coalesce(Settings.Domain.Coalesce(EnvironmentUtility.DomainName));
-                var filter = $"(&(objectCategory=organizationalUnit)(name={LdapUtility.EscapeDistinquishedName(ouName)}))";
+                var filter = $"(&(objectCategory=organizationalUnit)(name={EscapeLdapFilterValue(ouName)}))";
                 var searchResult = GetOneObject(filter, domain);
                 return GetOrganizationalUnit(searchResult);
             }
@@ -1486,7 +1486,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
                 var queryAD = false;
                 var cacheKey = domain + ";" + filter;
                 Tuple<DateTime, IList<IUser>, Task> container;
-                if (_cachedUsers.TryGetValue(cacheKey, out container))
+                if (_cachedUsers.TryGetValue(cacheKey, out container) && container != null)
                 {
                     ret = container.Item2;
                     if ((DateTime.UtcNow - container.Item1 < TimeSpan.FromMinutes(_cacheExpiration)) || (container.Item3 != null && container.Item3.Status == TaskStatus.Running))
@@ -2103,6 +2103,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
             }
             catch (Exception e)
             {
+                ex = e;
                 _logManager.Warn("Failed using LDAP to get user groups: " + e.Message, e);
             }
             finally
@@ -2155,6 +2156,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
             }
             catch (Exception e)
             {
+                ex = e;
                 _logManager.Warn("Failed using Principle to get user groups: " + e.Message, e);
             }
             finally
@@ -2175,30 +2177,36 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
             {
                 username = username ?? "";
 
-                var mi = new WindowsIdentity(username);
-                userSid = mi.User?.Value;
-                if (mi.Groups == null)
+                using (var mi = new WindowsIdentity(username))
                 {
-                    throw  new Exception("Windows Identity returned null groups");
+                    userSid = mi.User?.Value;
+                    if (mi.Groups == null)
+                    {
+                        throw  new Exception("Windows Identity returned null groups");
+                    }
+                    var sids = string.Join("", mi.Groups.Select(g => $"(objectSID={g.Value})"));
+                    using (var root = new DirectoryEntry("LDAP://" + domain))
+                    using (var searcher = new DirectorySearcher(root) { Filter = "(|" + sids + ")" })
+                    using (var results = searcher.FindAll())
+                    {
+                        var result = results.Cast<SearchResult>();
+                        IDictionary<string, string> found = new Dictionary<string, string>();
+                        result.ForEach(r =>
+                        {
+                            var name = $"{r.Properties["Name"][0]}".ToLower();
+                            var sidGroup = $"{new SecurityIdentifier((byte[])r.Properties["objectSID"][0], 0)}".ToString();
+                            if (!found.ContainsKey(name))
+                                found.Add(name, sidGroup);
+                        });
+                        if (groups == null)
+                            groups = new Dictionary<string, string>();
+                        groups.AddRange(found);
+                    }
                 }
-                var sids = string.Join("", mi.Groups.Select(g => $"(objectSID={g.Value})"));
-                var root = new DirectoryEntry("LDAP://" + domain);
-                var searcher = new DirectorySearcher(root) { Filter = "(|" + sids + ")" };
-                var result = searcher.FindAll().Cast<SearchResult>();
-                IDictionary<string, string> found = new Dictionary<string, string>();
-                result.ForEach(r =>
-                {
-                    var name = $"{r.Properties["Name"][0]}".ToLower();
-                    var sidGroup = $"{new SecurityIdentifier((byte[])r.Properties["objectSID"][0], 0)}".ToString();
-                    if (!found.ContainsKey(name))
-                        found.Add(name, sidGroup);
-                });
-                if (groups == null)
-                    groups = new Dictionary<string, string>();
-                groups.AddRange(found);
             }
             catch (Exception e)
             {
+                ex = e;
                 _logManager.Warn("Failed using Windows Identity to get user groups: " + e.Message, e);
             }
             finally
