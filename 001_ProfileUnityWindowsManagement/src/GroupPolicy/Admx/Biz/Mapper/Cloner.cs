@@ -40,8 +40,8 @@ namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
                 Mapper.CreateMap(o.GetType(), typeof(TTo));
             }
 
-            // This loop only ends on a successful map; a mapping failure that a new map does not
-            // resolve repeats indefinitely.
+            // This loop ends on a successful map; a mapping failure that a new map does not
+            // resolve is rethrown.
             while (true)
             {
                 try
@@ -50,6 +50,9 @@ namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
                 }
                 catch (AutoMapper.AutoMapperMappingException e)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == e.Context.SourceType &&
+                            map.DestinationType == e.Context.DestinationType))
+                        throw;
                     Mapper.CreateMap(e.Context.SourceType, e.Context.DestinationType);
                     continue;
                 }
@@ -78,6 +81,9 @@ namespace ProfileUnity.WindowsManagement.GroupPolicy.Admx.Biz.Mapper
                 }
                 catch (AutoMapper.AutoMapperMappingException e)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == e.Context.SourceType &&
+                            map.DestinationType == e.Context.DestinationType))
+                        throw;
                     Mapper.CreateMap(e.Context.SourceType, e.Context.DestinationType);
                     continue;
                 }
