@@ -29,11 +29,11 @@ namespace ProfileUnity.Compression
 
             DirectoryInfo di = new DirectoryInfo(inputFullpathToArchive);
 
-            // Entry names are each full path with the root folder prefix and a backslash removed.
+            // Entry names are each file's path relative to the root folder.
             // For root C:\p and file C:\p\a\b.txt, the entry is a\b.txt. Files are found in all
-            // subfolders, and any name the prefix doesn't match keeps its full path.
+            // subfolders.
             di.GetFiles("*.*", SearchOption.AllDirectories).ForEach(
-                fi => files.Add(fi.FullName.Replace(di.FullName + "\\", ""), fi.FullName));
+                fi => files.Add(Path.GetRelativePath(di.FullName, fi.FullName), fi.FullName));
 
             sevenZipCompressor.CompressFileDictionary(files, outputFullpath);
         }
