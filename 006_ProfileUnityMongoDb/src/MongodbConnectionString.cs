@@ -29,8 +29,8 @@ namespace ProfileUnity.Mongo.Db
 
 			// Credentials are URL-decoded because reserved characters in them must be
 			// percent-encoded in the URI; an absent group yields an empty string.
-			Username = System.Web.HttpUtility.UrlDecode(match.Groups["username"].Value);
-			Password = System.Web.HttpUtility.UrlDecode(match.Groups["password"].Value);
+			Username = System.Uri.UnescapeDataString(match.Groups["username"].Value);
+			Password = System.Uri.UnescapeDataString(match.Groups["password"].Value);
 			Host = match.Groups["host"].Value;
 			// An empty or missing port falls back to 27017, the MongoDB default.
 			Port = match.Groups["port"].Success && match.Groups["port"].Value.IsNotEmpty() ? int.Parse(match.Groups["port"].Value) : 27017;
