@@ -22,10 +22,10 @@ namespace ProfileUnity.Mongo.Db.Prou
                 UserDefinedScript stateRepositoryService = proxy.UserDefinedScripts.FirstOrDefault(u => u.File.StartsWith("net.exe stop \"State Repository Service\""));
                 UserDefinedScript tileDataModelServer = proxy.UserDefinedScripts.FirstOrDefault(u => u.File.StartsWith("net.exe stop \"Tile data model server\""));
 
-                // Swapping the sequence numbers is done only when State Repository Service still
-                // runs first, which puts it after Tile data model server. Running this again after
+                // Swapping the sequence numbers is done only when Tile data model server still
+                // runs first, which puts State Repository Service before it. Running this again after
                 // the swap finds nothing to change.
-                if (stateRepositoryService != null && tileDataModelServer != null && stateRepositoryService.Sequence < tileDataModelServer.Sequence)
+                if (stateRepositoryService != null && tileDataModelServer != null && stateRepositoryService.Sequence > tileDataModelServer.Sequence)
                 {
                     int lowerSequence = stateRepositoryService.Sequence;
                     stateRepositoryService.Sequence = tileDataModelServer.Sequence;
