@@ -56,7 +56,7 @@ namespace ProfileUnity.Mongo.Db.Prou
             var json = keyVal != null ? keyVal.Value.ParseJson<LegacyGroupSettings>() : null;
             // Each valid group in the old global settings becomes a new LDAP-linked user under the
             // "Users" group. If "Users" does not exist, fqdnUsersGroup.Id cannot be read.
-            if (json?.ActiveDirectory.ValidGroups != null)
+            if (json?.ActiveDirectory?.ValidGroups != null)
                 foreach (var validGroup in json.ActiveDirectory.ValidGroups)
                 {
                     var user = new User
