@@ -20,9 +20,9 @@ namespace ProfileUnity.Mongo.Db.Prou
                 "azure-ad-settings");
             var azureADKeyVal = mongoDatabaseManager.InternalGetByField<KeyValue>(azureADSettingsFilter);
             // Reads the Tenants layout written at version 12.0. Only the first registration is
-            // used, and a setting with no Tenants list makes this call throw.
+            // used, and a setting with no Tenants list is skipped.
             var appRegistration = azureADKeyVal?.Value.ParseJson<AzureADSettings>().Tenants
-                .FirstOrDefault();
+                ?.FirstOrDefault();
 
             if (appRegistration != null &&
                 !string.IsNullOrEmpty(appRegistration.TenantId))
