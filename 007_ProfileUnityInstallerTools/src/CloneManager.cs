@@ -37,8 +37,8 @@ namespace ProfileUnity.Installer.Tools
             TTo target;
             bool completeIgnore;
             // Each AutoMapperMappingException registers the missing nested type pair and retries.
-            // The loop ends only when a map succeeds, so a failure that a new map cannot cure
-            // repeats forever.
+            // The loop ends when a map succeeds; a failure whose type pair already has a map is
+            // rethrown.
             do
             {
                 try
@@ -48,6 +48,8 @@ namespace ProfileUnity.Installer.Tools
                 }
                 catch (AutoMapperMappingException exception)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == exception.Context.SourceType && map.DestinationType == exception.Context.DestinationType))
+                        throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
                     completeIgnore = true;
@@ -85,6 +87,8 @@ namespace ProfileUnity.Installer.Tools
                 }
                 catch (AutoMapperMappingException exception)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == exception.Context.SourceType && map.DestinationType == exception.Context.DestinationType))
+                        throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
                     completeIgnore = true;
@@ -118,6 +122,8 @@ namespace ProfileUnity.Installer.Tools
                 }
                 catch (AutoMapperMappingException exception)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == exception.Context.SourceType && map.DestinationType == exception.Context.DestinationType))
+                        throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
                     completeIgnore = true;
@@ -131,7 +137,7 @@ namespace ProfileUnity.Installer.Tools
         /// <summary>
         /// Unlike the other overloads, a non-null targetAttributes array recreates the map even
         /// when one exists, so the ignore rules are applied on every call. The ignore rules are
-        /// keyed by the source type, not the target type.
+        /// keyed by the target type.
         /// </summary>
         public object MapTo(object source, object target, params Type[] targetAttributes)
         {
@@ -147,7 +153,7 @@ namespace ProfileUnity.Installer.Tools
                 if (targetAttributes == null)
                     Mapper.CreateMap(sourceType, targetType);
                 else
-                    Mapper.CreateMap(sourceType, targetType).IgnoreReadOnly(sourceType, targetAttributes);
+                    Mapper.CreateMap(sourceType, targetType).IgnoreReadOnly(targetType, targetAttributes);
             }
 
             object mapped;
@@ -161,6 +167,8 @@ namespace ProfileUnity.Installer.Tools
                 }
                 catch (AutoMapperMappingException exception)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == exception.Context.SourceType && map.DestinationType == exception.Context.DestinationType))
+                        throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
                     completeIgnore = true;
