@@ -384,8 +384,14 @@ namespace ProfileUnity.Installer.Tools.Commands
                 Domain = Domain,
                 LoadUserProfile = true,
                 CreateNoWindow = true,
+                UseShellExecute = false,
                 WorkingDirectory = WorkingDirectory
             };
+
+            foreach (var environmentVariable in _environmentVariables)
+            {
+                command.EnvironmentVariables[environmentVariable.Key] = environmentVariable.Value;
+            }
 
             if (Environment.UserInteractive)
             {
@@ -548,12 +554,15 @@ namespace ProfileUnity.Installer.Tools.Commands
                     if (_timeout < 0)
                     {
                         // Only the parameterless overload also waits for the redirected streams to
-                        // drain. With a timeout, the last lines may still be arriving.
+                        // drain. With a timeout, a second wait drains them once the process exits.
                         process.WaitForExit();
                     }
                     else
                     {
-                        process.WaitForExit(_timeout);
+                        if (process.WaitForExit(_timeout))
+                        {
+                            process.WaitForExit();
+                        }
                     }
 
                     // If the process is still running, the timeout was reached. The process is
