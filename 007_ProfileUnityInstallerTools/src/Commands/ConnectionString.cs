@@ -220,6 +220,14 @@ namespace ProfileUnity.Installer.Tools.Commands
 
                 if (EndPointHelper.TryParse(capture.Value, out endPoint))
                 {
+                    if (_ssl == true && !Regex.IsMatch(capture.Value, ":\\d+$"))
+                    {
+                        var dnsEndPoint = endPoint as DnsEndPoint;
+                        endPoint = dnsEndPoint != null
+                            ? (EndPoint)new DnsEndPoint(dnsEndPoint.Host, 5671)
+                            : new IPEndPoint(((IPEndPoint)endPoint).Address, 5671);
+                    }
+
                     endPoints.Add(endPoint);
                 }
                 else
@@ -250,7 +258,7 @@ namespace ProfileUnity.Installer.Tools.Commands
             if (usernameGroup.Success)
             {
                 // Username and password are percent-decoded, so "p%40ss" becomes "p@ss". The vhost
-                // is not decoded.
+                // is decoded too.
                 _username = Uri.UnescapeDataString(usernameGroup.Value);
             }
 
@@ -268,7 +276,7 @@ namespace ProfileUnity.Installer.Tools.Commands
 
             if (vHostGroup.Success)
             {
-                _vHost = vHostGroup.Value;
+                _vHost = Uri.UnescapeDataString(vHostGroup.Value);
             }
         }
 
