@@ -819,11 +819,11 @@ namespace ProfileUnity.Installer.Tools
             using (var baseKey = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
             {
                 // The first key whose DisplayName contains "mongo", ignoring case, settles the
-                // result. Keys that are missing are logged and skipped. The keys are opened for
-                // writing, so a process without write access to HKLM throws.
+                // result. Keys that are missing are logged and skipped. The keys are opened
+                // read-only.
                 foreach (var keyValue in list)
                 {
-                    using (var regkey = baseKey.OpenSubKey(keyValue, true))
+                    using (var regkey = baseKey.OpenSubKey(keyValue, false))
                     {
                         if (regkey == null)
                         {
