@@ -581,7 +581,7 @@ namespace ProfileUnity.Installer.Tools
             // Need to make sure we have mongod.cfg
             if (GetConfigFile(mongoDirectory) == null)
             {
-                ReCreateConfiguration(mongoDirectory, false, false, false, null);
+                ReCreateConfiguration(mongoDirectory, true, false, MongoConnectionParams.UseSsl, null);
             }
 
             // Only pre-4.2 data can be on mmapv1. Converting it means a full backup, wipe and
@@ -748,7 +748,7 @@ namespace ProfileUnity.Installer.Tools
             // default certificate in the Root store.
             bool isDefaultCertificate = true;
             bool isCASigned = false;
-            if (!mongoCert.Subject.Contains("ProfileUnity-Mongo"))
+            if (mongoCert != null && !mongoCert.Subject.Contains("ProfileUnity-Mongo"))
             {
                 //if  the mongo cert is not the default cert we created - leave it and  modify the license server file - we should try ot verify the insert was successful
                 isDefaultCertificate = false;
@@ -829,10 +829,9 @@ namespace ProfileUnity.Installer.Tools
             {
                 username = user;
                 password = pwd;
-                // Only the case where both values are empty is refused. A user with an empty
-                // password, or the reverse, passes here, and AddMongoDbUser then skips creating
-                // the user.
-                if (string.IsNullOrEmpty(username) && string.IsNullOrEmpty(password))
+                // Either value empty is refused, since AddMongoDbUser needs both to create the
+                // user.
+                if (string.IsNullOrEmpty(username) || string.IsNullOrEmpty(password))
                 {
                     const string error = "Username and/or Password was not found.";
                     _session.Log(error);
@@ -1114,6 +1113,13 @@ namespace ProfileUnity.Installer.Tools
                 {
                     _session.Log($"UpgradeMongoVersion Setting feature compatibility version for 5");
                     SetFeatureCompatibilityVersion(new Version(5,0), useLegacy);
+                }
+
+                //the 4.4 step leaves the fcv at 4.2, and 5.0 needs it at 4.4 before the binaries are swapped
+                if (currentMongoVersion.Major == 4 && currentMongoVersion.Minor == 4 && versionToInstall.Major == 5)
+                {
+                    _session.Log($"UpgradeMongoVersion Setting feature compatibility version for 4.4");
+                    SetFeatureCompatibilityVersion(new Version(4,4), useLegacy);
                 }
 
                 Utility.StatusMessage(_session, $"Upgrading to MongoDB {versionToInstall}, Please wait...");
