@@ -16,9 +16,9 @@ namespace ProfileUnity.Installer.Tools
             using (var myProcess = new Process())
             {
                 myProcess.StartInfo.FileName = exePath;
-                // The path and password are concatenated without quotes, so a space in either
-                // splits the argument.
-                myProcess.StartInfo.Arguments = "/cf:" + certFilePath + " /pw:" + password;
+                // The path and password are each wrapped in quotes, so a space in either
+                // stays within its argument.
+                myProcess.StartInfo.Arguments = "/cf:\"" + certFilePath + "\" /pw:\"" + password + "\"";
                 myProcess.StartInfo.UseShellExecute = false;
                 myProcess.StartInfo.CreateNoWindow = true;
                 // Verb is ignored when UseShellExecute is false, so the tool runs with the
@@ -49,7 +49,7 @@ namespace ProfileUnity.Installer.Tools
 
         /// <summary>
         /// Returns the console's exit code. If the process is still running after 30 seconds,
-        /// reading ExitCode throws InvalidOperationException.
+        /// 1 is returned.
         /// </summary>
         internal static int UpdateProUMongoConnection(string prouExePath, string connection)
         {
@@ -62,16 +62,16 @@ namespace ProfileUnity.Installer.Tools
                 myProcess.StartInfo.CreateNoWindow = true;
                 myProcess.StartInfo.Verb = "runas";
                 myProcess.Start();
-                myProcess.WaitForExit(30000);
-                installResult = myProcess.ExitCode;
+                if (myProcess.WaitForExit(30000))
+                    installResult = myProcess.ExitCode;
                 myProcess.Close();
             }
             return installResult;
         }
 
         /// <summary>
-        /// Cluster configuration gets 120 seconds. The same ExitCode rule applies if the process
-        /// has not exited by then.
+        /// Cluster configuration gets 120 seconds. If the process has not exited by then, 1 is
+        /// returned.
         /// </summary>
         internal static int UpdateProuHaConfiguration(string prouExePath)
         {
@@ -84,8 +84,8 @@ namespace ProfileUnity.Installer.Tools
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.Verb = "runas";
                 p.Start();
-                p.WaitForExit(120000);
-                installResult = p.ExitCode;
+                if (p.WaitForExit(120000))
+                    installResult = p.ExitCode;
                 p.Close();
             } 
             return installResult;
