@@ -62,8 +62,8 @@ namespace ProfileUnity.Installer.Tools
         }
 
         /// <summary>
-        /// Runs msiexec with the default shell execute. If the run takes longer than 90 seconds,
-        /// reading ExitCode throws.
+        /// Runs msiexec with the default shell execute and waits until it exits before reading
+        /// ExitCode.
         /// </summary>
         internal static int RunMsi(string tempDirectory, string arguments)
         {
@@ -76,7 +76,7 @@ namespace ProfileUnity.Installer.Tools
                 p.StartInfo.CreateNoWindow = true;
                 p.StartInfo.Verb = "runas";
                 p.Start();
-                p.WaitForExit(90000);
+                p.WaitForExit();
                 installResult = p.ExitCode;  
                 p.Close();        
             }
@@ -220,7 +220,7 @@ namespace ProfileUnity.Installer.Tools
             // Returns the mongod.exe path from the service command line, or empty when it does not
             // match.
             Match match = _exePathRegex.Match(GetExecutablePath(ntService, logManager));
-            return (false == match.Success) ? "" : Environment.ExpandEnvironmentVariables(match.Value);
+            return (false == match.Success) ? "" : Environment.ExpandEnvironmentVariables(match.Groups[1].Value);
         }
 
         public static string GetDbPath(this ServiceController ntService, Session logManager)
@@ -272,7 +272,7 @@ namespace ProfileUnity.Installer.Tools
         /// </summary>
         static readonly Regex _cfgRegex = new Regex("(--config \\\"*(?<cfg>.*)\\\"|--config \\\"*(?<cfg>.*) |--config \\\"*(?<cfg>.*)\\r\\n)", RegexOptions.IgnoreCase);
 
-        static readonly Regex _dbPathRegex = new Regex("(--dbpath \\\"*(?<dbPath>.*)\\\"|--dbpath \\\"*(?<dbPath>.*) |--dbpath \\\"*(?<dbPath>.*)\\r\\n)", RegexOptions.IgnoreCase);
+        static readonly Regex _dbPathRegex = new Regex("(--dbpath \\\"*(?<dbPath>.*?)\\\"|--dbpath \\\"*(?<dbPath>.*) |--dbpath \\\"*(?<dbPath>.*)\\r\\n)", RegexOptions.IgnoreCase);
 
         static readonly Regex _exePathRegex = new Regex(@"\""{0,1}(.*mongod.exe)\""{0,1}", RegexOptions.IgnoreCase);
 
