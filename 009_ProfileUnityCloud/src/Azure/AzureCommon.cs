@@ -47,8 +47,8 @@ public class AzureCommon : IAzureCommon
         // instance until replaced; GetGroups sets it per request instead.
         _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrEmpty(clientId) ? AccessToken : GetAccessToken(clientId));
 
-        // Always the public cloud endpoint, even for a US government registration.
-        const string url = "https://graph.microsoft.com/v1.0/domains";
+        // The endpoint follows the cloud of the registration; no client id means the public cloud.
+        var url = GetDomainsUrl(clientId);
         _logManager.Debug($"Call to Azure Graph API: {url}");
 
         using var response = _httpClient.GetAsync(url).Result;
@@ -80,7 +80,7 @@ public class AzureCommon : IAzureCommon
 
         _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrEmpty(clientId) ? AccessToken : GetAccessToken(clientId));
 
-        const string url = "https://graph.microsoft.com/v1.0/domains";
+        var url = GetDomainsUrl(clientId);
         _logManager.Debug($"Call to Azure Graph API: {url}");
 
         using var response = _httpClient.GetAsync(url).Result;
@@ -102,6 +102,12 @@ public class AzureCommon : IAzureCommon
         }
 
         return domains;
+    }
+
+    private string GetDomainsUrl(string clientId)
+    {
+        var appRegistration = string.IsNullOrEmpty(clientId) ? null : _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings").AppRegistrations.FirstOrDefault(x => x.ClientId == clientId);
+        return "https://graph.microsoft." + (appRegistration?.CloudType == AzureEntraCloudType.UsGov ? "us" : "com") + "/v1.0/domains";
     }
 
     public async Task<IEnumerable<dynamic>> GetGroups(string ClientId = "", string contains = "")
@@ -212,9 +218,8 @@ public class AzureCommon : IAzureCommon
     {
         get
         {
-            // The cached token is reused until its expiry time; the cache is shared with
-            // GetAccessToken(clientId), so a token issued for a different registration may be
-            // returned here while it is still valid.
+            // The cached token is reused until its expiry time; only this property stores it, so
+            // tokens issued by GetAccessToken(clientId) are never returned here.
             if (_authResult != null && DateTime.UtcNow < _authResult.ExpiresOn)
             {
                 return _authResult.AccessToken;
@@ -310,9 +315,8 @@ public class AzureCommon : IAzureCommon
         // The scope must match the cloud of the authority built above, otherwise the token request
         // targets the wrong graph service.
         var result = _confidentialClientApplication.AcquireTokenForClient(appRegistration.CloudType == AzureEntraCloudType.UsGov ? _usGovScopes : _scopes).ExecuteAsync();
-        _authResult = result.Result;
 
-        return _authResult.AccessToken;
+        return result.Result.AccessToken;
     }
 
     public IEnumerable<AzureAppRegistration> GetAppRegistrations(out long totalCount, IQueryFilter queryFilter = null, bool mask = false)
