@@ -2,6 +2,7 @@ using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Cloud.Azure;
 using ProfileUnity.Public.Interfaces.Logger;
 using System.Net.Http.Headers;
+using System.Text.Json;
 
 namespace ProfileUnity.Cloud.Azure
 {
@@ -32,34 +33,44 @@ namespace ProfileUnity.Cloud.Azure
       {
         contains = $"?$search=\"displayName:{contains}\"";
       }
-      string url = $"https://graph.microsoft.com/v1.0/groups{contains}";
-      LogManager.Debug($"Call to Azure Graph API: {url}");
-      using (var request = new HttpRequestMessage(HttpMethod.Get, url))
+      string? url = $"https://graph.microsoft.com/v1.0/groups{contains}";
+      while (url != null)
       {
-        request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
-        // The header is sent on every call, including unfiltered ones.
-        request.Headers.Add("ConsistencyLevel", "eventual"); // required when using $search in graph api
-        HttpResponseMessage response = await _httpClient.SendAsync(request);
-        var data = await response.Content.ReadAsStringAsync();
-        // EnsureSuccessStatusCode throws on a non-success status, so the else branch is never
-        // reached by this check.
-        if (response.EnsureSuccessStatusCode().IsSuccessStatusCode)
+        LogManager.Debug($"Call to Azure Graph API: {url}");
+        using (var request = new HttpRequestMessage(HttpMethod.Get, url))
         {
-          // Dynamic access requires the parsed body to expose a value collection; items are added
-          // as they come, with no paging.
-          dynamic? result = data.ParseJson<object>(false);
-          foreach (var item in result.value)
+          request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", AccessToken);
+          // The header is sent on every call, including unfiltered ones.
+          request.Headers.Add("ConsistencyLevel", "eventual"); // required when using $search in graph api
+          HttpResponseMessage response = await _httpClient.SendAsync(request);
+          var data = await response.Content.ReadAsStringAsync();
+          // EnsureSuccessStatusCode throws on a non-success status, so the else branch is never
+          // reached by this check.
+          if (response.EnsureSuccessStatusCode().IsSuccessStatusCode)
           {
-            groups.Add(item);
+            // Dynamic access requires the parsed body to expose a value collection; items are added
+            // as they come, following the next-page link until none remains.
+            dynamic? result = data.ParseJson<object>(false);
+            foreach (var item in result.value)
+            {
+              groups.Add(item);
+            }
+            url = NextLink(data);
           }
-        }
-        else
-        {
-          LogManager.Error($"Bad Request to Azure: {data}");
-          throw new InvalidOperationException("Bad request to Azure Graph API.");
+          else
+          {
+            LogManager.Error($"Bad Request to Azure: {data}");
+            throw new InvalidOperationException("Bad request to Azure Graph API.");
+          }
         }
       }
       return groups;
+    }
+
+    private static string? NextLink(string data)
+    {
+      using var doc = JsonDocument.Parse(data);
+      return doc.RootElement.TryGetProperty("@odata.nextLink", out var link) ? link.GetString() : null;
     }
 
     /// <summary>
@@ -75,7 +86,12 @@ namespace ProfileUnity.Cloud.Azure
       using (var response = _httpClient.GetAsync(url).Result)
       {
         var content = response.Content.ReadAsStringAsync().Result;
-        // The status code is not checked, so an error body is parsed and returned like a profile.
+        // A non-success status is logged and raised rather than parsed as a profile.
+        if (!response.IsSuccessStatusCode)
+        {
+          LogManager.Error($"Bad Request to Azure: {content}");
+          throw new InvalidOperationException("Bad request to Azure Graph API.");
+        }
         result = content.ParseJson<object>(false);
       }
       return result;
