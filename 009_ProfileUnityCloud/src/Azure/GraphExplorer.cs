@@ -38,10 +38,9 @@ public class GraphExplorer : IGraphExplorer
     #region Public Properties
 
     /// <summary>
-    /// Created lazily with the token current at first use and then kept, so it is not rebuilt after
-    /// WithSettings or token renewal.
+    /// Created on each use with the current token, so it follows WithSettings and token renewal.
     /// </summary>
-    public IGraphGet Get => _getter ??= new Get(LogManager, AccessToken);
+    public IGraphGet Get => _getter = new Get(LogManager, AccessToken);
 
     public bool IsConfigured
     {
