@@ -33,7 +33,7 @@ namespace ProfileUnity.Host.Clone
                 Mapper.CreateMap(o.GetType(), typeof(TTo));
             }
 
-            // A mapping exception means a nested type pair has no map. That pair is registered
+            // A mapping exception for a nested type pair that has no map registers that pair
             // from the exception context and the map is retried. Other exceptions propagate, and
             // the method returns only after a successful Map.
             while (true)
@@ -45,6 +45,10 @@ namespace ProfileUnity.Host.Clone
                 }
                 catch (AutoMapperMappingException autoMapperMappingException)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == autoMapperMappingException.Context.SourceType && map.DestinationType == autoMapperMappingException.Context.DestinationType))
+                    {
+                        throw;
+                    }
                     LogMapping(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                     Mapper.CreateMap(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                 }
@@ -80,6 +84,10 @@ namespace ProfileUnity.Host.Clone
                 }
                 catch (AutoMapperMappingException autoMapperMappingException)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == autoMapperMappingException.Context.SourceType && map.DestinationType == autoMapperMappingException.Context.DestinationType))
+                    {
+                        throw;
+                    }
                     LogMapping(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                     Mapper.CreateMap(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                 }
@@ -108,6 +116,10 @@ namespace ProfileUnity.Host.Clone
                 }
                 catch (AutoMapperMappingException autoMapperMappingException)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == autoMapperMappingException.Context.SourceType && map.DestinationType == autoMapperMappingException.Context.DestinationType))
+                    {
+                        throw;
+                    }
                     LogMapping(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                     Mapper.CreateMap(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                 }
@@ -146,6 +158,10 @@ namespace ProfileUnity.Host.Clone
                 }
                 catch (AutoMapperMappingException autoMapperMappingException)
                 {
+                    if (Mapper.GetAllTypeMaps().Any(map => map.SourceType == autoMapperMappingException.Context.SourceType && map.DestinationType == autoMapperMappingException.Context.DestinationType))
+                    {
+                        throw;
+                    }
                     LogMapping(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                     Mapper.CreateMap(autoMapperMappingException.Context.SourceType, autoMapperMappingException.Context.DestinationType);
                 }
