@@ -199,6 +199,8 @@ namespace ProfileUnity.Host.Logger
             }
 
             var crashLogDir = Path.Combine(mqFileInfo.DirectoryName, "log");
+            if (!Directory.Exists(crashLogDir))
+                return;
             foreach (var logFullPath in Directory.GetFiles(crashLogDir, "crash.log*"))
             {
                 var logFileInfo = new FileInfo(logFullPath);
@@ -230,7 +232,7 @@ namespace ProfileUnity.Host.Logger
                 FileUtility.TryCopyFile(logFileInfo.FullName, copiedLogFullPath);
             }
 
-            if (defaultLogDir.FullName.EqualsIc(logDirFullPath.FullName))
+            if (defaultLogDir.FullName.EqualsIc(logDirFullPath.FullName) || !logDirFullPath.Exists)
             {
                 return;
             }
@@ -240,12 +242,12 @@ namespace ProfileUnity.Host.Logger
             Directory.CreateDirectory(newConfiguredLogDir);
             foreach (var logFullPath in Directory.GetFiles(logDirFullPath.FullName, "profileunity.host.exe.log*"))
             {
-                File.Copy(logFullPath, Path.Combine(newConfiguredLogDir, Path.GetFileName(logFullPath)));
+                FileUtility.TryCopyFile(logFullPath, Path.Combine(newConfiguredLogDir, Path.GetFileName(logFullPath)));
             }
 
             foreach (var logFullPath in Directory.GetFiles(logDirFullPath.FullName, "gpo-write.exe.log*"))
             {
-                File.Copy(logFullPath, Path.Combine(newConfiguredLogDir, Path.GetFileName(logFullPath)));
+                FileUtility.TryCopyFile(logFullPath, Path.Combine(newConfiguredLogDir, Path.GetFileName(logFullPath)));
             }
 
             foreach (var logFullPath in Directory.GetFiles(defaultLogDir.FullName, "profileunity.host.exe.log*"))
