@@ -105,10 +105,10 @@ namespace ProfileUnity.Host.Serializer
                     }
                 }
 
-                // Each resolved name is compared case-insensitively with the CLR property names
-                // kept above.
+                // Each underlying member name is compared case-insensitively with the CLR property
+                // names kept above.
                 var serializedType = from p in base.CreateProperties(type, memberSerialization)
-                                     where typeProps.Any(tp => tp.Name.ToLower() == p.PropertyName.ToLower())
+                                     where typeProps.Any(tp => tp.Name.ToLower() == p.UnderlyingName.ToLower())
                                      select p;
 
                 // With onlyWritable set, properties without a usable setter are dropped.
@@ -153,9 +153,9 @@ namespace ProfileUnity.Host.Serializer
                 }
                 var interfaceProps = typeInterface.GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
-                // This interface match is case-sensitive against the resolved property name.
+                // This interface match is case-sensitive against the underlying member name.
                 return (from p in baseProps
-                        where interfaceProps.Any(ip => ip.Name == p.PropertyName)
+                        where interfaceProps.Any(ip => ip.Name == p.UnderlyingName)
                     select p).ToList();
             }
         }
