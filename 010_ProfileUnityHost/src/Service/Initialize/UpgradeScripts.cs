@@ -249,9 +249,10 @@ namespace ProfileUnity.Host.Service.Initialize
         {
             var upgradeFile = new FileInfo(Path.Combine(EnvironmentUtility.ExecutableDirectory, ".upgrade"));
             if (!upgradeFile.Exists) return;
-            // An empty upgrade file leaves no lines, and lines[0] then throws before the file is
-            // deleted.
+            // An empty upgrade file is read as one empty line, which does not match below, so the
+            // file is still deleted.
             var lines = File.ReadLines(upgradeFile.FullName).ToList();
+            if (lines.Count == 0) lines.Add(string.Empty);
             _logManager.Info("Upgrade file found with content: " + lines[0].Trim());
             // The first line must look like "<version> <hex>" with an optional yyyy-mm-dd date;
             // only group 1, the version, is used. If it does not match, no upgrade steps run, but
