@@ -320,19 +320,28 @@ namespace ProfileUnity.Host.Setup.Installer
         }
 
         /// <summary>
-        /// The message and args are passed to Session.Log as a format string with arguments, so
-        /// braces in the message must follow composite-format rules when args are supplied.
+        /// When args are supplied, the message and args are passed to Session.Log as a format string
+        /// with arguments, so braces in the message must follow composite-format rules. Otherwise
+        /// the message is written as is.
         /// </summary>
         public void Log(Enums.LogLevel logLevel, string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
+        }
+
+        private void LogFormatted(string message, object[] args)
+        {
+            if (args == null || args.Length == 0)
+                Session?.Log(message);
+            else
+                Session?.Log(message, args);
         }
 
         public void Log(Enums.LogLevel logLevel, Exception exception, string message, params object[] args)
         {
             // The formatted message is written first and the exception message second, as two
             // separate log entries. The same ordering is used by every overload that takes both.
-            Session?.Log(message, args);
+            LogFormatted(message, args);
             Session?.Log(exception.Message);
         }
 
@@ -343,12 +352,12 @@ namespace ProfileUnity.Host.Setup.Installer
 
         public void Debug(string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
         }
 
         public void Debug(Exception exception, string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
             Session?.Log(exception.Message);
         }
 
@@ -359,12 +368,12 @@ namespace ProfileUnity.Host.Setup.Installer
 
         public void Error(string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
         }
 
         public void Error(Exception exception, string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
             Session?.Log(exception.Message);
         }
 
@@ -375,12 +384,12 @@ namespace ProfileUnity.Host.Setup.Installer
 
         public void Fatal(string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
         }
 
         public void Fatal(Exception exception, string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
             Session?.Log(exception.Message);
         }
 
@@ -391,12 +400,12 @@ namespace ProfileUnity.Host.Setup.Installer
 
         public void Info(string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
         }
 
         public void Info(Exception exception, string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
             Session?.Log(exception.Message);
         }
 
@@ -414,12 +423,12 @@ namespace ProfileUnity.Host.Setup.Installer
 
         public void Warn(string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
         }
 
         public void Warn(Exception exception, string message, params object[] args)
         {
-            Session?.Log(message, args);
+            LogFormatted(message, args);
             Session?.Log(exception.Message);
         }
 
