@@ -28,12 +28,13 @@ namespace ProfileUnity.Host.Web.Nancy
                 var parameters = GetCaptureGroupValues(m, "ParameterName");
                 var modelReplacementType = GetCaptureGroupValues(m, "ModelSource").SingleOrDefault();
 
+                var source = model;
                 if (modelReplacementType != null && modelReplacementType.Equals("Context", StringComparison.OrdinalIgnoreCase))
-                    model = host.Context;
+                    source = host.Context;
 
                 // Null mode is true when the path resolves to null and also when it cannot be
                 // resolved at all.
-                var result = GetPredicateResult(model, parameters, m.Groups["Null"].Value == "Null");
+                var result = GetPredicateResult(source, parameters, m.Groups["Null"].Value == "Null");
 
                 // Negation is applied after the null test, so "NotNull" means the value exists and
                 // is not null.
