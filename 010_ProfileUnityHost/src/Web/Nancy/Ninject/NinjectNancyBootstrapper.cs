@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using Nancy;
 using Nancy.Bootstrapper;
@@ -68,9 +69,9 @@ namespace ProfileUnity.Host.Web.Nancy.Ninject
 
         protected override IEnumerable<IRequestStartup> RegisterAndGetRequestStartupTasks(IKernel container, Type[] requestStartupTypes)
         {
-            // Startup types are bound only on the first call. Later calls only resolve whatever
-            // the given container already holds.
-            if (!_registerAndGetRequestStartupTasks)
+            // Startup types are bound once per request container. Later calls on the same container
+            // only resolve whatever it already holds.
+            if (!container.GetBindings(typeof(IRequestStartup)).Any())
             {
                 foreach (var requestStartupType in requestStartupTypes)
                 {
