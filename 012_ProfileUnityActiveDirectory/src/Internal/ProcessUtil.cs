@@ -84,6 +84,7 @@ namespace ProfileUnity.ActiveDirectory.Internal
                                         process.BeginOutputReadLine();
                                         process.WaitForExit();
                                         log?.Invoke($"ProcessUtil.RetryProcess process exited for processId: '{processId}'");
+                                        if (process.ExitCode != 0) taskFailed = true;
                                     }
                                     // Cleared after the using block so the kill paths below never
                                     // touch a disposed process after a normal exit.
