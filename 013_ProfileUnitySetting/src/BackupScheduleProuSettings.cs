@@ -84,7 +84,7 @@ namespace ProfileUnity.Setting
 
         /// <summary>
         /// Relative paths are resolved under the executable directory. An existing directory
-        /// passes; otherwise the parent is created and a temp file is written and deleted to prove
+        /// passes; otherwise the directory is created and a temp file is written and deleted to prove
         /// write access. Any failure becomes InvalidConfigurationValueException.
         /// </summary>
         public void ValidateLogPath(object value)
@@ -111,6 +111,7 @@ namespace ProfileUnity.Setting
                 var file = new FileInfo(testPath);
                 var directory = file.Directory;
                 directory?.Create();
+                Directory.CreateDirectory(testPath);
 
                 // Attempt to create a file
                 string tempFile = System.IO.Path.Combine(testPath, "temp.log");
