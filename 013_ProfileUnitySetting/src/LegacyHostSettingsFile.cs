@@ -109,10 +109,11 @@ namespace ProfileUnity.Setting
                 {
                     // Builds a new list on every read; changes made to the returned list do not
                     // reach Assignments.
-                    get { return Assignments.Cast<IProfileDiskGroup>().ToList(); }
+                    get { return (Assignments ?? new List<ProfileDiskGroup>()).Cast<IProfileDiskGroup>().ToList(); }
                     set
                     {
                         if (value == null) throw new ArgumentNullException(nameof(value));
+                        Assignments = value.Select(g => g as ProfileDiskGroup ?? new ProfileDiskGroup { Name = g.Name, Sid = g.Sid }).ToList();
                     }
                 }
 
