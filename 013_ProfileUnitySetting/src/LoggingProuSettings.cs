@@ -72,9 +72,8 @@ namespace ProfileUnity.Setting
                 // An existing folder passes without the write test.
                 if (Directory.Exists(path)) return;
 
-                // Creates the parent of the given path, not the path itself, so the temp file
-                // write below throws when that folder is missing and the path is rejected.
-                new FileInfo(path).Directory?.Create();
+                // Creates the folder given by the path, so the temp file write below can test it.
+                Directory.CreateDirectory(path);
 
                 var tempfile = System.IO.Path.Combine(path, "temp.log");
                 // Proves the folder is writable by creating and deleting a file; any failure
