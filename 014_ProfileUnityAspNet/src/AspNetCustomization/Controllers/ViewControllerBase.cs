@@ -80,9 +80,9 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
             renderSettings.RolesEnabled = _roleManager.ServiceAccount != null;
             
             // Set the language userstate
-            var lang = Request.Headers["Accept-Language"].FirstOrDefault(l => l?.Length == 2) ?? "en";
+            var lang = Request.Headers["Accept-Language"].FirstOrDefault(l => l?.Length == 2) ?? "";
             // An unsupported or missing two-letter language leaves the language as mapped from the
-            // service settings; "en" is only the fallback for the lookup.
+            // service settings; an empty string is only the fallback for the lookup.
             if (Supported.Languages.Contains(lang.ToLower()))
             {
                 renderSettings.Language = lang;
