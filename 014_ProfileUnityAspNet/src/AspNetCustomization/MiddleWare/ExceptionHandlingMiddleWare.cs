@@ -63,9 +63,9 @@ namespace ProfileUnity.AspNet.AspNetCustomization.MiddleWare
                 // Without route data a new empty RouteData is used, so the action context can
                 // always be built.
                 var actionContext = new ActionContext(context, context.GetRouteData() ?? new Microsoft.AspNetCore.Routing.RouteData(), new ActionDescriptor());
-                // Goes to the Error action on ErrorController with code 500, and the exception
+                // Goes to the Error action on ErrorController with code 500, and a generic
                 // message is passed as the reason in the query string.
-                var redirectResult = new RedirectToActionResult("Error", "Error", new { code = "500", name = "Server Error", reason = exception.Message });
+                var redirectResult = new RedirectToActionResult("Error", "Error", new { code = "500", name = "Server Error", reason = "An unexpected error occurred." });
                 await _redirectExecutor.ExecuteAsync(actionContext, redirectResult);
             }
             else
@@ -75,7 +75,7 @@ namespace ProfileUnity.AspNet.AspNetCustomization.MiddleWare
                 {
                     StatusCode = context.Response.StatusCode,
                     Message = "An unexpected error occurred. Please try again later.",
-                    Detail = exception.Message
+                    Detail = "An unexpected error occurred."
                 };
 
                 var errorJson = JsonConvert.SerializeObject(errorResponse);
