@@ -145,7 +145,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
 
             try
             {
-
+                RequiresAnyClaim("admin");
 
                 var registrations = _azureCommon.GetAppRegistrations(id, true);
                 if (registrations == null || !registrations.Any()) throw new ServiceAccountException("Azure Graph not properly configured.");
@@ -167,6 +167,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
 
             try
             {
+                RequiresAnyClaim("admin");
+
                 _azureCommon.AddAppRegistration(tenant);
                 
 
@@ -189,6 +191,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
 
             try
             {
+                RequiresAnyClaim("admin");
+
                 _azureCommon.UpdateAppRegistration(tenant);
             }
             catch (Exception ex)
@@ -208,6 +212,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
 
             try
             {
+                RequiresAnyClaim("admin");
+
                 _azureCommon.DeleteAppRegistration(id);
             }
             catch (Exception ex)
@@ -514,6 +520,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
 
             try
             {
+                RequiresAnyClaim("admin");
+
                 var credentials = GetCurrentCredentials() as ProfileUnity.Public.Interfaces.Security.Credentials.IWindowsCredentials;
 
                 _azureAppAttach.Sync(obj.clientId, obj.subscriptionId, obj.resourceGroupName, obj.hostPoolName, obj.location, credentials);
