@@ -1062,8 +1062,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
         private void CommunicateWithCallerConfirmWithLocalSettings(string callerAddress, string remoteAddress, IWindowsCredentials creds)
         {
             // Like CommunicateWithCaller, this retries every 15 seconds. It stops with
-            // CallbackFailedException when the ninth attempt throws, and loops for as long as a
-            // reply arrives but is not Successful.
+            // CallbackFailedException when the ninth attempt throws or gets a reply that is not
+            // Successful.
             WebMessage response = null;
             int count = 0;
             // A null result is sent as an empty string, which NormalizeForHmac may reject. In that
@@ -1161,6 +1161,11 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                         aaa.Info(
                             $" ** CLUSTER:: Exception calling api/cluster/add/confirm. Attempt {count + 1} or 8");
+                    }
+
+                    if (count > 7 && response != null && response.WebMessageType != WebMessageType.Successful)
+                    {
+                        throw new CallbackFailedException("Caller failed to accept confirm with local settings: " + response.Message);
                     }
                 }
 
