@@ -52,8 +52,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
 
                 if (type.Equals("dia", StringComparison.InvariantCultureIgnoreCase))
                     RequiresAnyClaim("admin", "update-flexdisk-delete-flexapp-dia");
-                if (type.Equals("uia", StringComparison.InvariantCultureIgnoreCase))
+                else if (type.Equals("uia", StringComparison.InvariantCultureIgnoreCase))
                     RequiresAnyClaim("admin", "update-flexdisk-delete-udd");
+                else
+                    RequiresAnyClaim("admin");
 
                 Log.Info("Deleting FlexDisk disk '{0}'.", id);
                 _flexDiskManager.Web().Delete.Disk(id);
@@ -105,8 +107,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
             {
                 if (type.Equals("dia", StringComparison.InvariantCultureIgnoreCase))
                     RequiresAnyClaim("admin", "update-flexdisk-delete-flexapp-dia");
-                if (type.Equals("uia", StringComparison.InvariantCultureIgnoreCase))
+                else if (type.Equals("uia", StringComparison.InvariantCultureIgnoreCase))
                     RequiresAnyClaim("admin", "update-flexdisk-delete-udd");
+                else
+                    RequiresAnyClaim("admin");
 
                 var wasError = false;
                 var disksDeleted = new List<string>();
@@ -332,7 +336,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
 
                 var disksByPage = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
 
-                for (var x = (page.GetValueOrDefault() - rows).GetValueOrDefault(); x < page.GetValueOrDefault(); x++)
+                for (var x = (page.GetValueOrDefault() - 1) * rows.GetValueOrDefault(); x < page.GetValueOrDefault() * rows.GetValueOrDefault(); x++)
                 {
                     if (x > newDisks.Count - 1)
                         break;
@@ -511,7 +515,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
 
                 var disksByPage = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
 
-                for (var x = (page.GetValueOrDefault() - rows).GetValueOrDefault(); x < page.GetValueOrDefault(); x++)
+                for (var x = (page.GetValueOrDefault() - 1) * rows.GetValueOrDefault(); x < page.GetValueOrDefault() * rows.GetValueOrDefault(); x++)
                 {
                     if (x > filtered.Count - 1)
                         break;
