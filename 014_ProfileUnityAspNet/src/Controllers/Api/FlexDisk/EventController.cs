@@ -84,7 +84,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                 else
                 {
                     //search empty
-                    results = _flexDiskManager.Web().Get.Events(new ResultsFilter(1, 1000, sidx ?? nameof(IEvent.Time), sord ?? "desc"), EnvironmentUtility.EpochDateTime.AddTicks(startTimeLong * 10000), out total);
+                    results = _flexDiskManager.Web().Get.Events(new ResultsFilter(1, Math.Max(1000, Math.Max(page.GetValueOrDefault(), 1) * rows.GetValueOrDefault()), sidx ?? nameof(IEvent.Time), sord ?? "desc"), EnvironmentUtility.EpochDateTime.AddTicks(startTimeLong * 10000), out total);
                 }
 
                 // Zero or missing rows returns every fetched event on one page.
