@@ -264,20 +264,21 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                 // manager.
                 IList<FlexDiskServer> flexDiskServerList = _flexDiskServerManager.GetAll(CurrentUserId(), new QueryFilter{ CurrentPage = page ?? default(int), ItemsPerPage = rows ?? default(int), SortBy = sidx, SortOrder = sord, SearchTerm = searchTerm }, out pageCount);
 
-                // Listing servers has a side effect: an empty list causes a default server for
-                // this machine's FQDN on port 4443 to be saved and returned in its place.
-                if (flexDiskServerList.Count == 0)
+                // Listing servers has a side effect: when no servers are stored at all, a default
+                // server for this machine's FQDN on port 4443 is saved and returned in its place.
+                IList<FlexDiskServer> allFlexDiskServers = _prouDatabaseManager.GetAll<FlexDiskServer>(null);
+                if (allFlexDiskServers.Count == 0)
                 {
                     // no FlexDisk server - so add the default for the local fqdn
                     FlexDiskServer defaultFlexDisk = new FlexDiskServer() { Address = EnvironmentUtility.Fqdn, Name = EnvironmentUtility.Fqdn, Port = 4443 };
                     _flexDiskServerManager.Update(CurrentUserId(), defaultFlexDisk);
                     flexDiskServerList = new List<FlexDiskServer> { defaultFlexDisk };
                 }
-                else if (!flexDiskServerList.Any(x => x.Address == EnvironmentUtility.Fqdn))
+                else if (!allFlexDiskServers.Any(x => x.Address == EnvironmentUtility.Fqdn))
                 {
                     // we have a list of servers - but if local fqdn is not present within the list - need to add it.
 
-                    FlexDiskServer localhosthax = flexDiskServerList.Where(x => x.Address.Equals("localhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    FlexDiskServer localhosthax = allFlexDiskServers.Where(x => x.Address.Equals("localhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     if (localhosthax == null)
                     {
                         FlexDiskServer defaultFlexDisk = new FlexDiskServer() { Address = EnvironmentUtility.Fqdn, Name = EnvironmentUtility.Fqdn, Port = 4443 };
