@@ -309,9 +309,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
 				backup.MqConnectionString = GetConnectionString();
 			}
 
-			// An explicit IniPath in the request overrides the deployment path from the directory
-			// settings.
-			var deploymentPath = options.IniPath ?? _activeDirectoryManager.Settings.DeploymentPath;
+			// The deployment path from the directory settings fills the deployment placeholder.
+			var deploymentPath = _activeDirectoryManager.Settings.DeploymentPath;
 			backup.IniPath = backup.IniPath
 				.Replace("<ClientProfileCloudPath>", options.CloudStoragePath)
 				.Replace("<DeploymentPath>", deploymentPath);
