@@ -12,6 +12,7 @@ using ProfileUnity.Public.Interfaces.MessageBroker;
 using GARRETEC.Public.Extensions;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.ModelBinding;
 using MongoDB.Driver;
 using ProfileUnity.AspNet.AspNetCustomization.Controllers;
 using ProfileUnity.AspNet.Extensions;
@@ -173,7 +174,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
     
         [HttpGet("userserviceconfiguration")]
         public object GetUserServiceConfiguration([FromQuery] bool? download, [FromQuery] string id,
-                                                   [FromBody] DeployOptions options)
+                                                   [FromBody(EmptyBodyBehavior = EmptyBodyBehavior.Allow)] DeployOptions options)
         {
             RequiresClaims("admin");
             if (GetCurrentCredentials() is not ProfileUnity.Public.Interfaces.Security.Credentials.IWindowsCredentials currentCredentials)
@@ -181,10 +182,17 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             download ??= false;
 
-            if (download.Value && id.IsNotEmpty() && _tempUserServicesCreds.ContainsKey(id))
+            string value = null;
+            var found = false;
+            if (download.Value && id.IsNotEmpty())
             {
-                var value = _tempUserServicesCreds[id];
-                _tempUserServicesCreds.Remove(id);
+                lock (_tempUserServicesCreds)
+                {
+                    found = _tempUserServicesCreds.Remove(id, out value);
+                }
+            }
+            if (found)
+            {
                 return File(value.ToStream(), "application/octet-stream", SERVICE_PROFILE_FILENAME);
             }
             SplitOptionsUsernameAndDomain(options);
@@ -195,10 +203,16 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             {
                 var s = (Timer)o;
                 s.Dispose();
-                _tempUserServicesCreds.Remove(newId);
+                lock (_tempUserServicesCreds)
+                {
+                    _tempUserServicesCreds.Remove(newId);
+                }
             });
+            lock (_tempUserServicesCreds)
+            {
+                _tempUserServicesCreds.Add(newId, encryptedConfiguration);
+            }
             timer.Change(TimeSpan.FromSeconds(20), TimeSpan.Zero);
-            _tempUserServicesCreds.Add(newId, encryptedConfiguration);
             return newId;
         }
 
@@ -649,8 +663,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
         private void SplitOptionsUsernameAndDomain(DeployOptions options)
         {
-            var parts = options.ServiceUsername.Split('\\');
-            if (parts.Length > 1)
+            var parts = options.ServiceUsername?.Split('\\');
+            if (parts != null && parts.Length > 1)
             {
                 options.ServiceDomain = parts[0];
                 options.ServiceUsername = parts[1];
