@@ -318,12 +318,13 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
                     //--- GroupMembership
                     if (detail.TheFilter.Aggregate == FilterAggregateType.And)
                     {
+                        if (detail.IsGroups.Count == 0)
+                            users.AddRange(userData);
                         foreach (var isGroup in detail.IsGroups)
                         {
                             // The first Is group seeds the set and later groups intersect with it.
-                            // An empty group leaves the set empty, so the next group seeds it
-                            // again instead of keeping it empty.
-                            if (users.Count == 0) users.AddRange(isGroup.AllUsers);
+                            // An empty intersection stays empty.
+                            if (isGroup == detail.IsGroups[0]) users.AddRange(isGroup.AllUsers);
                             else
                             {
                                 //--- AND'ed
