@@ -85,7 +85,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                     try
                     {
                         var searchResults = _activeDirectoryManager.SearchAdObjects(name, "", null);
-                        var fallbackUser = searchResults?.FirstOrDefault(obj => obj is IUser u && !string.IsNullOrEmpty(u.Sid)) as IUser;
+                        var candidates = searchResults?.OfType<IUser>().Where(u => !string.IsNullOrEmpty(u.Sid)).Take(2).ToList();
+                        var fallbackUser = candidates != null && candidates.Count == 1 ? candidates[0] : null;
                         if (fallbackUser != null)
                         {
                             adUser = fallbackUser;
@@ -131,6 +132,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             var message = CreateSuccessMessage();
             try
             {
+                RequiresClaims(new[] { "admin" });
                 long overallCount;
                 var queryFilter = new QueryFilter
                 {
