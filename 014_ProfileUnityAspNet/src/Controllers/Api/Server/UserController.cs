@@ -690,7 +690,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                                 }
                             }
                         }
-                        catch (JsonReaderException)
+                        catch (Exception ex) when (ex is JsonReaderException or Microsoft.CSharp.RuntimeBinder.RuntimeBinderException or InvalidCastException)
                         {
                             // not a json document we care about - carry on down the rabbit hole
                         }
@@ -935,9 +935,9 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             }
             catch (Exception e)
             {
-                // Failures are only logged, so the caller is always told the settings were
-                // updated.
+                // Failures are logged and returned to the caller as an error message.
                 _logManager.Warn(e, "Post USettings");
+                return CreateErrorMessage(e);
             }
 
             return CreateSuccessMessage("Settings updated.");
@@ -992,6 +992,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                     if (user2.Id != user.Id)
                     {
                         throw new InvalidWebServiceCallException(Res.WmUserAlreadyExists);
+                    }
+                    if (user2.Name.EqualsIc("admin"))
+                    {
+                        throw new InvalidWebServiceCallException(Res.WmCannotModifyAdminAccount);
                     }
 
                     bool isCurrentUser = string.Equals(user2.Name, credentials.Username, StringComparison.CurrentCultureIgnoreCase);
