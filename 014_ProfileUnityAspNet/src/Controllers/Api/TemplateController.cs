@@ -291,10 +291,11 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 IList<FlexAppPackage> flexAppPackages = _flexAppPackageManager.GetAll(CurrentUserId());
 
                 ConfigurationImportProxy configurationImport = template.Configuration.ParseJson<ConfigurationImportProxy>();
-                // Unlike deploy, the Id is kept here, so Update receives each filter with the Id
-                // the template stored.
+                // As in deploy, the Id is cleared, so Update stores each filter under a new
+                // identity instead of overwriting one the template's Id points at.
                 foreach (Filter item in configurationImport.Filters.Select(x => x).DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
+                    item.Id = "";
                     _filterManager.Update(CurrentUserId(), item);
                 }
 
