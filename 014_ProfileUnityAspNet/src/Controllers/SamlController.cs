@@ -430,9 +430,9 @@ namespace ProfileUnity.AspNet.Controllers
 
                 if (importPartner!.PartnerCertificates is not null && importPartner!.PartnerCertificates.Any())
                 {
-                    // Only the first certificate is used. Its text is passed to the loader as
-                    // UTF-8 bytes, and only its thumbprint is stored.
-                    var cert = X509CertificateLoader.LoadCertificate(Encoding.UTF8.GetBytes(importPartner!.PartnerCertificates!.First().String));
+                    // Only the first certificate is used. Its base64 text is decoded before it
+                    // is passed to the loader, and only its thumbprint is stored.
+                    var cert = X509CertificateLoader.LoadCertificate(Convert.FromBase64String(importPartner!.PartnerCertificates!.First().String));
                     samlSettings.PartnerCertificateThumbprint = cert.Thumbprint;
                 }
 

@@ -1,11 +1,10 @@
 // Stand-in for ComponentSpace.Saml2 (not served by NuGet; the identity provider is a sign-in service): reads each
 // IDPSSODescriptor of the metadata into a partner identity provider configuration: the entity id as its name, the
 // first sign-on and logout service locations, and the certificates of its signing (or unmarked) key descriptors, as
-// PEM text.
+// base64 text.
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Security.Cryptography;
 using System.Xml;
 using ComponentSpace.Saml2.Configuration;
 
@@ -41,7 +40,7 @@ namespace ComponentSpace.Saml2.Metadata.Import
                     foreach (XmlElement cert in key.GetElementsByTagName("X509Certificate", SignatureNamespace))
                     {
                         var der = Convert.FromBase64String(string.Concat(cert.InnerText.Where(c => !char.IsWhiteSpace(c))));
-                        partner.PartnerCertificates.Add(new Certificate { String = PemEncoding.WriteString("CERTIFICATE", der) });
+                        partner.PartnerCertificates.Add(new Certificate { String = Convert.ToBase64String(der) });
                     }
                 }
 
