@@ -193,7 +193,7 @@ namespace ProfileUnity.AspNet.Manager.Config
         {
 
             #region get configs with filter
-            // This has the same set as the paged overload except for FlexAppOnes, and it ignores
+            // This has the same set as the paged overload, and it ignores
             // hidden restrictions.
             var filter = Builders<Configuration>.Filter.Or(new List<FilterDefinition<Configuration>>
                 {
@@ -204,6 +204,7 @@ namespace ProfileUnity.AspNet.Manager.Config
                     Builders<Configuration>.Filter.ElemMatch(configuration => configuration.ApplicationLaunchers, Builders<ApplicationLauncher>.Filter.Eq(m => m.FilterId, filterId)),
                     Builders<Configuration>.Filter.ElemMatch(configuration => configuration.ApplicationRestrictions, Builders<ApplicationRestriction>.Filter.Eq(m => m.FilterId, filterId)),
                     Builders<Configuration>.Filter.ElemMatch(configuration => configuration.AppstreamApps, Builders<AppstreamApp>.Filter.Eq(m => m.FilterId, filterId)),
+                    Builders<Configuration>.Filter.ElemMatch(configuration => configuration.FlexAppOnes, Builders<FlexAppOne>.Filter.Eq(m => m.FilterId, filterId)),
                     Builders<Configuration>.Filter.ElemMatch(configuration => configuration.MsixApps, Builders<MsixApp>.Filter.Eq(m => m.FilterId, filterId)),
                     Builders<Configuration>.Filter.ElemMatch(configuration => configuration.AppVApps, Builders<AppVApp>.Filter.Eq(m => m.FilterId, filterId)),
                     Builders<Configuration>.Filter.ElemMatch(configuration => configuration.DriveMappings, Builders<DriveMapping>.Filter.Eq(m => m.FilterId, filterId)),
