@@ -95,7 +95,7 @@ namespace ProfileUnity.AspNet.Manager.Config
 				throw new ArgumentException(Res.EntityNotFoundById.F(typeof(TEntity).Name, id));
 			}
 
-			return entity;
+			return CheckReadPermissions(userId, entity);
 		}
 
 		public IList<TEntity> Search(string userId, IQueryFilter queryFilter) => Search(userId, queryFilter, out _);
