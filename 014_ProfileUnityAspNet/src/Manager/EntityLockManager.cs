@@ -154,19 +154,22 @@ namespace ProfileUnity.AspNet.Manager
       ProuDatabaseManager.Save(foundLock, userId);
       OnAuditAction?.Invoke(this, new EntityLockChangeEventArg(user.Name, config.Name, foundLock, AuditEntryType.LockCreated));
 
-      if (_cachedLockExpirationTimers.ContainsKey(foundLock.LockId))
+      lock (_cachedLockExpirationTimers)
       {
-        _cachedLockExpirationTimers[foundLock.LockId].Stop();
-        _cachedLockExpirationTimers[foundLock.LockId].Interval = LockExpirationInterval;
-        _cachedLockExpirationTimers[foundLock.LockId].Start();
-      }
-      else
-      {
-        Timer lockTimer = new Timer(LockExpirationInterval);
-        lockTimer.Elapsed += (sender, e) => LockTimerExpired(sender, e, foundLock.LockId);
-        lockTimer.AutoReset = false;
-        lockTimer.Start();
-        _cachedLockExpirationTimers.Add(foundLock.LockId, lockTimer);
+        if (_cachedLockExpirationTimers.ContainsKey(foundLock.LockId))
+        {
+          _cachedLockExpirationTimers[foundLock.LockId].Stop();
+          _cachedLockExpirationTimers[foundLock.LockId].Interval = LockExpirationInterval;
+          _cachedLockExpirationTimers[foundLock.LockId].Start();
+        }
+        else
+        {
+          Timer lockTimer = new Timer(LockExpirationInterval);
+          lockTimer.Elapsed += (sender, e) => LockTimerExpired(sender, e, foundLock.LockId);
+          lockTimer.AutoReset = false;
+          lockTimer.Start();
+          _cachedLockExpirationTimers.Add(foundLock.LockId, lockTimer);
+        }
       }
     }
 
@@ -182,19 +185,22 @@ namespace ProfileUnity.AspNet.Manager
 
       ProuDatabaseManager.Save(foundLock, userId);
 
-      if (_cachedLockExpirationTimers.ContainsKey(foundLock.LockId))
+      lock (_cachedLockExpirationTimers)
       {
-        _cachedLockExpirationTimers[foundLock.LockId].Stop();
-        _cachedLockExpirationTimers[foundLock.LockId].Interval = LockExpirationInterval;
-        _cachedLockExpirationTimers[foundLock.LockId].Start();
-      }
-      else
-      {
-        Timer lockTimer = new Timer(LockExpirationInterval);
-        lockTimer.Elapsed += (sender, e) => LockTimerExpired(sender, e, foundLock.LockId);
-        lockTimer.AutoReset = false;
-        lockTimer.Start();
-        _cachedLockExpirationTimers.Add(foundLock.LockId, lockTimer);
+        if (_cachedLockExpirationTimers.ContainsKey(foundLock.LockId))
+        {
+          _cachedLockExpirationTimers[foundLock.LockId].Stop();
+          _cachedLockExpirationTimers[foundLock.LockId].Interval = LockExpirationInterval;
+          _cachedLockExpirationTimers[foundLock.LockId].Start();
+        }
+        else
+        {
+          Timer lockTimer = new Timer(LockExpirationInterval);
+          lockTimer.Elapsed += (sender, e) => LockTimerExpired(sender, e, foundLock.LockId);
+          lockTimer.AutoReset = false;
+          lockTimer.Start();
+          _cachedLockExpirationTimers.Add(foundLock.LockId, lockTimer);
+        }
       }
     }
 
@@ -221,11 +227,14 @@ namespace ProfileUnity.AspNet.Manager
 
     private void RemoveFromCache(string lockId)
     {
-      if (_cachedLockExpirationTimers.ContainsKey(lockId))
+      lock (_cachedLockExpirationTimers)
       {
-        _cachedLockExpirationTimers[lockId].Stop();
-        _cachedLockExpirationTimers[lockId].Dispose();
-        _cachedLockExpirationTimers.Remove(lockId);
+        if (_cachedLockExpirationTimers.ContainsKey(lockId))
+        {
+          _cachedLockExpirationTimers[lockId].Stop();
+          _cachedLockExpirationTimers[lockId].Dispose();
+          _cachedLockExpirationTimers.Remove(lockId);
+        }
       }
     }
 
@@ -330,6 +339,7 @@ namespace ProfileUnity.AspNet.Manager
         foreach (var currentLock in locks)
         {
           ProuDatabaseManager.Delete<EntityLock>(currentLock.Id, userId);
+          RemoveFromCache(currentLock.LockId);
           LogManager.Info($"Lock removed for user {userId} using configuration ({currentLock.EntityId}) on {currentLock.MachineName}.");
         }
       }
@@ -337,8 +347,6 @@ namespace ProfileUnity.AspNet.Manager
       {
         LogManager.Info($"Locks could not be removed for user ({userId}); Locks not found.");
       }
-
-      _cachedLockExpirationTimers.Clear();
     }
   }
 }
