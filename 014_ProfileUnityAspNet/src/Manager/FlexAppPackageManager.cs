@@ -180,14 +180,15 @@ namespace ProfileUnity.AspNet.Manager
             // Unlike GetAll, this removes catalog packages after the query runs, so a page can
             // come back shorter than requested.
             IList<FlexAppPackage> flexAppPackages = base.Search(userId, queryFilter, fieldSearch, out totalCount);
+            int returnedCount = flexAppPackages.Count;
 
             if (_miscellaneousSettings.HideLwAppCatalog)
             {
                 flexAppPackages = flexAppPackages.Where(fap => fap.PackageType != PackageType.CaldeRio).ToArray();
             }
 
-            // The total is reset to the count of this returned page, not the count of all matches.
-            totalCount = flexAppPackages.Count;
+            // The total of all matches is reduced only by the packages removed from this page.
+            totalCount -= returnedCount - flexAppPackages.Count;
             return flexAppPackages;
         }
         #endregion
