@@ -66,7 +66,7 @@ namespace ProfileUnity.AspNet.Manager
         {
             // Trimming here means a name with outer spaces is stored the same way as the name
             // without them.
-            entity.Name = entity.Name.Trim();
+            entity.Name = entity.Name?.Trim();
         }
 
         /// <summary>
@@ -81,6 +81,7 @@ namespace ProfileUnity.AspNet.Manager
             if (entity.Name.IsEmpty())
             {
                 errorList.Add(Res.WmCannotBeNullOrBlank.F("Name"));
+                return errorList;
             }
 
             // Validate name uniqueness
