@@ -66,7 +66,7 @@ namespace ProfileUnity.AspNet.Manager
         {
             // Trimming here means a name with outer spaces is stored the same way as the name
             // without them.
-            entity.Name = entity.Name.Trim();
+            entity.Name = entity.Name?.Trim();
         }
 
         /// <summary>
@@ -84,7 +84,7 @@ namespace ProfileUnity.AspNet.Manager
             }
 
             // Validate name uniqueness
-            string name = entity.Name.ToLower();
+            string name = entity.Name?.ToLower() ?? string.Empty;
             // Regex.Escape makes regex characters in the name match literally; the anchors and the
             // "i" option give a whole-name, case-insensitive match.
             FilterDefinition<Group> lcNameFilter = Builders<Group>.Filter.Regex(c => c.Name, new BsonRegularExpression("^" + Regex.Escape(name) + "$", "i"));
