@@ -92,17 +92,16 @@ public class KeyValueManager : EntityManager<KeyValue>, IKeyValueManager
 
         // We have a known data type, parse it and return it.
         IValue data = _predefinedKeys[key](keyValue.Value);
-        // The predefined parsers return null for a null stored Value, so this call assumes every
-        // predefined record has a value.
-        data.OnRetrieve();
+        // The predefined parsers return null for a null stored Value, so the calls below skip it.
+        data?.OnRetrieve();
         if (mask)
         {
-            data = data.Mask();
+            data = data?.Mask();
         }
 
         // The returned entity carries the masked JSON, not what is stored. Writing it back
         // unchanged would persist the masked form.
-        keyValue.Value = data.ToJson();
+        keyValue.Value = data?.ToJson();
         return keyValue;
     }
 
@@ -296,8 +295,8 @@ public class KeyValueManager : EntityManager<KeyValue>, IKeyValueManager
 
     private void SetIndex(string key, EventHandler<KeyValue> value)
     {
-        // Adds to any handler already stored. A key with no entry starts from null, and adding to
-        // null yields just the new handler.
-        _keyValueChange[key] += value;
+        // Stores the given handler as is. Compound assignment through the indexer has already
+        // combined it with any handler stored for the key.
+        _keyValueChange[key] = value;
     }
 }
