@@ -254,9 +254,9 @@ public class LogCollector : ILogCollector
         }
 
         // Crash logs live in a "log" folder beside the main MQ log. If that folder is missing,
-        // GetFiles throws, and nothing in this method catches it.
+        // there are no crash logs to collect.
         string mqCrashLogDirName = Path.Combine(mqLogDir.DirectoryName, "log");
-        string[] crashLogFiles = Directory.GetFiles(mqCrashLogDirName, "crash.log*");
+        string[] crashLogFiles = Directory.Exists(mqCrashLogDirName) ? Directory.GetFiles(mqCrashLogDirName, "crash.log*") : [];
         foreach (string crashLogPath in crashLogFiles)
         {
             FileInfo crashMqLog = new(crashLogPath);
@@ -304,8 +304,9 @@ public class LogCollector : ILogCollector
             FileUtility.TryCopyFile(gpoWriteLog.FullName, newLogPath);
         }
 
-        // If the default and custom directories are the same, we're done here.
-        if (defaultLogDir.FullName.EqualsIc(customLogDir.FullName))
+        // If the default and custom directories are the same, or the custom one is missing, we're
+        // done here.
+        if (defaultLogDir.FullName.EqualsIc(customLogDir.FullName) || !customLogDir.Exists)
         {
             return;
         }
@@ -317,16 +318,15 @@ public class LogCollector : ILogCollector
         consoleLogFiles = Directory.GetFiles(customLogDir.FullName, "profileunity.host.exe.log*");
         foreach (string consoleLogPath in consoleLogFiles)
         {
-            // Plain File.Copy throws if the target already exists, unlike the TryCopyFile calls
-            // used elsewhere.
-            File.Copy(consoleLogPath, Path.Combine(customTempSubDir, Path.GetFileName(consoleLogPath)));
+            // Copy each console log file into our temporary directory
+            FileUtility.TryCopyFile(consoleLogPath, Path.Combine(customTempSubDir, Path.GetFileName(consoleLogPath)));
         }
 
         // GpoWrite.exe logs coming from the custom directory
         gpoWriteLogFiles = Directory.GetFiles(customLogDir.FullName, "gpo-write.exe.log*");
         foreach (string gpoWriteLogPath in gpoWriteLogFiles)
         {
-            File.Copy(gpoWriteLogPath, Path.Combine(customTempSubDir, Path.GetFileName(gpoWriteLogPath)));
+            FileUtility.TryCopyFile(gpoWriteLogPath, Path.Combine(customTempSubDir, Path.GetFileName(gpoWriteLogPath)));
         }
 
         // And ... then we will grab console logs from the default directory again after
