@@ -65,11 +65,12 @@ namespace ProfileUnity.AspNet.Manager
                 var filter2 =
                     Builders <CloudCredential>.Filter.And(
                         Builders<CloudCredential>.Filter.Eq("Properties.AccessKey", ""),
-                        Builders<CloudCredential>.Filter.Eq("Properties.SecretKey", ""));
+                        Builders<CloudCredential>.Filter.Eq("Properties.SecretKey", ""),
+                        Builders<CloudCredential>.Filter.Ne((CloudCredential c) => c.Id, entity.Id));
                 var duplicateRoleCredential = ProuDatabaseManager.GetByField(filter2);
 
-                // This check does not exclude the entity's own Id, so saving an existing role
-                // credential again also finds itself.
+                // The entity's own Id is excluded, so saving an existing role credential again
+                // does not find itself.
                 if (duplicateRoleCredential != null)
                 {
                     errors.Add("An S3 IAM Role already exists named " + duplicateRoleCredential.Name);
