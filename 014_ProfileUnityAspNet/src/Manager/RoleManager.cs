@@ -190,7 +190,8 @@ namespace ProfileUnity.AspNet.Manager
             var allNameAndSid = new List<string>();
             if (adUser.Sid.IsNotEmpty())
                 allNameAndSid.Add(adUser.Sid);
-            allNameAndSid.AddRange(adUser.GroupSids.Values);
+            if (adUser.GroupSids != null)
+                allNameAndSid.AddRange(adUser.GroupSids.Values);
             switch (entity)
             {
                 case Configuration configuration:
@@ -243,7 +244,7 @@ namespace ProfileUnity.AspNet.Manager
                 adUser = directoryCredentials.UserTag;
             }
 
-            adUser ??= _userCache.ContainsKey(user.Id) ? _userCache[user.Id].Item1 : null;
+            lock (_lock) { adUser ??= _userCache.ContainsKey(user.Id) ? _userCache[user.Id].Item1 : null; }
             if (adUser == null && credentials is IWindowsCredentials)
             {
                 LogManager.Debug("IsAdmin-> winCreds");
@@ -352,7 +353,7 @@ namespace ProfileUnity.AspNet.Manager
                 if (dirObj is IUser adUser)
                 {
                     var filter = Builders<User>.Filter.Or(
-                        Builders<User>.Filter.Eq(user => user.Name, adUser.Email.ToLower()),
+                        Builders<User>.Filter.Eq(user => user.Name, adUser.Email?.ToLower()),
                         Builders<User>.Filter.And(
                             Builders<User>.Filter.Regex(user => user.Name,
                                 new BsonRegularExpression("^" + Regex.Escape(adUser.Name.ToLower()) + "$", "i")),
