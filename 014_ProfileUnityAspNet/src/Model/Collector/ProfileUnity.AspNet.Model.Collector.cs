@@ -96,30 +96,30 @@ namespace ProfileUnity.AspNet.Model.Collector {
         var systemCollector = this.MapTo<ProfileUnity.Public.Entities.Collectors.SystemCollector>();
 
         // Applications
-        XmlApplications.ForEach(application =>
+        XmlApplications?.ForEach(application =>
         {
-            // Each list must be non-null here; a report missing one of these elements would throw
-            // on ForEach.
+            // A list is null when the report omits its element; such a list is skipped and adds
+            // nothing.
             var c = new ProfileUnity.Public.Entities.Collectors.ApplicationCollector {Name = application};
             systemCollector.Add(c);
         });
 
         // ThinApps
-        XmlThinApps.ForEach(thinapp =>
+        XmlThinApps?.ForEach(thinapp =>
         {
             var c = new ProfileUnity.Public.Entities.Collectors.ThinAppCollector {ThinApp = thinapp};
             systemCollector.Add(c);
         });
 
         // Redirections
-        XmlRedirections.ForEach(redirection =>
+        XmlRedirections?.ForEach(redirection =>
         {
             var c = redirection.MapTo<ProfileUnity.Public.Entities.Collectors.RedirectionCollector>();
             systemCollector.Add(c);
         });
 
         // FlexApps
-        XmlFlexApps.ForEach(flexapp =>
+        XmlFlexApps?.ForEach(flexapp =>
         {
             var c = flexapp.MapTo<ProfileUnity.Public.Entities.Collectors.FlexAppUiaCollector>();
             systemCollector.Add(c);
