@@ -116,7 +116,7 @@ namespace ProfileUnity.Cluster.Setup
           .MongoPassword(dbconnectionStringParams.Password)
           .UseTls(dbconnectionStringParams.UseSsl, certThumbprint)
           .AuthenticationDb("admin")
-          .Evaluate($"cfg=rs.config();cfg.members=[cfg.members[{hostIndex}]];rs.reconfig(cfg,{{force:1}});")
+          .Evaluate($"cfg=rs.config();cfg.members=cfg.members.filter(function(m){{return m._id=={hostIndex};}});rs.reconfig(cfg,{{force:1}});")
           .ExpectOutput(LogLevel.Debug)
           .Run();
         response = CommandFactory.CreateMongoCommand(DatabaseProuSettings.DatabaseLocation)
