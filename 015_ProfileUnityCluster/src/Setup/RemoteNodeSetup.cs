@@ -96,11 +96,11 @@ namespace ProfileUnity.Cluster.Setup
             string existingUrl;
             try
             {
-                // Takes the first address of the first group that holds this server's host,
+                // Takes the first address in any group that holds this server's host,
                 // matched on host only, so a port change still matches. First throws
                 // InvalidOperationException when no group holds the host, which is logged and
                 // rethrown.
-                existingUrl = clusterConfigurationSetup.GroupedNodeAddresses.First(x => x.Any(node => node.ToUri().Host == this.WebServiceManager.BaseUri.Host)).First();
+                existingUrl = clusterConfigurationSetup.GroupedNodeAddresses.SelectMany(x => x).First(node => node.ToUri().Host == this.WebServiceManager.BaseUri.Host);
             }
             catch (InvalidOperationException)
             {
@@ -257,7 +257,7 @@ namespace ProfileUnity.Cluster.Setup
 
         private void PlantCookieForRabbitMq(string cookieId)
         {
-            this.LogManager.Info("Planting RabbitMQ cookies with ID: " + cookieId);
+            this.LogManager.Info("Planting RabbitMQ cookies.");
             var rabbitNtService = GetRabbitMqNtService();
 
             // RabbitMQ must be stopped while its cookie changes, because the running node keeps
