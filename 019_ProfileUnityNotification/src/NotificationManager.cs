@@ -287,9 +287,9 @@ namespace ProfileUnity.Notification
                 }
                 else
                 {
-                    // Pulses are read by position and assumed to be at indexes 0, 1 and 2 whenever
-                    // any are present.
-                    pulse = "{0,-40}{1,-15}{2,-15}{3,-15}".F(ps.Server, ps.Pulses[0].State, ps.Pulses[1].State, ps.Pulses[2].State);
+                    // Pulses are read by position; missing pulses print as the default PulseState
+                    // value.
+                    pulse = "{0,-40}{1,-15}{2,-15}{3,-15}".F(ps.Server, ps.Pulses[0].State, ps.Pulses.Count > 1 ? ps.Pulses[1].State : default, ps.Pulses.Count > 2 ? ps.Pulses[2].State : default);
                 }
                 summary.AppendLine(pulse);
             }
@@ -318,7 +318,7 @@ namespace ProfileUnity.Notification
                 rowSb.AppendFormat("<td>{0}</td>", ps.Server);
                 // Missing pulses print as the default PulseState value.
                 rowSb.AppendFormat("<td>{0}</td>", ps.Pulses.Count > 0 ? ps.Pulses[0].State : default);
-                rowSb.AppendFormat("<td>{0}</td>", ps.Pulses.Count > 1 ? ps.Pulses[3].State : default);
+                rowSb.AppendFormat("<td>{0}</td>", ps.Pulses.Count > 1 ? ps.Pulses[1].State : default);
                 rowSb.AppendFormat("<td>{0}</td>", ps.Pulses.Count > 2 ? ps.Pulses[2].State : default);
                 summary.AppendLine(rowSb.ToString());
             }
@@ -336,7 +336,9 @@ namespace ProfileUnity.Notification
 
             // Determine if ServiceDown alert has been triggered
             var hasError = flattened.Any(summary => summary.Server != pulseSummary.Server &&
-                                                    summary.Pulses.Any(x => x.State != PulseState.Successful));
+                                                    summary.Pulses.Any(x => x.State != PulseState.Successful &&
+                                                        !(x.Name == nameof(PulseElements.FlexDisk) && x.State == PulseState.NoDatastore) &&
+                                                        !(x.Name == nameof(PulseElements.RabbitMQ) && x.State == PulseState.RabbitMQError)));
             if (hasError || serviceDown)
             {
                 _clusterServiceDown = true;
