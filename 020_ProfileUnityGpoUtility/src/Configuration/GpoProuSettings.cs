@@ -65,10 +65,10 @@ namespace ProfileUnity.GpoUtility.Configuration
 
                 if (!Directory.Exists(pathToCheck))
                 {
-                    // Creates the parent folder, then creates and deletes temp.log inside the path
+                    // Creates the folder, then creates and deletes temp.log inside the path
                     // as a write test.
                     var fi = new FileInfo(pathToCheck);
-                    fi.Directory?.Create();
+                    Directory.CreateDirectory(pathToCheck);
                     var tempPath = System.IO.Path.Combine(pathToCheck, "temp.log");
                     File.Create(tempPath).Dispose();
                     File.Delete(tempPath);
