@@ -20,7 +20,7 @@ namespace ProfileUnity.GpoUtility
             // Bound first so the settings can be set below before anything that reads them is
             // resolved.
             Bind<ILoggingProuSettings>().To<Configuration.GpoProuSettings>().InSingletonScope();
-            if (!Directory.Exists(LogPath))
+            if (!string.IsNullOrEmpty(LogPath) && !Directory.Exists(LogPath))
             {
                 Directory.CreateDirectory(LogPath);
             }
@@ -29,9 +29,9 @@ namespace ProfileUnity.GpoUtility
             if (Kernel != null)
             {
                 Kernel.Get<ILoggingProuSettings>().Level = LogLevel;
-                // Setting an empty path makes the Path setter validation throw, so a non-empty
-                // path must reach here whenever file logging is off.
-                Kernel.Get<ILoggingProuSettings>().Path = LogToFile ? LogPath : "";
+                // The Path setter refuses an empty path, so without file logging or a log path
+                // the path falls back to "logs".
+                Kernel.Get<ILoggingProuSettings>().Path = LogToFile && !string.IsNullOrEmpty(LogPath) ? LogPath : "logs";
             }
             Bind<IActiveDirectoryProuSettings>().To<Settings.ActiveDirectoryProuSettings>().InSingletonScope();
             Bind<Public.Interfaces.Logger.ILogManager>().To<Logger.LogManager>().InSingletonScope();
