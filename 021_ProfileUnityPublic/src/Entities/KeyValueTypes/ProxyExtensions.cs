@@ -17,9 +17,9 @@ namespace ProfileUnity.Public.Entities.KeyValueTypes
             if (includeCredentials && proxy.UseAuthentication)
             {
                 if (ProfileUnity.Public.Extensions.StringExtensions.IsNotEmpty(proxy.Domain)) { result.Append(proxy.Domain + @"\"); }
-                // Username and decrypted password are inserted as is, so characters like @ or : in
-                // them end up unescaped in the address.
-                result.Append(proxy.Username + ":" + proxy.Password.AesDecrypt() + "@");
+                // Username and decrypted password are percent-escaped, so characters like @ or : in
+                // them do not break the address.
+                result.Append(System.Uri.EscapeDataString(proxy.Username ?? "") + ":" + System.Uri.EscapeDataString(proxy.Password.AesDecrypt() ?? "") + "@");
             }
 
             result.Append($"{proxy.Address}:{proxy.Port}");
