@@ -39,8 +39,8 @@ namespace ProfileUnity.Public.Entities.Modules
             if (o == null) { return false;}
             if (ReferenceEquals(this, o)) { return true;}
 
-            // Only the filter objects are compared, not FilterId.
-            return Compare.SameAs(Filter, o.Filter) && base.SameAs(o);
+            // Both the filter objects and FilterId are compared.
+            return Compare.SameAs(Filter, o.Filter) && string.Equals(FilterId, o.FilterId) && base.SameAs(o);
         }
     }
 }
