@@ -226,6 +226,7 @@ public class Template: ProuEntity, ISameAs<Template> {
 						(EnableMultiSession == o.EnableMultiSession) &&
 						(EnableLoopback == o.EnableLoopback) &&
 					(GpoName == o.GpoName) &&
+					(IniPath == o.IniPath) &&
 
 				(LogoffScriptOrder == o.LogoffScriptOrder) &&
 				LogoffScripts.SameAs(o.LogoffScripts) &&
