@@ -205,9 +205,13 @@ namespace ProfileUnity.Public.Extensions {
 			}
 
 			// Loop on the value second
-			if (Enum.IsDefined(typeof(T), Convert.ChangeType(value, Enum.GetUnderlyingType(typeof(T))))) {
-				result = (T)Enum.Parse(typeof(T), value.ToString(), ignoreCase);
-				return true;
+			try {
+				if (Enum.IsDefined(typeof(T), Convert.ChangeType(value, Enum.GetUnderlyingType(typeof(T))))) {
+					result = (T)Enum.Parse(typeof(T), value.ToString(), ignoreCase);
+					return true;
+				}
+			} catch (FormatException) {
+				// A value that is neither a member name nor a number does not parse.
 			}
 
 			return false;
