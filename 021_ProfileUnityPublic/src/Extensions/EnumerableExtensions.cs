@@ -117,9 +117,9 @@ namespace ProfileUnity.Public.Extensions {
 				return OrderByDescending(entities, tokens[0]);
 			}
 
-			// The property is found on the runtime collection's first generic argument, ignoring
+			// The property is found on the element type T, ignoring
 			// case, and only among public instance properties.
-			var			propertyInfo = entities.GetType().GetGenericArguments()[0].GetProperty(tokens[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+			var			propertyInfo = typeof(T).GetProperty(tokens[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
 			if (propertyInfo == null) {
 				// An unknown property name leaves the sequence in its given order rather than
 				// throwing.
@@ -155,7 +155,7 @@ namespace ProfileUnity.Public.Extensions {
 				return OrderBy(entities, tokens[0]);
 			}
 
-			var			propertyInfo = entities.GetType().GetGenericArguments()[0].GetProperty(tokens[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
+			var			propertyInfo = typeof(T).GetProperty(tokens[0], BindingFlags.Public | BindingFlags.Instance | BindingFlags.IgnoreCase);
 			if (propertyInfo == null) {
 				return entities;
 			}
@@ -294,7 +294,7 @@ namespace ProfileUnity.Public.Extensions {
 				var sourceValue	= source[key];
 				var targetValue	= target[key];
 
-				// A value implementing ISameAs must pass its own SameAs and then also the Equals
+				// A value implementing ISameAs is judged by its own SameAs alone, not by the Equals
 				// check below.
 				if (sourceValue is Interfaces.Object.ISameAs<TT>	originalSame &&  !originalSame.SameAs(targetValue)) {
 					return false;
@@ -302,7 +302,7 @@ namespace ProfileUnity.Public.Extensions {
 
 				// Without an Equals override, reference-type values only match when they are the
 				// same instance.
-				if (!sourceValue!.Equals(targetValue)) {
+				if (!(sourceValue is Interfaces.Object.ISameAs<TT>) && !object.Equals(sourceValue, targetValue)) {
 					return false;
 				}
 			}
