@@ -20,8 +20,8 @@ namespace ProfileUnity.Public.Extensions
 
             if (includeCredentials && proxy.UseAuthentication)
             {
-                if (proxy.Domain.IsNotEmpty()) sb.Append($"{proxy.Domain}\\");
-                sb.Append($"{proxy.Username}:{proxy.Password}@");
+                if (proxy.Domain.IsNotEmpty()) sb.Append($"{Uri.EscapeDataString(proxy.Domain)}\\");
+                sb.Append($"{Uri.EscapeDataString(proxy.Username ?? "")}:{Uri.EscapeDataString(proxy.Password ?? "")}@");
             }
 
             sb.Append($"{proxy.Address}:{proxy.Port}");
