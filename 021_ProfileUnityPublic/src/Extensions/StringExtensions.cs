@@ -533,22 +533,22 @@ namespace ProfileUnity.Public.Extensions
         {
             // Each pass strips a shell wrapper and keeps the inner text. ISODate("x") becomes "x"
             // with its quotes, and NumberLong(42) becomes 42.
-            value = Regex.Replace(value, @"(ISODate\()(.*)(\))", "$2");
+            value = Regex.Replace(value, @"(ISODate\()(.*?)(\))", "$2");
             // The brace form must run before the plain Timestamp( pattern. That pattern's \d* also
             // matches zero digits and would otherwise erase the values.
-            value = Regex.Replace(value, @"(Timestamp\({ ?t\: ?)(\d*)(.*\))", "$2");
-            value = Regex.Replace(value, @"(Timestamp\()(\d*)(.*\))", "$2");
-            value = Regex.Replace(value, @"(NumberLong\()(.*)(\))", "$2");
-            value = Regex.Replace(value, @"(ObjectId\()(.*)(\))", "$2");
+            value = Regex.Replace(value, @"(Timestamp\({ ?t\: ?)(\d*)(.*?\))", "$2");
+            value = Regex.Replace(value, @"(Timestamp\()(\d*)(.*?\))", "$2");
+            value = Regex.Replace(value, @"(NumberLong\()(.*?)(\))", "$2");
+            value = Regex.Replace(value, @"(ObjectId\()(.*?)(\))", "$2");
             // Long("5") and Long('5') lose their quotes too, leaving a bare number.
-            value = Regex.Replace(value, @"(Long\(""){1}(.*)(""\))", "$2");
-            value = Regex.Replace(value, @"(Long\('){1}(.*)('\))", "$2");
+            value = Regex.Replace(value, @"(Long\(""){1}(.*?)(""\))", "$2");
+            value = Regex.Replace(value, @"(Long\('){1}(.*?)('\))", "$2");
             // Convert Binary and Binary.createFromBase64
-            value = Regex.Replace(value, "(Binary\\.createFromBase64\\(\"){1}(.*)(\",.*\\))", "'$2'");
+            value = Regex.Replace(value, "(Binary\\.createFromBase64\\(\"){1}(.*?)(\",.*?\\))", "'$2'");
             // The Base64 payload is kept in single quotes and the subtype argument is dropped.
-            value = Regex.Replace(value, @"(Binary\.createFromBase64\(')(.*)(',.*\))", "'$2'");
+            value = Regex.Replace(value, @"(Binary\.createFromBase64\(')(.*?)(',.*?\))", "'$2'");
             // BinData takes a single-digit subtype. The rest, quotes included, is kept.
-            value = Regex.Replace(value, @"(BinData\()\d{1},(.*)\)", "$2");
+            value = Regex.Replace(value, @"(BinData\()\d{1},(.*?)\)", "$2");
 
             return value;
         }
