@@ -26,9 +26,11 @@ namespace ProfileUnity.Public.Extensions
                     string[] embeddedSearch = null;
                     if (isCollection)
                     {
-                        // For collections the first generic argument is searched, so List<Address>
-                        // searches Address.
-                        typeToUse = x.PropertyType.GetGenericArguments()[0];
+                        // For collections the first generic argument (or an array's element type) is
+                        // searched, so List<Address> searches Address.
+                        typeToUse = x.PropertyType.IsArray
+                            ? x.PropertyType.GetElementType()
+                            : x.PropertyType.GetGenericArguments()[0];
                     }
                     else if (!isPrimitive)
                     {
