@@ -91,7 +91,7 @@ namespace ProfileUnity.Public.Serializer
                         typeProps.AddRange(type.GetProperties().Where(p => Attribute.IsDefined(p, t)).ToList());
                     }
                 }
-                var properties = base.CreateProperties(type, memberSerialization).Where(p => typeProps.Any(tp => tp.Name.ToLower() == p.PropertyName.ToLower())).ToList();
+                var properties = base.CreateProperties(type, memberSerialization).Where(p => typeProps.Any(tp => tp.Name.ToLower() == (p.UnderlyingName ?? p.PropertyName).ToLower())).ToList();
                 if (_onlyWritable)
                 {
                     return properties.Where(p => p.Writable).ToList();
@@ -125,7 +125,7 @@ namespace ProfileUnity.Public.Serializer
 
                 var interfaceProps = iType.GetProperties(BindingFlags.Public | BindingFlags.Instance);
 
-                return jsonProperties.Where(p => interfaceProps.Any(ip => ip.Name == p.PropertyName)).ToList();
+                return jsonProperties.Where(p => interfaceProps.Any(ip => ip.Name == (p.UnderlyingName ?? p.PropertyName))).ToList();
             }
         }
     }
