@@ -84,7 +84,7 @@ public static class ClusterSecurityUtility
     }
 
     /// <summary>
-    /// Matches equal names, or where one is a dot-separated suffix of the other: "srv" matches
+    /// Matches equal names, or where one is a dot-separated prefix of the other: "srv" matches
     /// "srv.corp.local", but "xsrv.corp.local" does not match "srv".
     /// </summary>
     public static bool HostnamesMatch(string claimedHost, string resolvedHost)
@@ -102,12 +102,12 @@ public static class ClusterSecurityUtility
             return true;
         }
 
-        if (b.EndsWith("." + a, StringComparison.OrdinalIgnoreCase))
+        if (b.StartsWith(a + ".", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
 
-        if (a.EndsWith("." + b, StringComparison.OrdinalIgnoreCase))
+        if (a.StartsWith(b + ".", StringComparison.OrdinalIgnoreCase))
         {
             return true;
         }
