@@ -16,6 +16,8 @@ public class Comparer
     protected IDictionary<Type, List<string>> IgnoredProperties = new ConcurrentDictionary<Type, List<string>>();
     protected IDictionary<Type, IDictionary<string, Func<object, object>>> PropertyHandlers = new ConcurrentDictionary<Type, IDictionary<string, Func<object, object>>>();
     private static readonly object _lock = new object();
+    [ThreadStatic]
+    private static HashSet<object>? _visiting;
 
     private Comparer()
     {
@@ -199,7 +201,7 @@ public class Comparer
         }
 
         // If the property is an list read if from it properly
-        if (propertyType.GetInterface(typeof(IEnumerable<>).FullName!) != null && propertyType != typeof(string))
+        if ((propertyType.GetInterface(typeof(IEnumerable<>).FullName!) != null || (propertyType.IsGenericType && propertyType.GetGenericTypeDefinition() == typeof(IEnumerable<>))) && propertyType != typeof(string))
         {
             var updated = (updatedVal as IEnumerable)?.Cast<object?>();
             var original = (originalVal as IEnumerable)?.Cast<object?>();
@@ -312,7 +314,8 @@ public class Comparer
             type = typeof(TType);
         }
 
-        if (property.Body is not MemberExpression body)
+        var member = property.Body is UnaryExpression { NodeType: ExpressionType.Convert } unary ? unary.Operand : property.Body;
+        if (member is not MemberExpression body)
         {
             throw new ArgumentException($"Expression '{property}' refers to a method, not a property.");
         }
@@ -332,8 +335,12 @@ public class Comparer
 
     private static bool ValueEquality(object val1, object val2)
     {
-        // Guid is accepted here but is not IConvertible, so ChangeType below throws for it unless
-        // both values already share a type.
+        // Values that are not IConvertible, such as Guid, TimeSpan or structs, are compared with Equals.
+        if (val1 is not IConvertible || val2 is not IConvertible)
+        {
+            return val1.Equals(val2);
+        }
+
         if (val1 is not IConvertible && val1 is not Guid)
         {
             throw new ArgumentException($"val1 must be IConvertible type");
@@ -371,19 +378,34 @@ public class Comparer
 
             // Get values for each property
             var info = properties.Where(p => !ignoredFields.Contains(p.Name)).ToList();
-            for ( var i = 0; i < info.Count; i++ )
+            _visiting ??= new HashSet<object>(ReferenceEqualityComparer.Instance);
+            if ((original != null && _visiting.Contains(original)) || (updated != null && _visiting.Contains(updated)))
             {
-                var prop = info[i];
-                var updatedVal = updated?.GetPropertyValueByString(prop.Name);
-                var originalVal = original?.GetPropertyValueByString(prop.Name);
-                // Handlers run after reading the values, so a handler can substitute a normalized
-                // value before comparison.
-                ExecuteExternalHandler(updated!, prop.Name, ref updatedVal);
-                ExecuteExternalHandler(original!, prop.Name, ref originalVal);
+                return null;
+            }
+            var addedOriginal = original != null && _visiting.Add(original);
+            var addedUpdated = updated != null && _visiting.Add(updated);
+            try
+            {
+                for ( var i = 0; i < info.Count; i++ )
+                {
+                    var prop = info[i];
+                    var updatedVal = updated?.GetPropertyValueByString(prop.Name);
+                    var originalVal = original?.GetPropertyValueByString(prop.Name);
+                    // Handlers run after reading the values, so a handler can substitute a normalized
+                    // value before comparison.
+                    ExecuteExternalHandler(updated!, prop.Name, ref updatedVal);
+                    ExecuteExternalHandler(original!, prop.Name, ref originalVal);
 
-                var difference = GetDifference(prop.Name, prop.PropertyType, originalVal, updatedVal);
-                if (difference != null)
-                    differential.Differences.Add(difference);
+                    var difference = GetDifference(prop.Name, prop.PropertyType, originalVal, updatedVal);
+                    if (difference != null)
+                        differential.Differences.Add(difference);
+                }
+            }
+            finally
+            {
+                if (addedOriginal) _visiting.Remove(original!);
+                if (addedUpdated) _visiting.Remove(updated!);
             }
         }
         // Otherwise compare the values directly (Primitives don't have properties)
