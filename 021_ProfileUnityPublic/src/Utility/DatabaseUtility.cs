@@ -97,9 +97,8 @@ namespace ProfileUnity.Public.Utility
 
                 var filename = $"ProU-Backup-{di.Name}.zip";
 
-                // The .cloud marker is looked up under a relative "backups" folder resolved
-                // against the current working directory, not under backupDir.
-                var cloudFile = new FileInfo(Path.Combine(@"backups\", Path.Combine(di.Name, ".cloud")));
+                // The .cloud marker is looked up inside the archive folder under backupDir.
+                var cloudFile = new FileInfo(Path.Combine(di.FullName, ".cloud"));
                 var cloudPath = "";
                 var cloudId = "";
                 if (cloudFile.Exists)
