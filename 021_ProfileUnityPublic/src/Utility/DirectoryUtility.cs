@@ -21,6 +21,7 @@ namespace ProfileUnity.Public.Utility
         {
             // Every directory is created before any file is copied, so each copy target already
             // has its parent folder; the two passes must stay in this order.
+            Directory.CreateDirectory(target);
             Directory.GetDirectories(source, "*", SearchOption.AllDirectories)
                 .AsParallel()
                 .ForEach(x => Directory.CreateDirectory(x.Replace(source, target)));
