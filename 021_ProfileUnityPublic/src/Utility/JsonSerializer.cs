@@ -12,9 +12,9 @@ namespace ProfileUnity.Public.Utility
 			// UseSimpleDictionaryFormat reads dictionaries as plain JSON objects, matching what
 			// Serialize writes.
 			var ser = new DataContractJsonSerializer(typeof(T), new DataContractJsonSerializerSettings { UseSimpleDictionaryFormat = true });
-			// The input is encoded with Encoding.Default, so it is read back as whatever encoding
-			// that is on this runtime.
-			using (var ms = new System.IO.MemoryStream(Encoding.Default.GetBytes(json)))
+			// The input is encoded as UTF-8, which is the encoding the JSON reader expects
+			// on every runtime.
+			using (var ms = new System.IO.MemoryStream(Encoding.UTF8.GetBytes(json)))
 			{
 				return (T)ser.ReadObject(ms);
 			}
