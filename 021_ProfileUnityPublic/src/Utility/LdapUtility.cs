@@ -18,7 +18,7 @@ namespace ProfileUnity.Public.Utility
 		/// These are the characters that get a backslash before them. Every other character passes
 		/// through unchanged.
 		/// </summary>
-		private static readonly Dictionary<char, string> _repl = new() { { '\\', @"\\" }, { '#', @"\#" }, { '+', @"\+" }, { '<', @"\<" }, { '>', @"\>" }, { ';', @"\;" }, { '\"', "\\\"" }, { '=', @"\=" } };
+		private static readonly Dictionary<char, string> _repl = new() { { '\\', @"\\" }, { ',', @"\," }, { '#', @"\#" }, { '+', @"\+" }, { '<', @"\<" }, { '>', @"\>" }, { ';', @"\;" }, { '\"', "\\\"" }, { '=', @"\=" } };
 
 		// Matches DC=Corp or DC= Corp within a DN or ADsPath.
 		private static readonly Regex _dcComponent = new(@"DC\s*=\s*([^,/]+)", RegexOptions.IgnoreCase | RegexOptions.Compiled);
@@ -35,7 +35,7 @@ namespace ProfileUnity.Public.Utility
 			foreach (var c in dn)
 			{
 				// Each character is looked up on its own, so an existing backslash is doubled too.
-				// For example "a,b=c" becomes "a,b\=c", and the comma is left as it is.
+				// For example "a,b=c" becomes "a\,b\=c".
 				retval.Append(_repl.ContainsKey(c) ? _repl[c] : c.ToString(CultureInfo.InvariantCulture));
 			}
 
