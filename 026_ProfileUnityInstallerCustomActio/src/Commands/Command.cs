@@ -16,8 +16,7 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 	public abstract class Command : ICommand
 	{
 		/// <summary>
-		/// Only RunWithOutput copies these into the child's environment. Values are masked with
-		/// MaskCloudUrl when logged.
+		/// Copied into the child's environment. Values are masked with MaskCloudUrl when logged.
 		/// </summary>
 		private readonly IDictionary<string, string> _environmentVariables = new Dictionary<string, string>();
 		/// <summary>
@@ -293,9 +292,19 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 	            WorkingDirectory = WorkingDirectory
 			};
 
+			foreach (var pair in _environmentVariables)
+			{
+				commandStartInfo.EnvironmentVariables[pair.Key] = pair.Value;
+			}
+
 			if (Environment.UserInteractive)
 			{
 				commandStartInfo.WindowStyle = ProcessWindowStyle.Hidden;
+			}
+
+			if (commandStartInfo.UserName.IsNotEmpty())
+			{
+				commandStartInfo.UseShellExecute = false;
 			}
 
 			PrintCommand(commandStartInfo);
@@ -446,9 +455,9 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 					{
 						runningProcess.WaitForExit();
 					}
-					else
+					else if (runningProcess.WaitForExit(_timeout))
 					{
-						runningProcess.WaitForExit(_timeout);
+						runningProcess.WaitForExit();
 					}
 
 					// After a timeout, the process is left running and ExitCode is not read;
