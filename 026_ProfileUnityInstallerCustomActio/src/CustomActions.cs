@@ -1037,10 +1037,8 @@ namespace ProfileUnity.Installer.CustomActions
             {
                 foreach (string keyPath in uninstallKeyPaths)
                 {
-                    // The subkey is opened with write access although only DisplayName is read.
-                    // Opening can fail with an exception where the caller lacks that right, and
-                    // this method does not catch it.
-                    using (Microsoft.Win32.RegistryKey subkey = lmKey.OpenSubKey(keyPath, true))
+                    // The subkey is opened read-only, since only DisplayName is read.
+                    using (Microsoft.Win32.RegistryKey subkey = lmKey.OpenSubKey(keyPath, false))
                     {
                         if (subkey is null)
                         {
