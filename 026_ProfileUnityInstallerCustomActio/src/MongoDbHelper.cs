@@ -545,9 +545,9 @@ namespace ProfileUnity.Installer.CustomActions
             config = GetConfigFile(mongoDirectory);
             if (config == null)
             {
-                // A missing or unreadable config is replaced with a minimal one without auth or
-                // replication, so later steps have a path for `_cfgFile`.
-                ReCreateConfiguration(mongoDirectory, includeSecurity: false, includeReplication: false);
+                // A missing or unreadable config is replaced with a minimal one with auth but
+                // without replication, so later steps have a path for `_cfgFile`.
+                ReCreateConfiguration(mongoDirectory, includeSecurity: true, includeReplication: false, useSsl: MongoConnectionParams.UseSsl);
             }
 
             // validate & upgrade to wiredTiger storageEngine
@@ -638,9 +638,8 @@ namespace ProfileUnity.Installer.CustomActions
             {
                 username = user;
                 password = pwd;
-                // Only fails when both are empty; a single missing value passes this check and is
-                // caught later by `AddMongoDbUser`, which then skips user creation.
-                if (String.IsNullOrEmpty(username) && String.IsNullOrEmpty(password))
+                // Fails when either value is empty, since user creation needs both.
+                if (String.IsNullOrEmpty(username) || String.IsNullOrEmpty(password))
                 {
                     string message = "Username and/or Password was not found.";
                     _session.Log(message, MsiSession.InstallMessage.INFO);
