@@ -113,7 +113,8 @@ namespace ProfileUnity.Installer.CustomActions
             RegistryKey childKey = rk.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\ProfileUnity");
 
             // Grab NT service KEY_OBJECT_NAME Value
-            serviceAccountName = childKey.GetValue("ObjectName").ToString();
+            serviceAccountName = childKey?.GetValue("ObjectName")?.ToString();
+            if (serviceAccountName == null) { return false; }
 
             // Lower-casing makes "LocalSystem" and "LOCALSYSTEM" both match; any other account
             // name returns false.
