@@ -17,7 +17,7 @@ namespace ProfileUnity.Installer.CustomActions
 	internal static partial class Utility
 	{
 		/// <summary>
-		/// Waits at most 90 seconds for msiexec. The exit code is read right after that wait.
+		/// Waits until msiexec exits, then reads the exit code.
 		/// </summary>
 		internal static int RunMsi(string tempDirectory, string arguments)
 		{
@@ -30,7 +30,7 @@ namespace ProfileUnity.Installer.CustomActions
 				process.StartInfo.CreateNoWindow = true;
 				process.StartInfo.Verb = "runas";
 				process.Start();
-				process.WaitForExit(90000);
+				process.WaitForExit();
 				exitCode = process.ExitCode;
 				process.Close();
 			}
@@ -200,16 +200,16 @@ namespace ProfileUnity.Installer.CustomActions
 				return "";
 			}
 
-			var val = result.Value;
+			var val = result.Groups[1].Value;
 			return Environment.ExpandEnvironmentVariables(val);
 		}
 
 		/// <summary>
-		/// Three alternatives end the path at a quote, a space or a CRLF. Each ".*" is greedy, so
-		/// the longest possible match wins.
+		/// A quoted path ends at the closing quote. Without quotes, the path stops at the first
+		/// whitespace.
 		/// </summary>
 		private static readonly Regex _dbPathRegex = new Regex(
-			@"(--dbpath \""*(?<dbPath>.*)\""|--dbpath \""*(?<dbPath>.*) |--dbpath \""*(?<dbPath>.*)\r\n)",
+			@"--dbpath\s+(?:""(?<dbPath>[^""]+)""|(?<dbPath>[^\s""]+))",
 			RegexOptions.IgnoreCase);
 
 		public static string GetDbPath(string serviceName, MsiSession session)
