@@ -135,17 +135,16 @@ namespace ProfileUnity.Web.ActiveDirectory.Utility
 		}
 
 		/// <summary>
-		/// Actions are keyed by delegate hash code, so registering the same action twice is
+		/// Actions are compared by delegate equality, so registering the same action twice is
 		/// ignored.
 		/// </summary>
 		public void RebuildImageAction(Func<string, bool> action)
 		{
-			var hash = action.GetHashCode();
 			// This locks the dictionary rather than _lock, so it can be called while a read holds
 			// _lock.
 			lock (_actions)
 			{
-				if (!_actions.ContainsKey(hash)) _actions.Add(hash, action);
+				if (!_actions.Values.Contains(action)) _actions.Add(_actions.Count, action);
 			}
 		}
 
