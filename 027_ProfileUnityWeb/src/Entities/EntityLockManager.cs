@@ -152,6 +152,7 @@ namespace ProfileUnity.Web.Entities
             OnAuditAction?.Invoke(this, new EntityLockChangeEventArg(userById.Name, configurationById.Name, entityLock, Enums.AuditEntryType.LockCreated));
             // Reuses an existing timer instead of adding one, because Dictionary.Add would throw
             // on a duplicate LockId.
+            lock (_cachedLockExpirationTimers)
             if (_cachedLockExpirationTimers.ContainsKey(entityLock.LockId))
             {
                 _cachedLockExpirationTimers[entityLock.LockId].Stop();
@@ -189,6 +190,7 @@ namespace ProfileUnity.Web.Entities
                 // Saving the record again is what refreshes the lock in the database; the timer
                 // restart below refreshes it in memory.
                 ProuDatabaseManager.Save(byLockId, userId);
+                lock (_cachedLockExpirationTimers)
                 if (_cachedLockExpirationTimers.ContainsKey(byLockId.LockId))
                 {
                     _cachedLockExpirationTimers[byLockId.LockId].Stop();
@@ -237,6 +239,7 @@ namespace ProfileUnity.Web.Entities
         {
             // Stop comes before Dispose and before removing the key, so no later firing still
             // finds this entry.
+            lock (_cachedLockExpirationTimers)
             if (_cachedLockExpirationTimers.ContainsKey(lockId))
             {
                 _cachedLockExpirationTimers[lockId].Stop();
@@ -366,7 +369,15 @@ namespace ProfileUnity.Web.Entities
             }
             else
                 LogManager.Info("Locks could not be removed for user (" + userId + "); Locks not found.");
-            _cachedLockExpirationTimers.Clear();
+            lock (_cachedLockExpirationTimers)
+            {
+                foreach (System.Timers.Timer timer in _cachedLockExpirationTimers.Values)
+                {
+                    timer.Stop();
+                    timer.Dispose();
+                }
+                _cachedLockExpirationTimers.Clear();
+            }
         }
     }
 }
