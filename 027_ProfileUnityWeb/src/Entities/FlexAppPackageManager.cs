@@ -116,9 +116,10 @@ namespace ProfileUnity.Web.Entities
             var flexPackages = base.Search(userId, queryFilter, fieldSearch, out totalCount);
             if (_webProuSettings.HideLwAppCatalog)
             {
+                var pageCount = flexPackages.Count;
                 flexPackages = flexPackages.Where(fap => fap.PackageType != PackageType.CloudApp).ToArray();
+                totalCount -= pageCount - flexPackages.Count;
             }
-            totalCount = flexPackages.Count;
             return flexPackages;
         }
 
