@@ -91,18 +91,17 @@ namespace ProfileUnity.Web.Entities {
             //The key may not be one of our predefined keys and in that case, just return the raw value as-is.
             if (!_predefinedKeys.ContainsKey(key)) return keyValue;
 
-            // For a stored null value the parser yields null, so the OnRetrieve call below would
-            // throw.
+            // For a stored null value the parser yields null, so the calls below skip it.
             IValue value = _predefinedKeys[key].Invoke(keyValue.Value);
-            value.OnRetrieve();
+            value?.OnRetrieve();
 
             //Are we to mask this value?
             if (mask) {
-                value = value.Mask();
+                value = value?.Mask();
             }
 
             //Everything is good, return raw form
-            keyValue.Value = value.ToJson();
+            keyValue.Value = value?.ToJson();
             return keyValue;
         }
 
@@ -292,9 +291,9 @@ namespace ProfileUnity.Web.Entities {
         }
 
         private void SetIndex(string key, EventHandler<KeyValue> value) {
-            // The indexer throws when the key was never registered. Setting through OnChange
-            // relies on its getter having run first, as with "+=".
-            _keyValueChange[key] += value;
+            // Stores the given handler as is. "+=" through OnChange has already combined it with
+            // any handler stored for the key.
+            _keyValueChange[key] = value;
         }
     }
 
