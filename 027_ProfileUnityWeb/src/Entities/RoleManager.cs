@@ -142,8 +142,8 @@ namespace ProfileUnity.Web.Entities
                     adUser = GetAdUser(user); // Get user's sid information
                 }
                 var sids = new List<string>();
-                if (adUser.Sid.IsNotEmpty()) sids.Add(adUser.Sid);
-                sids.AddRange(adUser.GroupSids.Values); // Get user's sid role permissions
+                if (adUser != null && adUser.Sid.IsNotEmpty()) sids.Add(adUser.Sid);
+                if (adUser?.GroupSids != null) sids.AddRange(adUser.GroupSids.Values); // Get user's sid role permissions
                 if (entity is Configuration)
                 {
                     var rolePermissions = GetAll(null, permission => permission.ConfigurationIds.Contains(entity.Id) && permission.ActiveDirectorySids.Any(x => sids.Contains(x.Sid))).OrderBy(r => r.Priority).ToList();
@@ -182,7 +182,7 @@ namespace ProfileUnity.Web.Entities
             // here we need to check if the current login used Domain creds (as opposed
             // to local creds)
             if (credentials is IDirectoryCredentials) adUser = ((IDirectoryCredentials)credentials).UserTag;
-            if (adUser == null) adUser = _userCache.ContainsKey(user.Id) ? _userCache[user.Id].Item1 : null;
+            lock (_lock) { if (adUser == null) adUser = _userCache.ContainsKey(user.Id) ? _userCache[user.Id].Item1 : null; }
             if (adUser == null && credentials is IWindowsCredentials)
             {
                 LogManager.Debug("IsAdmin-> winCreds");
