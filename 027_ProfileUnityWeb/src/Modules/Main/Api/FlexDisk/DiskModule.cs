@@ -66,7 +66,8 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 var diskType = (string)Request.Query.Type;
                 if (diskType.IsEmpty()) throw new RolePermissionsException("Please provide disk type, dia or uia.");
                 if (diskType.Equals("dia", StringComparison.InvariantCultureIgnoreCase)) this.RequiresAnyClaim(new[] { "admin", "update-flexdisk-delete-flexapp-dia" });
-                if (diskType.Equals("uia", StringComparison.InvariantCultureIgnoreCase)) this.RequiresAnyClaim(new[] { "admin", "update-flexdisk-delete-udd" });
+                else if (diskType.Equals("uia", StringComparison.InvariantCultureIgnoreCase)) this.RequiresAnyClaim(new[] { "admin", "update-flexdisk-delete-udd" });
+                else throw new RolePermissionsException("Please provide disk type, dia or uia.");
 
                 LogManager.Info("Deleting FlexDisk disk '{0}'.", id);
 			    FlexDiskManager.Web().Delete.Disk(id);
@@ -136,8 +137,10 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
 			    var body = Request.Body.ReadToString();
 				var ids = body.ParseJson<List<string>>();
 
+                if (diskType.IsEmpty()) throw new RolePermissionsException("Please provide disk type, dia or uia.");
                 if (diskType.Equals("dia", StringComparison.InvariantCultureIgnoreCase)) this.RequiresAnyClaim(new[] { "admin", "update-flexdisk-delete-flexapp-dia" });
-                if (diskType.Equals("uia", StringComparison.InvariantCultureIgnoreCase)) this.RequiresAnyClaim(new[] { "admin", "update-flexdisk-delete-udd" });
+                else if (diskType.Equals("uia", StringComparison.InvariantCultureIgnoreCase)) this.RequiresAnyClaim(new[] { "admin", "update-flexdisk-delete-udd" });
+                else throw new RolePermissionsException("Please provide disk type, dia or uia.");
 
                 var foundErrors = false;
 				var successfulIds = new List<string>();
