@@ -83,6 +83,11 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 {
                     events = FlexDiskManager.Web().Get.Events(new ResultsFilter(1, 1000, SortBy ?? nameof(Public.Interfaces.FlexDisk.IEvent.Time), SortOrder ?? "desc"),
                                                                               Public.Utility.EnvironmentUtility.EpochDateTime.AddTicks(startTime * 10000), out totalRecords);
+                    // When the requested page lies beyond the events fetched, fetch up to the end of that page.
+                    var needed = Rows == 0 ? totalRecords : (int)Math.Min((long)(Page == 0 ? 1 : Page) * Rows, totalRecords);
+                    if (needed > events.Count)
+                        events = FlexDiskManager.Web().Get.Events(new ResultsFilter(1, needed, SortBy ?? nameof(Public.Interfaces.FlexDisk.IEvent.Time), SortOrder ?? "desc"),
+                                                                                  Public.Utility.EnvironmentUtility.EpochDateTime.AddTicks(startTime * 10000), out totalRecords);
                 }
 
                 // Rows of 0 means one page holding every fetched record; with no records, rows is
