@@ -259,12 +259,13 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
             {
                 var totalResults = 0L;
                 // Page, Rows, sort and search are passed through, so flexDiskServers holds one
-                // page of results. The empty and missing-FQDN checks below only look at that page.
+                // page of results. The empty and missing-FQDN checks below look at all servers.
                 var flexDiskServers = _flexDiskServerManager.GetAll(CurrentUserId, new QueryFilter { CurrentPage = Page, ItemsPerPage = Rows, SortBy = SortBy, SortOrder = SortOrder, SearchTerm = SearchTerm }, out totalResults);
+                var allFlexDiskServers = ProuDatabaseManager.GetAll<FlexDiskServer>().ToList();
 
                 //We need at least 1 FlexDiskServer in the database at all times.  
                 //If the FlexDiskServers collection is empty, add the current server.
-                if (flexDiskServers.Count == 0)
+                if (allFlexDiskServers.Count == 0)
                 {
                     // Port 4443 is the default given to the auto-created entry for this machine.
                     var server = new FlexDiskServer { Address = EnvironmentUtility.Fqdn, Name = EnvironmentUtility.Fqdn, Port = 4443 };
@@ -274,11 +275,11 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                     flexDiskServers = new List<FlexDiskServer> { server };
                 }
                 //If the FlexDiskServer collection does NOT contain the current FlexDiskServer, check for localhost and update, else add it.
-                else if (!flexDiskServers.Any(x => x.Address == EnvironmentUtility.Fqdn))
+                else if (!allFlexDiskServers.Any(x => x.Address == EnvironmentUtility.Fqdn))
                 {
                     // A server saved under "localhost" (any case) is taken to be this machine and
                     // is renamed to the FQDN instead of adding a second entry.
-                    var currentServer = flexDiskServers.Where(x => x.Address.Equals("localhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    var currentServer = allFlexDiskServers.Where(x => x.Address.Equals("localhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
                     if (currentServer == null)
                     {
                         var server = new FlexDiskServer { Address = EnvironmentUtility.Fqdn, Name = EnvironmentUtility.Fqdn, Port = 4443 };
