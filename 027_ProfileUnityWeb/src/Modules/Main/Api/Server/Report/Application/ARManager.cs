@@ -325,9 +325,8 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                     {
                         // The first "is" group seeds the list, and each later group narrows it by
                         // intersection. Example: groups {a,b,c}, {b,c,d} and {c,e} leave {c}. If
-                        // the running list becomes empty, the next group seeds it again instead of
-                        // keeping it empty.
-                        if (users.Count == 0)
+                        // the running list becomes empty, it stays empty.
+                        if (ReferenceEquals(group, detail.IsGroups[0]))
                         {
                             users.AddRange(group.AllUsers);
                         }
@@ -675,7 +674,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
         /// caller turns into an empty list.
         /// </summary>
         private List<Group> GetGroups(Rule rule, FilterRuleMatchType filterRuleMatchType) =>
-            rule.Filter?.FilterRules
+            rule.Filter?.FilterRules?
                 .Where(filterRule => filterRule.Condition == FilterRuleConditionType.GroupMembership)
                 .Where(filterRule => filterRule.Match == filterRuleMatchType)
                 .Select(filterRule => _adManager.FindGroup(filterRule.Value))
