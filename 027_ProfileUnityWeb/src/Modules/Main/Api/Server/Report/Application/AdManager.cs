@@ -439,7 +439,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                     s.Append(", ");
                 }
             }
-            s.Append(aggregateType.ToString().ToLowerInvariant() + " " + xs[xs.Count - 1]);
+            s.Append(" " + aggregateType.ToString().ToLowerInvariant() + " " + xs[xs.Count - 1]);
             return s.ToString();
         }
 
