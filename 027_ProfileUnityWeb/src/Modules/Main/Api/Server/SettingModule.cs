@@ -299,10 +299,10 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 
             try
             {
-                object setting = null;
+                object setting = ((object)_hostProuSettings).GetPropertyValueByString(name);
                 if (property.IsNotEmpty())
                 {
-                    object propertyValue = ((object)_hostProuSettings).GetPropertyValueByString(name);
+                    object propertyValue = setting;
                     setting = propertyValue.GetPropertyValueByString(property);
                 }
                 return Response.AsJson(setting);
@@ -426,10 +426,10 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 
                 //Do Paging
                 int page = Math.Max(1, Page);
-                List<KeyValuePair<string, string>> resultSet = null;
-                if (variables != null && Rows > 0)
+                List<KeyValuePair<string, string>> resultSet = variables != null ? variables.ToList() : setting.ToList();
+                if (Rows > 0)
                 {
-                    resultSet = variables.Skip(Rows * (page - 1)).Take(Rows).ToList();
+                    resultSet = resultSet.Skip(Rows * (page - 1)).Take(Rows).ToList();
                 }
 
                 message.Tag = WrapGridResults(resultSet, page, Rows, _hostProuSettings.GlobalVariable.Variables.Count);
@@ -839,6 +839,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 
             try
             {
+                ThrowErrorIfNotAuthorized();
                 string body = Request.Body.AsString();
                 PathOverrideSettingsProxy proxy = body.ParseJson<PathOverrideSettingsProxy>();
                 object _ = proxy.MapTo(_hostProuSettings.PathOverrides);
