@@ -765,6 +765,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 			catch (Exception ex)
 			{
 				LogManager.Warn(ex, "Post USettings");
+				return CreateErrorMessage(ex);
 			}
 
 			return CreateSuccessMessage("Settings updated.");
