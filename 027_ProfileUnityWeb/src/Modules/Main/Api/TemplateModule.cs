@@ -341,10 +341,16 @@ namespace ProfileUnity.Web.Modules.Main.Api
                 // Create missing filters, portability rulesets.  
                 // Flexapps should be seen by the resolve function as existing, because they are in the target environment.
                 foreach (var filter in importConfig.Filters.Select(x => x).DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                {
+                    filter.Id = "";
                     _filterManager.Update(CurrentUserId, filter);
+                }
 
                 foreach (var ruleset in importConfig.PortabilityRulesets.Select(x => x).DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                {
+                    ruleset.Id = "";
                     _portabilityManager.Update(CurrentUserId, ruleset);
+                }
 
                 // Resolve references (Filters, Rulesets and FlexApps).
                 var configData = template.Configuration.ParseJson<Configuration>(false).MapTo<Configuration>();
