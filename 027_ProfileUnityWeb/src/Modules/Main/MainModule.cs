@@ -145,7 +145,7 @@ namespace ProfileUnity.Web.Modules.Main
                 return null;
             #endif
 
-            for (; ; ) //keep trying as long as needed (deadlock protection);  Application must not crash or destabilize under any circumstance!
+            for (; ; ) //log once; a logging failure is skipped (deadlock protection);  Application must not crash or destabilize under any circumstance!
             {
                 try
                 {
@@ -154,7 +154,7 @@ namespace ProfileUnity.Web.Modules.Main
                 }
                 catch (Exception)
                 {
-                    continue;       //main logger exception? then try again until successful!
+                    return null;    //main logger exception? skip this entry so the request can proceed
                 }
             }
         }
@@ -435,7 +435,7 @@ namespace ProfileUnity.Web.Modules.Main
                             fieldLogic = new DateRangeFieldSearch
                             {
                                 FieldName = fieldName,
-                                BeginDate = range[0].IsEmpty() ? DateTime.MinValue : DateTime.Parse(range[0])
+                                BeginDate = range[0].IsEmpty() ? DateTime.MinValue : epoch.AddMilliseconds(double.Parse(range[0]))
                                 // begin date
                             };
                         }
