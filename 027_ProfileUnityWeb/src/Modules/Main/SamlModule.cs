@@ -287,7 +287,7 @@ namespace ProfileUnity.Web.Modules.Main
         {
             LdapUtility.ParseDomainAndUser(claims["name"] as string, out var accountName, out var domain);
 
-            var groups = claims["groups"] as object[] ?? new[] { claims["groups"] };
+            var groups = claims.TryGetValue("groups", out var g) ? (g as object[] ?? new[] { g }) : new object[0];
 
             var user = new SamlUser()
             {
