@@ -83,9 +83,9 @@ namespace ProfileUnity.Web.Session
             {
                 _expireOn = value;
                 // A zero period makes this a one-shot timer; re-setting ExpireOn re-arms it. An
-                // expiry already in the past gives a negative due time, which Timer rejects unless
-                // it is exactly minus one millisecond.
-                _timer.Change(_expireOn - DateTime.Now, TimeSpan.Zero);
+                // expiry already in the past fires the timer at once.
+                var dueTime = _expireOn - DateTime.Now;
+                _timer.Change(dueTime < TimeSpan.Zero ? TimeSpan.Zero : dueTime, TimeSpan.Zero);
             }
         }
         public event EventHandler OnExpire;
