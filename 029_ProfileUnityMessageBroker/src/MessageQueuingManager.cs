@@ -131,7 +131,7 @@ namespace ProfileUnity.MessageBroker
 
         public virtual void PublishConnectionString(bool queue = false)
         {
-            PublishConnectionString(MqConnectionStringUpdateType.UpdateAll, null, false);
+            PublishConnectionString(MqConnectionStringUpdateType.UpdateAll, null, queue);
         }
 
         public virtual void PublishConnectionString(MqConnectionStringUpdateType updateType, string host, bool queue = false)
@@ -145,7 +145,7 @@ namespace ProfileUnity.MessageBroker
                     {
                         MongoDbConnectionString = $"add;{host}".AesEncrypt(),
                         RabbitMqConnectionString = $"add;{host}".AesEncrypt()
-                    });
+                    }, queue);
                     break;
 
                 case MqConnectionStringUpdateType.RemoveHost:
@@ -153,7 +153,7 @@ namespace ProfileUnity.MessageBroker
                     {
                         MongoDbConnectionString = $"remove;{host}".AesEncrypt(),
                         RabbitMqConnectionString = $"remove;{host}".AesEncrypt()
-                    });
+                    }, queue);
                     break;
 
                 case MqConnectionStringUpdateType.UpdateAll:
