@@ -261,13 +261,13 @@ namespace ProfileUnity.MessageBroker
             }
             else if (brokerMessage.Message is ConnectionStrings connectionStrings)
             {
-                // The lock only guards the call that starts the worker, not the work itself. Two
-                // ConnectionStrings messages can still run their bodies at the same time once both
-                // workers have started.
-                lock (_connectionStringLock)
+                // The lock is taken inside the worker, so two ConnectionStrings messages run their
+                // bodies one after the other.
                 {
                     ThreadUtility.TryStart(() =>
                     {
+                        lock (_connectionStringLock)
+                        {
                         _prouSettingsDatabase.RefreshFromDatabase();
 
                         _logManager.Info("Updating connection strings from MQ.");
@@ -401,6 +401,7 @@ namespace ProfileUnity.MessageBroker
                         {
                             _logManager.Error("Error parsing connection string.");
                             _logManager.Error(e);
+                        }
                         }
 
                     }, 10, TimeSpan.FromSeconds(20), _logManager, false);
