@@ -437,9 +437,9 @@ namespace ProfileUnity.WindowsManagement.Commands
                     {
                         runningProcess.WaitForExit();
                     }
-                    else
+                    else if (runningProcess.WaitForExit(Timeout))
                     {
-                        runningProcess.WaitForExit(Timeout);
+                        runningProcess.WaitForExit();
                     }
 
                     // After a timeout, the process is left running and ExitCode is not read;
