@@ -104,7 +104,17 @@ namespace ProfileUnity.Installer.CustomActions.Commands
             {
                 EndPoint endPoint;
                 if (EndPointHelper.TryParse(capture.Value, out endPoint))
+                {
+                    if (_ssl == true && !Regex.IsMatch(capture.Value, ":\\d+$"))
+                    {
+                        var dnsEndPoint = endPoint as DnsEndPoint;
+                        endPoint = dnsEndPoint != null
+                            ? (EndPoint)new DnsEndPoint(dnsEndPoint.Host, 5671)
+                            : new IPEndPoint(((IPEndPoint)endPoint).Address, 5671);
+                    }
+
                     endPoints.Add(endPoint);
+                }
                 else
                     throw new Exception(Utility.F("Host '{0}' is not valid.", capture.Value));
             }
@@ -123,7 +133,7 @@ namespace ProfileUnity.Installer.CustomActions.Commands
 
         /// <summary>
         /// User name and password are percent-decoded, so "p%40ss" becomes "p@ss". The vhost below
-        /// is taken as written, without decoding.
+        /// is decoded too.
         /// </summary>
         private void ExtractUsernameAndPassword(Match match)
         {
@@ -140,7 +150,7 @@ namespace ProfileUnity.Installer.CustomActions.Commands
         {
             Group vhostGroup = match.Groups["vhost"];
             if (vhostGroup.Success)
-                _vHost = vhostGroup.Value;
+                _vHost = Uri.UnescapeDataString(vhostGroup.Value);
         }
 
         private void Parse()
