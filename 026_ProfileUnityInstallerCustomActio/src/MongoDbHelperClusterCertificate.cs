@@ -173,7 +173,7 @@ namespace ProfileUnity.Installer.CustomActions
 
             bool isDefaultCertificate = true;
             bool isCASigned = false;
-            if (!mongoCert.Subject.Contains("ProfileUnity-Mongo"))
+            if (mongoCert != null && !mongoCert.Subject.Contains("ProfileUnity-Mongo"))
             {
                 // The customer's certificate stays; the license server is given its thumbprint and
                 // the certificate setup made, if any, is checked below.
