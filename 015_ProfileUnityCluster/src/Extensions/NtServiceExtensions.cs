@@ -15,7 +15,7 @@ internal static class NtServiceExtensions
     /// The value is taken from the service command line; environment variables in it are expanded
     /// before returning.
     /// </summary>
-    private static readonly Regex _dbPathRegex = new(@"(--dbpath \""*(?<dbPath>.*)\""|--dbpath \""*(?<dbPath>.*) |--dbpath \""*(?<dbPath>.*)\r\n)", RegexOptions.IgnoreCase);
+    private static readonly Regex _dbPathRegex = new(@"(--dbpath \""*(?<dbPath>.*?)\""|--dbpath \""*(?<dbPath>.*) |--dbpath \""*(?<dbPath>.*)\r\n)", RegexOptions.IgnoreCase);
     private static readonly Regex _exePathRegex = new(@"""{0,1}(.*mongod.exe)""{0,1}", RegexOptions.IgnoreCase);
 
     /// <summary>
