@@ -33,8 +33,8 @@ namespace ProfileUnity.NetFramework.CustomActions
             try
             {
                 // Get the ObjectName value (contains the service account)
-                var objName = Registry.LocalMachine.OpenSubKey($"SYSTEM\\CurrentControlSet\\Services\\{PROU_SERVICE_NAME}").GetValue("ObjectName").ToString();
-                var isLocalSystem = objName.ToLowerInvariant() == "localsystem";
+                var objName = Registry.LocalMachine.OpenSubKey($"SYSTEM\\CurrentControlSet\\Services\\{PROU_SERVICE_NAME}")?.GetValue("ObjectName")?.ToString();
+                var isLocalSystem = objName?.ToLowerInvariant() == "localsystem";
                 prouSession.Log($"IsProuRunningAsLocalSystem-> {isLocalSystem} -> {objName}", MsiSession.InstallMessage.INFO);
                 if (!isLocalSystem)
                 {
