@@ -20,6 +20,19 @@ namespace ProfileUnity.Tests.WindowsManagement
         }
 
         [Fact]
+        public void CommandWithATimeoutReturnsAllItsOutput()
+        {
+            using var tools = new ToolFolder();
+            var output = new CommandFactory(tools.LogManager).CreateCustomCommand("/bin/sh")
+                .SetArguments("-c \"(sleep 1; echo two) & echo one\"")
+                .SetTimeout(60000)
+                .ExpectOutput()
+                .Run();
+
+            Assert.Equal(new[] { "one", "two" }, output.Split(Environment.NewLine));
+        }
+
+        [Fact]
         public void TextOnStandardErrorFailsTheCommand()
         {
             using var tools = new ToolFolder();
