@@ -138,36 +138,40 @@ public class AzureCommon : IAzureCommon
 
         try
         {
-            using var request = new HttpRequestMessage(HttpMethod.Get, url);
-            request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrEmpty(ClientId) ? AccessToken : GetAccessToken(ClientId));
-            request.Headers.Add("ConsistencyLevel", "eventual");
-
-            var response = await _httpClient.SendAsync(request);
-
-            if (response.IsSuccessStatusCode)
+            while (url != null)
             {
-                var content = await response.Content.ReadAsStringAsync();
-                var options = new System.Text.Json.JsonSerializerOptions
-                {
-                    PropertyNameCaseInsensitive = true,
-                    DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
-                };
+                using var request = new HttpRequestMessage(HttpMethod.Get, url);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrEmpty(ClientId) ? AccessToken : GetAccessToken(ClientId));
+                request.Headers.Add("ConsistencyLevel", "eventual");
 
-                var results = System.Text.Json.JsonSerializer.Deserialize<GraphResponse<Group>>(content, options);
+                var response = await _httpClient.SendAsync(request);
 
-                if (results?.Value != null)
+                if (response.IsSuccessStatusCode)
                 {
-                    foreach (var value in results.Value)
+                    var content = await response.Content.ReadAsStringAsync();
+                    var options = new System.Text.Json.JsonSerializerOptions
                     {
-                        groups.Add(value);
+                        PropertyNameCaseInsensitive = true,
+                        DefaultIgnoreCondition = System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull
+                    };
+
+                    var results = System.Text.Json.JsonSerializer.Deserialize<GraphResponse<Group>>(content, options);
+
+                    if (results?.Value != null)
+                    {
+                        foreach (var value in results.Value)
+                        {
+                            groups.Add(value);
+                        }
                     }
+                    url = results?.NextLink;
                 }
-            }
-            else
-            {
-                var content = await response.Content.ReadAsStringAsync();
-                _logManager.Error($"Bad Request to Azure: {content}");
-                throw new InvalidOperationException($"Bad request to Azure Graph API. Status code: {response.StatusCode}");
+                else
+                {
+                    var content = await response.Content.ReadAsStringAsync();
+                    _logManager.Error($"Bad Request to Azure: {content}");
+                    throw new InvalidOperationException($"Bad request to Azure Graph API. Status code: {response.StatusCode}");
+                }
             }
         }
         catch (Exception e)

@@ -9,5 +9,8 @@ namespace ProfileUnity.Cloud.Azure
   {
     [JsonPropertyName("value")]
     public List<T> Value { get; set; }
+
+    [JsonPropertyName("@odata.nextLink")]
+    public string NextLink { get; set; }
   }
 }
