@@ -912,7 +912,7 @@ namespace ProfileUnity.ActiveDirectory
                 try
                 {
                     domain = domain.Coalesce(SettingsDomain.Coalesce(EnvironmentUtility.DomainName));
-                    var filter = $"(&(objectCategory=group)(name={groupName.EscapeDistinquishedName()}))";
+                    var filter = $"(&(objectCategory=group)(name={EscapeLdapFilter(groupName)}))";
                     var searchResult = GetOneObject(filter, domain);
                     if (searchResult == null)
                     {
@@ -2167,8 +2167,8 @@ namespace ProfileUnity.ActiveDirectory
         /// <summary>
         /// Fills the dictionary through the lowercase-sAM collector. It returns null when groups
         /// were read, and otherwise the exception to report, so the caller can try the next
-        /// identity type. A thrown lookup failure, such as no matching principal, is only logged
-        /// here and yields null.
+        /// identity type. A thrown lookup failure, such as no matching principal, is logged and
+        /// returned too.
         /// </summary>
         private Exception GetGroupsViaPrincipal(PrincipalContext ctx, IdentityType identityType, string username, ref IDictionary<string, string> groups)
         {
@@ -2241,6 +2241,7 @@ namespace ProfileUnity.ActiveDirectory
             }
             catch (Exception e)
             {
+                ex = e;
                 _logManager.Warn("Failed using Principle to get user groups: " + e.GetType().Name + " " + e.Message);
             }
             finally
@@ -2268,40 +2269,44 @@ namespace ProfileUnity.ActiveDirectory
                 // Constructing a WindowsIdentity from a name performs a name-based logon, so this
                 // line also proves that the account exists in the target domain. Any failure lands
                 // in the catch below with a note explaining the SecurityException case.
-                var wi = new WindowsIdentity(logonName);
-                userSid = wi.User?.Value;
-                if (wi.Groups == null)
+                using (var wi = new WindowsIdentity(logonName))
                 {
-                    throw new Exception("Windows Identity returned null groups");
-                }
-                // Every SID becomes one "(objectSID=...)" term, and the terms are OR-ed below. A
-                // user in 40 groups yields 40 terms in a single filter; this reader does no
-                // batching.
-                var search = string.Join("", wi.Groups.Select(g => $"(objectSID={g.Value})"));
-                var result = new DirectorySearcher(new DirectoryEntry($"LDAP://{domain}"))
-                {
-                    Filter = $"(|{search})",
-                }.FindAll().Cast<SearchResult>();
-                IDictionary<string, string> found = new Dictionary<string, string>();
-                // Names are lowercased, and the first SID seen for a name wins, which mirrors the
-                // key rule of the principal readers.
-                result.ForEach(r =>
-                {
-                    var name = $"{r.Properties["Name"][0]}".ToLower();
-                    var sid = $@"{new SecurityIdentifier(((byte[])r.Properties["objectSID"][0]), 0)}".ToString();
-                    if (!found.ContainsKey(name))
+                    userSid = wi.User?.Value;
+                    if (wi.Groups == null)
                     {
-                        found.Add(name, sid);
+                        throw new Exception("Windows Identity returned null groups");
                     }
-                });
-                if (groups == null)
-                {
-                    groups = new Dictionary<string, string>();
+                    // Every SID becomes one "(objectSID=...)" term, and the terms are OR-ed below. A
+                    // user in 40 groups yields 40 terms in a single filter; this reader does no
+                    // batching.
+                    var search = string.Join("", wi.Groups.Select(g => $"(objectSID={g.Value})"));
+                    using (var root = new DirectoryEntry($"LDAP://{domain}"))
+                    using (var searcher = new DirectorySearcher(root) { Filter = $"(|{search})" })
+                    using (var results = searcher.FindAll())
+                    {
+                        var result = results.Cast<SearchResult>();
+                        IDictionary<string, string> found = new Dictionary<string, string>();
+                        // Names are lowercased, and the first SID seen for a name wins, which mirrors the
+                        // key rule of the principal readers.
+                        result.ForEach(r =>
+                        {
+                            var name = $"{r.Properties["Name"][0]}".ToLower();
+                            var sid = $@"{new SecurityIdentifier(((byte[])r.Properties["objectSID"][0]), 0)}".ToString();
+                            if (!found.ContainsKey(name))
+                            {
+                                found.Add(name, sid);
+                            }
+                        });
+                        if (groups == null)
+                        {
+                            groups = new Dictionary<string, string>();
+                        }
+                        // Results are merged into the caller's dictionary rather than replacing it, so
+                        // groups gathered by earlier readers stay in place.
+                        groups.AddRange(found);
+                    }
+                    return null;
                 }
-                // Results are merged into the caller's dictionary rather than replacing it, so
-                // groups gathered by earlier readers stay in place.
-                groups.AddRange(found);
-                return null;
             }
             catch (Exception iex)
             {
