@@ -1324,7 +1324,7 @@ namespace ProfileUnity.Cluster
                             .MongoUsername(mcs.Username)
                             .MongoPassword(mcs.Password).UseTls(mcs.UseSsl, mongoCurrentThumbPrint).AuthenticationDb("admin")
                             .Evaluate(
-                                $"cfg=rs.config();cfg.members[{id}].votes=1;cfg.members[{id}].priority=1;printjson(rs.reconfig(cfg,{{force:1}}));"
+                                $"cfg=rs.config();cfg.members.forEach(function(m){{if(m._id=={id}){{m.votes=1;m.priority=1;}}}});printjson(rs.reconfig(cfg,{{force:1}}));"
                             )
                             .ExpectOutput(LogLevel.Info)
                             .Run();
