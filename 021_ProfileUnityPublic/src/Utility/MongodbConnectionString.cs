@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using System.Web;
 using ProfileUnity.Public.Extensions;
 
 namespace ProfileUnity.Public.Utility
@@ -17,8 +16,8 @@ namespace ProfileUnity.Public.Utility
 
             // Absent credentials give empty strings, not null. Only the username and password are
             // URL-decoded.
-            Username = HttpUtility.UrlDecode(match.Groups["username"].Value);
-            Password = HttpUtility.UrlDecode(match.Groups["password"].Value);
+            Username = Uri.UnescapeDataString(match.Groups["username"].Value);
+            Password = Uri.UnescapeDataString(match.Groups["password"].Value);
             Host = match.Groups["host"].Value;
             // Defaults to 27017, the standard MongoDB port. A digit run beyond the int range makes
             // Int32.Parse throw.
