@@ -23,10 +23,10 @@ namespace ProfileUnity.Mongo.Db.Prou
                 // too.
                 azureADKeyVal.Value = azureADKeyVal.Value.Replace("\"Tenants\":", "\"AppRegistrations\":");
                 mongoDatabaseManager.InternalSave(azureADKeyVal);
-                // The value is parsed again after the rename, so AppRegistrations must be present
-                // or FirstOrDefault throws. The null check always passes at this point.
+                // The value is parsed again after the rename; a setting with no AppRegistrations
+                // list is skipped. The null check always passes at this point.
                 var appRegistration = azureADKeyVal != null
-                    ? azureADKeyVal.Value.ParseJson<AzureADSettings>().AppRegistrations.FirstOrDefault()
+                    ? azureADKeyVal.Value.ParseJson<AzureADSettings>().AppRegistrations?.FirstOrDefault()
                     : null;
 
                 // Unlike version 13.0, this step requires a ClientId rather than a TenantId before
