@@ -7,7 +7,10 @@ using ProfileUnity.Logger;
 using ProfileUnity.Mongo.Db.Prou;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
+using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Interfaces.Database;
+using ProfileUnity.Public.Serializer;
+using ProfileUnity.Public.Utility;
 using ProfileUnity.Setting;
 using ProfileUnity.Tests.Support;
 
@@ -77,6 +80,23 @@ namespace ProfileUnity.Tests.Mongo
 
             Assert.Equal("Administrators", Assert.Single(search)["Name"].AsString);
             Assert.Equal(new[] { "Users", "Administrators" }, sorted.Select(g => g["Name"].AsString));
+        }
+
+        [Fact]
+        public void UpgradeFromNineRunsOverLegacySettingsWithNoActiveDirectoryAndNoTenant()
+        {
+            StringExtensions.SetJsonSerializerManager(new JsonSerializerManager());
+            ObjectExtensions.SetCloneManager(new CloneManager());
+            _database.Save(new KeyValue { Key = "global-settings", Value = "{\"Web\":{\"AuthenticationMode\":\"Basic\"}}" });
+            // The version 12.0 step leaves a setting with no TenantId in its single-registration form.
+            _database.Save(new KeyValue { Key = "azure-ad-settings", Value = "{\"ClientId\":\"h006-client\"}" });
+            var versions = new MongoClient($"mongodb://127.0.0.1:{_mongod.Port}").GetDatabase("ProfileUnityDotNet").GetCollection<BsonDocument>("Version");
+            var latest = versions.Find(FilterDefinition<BsonDocument>.Empty).Single()["Version"];
+            versions.UpdateOne(FilterDefinition<BsonDocument>.Empty, Builders<BsonDocument>.Update.Set("Version", "9.1"));
+
+            _database.ValidateDatabaseVersion();
+
+            Assert.Equal(latest, versions.Find(FilterDefinition<BsonDocument>.Empty).Single()["Version"]);
         }
 
         private class QueryFilter : IQueryFilter
