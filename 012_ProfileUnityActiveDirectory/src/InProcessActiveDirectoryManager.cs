@@ -977,7 +977,7 @@ namespace ProfileUnity.ActiveDirectory
                 try
                 {
                     domain = domain.Coalesce(SettingsDomain.Coalesce(EnvironmentUtility.DomainName));
-                    var filter = $"(&(objectCategory=organizationalUnit)(name={ouName.EscapeDistinquishedName()}))";
+                    var filter = $"(&(objectCategory=organizationalUnit)(name={EscapeLdapFilter(ouName)}))";
                     var searchResult = GetOneObject(filter, domain);
                     return GetOrganizationalUnit(searchResult);
                 }
