@@ -1,5 +1,6 @@
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Extensions;
+using ProfileUnity.Public.Utility;
 
 namespace ProfileUnity.Tests.Public
 {
@@ -18,6 +19,21 @@ namespace ProfileUnity.Tests.Public
             // Saving a configuration keeps a revision only when SameAs finds a change.
             Assert.True(WithPath(@"C:\Tools").SameAs(WithPath(@"C:\Tools")));
             Assert.False(WithPath(@"C:\Tools").SameAs(WithPath(@"D:\Tools")));
+        }
+
+        private class Schedule
+        {
+            public TimeSpan Interval { get; set; }
+            public IEnumerable<string> Servers { get; set; }
+        }
+
+        [Fact]
+        public void AuditDifferenceComparesStructAndSequenceProperties()
+        {
+            Schedule Make(int minutes, string server) => new Schedule { Interval = TimeSpan.FromMinutes(minutes), Servers = new List<string> { server } };
+
+            Assert.Null(Comparer.GetDifferential(Make(5, "db1"), Make(5, "db1")));
+            Assert.Equal(2, Comparer.GetDifferential(Make(5, "db1"), Make(10, "db2")).Differences.Count);
         }
 
         [Fact]
