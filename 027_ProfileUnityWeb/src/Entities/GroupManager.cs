@@ -39,7 +39,7 @@ namespace ProfileUnity.Web.Entities
 
         protected override void ScrubEntity(Group entity)
         {
-            entity.Name = entity.Name.Trim();
+            entity.Name = entity.Name?.Trim();
         }
 
         protected override IList<string> Validate(Group entity)
@@ -49,7 +49,7 @@ namespace ProfileUnity.Web.Entities
             if (entity.Name.IsEmpty())
                 exceptions.Add(Res.WmCannotBeNullOrBlank.F("Name"));
 
-            var find = entity.Name.ToLower();
+            var find = entity.Name?.ToLower() ?? string.Empty;
             var entityWithName = ProuDatabaseManager.GetByField<Group>(c => c.Name.ToLower() == find);
             if (entityWithName != null && entityWithName.Id != entity.Id)
                 exceptions.Add("'{0}' already exists.".F(entityWithName.Name));
