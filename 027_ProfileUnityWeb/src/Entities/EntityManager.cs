@@ -124,7 +124,7 @@ namespace ProfileUnity.Web.Entities
 
             if (entity == null) throw new ArgumentException(Res.EntityNotFoundById.F(typeof(TEntity).Name, id));
 
-            return entity;
+            return CheckReadPermissions(userId, entity);
         }
 
         public IList<TEntity> Search(string userId, IQueryFilter queryFilter)
