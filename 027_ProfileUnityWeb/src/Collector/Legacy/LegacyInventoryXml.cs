@@ -95,32 +95,32 @@ namespace ProfileUnity.Web.Collector.Legacy
 
         /// <summary>
         /// Scalar fields are mapped by matching names, then each list entry is added as its own
-        /// collector. Each list must be present in the XML, because a null list makes the matching
-        /// ForEach call throw.
+        /// collector. A list is null when the report omits its element; such a list is skipped and
+        /// adds nothing.
         /// </summary>
         public SystemCollector ToSystemCollector()
         {
             SystemCollector system = ObjectExtensions.MapTo<SystemCollector>(this);
 
-            XmlApplications.ForEach(application =>
+            XmlApplications?.ForEach(application =>
             {
                 ApplicationCollector app = new ApplicationCollector { Name = application };
                 system.Add(app);
             });
 
-            XmlThinApps.ForEach(thinapp =>
+            XmlThinApps?.ForEach(thinapp =>
             {
                 ThinAppCollector app = new ThinAppCollector { ThinApp = thinapp };
                 system.Add(app);
             });
 
-            XmlRedirections.ForEach(redirection =>
+            XmlRedirections?.ForEach(redirection =>
             {
                 RedirectionCollector redir = ObjectExtensions.MapTo<RedirectionCollector>(redirection);
                 system.Add(redir);
             });
 
-            XmlFlexApps.ForEach(flexapp =>
+            XmlFlexApps?.ForEach(flexapp =>
             {
                 FlexAppUiaCollector flex = ObjectExtensions.MapTo<FlexAppUiaCollector>(flexapp);
                 system.Add(flex);
