@@ -143,14 +143,13 @@ namespace ProfileUnity.AspNet.Manager
 
         public void RebuildImageAction(Func<string, bool> action)
         {
-            // Actions are stored under their hash code, so adding the same delegate again does
+            // Actions are compared by delegate equality, so adding the same delegate again does
             // nothing.
-            int funcKey = action.GetHashCode();
             lock (_actions)
             {
-                if (!_actions.ContainsKey(funcKey))
+                if (!_actions.Values.Contains(action))
                 {
-                    _actions.Add(funcKey, action);
+                    _actions.Add(_actions.Count, action);
                 }
             }
         }
