@@ -84,7 +84,7 @@ namespace ProfileUnity.AspNet.Manager
             // null Group rather than failing.
             var group = groups.FirstOrDefault(x => x.Name.EqualsIc(groupName));
 
-            var isUpn = user.Email.ToLower().StartsWith(user.AccountName.ToLower()) == false;
+            var isUpn = user.Email.IsEmpty() || user.Email.ToLower().StartsWith(user.AccountName.ToLower()) == false;
 
             var entity = new User
             {
