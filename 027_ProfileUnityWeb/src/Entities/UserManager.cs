@@ -82,7 +82,7 @@ namespace ProfileUnity.Web.Entities
             string groupName = makeAdmin || isAdmin ? "administrators" : "users";
             Group group = groups.FirstOrDefault(x => x.Name.EqualsIc(groupName));
 
-            bool noDomain = !user.Email.ToLower().StartsWith(user.AccountName.ToLower());
+            bool noDomain = user.Email.IsEmpty() || !user.Email.ToLower().StartsWith(user.AccountName.ToLower());
 
             var newUser = new User
             {
