@@ -204,5 +204,25 @@ namespace ProfileUnity.Tests.AspNet
             Assert.Equal("Error", (string)reply["Type"]);
             Assert.Equal("Test email cannot be blank.", (string)reply["Message"]);
         }
+
+        [Fact]
+        public void FlexDiskServerWithoutANameIsRefusedWithItsMessage()
+        {
+            var reply = _console.Send(HttpMethod.Post, "api/flexdisk", new { Address = "127.0.0.1", Port = 4443 });
+            Assert.Equal("InvalidForm", (string)reply["Type"]);
+            Assert.Equal("Name cannot be blank.", (string)reply["Tag"][0]);
+        }
+
+        [Fact]
+        public void S3RoleCredentialIsSavedAgain()
+        {
+            var credential = new { Name = "h014c " + Guid.NewGuid(), Type = 0, Properties = new { AccessKey = "", SecretKey = "" } };
+            var id = (string)_console.Send(HttpMethod.Post, "api/cloud/credential", credential)["Tag"]["Id"];
+
+            var saved = _console.Send(HttpMethod.Post, "api/cloud/credential", new { Id = id, credential.Name, credential.Type, credential.Properties });
+            Assert.Equal("Success", (string)saved["Type"]);
+
+            _console.Send(HttpMethod.Delete, "api/cloud/credential/" + id);
+        }
     }
 }
