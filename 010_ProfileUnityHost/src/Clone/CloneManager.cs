@@ -145,7 +145,7 @@ namespace ProfileUnity.Host.Clone
                 else
                 {
                     Mapper.CreateMap(sourceType, targetType)
-                        .IgnoreReadOnly(sourceType, targetAttributes);
+                        .IgnoreReadOnly(targetType, targetAttributes);
                 }
             }
 
