@@ -1,6 +1,9 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using Ninject;
+using ProfileUnity.GpoUtility;
+using ProfileUnity.Public.Interfaces.Settings;
 
 namespace ProfileUnity.Tests.GpoUtility
 {
@@ -37,6 +40,14 @@ namespace ProfileUnity.Tests.GpoUtility
         {
             Assert.Equal(Run("/?"), Run("delete"));
             Assert.StartsWith("USAGE:", Run());
+        }
+
+        [Fact]
+        public void WithoutALogPathTheToolStillBuildsItsServicesAndLogsUnderLogs()
+        {
+            using var kernel = new StandardKernel(new NinjectSetup { LogToFile = true, LogLevel = "info", LogPath = "" });
+
+            Assert.Equal("logs", kernel.Get<ILoggingProuSettings>().Path);
         }
     }
 }
