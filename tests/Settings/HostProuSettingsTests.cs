@@ -63,5 +63,22 @@ namespace ProfileUnity.Tests.Settings
                 EnvironmentUtility.ExecutableFullPathOverride = null;
             }
         }
+
+        [Fact]
+        public void ANewLogFolderIsMadeAndTaken()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "h013-newlog-" + Guid.NewGuid().ToString("n"));
+            try
+            {
+                var logging = new LoggingProuSettings { Path = folder };
+
+                Assert.Equal(folder, logging.Path);
+                Assert.True(Directory.Exists(folder));
+            }
+            finally
+            {
+                if (Directory.Exists(folder)) Directory.Delete(folder, true);
+            }
+        }
     }
 }
