@@ -1,5 +1,6 @@
 using System;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
@@ -10,8 +11,12 @@ using Ninject.Activation;
 using ProfileUnity.AspNet.Manager.Config;
 using ProfileUnity.Host.Service.Initialize;
 using ProfileUnity.Public.Enums;
+using ProfileUnity.Public.Interfaces.Database;
+using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Resouce;
+using ProfileUnity.Public.Interfaces.Settings;
 using ProfileUnity.Public.Interfaces.Web;
+using ProfileUnity.Public.Utility;
 
 namespace ProfileUnity.Tests.Host
 {
@@ -64,6 +69,18 @@ namespace ProfileUnity.Tests.Host
             using var host = new HostUnderTest();
 
             Assert.Same(host.Kernel.Get<IConfigurationModuleResourceManager>(), host.Kernel.Get<IResourceManager>());
+        }
+
+        [Fact]
+        public void AnEmptyUpgradeFileIsDeletedAndTheUpgradeStepPasses()
+        {
+            using var host = new HostUnderTest();
+            var upgradeFile = Path.Combine(EnvironmentUtility.ExecutableDirectory, ".upgrade");
+            File.WriteAllText(upgradeFile, "");
+
+            UpgradeScripts.Process(host.Kernel.Get<ILogManager>(), host.Kernel.Get<IProuDatabaseManager>(), host.Kernel.Get<IHostProuSettings>());
+
+            Assert.False(File.Exists(upgradeFile));
         }
     }
 }
