@@ -559,7 +559,7 @@ namespace ProfileUnity.Web.Modules.Main
             settings.RolesEnabled = RoleManager.ServiceAccount != null;
 
             var header = Request.Headers.AcceptLanguage
-                .FirstOrDefault(l => l.Item1.Length == 2)?.Item1 ?? "en";
+                .FirstOrDefault(l => l.Item1.Length == 2)?.Item1 ?? "";
 
             if(Localization.Supported.Languages.Contains(header.ToLower()))
                 settings.Language = header;
