@@ -76,9 +76,9 @@ namespace ProfileUnity.AspNet.Model
             {
                 _expireOn = value;
                 // Uses local time, so ExpireOn is expected to be in local time. A period of zero
-                // makes the timer fire once; an ExpireOn already in the past gives a negative due
-                // time, which Timer.Change rejects unless it is exactly -1 ms.
-                _timer.Change(_expireOn - DateTime.Now, TimeSpan.Zero);
+                // makes the timer fire once; an ExpireOn already in the past fires it at once.
+                var dueTime = _expireOn - DateTime.Now;
+                _timer.Change(dueTime < TimeSpan.Zero ? TimeSpan.Zero : dueTime, TimeSpan.Zero);
             }
         }
 
