@@ -521,16 +521,15 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
 
                             var values = value.Split(',');
 
-                            // A single value is read with DateTime.Parse as a date string. Two
-                            // comma-separated values are read as Unix epoch milliseconds in UTC,
-                            // for example "0,86400000" covers the first day of 1970. An empty side
-                            // means an open range.
+                            // One value, or two comma-separated values, are read as Unix epoch
+                            // milliseconds in UTC, for example "0,86400000" covers the first day
+                            // of 1970. An empty side means an open range.
                             if (values.Length == 1)
                             {
                                 fieldSearch = new DateRangeFieldSearch()
                                 {
                                     FieldName = fieldName,
-                                    BeginDate = values[0].IsEmpty() ? DateTime.MinValue : DateTime.Parse(values[0])
+                                    BeginDate = values[0].IsEmpty() ? DateTime.MinValue : epoch.AddMilliseconds(double.Parse(values[0]))
                                 };
                             }
                             else if (values.Length == 2)
