@@ -45,5 +45,31 @@ namespace ProfileUnity.Tests.FlexDisk
             Assert.Equal("Error", (string)refused["Type"]);
             Assert.Contains(nameof(AuthenticationFailedException), (string)refused["Message"]);
         }
+
+        [Fact]
+        public void FirstPageOfUserDisksHoldsAPostedDisk()
+        {
+            using var flexDisk = new FlexDiskStandIn(SignedInConsole.DatabaseUser, SignedInConsole.DatabasePassword);
+            var server = _console.Send(HttpMethod.Get, "api/flexdisk?rows=10&page=1")["Tag"]["Rows"].Single();
+            _console.Send(HttpMethod.Post, "api/flexdisk", new { Id = (string)server["Id"], Name = (string)server["Name"], Address = "localhost", flexDisk.Port });
+
+            var diskPath = $"[ds1] h021/{Guid.NewGuid()}.vmdk";
+            _console.Send(HttpMethod.Post, "api/disk", new { DiskPath = diskPath, Label = "h021", SizeGB = 1, Udd = true, HostVm = new { Kind = "Udd" } });
+
+            var firstPage = _console.Send(HttpMethod.Get, "api/disk/udd?rows=10&page=1");
+            Assert.Equal("Success", (string)firstPage["Type"]);
+            Assert.Contains(diskPath, firstPage["Tag"]["Rows"].Select(d => (string)d["DiskPath"]));
+        }
+
+        [Fact]
+        public void ListingServersWithASearchThatMatchesNoneSavesNoServer()
+        {
+            var servers = _console.Send(HttpMethod.Get, "api/flexdisk?rows=50&page=1")["Tag"]["Rows"].Count();
+
+            var search = _console.Send(HttpMethod.Get, "api/flexdisk?rows=50&page=1&searchTerm=h021-no-such-server");
+            Assert.Equal("Success", (string)search["Type"]);
+            Assert.Empty(search["Tag"]["Rows"]);
+            Assert.Equal(servers, _console.Send(HttpMethod.Get, "api/flexdisk?rows=50&page=1")["Tag"]["Rows"].Count());
+        }
     }
 }
