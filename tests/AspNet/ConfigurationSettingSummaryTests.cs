@@ -178,6 +178,13 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void AuditRecordsAreSearchedFromOneEpochMillisecondsDate()
+        {
+            var since = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeMilliseconds();
+            Assert.Equal("Success", (string)_console.Send(HttpMethod.Get, $"api/audit?rows=10&page=1&searchFields=true&Timestamp={since}")["Type"]);
+        }
+
+        [Fact]
         public void SummaryCountsTheConfigurations()
         {
             var before = (int)_console.Send(HttpMethod.Get, "api/summary")["Tag"]["ConfigurationTotal"];
