@@ -321,6 +321,8 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                     //
                     // full logic: include all "is" users together and then remove all of the "is not" users
                     //
+                    if (detail.IsGroups.Count == 0)
+                        users.AddRange(userData);
                     foreach (var group in detail.IsGroups)
                     {
                         // The first "is" group seeds the list, and each later group narrows it by
