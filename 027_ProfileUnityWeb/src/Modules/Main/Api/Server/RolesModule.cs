@@ -146,6 +146,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 
 			try
 			{
+				ThrowErrorIfNotAuthorized();
 				var settings = new QueryFilter
 				{
 					CurrentPage = Page,
