@@ -538,7 +538,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 								break;
 							}
 						}
-						catch (JsonReaderException)
+						catch (Exception ex) when (ex is JsonReaderException || ex is Microsoft.CSharp.RuntimeBinder.RuntimeBinderException || ex is InvalidCastException)
 						{
 							//Gives an error as it is not a local user hence no need to worry
 						}
@@ -820,6 +820,10 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 					if (prouUser.Id != user.Id)
 					{
 						throw new InvalidWebServiceCallException(Res.WmUserAlreadyExists);
+					}
+					if (prouUser.Name.EqualsIc("admin"))
+					{
+						throw new InvalidWebServiceCallException(Res.WmCannotModifyAdminAccount);
 					}
 
 					var sameUsername = prouUser.Name.Equals(credentials.Username, StringComparison.CurrentCultureIgnoreCase);
