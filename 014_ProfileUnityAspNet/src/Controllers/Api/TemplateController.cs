@@ -301,6 +301,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                 foreach (PortabilityRuleset item in configurationImport.PortabilityRulesets.Select(x => x).DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
+                    item.Id = "";
                     _portabilityManager.Update(CurrentUserId(), item);
                 }
 
