@@ -307,8 +307,8 @@ namespace ProfileUnity.AspNet.Controllers
         }
 
         /// <summary>
-        /// "name" and "groups" are required. If either is missing, the lookup throws
-        /// KeyNotFoundException. A repeated group value makes ToDictionary throw ArgumentException.
+        /// "name" is required; if it is missing, the lookup throws KeyNotFoundException. Missing
+        /// "groups" gives no group SIDs. A repeated group value makes ToDictionary throw ArgumentException.
         /// Either throw ends in Assertion's catch as a BadRequest.
         /// </summary>
         private IUser GetUser(Dictionary<string, object> claims)
@@ -322,7 +322,7 @@ namespace ProfileUnity.AspNet.Controllers
                 Email = (string)claims["name"],
                 AccountName = accountName,
                 Domain = domain,
-                GroupSids = ((object[])claims["groups"]).ToDictionary(x => ((string)x), x => ((string)x))
+                GroupSids = (claims.TryGetValue("groups", out var groups) ? (object[])groups : new object[0]).ToDictionary(x => ((string)x), x => ((string)x))
             };
 
             // Map optional claims to user properties
