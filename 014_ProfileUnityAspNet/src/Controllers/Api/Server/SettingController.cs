@@ -216,7 +216,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
         }
 
         /// <summary>
-        /// Returns one property of one settings section as plain JSON. The few values
+        /// Returns one settings section, or one property of it, as plain JSON. The few values
         /// SettingReadPolicy lists are readable before sign-in; all others need the admin role.
         /// </summary>
         [AllowAnonymous]
@@ -231,10 +231,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             try
             {
-                object value = null;
+                object value = ((object)_hostProuSettings).GetPropertyValueByString(setting);
                 if (property.IsNotEmpty())
                 {
-                    object propertyValue = ((object)_hostProuSettings).GetPropertyValueByString(setting);
+                    object propertyValue = value;
                     value = propertyValue.GetPropertyValueByString(property);
                 }
                 return Json(value);
@@ -362,10 +362,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 //Do Paging
                 int intPage = Math.Max(1, page.GetValueOrDefault());
-                List<System.Collections.Generic.KeyValuePair<string, string>> resultSet = null;
-                if (variables != null && intRows > 0)
+                List<System.Collections.Generic.KeyValuePair<string, string>> resultSet = variables != null ? variables.ToList() : setting.ToList();
+                if (intRows > 0)
                 {
-                    resultSet = variables.Skip(intRows * (intPage - 1)).Take(intRows).ToList();
+                    resultSet = resultSet.Skip(intRows * (intPage - 1)).Take(intRows).ToList();
                 }
 
                 message.Tag = WrapGridResults(resultSet, intRows, intPage, _hostProuSettings.GlobalVariable.Variables.Count);
