@@ -205,6 +205,20 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void TemplateExtractionKeepsARenamedFilter()
+        {
+            var name = "h014g " + Guid.NewGuid();
+            var filterId = (string)_console.Send(HttpMethod.Post, "api/filter", new { Name = name + " a" })["Tag"]["Id"];
+            var configurationId = (string)_console.Send(HttpMethod.Post, "api/configuration", new { Name = name, FilterId = filterId })["Tag"]["Id"];
+            var templateId = (string)_console.Send(HttpMethod.Post, "api/template", new { Name = name, Configuration = configurationId })["Tag"]["Id"];
+            _console.Send(HttpMethod.Post, "api/filter", new { Id = filterId, Name = name + " b" });
+
+            Assert.Equal("Success", (string)_console.Send(HttpMethod.Post, "api/template/" + templateId + "/extractconfiguration")["Type"]);
+            Assert.Contains(name + " b", Names("api/filter"));
+            Assert.Contains(name + " a", Names("api/filter"));
+        }
+
+        [Fact]
         public void BlankTestEmailIsRefusedWithItsMessage()
         {
             var reply = _console.Send(HttpMethod.Post, "api/notification/test?email=");
