@@ -219,6 +219,15 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void TheBuiltInAdminIsNotChangedThroughItsIdUnderAnotherName()
+        {
+            var admin = _console.Send(HttpMethod.Get, "api/server/user?rows=100&page=1")["Tag"]["Rows"].Single(r => (string)r["Name"] == "admin");
+
+            var reply = _console.Send(HttpMethod.Post, "api/server/user", new { Id = (string)admin["Id"], Name = "h014g admin", GroupId = (string)admin["GroupId"] });
+            Assert.Equal("Error", (string)reply["Type"]);
+        }
+
+        [Fact]
         public void BlankTestEmailIsRefusedWithItsMessage()
         {
             var reply = _console.Send(HttpMethod.Post, "api/notification/test?email=");
