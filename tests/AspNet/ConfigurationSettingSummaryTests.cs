@@ -228,6 +228,15 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void VariablesAreListedWithoutSortParameters()
+        {
+            _console.Send(HttpMethod.Post, "api/server/setting/variables/h014gVariable?value=two");
+
+            var variables = _console.Send(HttpMethod.Get, "api/server/setting/variables?rows=50&page=1")["Tag"]["Rows"];
+            Assert.Contains(variables, v => (string)v["Key"] == "h014gVariable" && (string)v["Value"] == "two");
+        }
+
+        [Fact]
         public void BlankTestEmailIsRefusedWithItsMessage()
         {
             var reply = _console.Send(HttpMethod.Post, "api/notification/test?email=");
