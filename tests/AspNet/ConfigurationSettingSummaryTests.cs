@@ -3,13 +3,17 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using Newtonsoft.Json.Linq;
 using Ninject;
 using ProfileUnity.AspNet;
 using ProfileUnity.Host.Service.Initialize;
+using ProfileUnity.Public.Entities.KeyValueTypes;
 using ProfileUnity.Public.Interfaces.Certificate;
 using ProfileUnity.Public.Interfaces.Database;
+using ProfileUnity.Public.Interfaces.Entity.Managers;
 using ProfileUnity.Public.Interfaces.License;
 using ProfileUnity.Public.Interfaces.Logger;
 using ProfileUnity.Public.Interfaces.Settings;
@@ -234,6 +238,29 @@ namespace ProfileUnity.Tests.AspNet
 
             var variables = _console.Send(HttpMethod.Get, "api/server/setting/variables?rows=50&page=1")["Tag"]["Rows"];
             Assert.Contains(variables, v => (string)v["Key"] == "h014gVariable" && (string)v["Value"] == "two");
+        }
+
+        [Fact]
+        public void SamlMetadataWithASigningCertificateIsImported()
+        {
+            using var key = RSA.Create(2048);
+            using var certificate = new CertificateRequest("CN=h014g idp", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.UtcNow, DateTimeOffset.UtcNow.AddDays(1));
+            var metadata = $@"<EntityDescriptor xmlns=""urn:oasis:names:tc:SAML:2.0:metadata"" entityID=""https://idp.example/h014g"">
+  <IDPSSODescriptor protocolSupportEnumeration=""urn:oasis:names:tc:SAML:2.0:protocol"">
+    <KeyDescriptor use=""signing""><KeyInfo xmlns=""http://www.w3.org/2000/09/xmldsig#""><X509Data><X509Certificate>{Convert.ToBase64String(certificate.RawData)}</X509Certificate></X509Data></KeyInfo></KeyDescriptor>
+    <SingleSignOnService Binding=""urn:oasis:names:tc:SAML:2.0:bindings:HTTP-Redirect"" Location=""https://idp.example/sso""/>
+  </IDPSSODescriptor>
+</EntityDescriptor>";
+
+            using var request = _console.Request(HttpMethod.Post, "saml/metadata");
+            request.Content = new MultipartFormDataContent { { new StringContent(metadata), "file", "idp.xml" } };
+            using var response = _console.Client.Send(request);
+            var reply = JToken.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+
+            Assert.Equal("Success", (string)reply["Type"]);
+            var stored = _console.Kernel.Get<IKeyValueManager>().GetByKey<SamlSettings>(null, "saml-settings");
+            Assert.Equal(certificate.Thumbprint, stored.PartnerCertificateThumbprint);
         }
 
         [Fact]
