@@ -67,8 +67,8 @@ namespace ProfileUnity.AspNet.Controllers
             var currentUser = User;
             // Both log lines read User.Identity before the null check below, so a null principal
             // would throw here and not reach the login-view branch.
-            aaa.Debug($"currentUser : {currentUser}");
-            aaa.Debug($"currentUser.Identity.IsAuthenticated : {currentUser.Identity.IsAuthenticated}");
+            _logger.Debug($"currentUser : {currentUser}");
+            _logger.Debug($"currentUser.Identity.IsAuthenticated : {currentUser.Identity.IsAuthenticated}");
             try
             {
                 RenderSettings data = GetRenderSettings();
@@ -84,7 +84,7 @@ namespace ProfileUnity.AspNet.Controllers
             }
             catch (ArgumentException ex)
             {
-                aaa.Info($"Login Controller ArgumentException. SignOutAsync due to expired session: {ex.Message}");
+                _logger.Info($"Login Controller ArgumentException. SignOutAsync due to expired session: {ex.Message}");
                 var result = await GetLogoutAsync(); 
                 return result;
             }
@@ -140,7 +140,7 @@ namespace ProfileUnity.AspNet.Controllers
 
                 // Any exception that escapes here goes to the outer catch, so the local fallback
                 // below does not run for it.
-                LicenseServerHelpers.TryOnLicenseServers(_prouDatabaseManager, _databaseProuSettings, aaa, trySingleLicenseServer);
+                LicenseServerHelpers.TryOnLicenseServers(_prouDatabaseManager, _databaseProuSettings, _logger, trySingleLicenseServer);
 
                 // Reached when no server callback set Tag, so the data comes from the local
                 // license manager.
@@ -354,14 +354,14 @@ namespace ProfileUnity.AspNet.Controllers
             }
             catch (UserAccessDeniedException ex)
             {
-                aaa.Warn($"Authentication denied for user: {username}. Reason: {ex.Message}");
+                _logger.Warn($"Authentication denied for user: {username}. Reason: {ex.Message}");
                 defaultErrorMessage = ex.InnerMostException().Message;
             }
             catch (Exception ex)
             {
                 // The underlying error is logged, and the caller gets only the generic message, so
                 // the failure cause is not sent back.
-                aaa.Error(ex, $"Unexpected error during authentication for user: {username}");
+                _logger.Error(ex, $"Unexpected error during authentication for user: {username}");
                 defaultErrorMessage = Localization.Properties.Res.InvalidUsernameOrPassword;
             }
 

@@ -38,11 +38,11 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
 
         internal static CookieOptions AuthCookieOptions { get; set; }
         public static string AuthCookieName => "_ncfa";
-        protected readonly ILogManager aaa;
-        protected ILogManager Logger => aaa;
-        protected ILogManager Log => aaa;
-        protected ILogManager _log => aaa;
-        protected ILogManager _logManager => aaa;
+        protected readonly ILogManager _logger;
+        protected ILogManager Logger => _logger;
+        protected ILogManager Log => _logger;
+        protected ILogManager _log => _logger;
+        protected ILogManager _logManager => _logger;
         protected readonly IRoleManager _roleManager;
         protected readonly ISessionManager _sessionManager;
         protected readonly IWebMessageFactory _webMessageFactory;
@@ -53,7 +53,7 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
             ISessionManager sessionManager,
             IWebMessageFactory webMessageFactory)
         {
-            aaa = logManager;
+            _logger = logManager;
             _roleManager = roleManager;
             _sessionManager = sessionManager;
             _webMessageFactory = webMessageFactory;
@@ -204,10 +204,10 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
             // Only the innermost exception is logged, but the factory receives the full exception.
             Exception exp = exception.GetBaseException();
             //Log an error just incase we have a 500 server error.
-            aaa.Error("WebMessage Error: " + exp.Message);
+            _logger.Error("WebMessage Error: " + exp.Message);
             if (exp is Win32Exception exception1)
             {
-                aaa.Error("Win32 Exception Code: " + exception1.NativeErrorCode);
+                _logger.Error("Win32 Exception Code: " + exception1.NativeErrorCode);
             }
 
             return (WebMessage)_webMessageFactory.CreateError(exception);
@@ -215,14 +215,14 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
 
         protected WebMessage CreateErrorMessage()
         {
-            aaa.Error("WebMessage Error: " + "No detail provided.");
+            _logger.Error("WebMessage Error: " + "No detail provided.");
             return (WebMessage)_webMessageFactory.CreateError();
         }
 
         protected WebMessage CreateErrorMessage(string message, params object[] args)
         {
             // The template and args are logged separately here, so the logger formats them itself.
-            aaa.Error("WebMessage Error: " + message, args);
+            _logger.Error("WebMessage Error: " + message, args);
             return (WebMessage)_webMessageFactory.CreateError(message.F(args));
         }
 
@@ -339,26 +339,26 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
             // path here.
             if (User == null)
             {
-                aaa.Debug("** MainModule::GetCurrentCredentials-> Context CurrentUser is null");
+                _logger.Debug("** MainModule::GetCurrentCredentials-> Context CurrentUser is null");
                 return null;
             }
 
             //308561 - Use session windows credentials to interact with entities (for ServiceAccount nulls) 
             if (_roleManager.ServiceAccount is { } svcAccount)
             {
-                aaa.Info(" ** MainModule::GetCurrentCredentials-> ValidateServiceAccount true");
+                _logger.Info(" ** MainModule::GetCurrentCredentials-> ValidateServiceAccount true");
                 try
                 {
                     if (_roleManager.ValidateServiceAccount(null))
                     {
-                        aaa.Debug($"** MainModule::GetCurrentCredentials-> ValidateServiceAccount true, {svcAccount.Username}");
+                        _logger.Debug($"** MainModule::GetCurrentCredentials-> ValidateServiceAccount true, {svcAccount.Username}");
                         return (IWindowsCredentials)svcAccount;
                     }
                 }
                 catch (Exception ex)
                 {
-                    aaa.Warn("**Service account credentials are invalid; failing back to session credentials**");
-                    aaa.Warn(ex);
+                    _logger.Warn("**Service account credentials are invalid; failing back to session credentials**");
+                    _logger.Warn(ex);
                 }
             }
 
@@ -369,11 +369,11 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
 
             if (cred == null)
             {
-                aaa.Debug($"** MainModule::GetCurrentCredentials-> Using session creds, session creds are null!");
+                _logger.Debug($"** MainModule::GetCurrentCredentials-> Using session creds, session creds are null!");
             }
             else
             {
-                aaa.Debug("** MainModule::GetCurrentCredentials-> Using session credentials instead of service account for server-to-server operations.");
+                _logger.Debug("** MainModule::GetCurrentCredentials-> Using session credentials instead of service account for server-to-server operations.");
             }
 
             return cred;

@@ -218,7 +218,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     throw new ClusterModeException("Address is not a valid URI.", ex);
                 }
 
-                aaa.Debug(" ** CLUSTER:: Begin GetLicensingCertificateForExport for " + u.Scheme + " " + u.Host);
+                _logger.Debug(" ** CLUSTER:: Begin GetLicensingCertificateForExport for " + u.Scheme + " " + u.Host);
 
                 // Local guard: scheme must be HTTPS and node must be a known cluster member
                 // (target existing node) or a pending-add address (new node joining).
@@ -242,7 +242,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // entirely and goes straight to SignalNodeAdded.
                 if (!string.IsNullOrWhiteSpace(request.LocalSettings))
                 {
-                    aaa.Debug(
+                    _logger.Debug(
                         $" ** CLUSTER:: PostAddConfirm (receiver): LocalSettings length={request.LocalSettings?.Length ?? 0}, fingerprint={ClusterSecurityUtility.GetDebugFingerprint(request.LocalSettings)}, signature length={request.LocalSettingsSignature?.Trim()?.Length ?? 0}");
 
                     // Validate, normalize, and integrity-protect the settings payload
@@ -255,12 +255,12 @@ namespace ProfileUnity.AspNet.Controllers.Api
                         // canonicalize the same way or every signature will mismatch.
                         normalized = LocalSettingsValidator.NormalizeForHmac(request.LocalSettings);
 
-                        aaa.Debug(
+                        _logger.Debug(
                             $" ** CLUSTER:: PostAddConfirm (receiver): NormalizeForHmac succeeded, canonical length={normalized?.Length ?? 0}, fingerprint={ClusterSecurityUtility.GetDebugFingerprint(normalized)}");
                     }
                     catch (ArgumentException ex)
                     {
-                        aaa.Debug(" ** CLUSTER:: PostAddConfirm (receiver): NormalizeForHmac failed: " + ex.Message);
+                        _logger.Debug(" ** CLUSTER:: PostAddConfirm (receiver): NormalizeForHmac failed: " + ex.Message);
                         throw new ClusterModeException("Local settings JSON invalid: " + ex.Message, ex);
                     }
 
@@ -275,7 +275,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     string signingKey = nodeBeingAdded
                         ? _clusterModeManager.GetAddConfirmKeyForNode(u.ToString())
                         : _clusterProuSettings.ClusterConfiguration?.Key;
-                    aaa.Debug(
+                    _logger.Debug(
                         $" ** CLUSTER:: PostAddConfirm (receiver): nodeBeingAdded={nodeBeingAdded}, using {(nodeBeingAdded ? "AddConfirmKey" : "ClusterConfiguration.Key")}, {ClusterSecurityUtility.GetDebugClusterKeyDescription(signingKey)}.");
 
                     // A missing key is refused outright, so settings are never accepted against an
@@ -293,7 +293,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     // missing.
                     if (string.IsNullOrEmpty(receivedBase64))
                     {
-                        aaa.Debug(" ** CLUSTER:: PostAddConfirm (receiver): signature missing (empty or null).");
+                        _logger.Debug(" ** CLUSTER:: PostAddConfirm (receiver): signature missing (empty or null).");
                         throw new ClusterModeException("Local settings signature is missing or invalid.");
                     }
                     byte[] receivedBytes;
@@ -306,7 +306,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     }
                     catch (Exception ex)
                     {
-                        aaa.Debug(" ** CLUSTER:: PostAddConfirm (receiver): signature Base64 decode failed: " + ex.Message);
+                        _logger.Debug(" ** CLUSTER:: PostAddConfirm (receiver): signature Base64 decode failed: " + ex.Message);
                         throw new ClusterModeException("Local settings signature is invalid.");
                     }
                     // FixedTimeEquals needs spans of equal length to return true, so lengths are
@@ -314,13 +314,13 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     bool byteLengthMatch = receivedBytes != null && receivedBytes.Length == expectedBytes.Length;
                     bool hmacMatch = byteLengthMatch && CryptographicOperations.FixedTimeEquals(expectedBytes,
                         receivedBytes);
-                    aaa.Debug(
+                    _logger.Debug(
                         $" ** CLUSTER:: PostAddConfirm (receiver): expectedBytes length={(expectedBytes != null ? expectedBytes.Length : 0)}, receivedBytes length={(receivedBytes != null ? receivedBytes.Length : 0)}, lengthMatch={byteLengthMatch}, hmacMatch={hmacMatch}");
                     // This branch only logs. The real rejection is the check that follows, which
                     // repeats the comparison so that it does not rely on the logging flags.
                     if (!hmacMatch)
                     {
-                        aaa.Debug(
+                        _logger.Debug(
                             " ** CLUSTER:: PostAddConfirm (receiver): HMAC mismatch. Compare payload fingerprints in sender vs receiver logs.");
                     }
 
@@ -346,11 +346,11 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     // Persist local settings using the per-machine key convention so each node has its own entry
                     string key = EnvironmentUtility.GetLocalSettingKeyForMachine(machineForKey);
                     _prouDatabaseManager.SetKeyValue(key, sanitized);
-                    aaa.Info($" ** CLUSTER:: Stored remote node '{host}' local settings in database (key: {key}).");
+                    _logger.Info($" ** CLUSTER:: Stored remote node '{host}' local settings in database (key: {key}).");
                 }
                 else
                 {
-                    aaa.Debug(" ** CLUSTER:: PostAddConfirm: no local settings provided for '" + host + "'.");
+                    _logger.Debug(" ** CLUSTER:: PostAddConfirm: no local settings provided for '" + host + "'.");
                 }
 
                 // The node is signalled as added only after every check has passed and any
@@ -382,7 +382,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             // Every configured address is parsed to its host. A single malformed entry in the
             // configuration makes ToUri throw and fails the whole check.
             var allHosts = config.GroupedNodeAddresses.SelectMany(g => g).Select(addr => addr.ToUri().Host);
-            aaa.Debug($" ** CLUSTER:: PostAddConfirm: IsApprovedClusterNode checking, approved groups count: {config.GroupedNodeAddresses.Count}, total nodes: {config.GroupedNodeAddresses.SelectMany(g => g).Count()}.");
+            _logger.Debug($" ** CLUSTER:: PostAddConfirm: IsApprovedClusterNode checking, approved groups count: {config.GroupedNodeAddresses.Count}, total nodes: {config.GroupedNodeAddresses.SelectMany(g => g).Count()}.");
 
             return allHosts.Any(host => host.EqualsIc(nodeName));
         }
@@ -598,7 +598,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // through GetGroupRabbitMqSettings when they join a group.
                 var cookie = _rabbitMqManager.GetCookie();
                 string name = _rabbitMqManager.GetMachineName();
-                aaa.Debug("*** ClusterModule::GetRabbitSettings: Name: {0}", name);
+                _logger.Debug("*** ClusterModule::GetRabbitSettings: Name: {0}", name);
 
                 response.Tag = new RabbitMqSettings
                 {
@@ -628,7 +628,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             try
             {
                 // The true argument is passed through to the helper. Its meaning is defined there.
-                var servers = ProfileUnity.Public.Utility.LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, aaa, true);
+                var servers = ProfileUnity.Public.Utility.LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, _logger, true);
                 
                 query.Tag = servers;
             }
@@ -654,7 +654,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
             try
             {
-                aaa.Info(" ** CLUSTER:: PostNodesChange entry.");
+                _logger.Info(" ** CLUSTER:: PostNodesChange entry.");
 
                 var host = address;
 
@@ -676,7 +676,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     throw new InvalidCredentialException("Windows credentials are needed.");
                 }
 
-                aaa.Info($" ** CLUSTER:: Notified to rebuild connection string via {proxy.Update} and certificates by user '{creds.Username}' on machine '{host2}', nodeaddress: {proxy.NodeAddress}.");
+                _logger.Info($" ** CLUSTER:: Notified to rebuild connection string via {proxy.Update} and certificates by user '{creds.Username}' on machine '{host2}', nodeaddress: {proxy.NodeAddress}.");
 
                 _clusterModeManager.NodeChange(proxy.Update, proxy.NodeAddress);
 
@@ -722,7 +722,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     throw new InvalidCredentialException("Windows credentials are needed.");
                 }
 
-                aaa.Info(" ** CLUSTER:: Notified to become a cluster node by user '{0}' on machine '{1}'.",
+                _logger.Info(" ** CLUSTER:: Notified to become a cluster node by user '{0}' on machine '{1}'.",
                     creds.Username, proxy.RequestAddress);
 
                 // Must fidget so we can return before restarting our services
@@ -779,7 +779,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                 var remote = host.ToUri().ToString();
 
-                aaa.Info("Telling remote node '" + host + "' to join cluster.");
+                _logger.Info("Telling remote node '" + host + "' to join cluster.");
 
 
                 // The join request is sent before client settings are deployed. If the join
@@ -809,7 +809,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
             try
             {
-                aaa.Info("Removing self from cluster...");
+                _logger.Info("Removing self from cluster...");
 
                 // Other nodes are told about the removal while this node's cluster configuration
                 // still exists. NotifyClusterOfRemoval reads GroupedNodeAddresses, so it must run
@@ -873,7 +873,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 var restServiceUrl = _webServiceManager.BaseUri.ToString();
 
-                aaa.Info("Calling deploy/profilediskconfiguration, address: " + restServiceUrl);
+                _logger.Info("Calling deploy/profilediskconfiguration, address: " + restServiceUrl);
 
                 webClient.BaseAddress = restServiceUrl;
                 // The password is URL-encoded before it goes into the credential. The callback
@@ -887,7 +887,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                 var response = responseText.ParseJson<WebMessage>();
 
-                aaa.Info($"ClusterModule::DeployClientSettings-> {response.WebMessageType} - {response.Message}");
+                _logger.Info($"ClusterModule::DeployClientSettings-> {response.WebMessageType} - {response.Message}");
             }
         }
 
@@ -899,7 +899,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 if (_rabbitMqManager.IsRabbitInstalled())
                 {
-                    aaa.Info("Stopping RabbitMQ App locally so the cluster can remove this machine.");
+                    _logger.Info("Stopping RabbitMQ App locally so the cluster can remove this machine.");
 
                     // We need to remove any cmd.exe, erlang.exe processes we've started as part of rabbit
                     // App and Plugin commands. Something is holding some Rabbit process open in new 
@@ -913,8 +913,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Warn(Localization.Properties.NonTranslateRes.ClusterMessageFailedToStopLocalRabbitMqApp);
-                aaa.Warn(ex, "Notify cluster removed");
+                _logger.Warn(Localization.Properties.NonTranslateRes.ClusterMessageFailedToStopLocalRabbitMqApp);
+                _logger.Warn(ex, "Notify cluster removed");
             }
 
             // Remote nodes are picked by comparing full address strings with BaseUri, ignoring
@@ -933,14 +933,14 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                 if (creds == null)
                 {
-                    aaa.Debug($"NCoR: creds null: {creds == null}");
+                    _logger.Debug($"NCoR: creds null: {creds == null}");
                     throw new InvalidCredentialException("Windows credentials are needed.");
                 }
 
                 // Loop until one is successful (a hack, I know).
                 foreach (var remoteAddress in remoteAddresses)
                 {
-                    aaa.Debug(StringExtensions.F("Contacting this node of removal: {0}", remoteAddress));
+                    _logger.Debug(StringExtensions.F("Contacting this node of removal: {0}", remoteAddress));
 
                     try
                     {
@@ -951,8 +951,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     }
                     catch (Exception ex)
                     {
-                        aaa.Warn(StringExtensions.F("Failed to contact this node for removal: {0}", remoteAddress));
-                        aaa.Warn(ex);
+                        _logger.Warn(StringExtensions.F("Failed to contact this node for removal: {0}", remoteAddress));
+                        _logger.Warn(ex);
                     }
                 }
             }
@@ -983,7 +983,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 if (count > 0)
                 {
-                    aaa.Info($" ** CLUSTER:: Waiting 15 seconds before re-sending callback err: {error}, restarted:{restarted}, testonly: {testOnly}");
+                    _logger.Info($" ** CLUSTER:: Waiting 15 seconds before re-sending callback err: {error}, restarted:{restarted}, testonly: {testOnly}");
                     System.Threading.Thread.Sleep(15000);
                 }
 
@@ -1028,7 +1028,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     }
                     else if (restarted)
                     {
-                        aaa.Info("-> Restarted and Finished sent");
+                        _logger.Info("-> Restarted and Finished sent");
                         webClient.QueryString.Add("restarted", "true");
                     }
                     else
@@ -1040,7 +1040,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                     response = responseText.ParseJson<WebMessage>();
 
-                    aaa.Info($" ** CLUSTER:: Attempt to callback resulted in: {response.WebMessageType}, {response.Message}");
+                    _logger.Info($" ** CLUSTER:: Attempt to callback resulted in: {response.WebMessageType}, {response.Message}");
 
                     // This check runs after a reply has been parsed, so even a Successful ninth
                     // reply throws.
@@ -1074,7 +1074,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 if (count > 0)
                 {
-                    aaa.Info(" ** CLUSTER:: Waiting 15 seconds before re-sending confirm with local settings");
+                    _logger.Info(" ** CLUSTER:: Waiting 15 seconds before re-sending confirm with local settings");
                     System.Threading.Thread.Sleep(15000);
                 }
 
@@ -1117,22 +1117,22 @@ namespace ProfileUnity.AspNet.Controllers.Api
                         // so the receiver's re-normalization gives the same bytes.
                         normalizedForSignature = LocalSettingsValidator.NormalizeForHmac(localSettingsJson);
 
-                        aaa.Debug(
+                        _logger.Debug(
                             $" ** CLUSTER:: add/confirm (sender): localSettings length={localSettingsJson?.Length ?? 0}, canonical fingerprint={ClusterSecurityUtility.GetDebugFingerprint(normalizedForSignature)}");
                     }
                     catch (ArgumentException ex)
                     {
-                        aaa.Debug(" ** CLUSTER:: add/confirm (sender): NormalizeForHmac failed, using {}: " + ex.Message);
+                        _logger.Debug(" ** CLUSTER:: add/confirm (sender): NormalizeForHmac failed, using {}: " + ex.Message);
                         // When normalization fails, a signed "{}" is sent, so the handshake still
                         // goes through with empty settings.
                         normalizedForSignature = "{}";
                     }
                     // Use AddConfirmKey for new nodes; fall back to ClusterConfiguration.Key for legacy
                     var signingKey = _clusterModeManager.GetAddConfirmKey() ?? _clusterProuSettings.ClusterConfiguration?.Key ?? string.Empty;
-                    aaa.Debug($" ** CLUSTER:: add/confirm (sender): {ClusterSecurityUtility.GetDebugClusterKeyDescription(string.IsNullOrEmpty(signingKey) ? (string)null : signingKey)}");
+                    _logger.Debug($" ** CLUSTER:: add/confirm (sender): {ClusterSecurityUtility.GetDebugClusterKeyDescription(string.IsNullOrEmpty(signingKey) ? (string)null : signingKey)}");
                     var signature = ClusterSecurityUtility.ComputeLocalSettingsHmac(normalizedForSignature, signingKey);
 
-                    aaa.Debug(
+                    _logger.Debug(
                         $" ** CLUSTER:: add/confirm (sender): signature length={signature?.Length ?? 0}. Compare payload fingerprints with receiver PostAddConfirm logs.");
 
                     var request = new ClusterAddConfirmRequest
@@ -1149,7 +1149,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                         var responseText = webClient.UploadString("api/cluster/add/confirm", "POST", jsonBody);
                         response = responseText.ParseJson<WebMessage>();
 
-                        aaa.Info($" ** CLUSTER:: Confirm with local settings callback resulted in: {response.WebMessageType}, {response.Message}");
+                        _logger.Info($" ** CLUSTER:: Confirm with local settings callback resulted in: {response.WebMessageType}, {response.Message}");
                     }
                     catch (Exception ex)
                     {
@@ -1159,7 +1159,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                             throw new CallbackFailedException("Caller failed to accept confirm with local settings: " + ex.Message);
                         }
 
-                        aaa.Info(
+                        _logger.Info(
                             $" ** CLUSTER:: Exception calling api/cluster/add/confirm. Attempt {count + 1} or 8");
                     }
 
@@ -1204,7 +1204,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 if (count > 0)
                 {
-                    aaa.Info(" ** CLUSTER:: Waiting 15 seconds before re-sending certificates");
+                    _logger.Info(" ** CLUSTER:: Waiting 15 seconds before re-sending certificates");
                     System.Threading.Thread.Sleep(15000);
                 }
 
@@ -1246,7 +1246,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                         {
                             // Loop back around and try again.
                             response = null;
-                            aaa.Info(
+                            _logger.Info(
                                 $" ** CLUSTER:: Exception calling api/server/certificate/add. Attempt {count + 1} or 8");
                         }
                     }
@@ -1290,7 +1290,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             {
                 if (count > 0)
                 {
-                    aaa.Info(" ** CLUSTER:: Waiting 15 seconds before re-sending license addresses");
+                    _logger.Info(" ** CLUSTER:: Waiting 15 seconds before re-sending license addresses");
                     System.Threading.Thread.Sleep(15000);
                 }
 
@@ -1310,7 +1310,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                     string jsonData = proxy.ToJson();
 
-                    aaa.Debug($" ** CLUSTER:: Re-sending license addresses to caller, count: {servers?.Length ?? 0}");
+                    _logger.Debug($" ** CLUSTER:: Re-sending license addresses to caller, count: {servers?.Length ?? 0}");
 
                     try
                     {
@@ -1331,7 +1331,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                         {
                             // Loop back around and try again.
                             response = null;
-                            aaa.Info(
+                            _logger.Info(
                                 $" ** CLUSTER:: Exception calling api/server/licensing/serveraddresses/add. Attempt {count + 1} or 8");
                         }
                     }
@@ -1409,7 +1409,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 }
                 catch (Exception ex)
                 {
-                    aaa.Debug(ex, StringExtensions.F("Could not retrieve Rabbit Settings from : {0}", n));
+                    _logger.Debug(ex, StringExtensions.F("Could not retrieve Rabbit Settings from : {0}", n));
                 }
             }
         }
@@ -1426,28 +1426,28 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
             Action communicateSuccess = () =>
             {
-                aaa.Info(" ** CLUSTER:: Telling caller we can communicate back.");
+                _logger.Info(" ** CLUSTER:: Telling caller we can communicate back.");
                 // WIthout this response, the other movemachine knows we weren't able to communicate and aborts the move.
                 CommunicateWithCaller(proxy.RequestAddress, remoteNodeAddress, creds, true);
             };
 
             Action communicateNodeTransformation = () =>
             {
-                aaa.Info(" ** CLUSTER:: Telling caller '" + proxy.RequestAddress + "' we restarted MongoDB (confirm with local settings).");
+                _logger.Info(" ** CLUSTER:: Telling caller '" + proxy.RequestAddress + "' we restarted MongoDB (confirm with local settings).");
                 // Send confirm with local settings so the target node can store our settings
                 this.CommunicateWithCallerConfirmWithLocalSettings(proxy.RequestAddress, remoteNodeAddress, creds);
             };
 
             Action communicateFailure = () =>
             {
-                aaa.Info(" ** CLUSTER:: Telling caller '" + proxy.RequestAddress + "' error response.");
+                _logger.Info(" ** CLUSTER:: Telling caller '" + proxy.RequestAddress + "' error response.");
                 // WIthout this response, the other movemachine knows we weren't able to communicate and aborts the move.
                 CommunicateWithCaller(proxy.RequestAddress, remoteNodeAddress, creds, false, false, true, "This node already belongs to a cluster with more than 1 node.");
             };
 
             Action communicateRestarted = () =>
             {
-                aaa.Info(" ** CLUSTER:: Telling caller '" + proxy.RequestAddress + "' we finished transformation and restarting.");
+                _logger.Info(" ** CLUSTER:: Telling caller '" + proxy.RequestAddress + "' we finished transformation and restarting.");
 
                 CommunicateWithCaller(proxy.RequestAddress, remoteNodeAddress, creds, false, true, false);
             };
@@ -1462,20 +1462,20 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 {
                     try
                     {
-                        aaa.Info(" ** CLUSTER:: Sending certificates to node " + address);
+                        _logger.Info(" ** CLUSTER:: Sending certificates to node " + address);
                         CommunicateWithCaller(address, remoteNodeAddress, creds, cert);
                     }
                     catch (Exception ex)
                     {
                         // Log and continue with other nodes
-                        aaa.Error(ex, " ** CLUSTER:: Failed to push certificates to " + address + "; continuing with other nodes.");
+                        _logger.Error(ex, " ** CLUSTER:: Failed to push certificates to " + address + "; continuing with other nodes.");
                     }
                 }
             };
 
             Action<LicenseServerContactAddress[]> sendLicenseServers = servers =>
             {
-                aaa.Info(" ** CLUSTER:: Sending license servers to caller " + proxy.RequestAddress);
+                _logger.Info(" ** CLUSTER:: Sending license servers to caller " + proxy.RequestAddress);
                 CommunicateWithCaller(proxy.RequestAddress, remoteNodeAddress, creds, servers);
             };
 
@@ -1495,7 +1495,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 }
                 catch (Exception ex)
                 {
-                    aaa.Error(ex, "Conv to cluster");
+                    _logger.Error(ex, "Conv to cluster");
                 }
             };
 
@@ -1505,7 +1505,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // skips the join and the catch tries to report the failure back.
                 communicateSuccess();
 
-                aaa.Info(" ** CLUSTER:: Checking if node transformation needed...");
+                _logger.Info(" ** CLUSTER:: Checking if node transformation needed...");
                 string remoteHost = remoteNodeAddress.ToUri().Host;
 
                 // Do we need to transform?
@@ -1515,7 +1515,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // transformed.
                 if (existingHosts.Count() > 1 && existingHosts.Any(x => remoteHost.EqualsIc(x.ToUri().Host)))
                 {
-                    aaa.Info(" ** CLUSTER:: This node already belongs to a cluster with more than 1 node.");
+                    _logger.Info(" ** CLUSTER:: This node already belongs to a cluster with more than 1 node.");
                     communicateFailure();
                 }
                 else
@@ -1544,18 +1544,18 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Conv to cluster 2");
+                _logger.Error(ex, "Conv to cluster 2");
                 // Reporting the failure is itself a callback that can throw. That error is only
                 // logged, because this thread has no caller to return it to.
                 try
                 {
-                    aaa.Info("Letting the caller know we have failed transformation.");
+                    _logger.Info("Letting the caller know we have failed transformation.");
                     CommunicateWithCaller(proxy.RequestAddress, remoteNodeAddress, creds, false, false, true, ex.Message);
                 }
                 catch (Exception innerException)
                 {
-                    aaa.Error("Couldn't let caller know that this node failed to convert.");
-                    aaa.Error(innerException, "Conv to cluster 3");
+                    _logger.Error("Couldn't let caller know that this node failed to convert.");
+                    _logger.Error(innerException, "Conv to cluster 3");
                 }
             }
         }

@@ -82,7 +82,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 {
                     _statDatabaseManager.Delete<SystemCollector>(system.Id);
 
-                    aaa.Info("Deleting SystemCollector '{0}'.", system.Id);
+                    _logger.Info("Deleting SystemCollector '{0}'.", system.Id);
                 }
             }
             catch (Exception e)
@@ -167,7 +167,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get flex rpt");
+                _logger.Error(ex, "Get flex rpt");
             }
             return null;
         }
@@ -246,7 +246,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get redir rpt");
+                _logger.Error(ex, "Get redir rpt");
             }
             return null;
         }
@@ -326,7 +326,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get sys rpt");
+                _logger.Error(ex, "Get sys rpt");
             }
             return null;
         }
@@ -370,7 +370,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get thin rpt");
+                _logger.Error(ex, "Get thin rpt");
             }
             return null;
         }

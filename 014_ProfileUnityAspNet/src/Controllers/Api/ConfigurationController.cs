@@ -76,7 +76,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     {
                         // A failure on one id is logged and skipped, so the remaining ids are
                         // still processed.
-                        aaa.Warn("Attempting to remove configuration failed: " + e.Message);
+                        _logger.Warn("Attempting to remove configuration failed: " + e.Message);
                     }
                 }
             }
@@ -190,7 +190,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get conf down");
+                _logger.Error(ex, "Get conf down");
             }
             // Failures are only logged; the client receives a null result.
             return null;
@@ -247,7 +247,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get conf down M");
+                _logger.Error(ex, "Get conf down M");
             }
             return null;
         }
@@ -292,7 +292,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get conf rpt");
+                _logger.Error(ex, "Get conf rpt");
             }
             return null;
         }
@@ -431,7 +431,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             configuration = configuration.ResolveRulesets(_portabilityManager.GetAll(CurrentUserId()), ref warnings);
             configuration = configuration.ResolveFlexAppPackages(_flexAppPackageManager.GetAll(CurrentUserId()), ref warnings);
             configuration = configuration.CleanLegacyValues();
-            warnings.ForEach(w => aaa.Info("Configuration import: " + w));
+            warnings.ForEach(w => _logger.Info("Configuration import: " + w));
 
             // A null Id, and a name that doesn't clash, make every import a new configuration.
             configuration.Id = null;

@@ -184,19 +184,19 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // ending at 40 ms and GetById ending at 65 ms gives 25 ms.
                 var getByIdTime = totalTimer.ElapsedMilliseconds - createTime;
 
-                aaa.Info($"Adding Configuration lock for {data.Name} for user {CurrentUserId()}");
+                _logger.Info($"Adding Configuration lock for {data.Name} for user {CurrentUserId()}");
 
                 // Stopped before logging so the Total figure excludes the time spent writing the
                 // log.
                 totalTimer.Stop();
-                aaa.Debug($"[PERF] ConfigurationLockController.AddConfigLock - Total: {totalTimer.ElapsedMilliseconds}ms | Create: {createTime}ms | GetById: {getByIdTime}ms");
+                _logger.Debug($"[PERF] ConfigurationLockController.AddConfigLock - Total: {totalTimer.ElapsedMilliseconds}ms | Create: {createTime}ms | GetById: {getByIdTime}ms");
             }
             catch (Exception ex)
             {
                 // Stopped on the error path too, so the failure log shows how long the request ran
                 // before it threw.
                 totalTimer.Stop();
-                aaa.Debug($"[PERF] ConfigurationLockController.AddConfigLock - Total: {totalTimer.ElapsedMilliseconds}ms | Error: {ex.Message}");
+                _logger.Debug($"[PERF] ConfigurationLockController.AddConfigLock - Total: {totalTimer.ElapsedMilliseconds}ms | Error: {ex.Message}");
                 webMessage = CreateErrorMessage(ex);
             }
 
@@ -229,7 +229,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // The log line runs only after the removal returns, so it is never written when
                 // the removal throws.
                 _entityLockManager.RemoveAllLocalByUser(CurrentUserId());
-                aaa.Info($"Removed all local Configuration locks for user {CurrentUserId()}");
+                _logger.Info($"Removed all local Configuration locks for user {CurrentUserId()}");
             }
             catch (Exception ex)
             {
@@ -248,7 +248,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // Removal is scoped to the current user. The Info entry is logged only if this
                 // call completes.
                 _entityLockManager.RemoveAll(CurrentUserId());
-                aaa.Info($"Removed all Configuration locks for user {CurrentUserId()}");
+                _logger.Info($"Removed all Configuration locks for user {CurrentUserId()}");
             }
             catch (Exception ex)
             {

@@ -69,7 +69,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 				{
 					throw new InvalidCredentialException("You do not have valid Windows credentials to perform this.");
 				}
-				aaa.Debug("Deleting GPO by ID {0}.", id);
+				_logger.Debug("Deleting GPO by ID {0}.", id);
 				using var impersonator = _impersonationFactory.Create(credential);
 				// The delete runs inside the impersonated context so the domain checks the
 				// caller's own rights on the policy object.
@@ -95,7 +95,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 				{
 					throw new InvalidCredentialException("You do not have valid Windows credentials to perform this.");
 				}
-				aaa.Debug("Retrieving GPO by ID {0}.", id);
+				_logger.Debug("Retrieving GPO by ID {0}.", id);
 				using var impersonator = _impersonationFactory.Create(credential);
 				impersonator.Impersonate(token =>
 				{
@@ -127,7 +127,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 			var wm = CreateSuccessMessage();
 			try
 			{
-				aaa.Debug("Retrieving all GPOs.");
+				_logger.Debug("Retrieving all GPOs.");
 				if (GetCurrentCredentials() is not IWindowsCredentials credential)
 				{
 					throw new InvalidCredentialException("You do not have valid Windows credentials to perform this.");
@@ -142,7 +142,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 						DisplayName = gpo.DisplayName,
 						Id = gpo.Id
 					}).ToList();
-					aaa.Debug("Found {0} GPOs.", gpos.Count);
+					_logger.Debug("Found {0} GPOs.", gpos.Count);
 					wm.Tag = gpos;
 				});
 			}
@@ -159,7 +159,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 			var wm = CreateSuccessMessage();
 			try
 			{
-				aaa.Info("Posting GPO to domain controller '{0}'.", EnvironmentUtility.DomainName);
+				_logger.Info("Posting GPO to domain controller '{0}'.", EnvironmentUtility.DomainName);
 				if (GetCurrentCredentials() is not IWindowsCredentials credential)
 				{
 					throw new InvalidCredentialException("You do not have valid Windows credentials to perform this.");
@@ -191,7 +191,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 					{
 						output = _commandFactory.CreateGpoUtilityCommand().Create()
 							.WithDisplayName(backup.DisplayName)
-							.WithDebug(aaa.LogLevel.GetLogLevel(), aaa.LogPath)
+							.WithDebug(_logger.LogLevel.GetLogLevel(), _logger.LogPath)
 							.RunAs(credential.Username, credential.Password, credential.Domain)
 							.ExpectOutput(Enums.LogLevel.Info)
 							.Run();
@@ -201,14 +201,14 @@ namespace ProfileUnity.AspNet.Controllers.Api
 						_commandFactory.CreateGpoUtilityCommand().Link()
 							.WithId(gpo.Id)
 							.WithOu(backup.Ou.ToLower().Replace("ldap://", ""))
-							.WithDebug(aaa.LogLevel.GetLogLevel(), aaa.LogPath)
+							.WithDebug(_logger.LogLevel.GetLogLevel(), _logger.LogPath)
 							.RunAs(credential.Username, credential.Password, credential.Domain)
 							.ExpectOutput(Enums.LogLevel.Info)
 							.Run();
 						_commandFactory.CreateGpoUtilityCommand().Import()
 							.WithId(gpo.Id)
 							.WithDir(tempDir.FullName)
-							.WithDebug(aaa.LogLevel.GetLogLevel(), aaa.LogPath)
+							.WithDebug(_logger.LogLevel.GetLogLevel(), _logger.LogPath)
 							.RunAs(credential.Username, credential.Password, credential.Domain)
 							.ExpectOutput(Enums.LogLevel.Info)
 							.Run();
@@ -219,7 +219,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 						using var impersonator = _impersonationFactory.Create(credential);
 						output = _commandFactory.CreateGpoUtilityCommand().Create()
 							.WithDisplayName(backup.DisplayName)
-							.WithDebug(aaa.LogLevel.GetLogLevel(), aaa.LogPath)
+							.WithDebug(_logger.LogLevel.GetLogLevel(), _logger.LogPath)
 							.RunAs(impersonator)
 							.ExpectOutput(Enums.LogLevel.Info)
 							.Run();
@@ -227,26 +227,26 @@ namespace ProfileUnity.AspNet.Controllers.Api
 						_commandFactory.CreateGpoUtilityCommand().Link()
 							.WithId(gpo.Id)
 							.WithOu(backup.Ou.ToLower().Replace("ldap://", ""))
-							.WithDebug(aaa.LogLevel.GetLogLevel(), aaa.LogPath)
+							.WithDebug(_logger.LogLevel.GetLogLevel(), _logger.LogPath)
 							.RunAs(impersonator)
 							.ExpectOutput(Enums.LogLevel.Info)
 							.Run();
 						_commandFactory.CreateGpoUtilityCommand().Import()
 							.WithId(gpo.Id)
 							.WithDir(tempDir.FullName)
-							.WithDebug(aaa.LogLevel.GetLogLevel(), aaa.LogPath)
+							.WithDebug(_logger.LogLevel.GetLogLevel(), _logger.LogPath)
 							.RunAs(impersonator)
 							.ExpectOutput(Enums.LogLevel.Info)
 							.Run();
-						aaa.Info("GpoModule::PostGpo => Starting Impersonation");
+						_logger.Info("GpoModule::PostGpo => Starting Impersonation");
 					}
 				}
 				wm.Tag = gpo;
 			}
 			catch (Exception ex)
 			{
-				aaa.Error("GpoModule::PostGpo -> " + ex.Message);
-				aaa.Error(ex);
+				_logger.Error("GpoModule::PostGpo -> " + ex.Message);
+				_logger.Error(ex);
 				wm = CreateErrorMessage(ex);
 			}
 			return wm;
@@ -254,7 +254,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
 		private ProfileUnityGpoBackup ConvertGpoOutputToObject(string output)
 		{
-			aaa.Debug("Raw GPO Output: " + output);
+			_logger.Debug("Raw GPO Output: " + output);
 			// When the output does not match, an empty backup is returned rather than an
 			// exception, so callers receive a null id.
 			var match = RegexUtility.GpoUtilityCommandOutput.Match(output);
@@ -262,8 +262,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
 			{
 				var dn = match.Groups["DisplayName"].Value;
 				var id = match.Groups["Id"].Value;
-				aaa.Debug("dn: {0}", dn);
-				aaa.Debug("id: {0}", id);
+				_logger.Debug("dn: {0}", dn);
+				_logger.Debug("id: {0}", id);
 				return new ProfileUnityGpoBackup
 				{
 					DisplayName = dn,

@@ -58,7 +58,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     entity = _prouDatabaseManager.GetById<LicenseServerContactAddress>(id);
                     if (entity != null)
 					{
-                        aaa.Warn("Unable to delete license server; server not found by id " + id);
+                        _logger.Warn("Unable to delete license server; server not found by id " + id);
                         throw new Exception("unable to delete license server");
 					}
                 }
@@ -66,7 +66,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
 				{
                     // An unknown id only logs a warning, and the caller still receives a success
                     // message.
-                    aaa.Warn("Unable to remove license server; server not found by id " + id);
+                    _logger.Warn("Unable to remove license server; server not found by id " + id);
 				}
             }
             catch (Exception e)
@@ -94,7 +94,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     SortOrder = sord,
                     SearchTerm = searchTerm
                 };
-                var licenseServers = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, aaa, true);
+                var licenseServers = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, _logger, true);
                 long count = licenseServers.Count();
                 wm.Tag = WrapGridResults(licenseServers.ToList(), rows, page, count);
             }
@@ -124,7 +124,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
         
         private System.Collections.Generic.IEnumerable<string> GetLicenseServerUrls(bool shouldMask = true)
         {
-	        var servers = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, aaa, true);
+	        var servers = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, _logger, true);
 	        var connectionString = _prouDatabaseManager.Settings.GetConnectionString();
             var url = new MongoUrlBuilder(connectionString);
             return shouldMask ? servers.Select(s => $"https://{WebUtility.UrlEncode(url.Username)}:{WebUtility.UrlEncode(url.Password)}@{WebUtility.UrlEncode(s.ServerAddress)}:{s.Port}".MaskUri())

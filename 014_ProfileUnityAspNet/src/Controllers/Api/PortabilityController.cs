@@ -76,7 +76,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     }
                     catch (Exception ex)
                     {
-                        aaa.Warn("Attempting to remove Portability Ruleset failed: " + ex.Message);
+                        _logger.Warn("Attempting to remove Portability Ruleset failed: " + ex.Message);
                     }
                 }
 
@@ -295,7 +295,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get port down M");
+                _logger.Error(ex, "Get port down M");
             }
 
             // A failed download returns null instead of an error message.
@@ -336,7 +336,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get port down");
+                _logger.Error(ex, "Get port down");
             }
 
             return null;
@@ -379,7 +379,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             try
             {
                 var entity = _portabilityManager.GetById(CurrentUserId(), id);
-                aaa.Info("Disabling Portability Ruleset '{0}'", entity.Name);
+                _logger.Info("Disabling Portability Ruleset '{0}'", entity.Name);
                 entity.Disabled = true;
                 _portabilityManager.Update(CurrentUserId(), entity);
             }
@@ -410,7 +410,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get port down 2");
+                _logger.Error(ex, "Get port down 2");
             }
             return null;
         }
@@ -423,7 +423,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             try
             {
                 var entity = _portabilityManager.GetById(CurrentUserId(), id);
-                aaa.Info("Enabling Portability Ruleset '{0}'", entity.Name);
+                _logger.Info("Enabling Portability Ruleset '{0}'", entity.Name);
                 entity.Disabled = false;
                 _portabilityManager.Update(CurrentUserId(), entity);
             }
@@ -462,7 +462,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get port rpt");
+                _logger.Error(ex, "Get port rpt");
             }
             return null;
         }

@@ -46,11 +46,11 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk {
                 List<Public.Entities.FlexAppPackage> packages = _flexAppPackageManager.GetAll(CurrentUserId()).ToList();
                 foreach (IMount mount in response) {
                     if (mount.DiskId.IsNotEmpty()) {
-                        aaa.Debug($"@@#$@$ - Iterating thru mounts, DiskId:{mount.DiskId} MountId:{mount.Id} AppName:{mount.ApplicationName}");
+                        _logger.Debug($"@@#$@$ - Iterating thru mounts, DiskId:{mount.DiskId} MountId:{mount.Id} AppName:{mount.ApplicationName}");
                         var disk = _flexDiskManager.Web(null).Get.Disk(mount.DiskId);
                         if (disk == null) {
                             mount.ApplicationName = "None";
-                            aaa.Debug($"@@#$@$ - Attempt to get disk information from flexdisk failed.");
+                            _logger.Debug($"@@#$@$ - Attempt to get disk information from flexdisk failed.");
                         }
                         else {
                             Public.Entities.FlexAppPackage package = null;

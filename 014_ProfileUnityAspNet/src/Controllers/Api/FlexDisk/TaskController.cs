@@ -27,7 +27,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk {
                                       ) {
             WebMessage message = CreateSuccessMessage();
             try {
-                aaa.Info($"Deleting FlexDisk Task '{id}'.");
+                _logger.Info($"Deleting FlexDisk Task '{id}'.");
                 _flexDiskManager.Web(null).Delete.Task(id);
             } catch (Exception x) {
                 message = CreateErrorMessage(x);
@@ -60,7 +60,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk {
                                     ) {
             WebMessage message = CreateSuccessMessage();
             try {
-                aaa.Info($"Canceling FlexDisk task '{id}'.");
+                _logger.Info($"Canceling FlexDisk task '{id}'.");
                 _flexDiskManager.Web(null).Post.CancelTask(id);
             } catch (Exception x) {
                 message = CreateErrorMessage(x);

@@ -47,10 +47,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk {
                 if (virtualMachine.Kind == "Dia") {
                     RequiresAnyClaim("admin", "update-flexdisk-import-flexapp-dia");
                 }
-                aaa.Info("Importing VM '{0}'.", virtualMachine.Name);
+                _logger.Info("Importing VM '{0}'.", virtualMachine.Name);
                 var response = _flexDiskManager.Web(null).Post.VirtualMachine(virtualMachine);
                 string logMessage = $"Importing virtual machine '{virtualMachine.Name}' task created.";
-                aaa.Info(logMessage);
+                _logger.Info(logMessage);
                 message = CreateSuccessMessage(logMessage);
                 message.Tag = response;
             } catch (Exception x) {

@@ -68,19 +68,19 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             {
                 // Email lookup
                 try { adUser = _activeDirectoryManager.GetUserByEmail(name, true, ""); }
-                catch (Exception ex) { aaa.Debug(ex, $"GetAdUser: email lookup failed for '{name}'"); }
+                catch (Exception ex) { _logger.Debug(ex, $"GetAdUser: email lookup failed for '{name}'"); }
             }
             else
             {
                 // Username path: try direct lookup first
                 try { adUser = _activeDirectoryManager.GetUserByUsername(name, "", true, null); }
-                catch (Exception ex) { aaa.Debug(ex, $"GetAdUser: Username lookup failed for '{name}'"); }
+                catch (Exception ex) { _logger.Debug(ex, $"GetAdUser: Username lookup failed for '{name}'"); }
 
                 // Fallback: if direct lookup returned nothing or a user with no SID, try AD search
                 if (adUser == null || string.IsNullOrEmpty(adUser.Sid))
                 {
                     if (adUser != null)
-                        aaa.Debug($"GetAdUser: Username lookup returned user without SID for '{name}', trying search fallback");
+                        _logger.Debug($"GetAdUser: Username lookup returned user without SID for '{name}', trying search fallback");
 
                     try
                     {
@@ -90,10 +90,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                         if (fallbackUser != null)
                         {
                             adUser = fallbackUser;
-                            aaa.Debug($"GetAdUser: Found user via search fallback for '{name}' (SID: {fallbackUser.Sid})");
+                            _logger.Debug($"GetAdUser: Found user via search fallback for '{name}' (SID: {fallbackUser.Sid})");
                         }
                     }
-                    catch (Exception ex) { aaa.Debug(ex, $"GetAdUser: AD search fallback failed for '{name}'"); }
+                    catch (Exception ex) { _logger.Debug(ex, $"GetAdUser: AD search fallback failed for '{name}'"); }
                 }
             }
 
@@ -192,7 +192,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             WebMessage message;
             var isEdit = !string.IsNullOrEmpty(rolePermission?.Id);
-            aaa.Debug($"RolePermission: isEdit={isEdit}");
+            _logger.Debug($"RolePermission: isEdit={isEdit}");
 
             try
             {

@@ -159,7 +159,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 catch (Exception e)
                 {
                     aboutInformation.DomainControllerIpAddress = new PerformanceSpec<string>("Domain Controller IP Address", "");
-                    aaa.Error(e, "Get about");
+                    _logger.Error(e, "Get about");
                 }
 
                 result.Tag = aboutInformation;
@@ -418,7 +418,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 var printServer = server.IsEmpty() ? EnvironmentUtility.MachineName : server;
 
-                aaa.Info("Retrieving printers for: {0}", printServer);
+                _logger.Info("Retrieving printers for: {0}", printServer);
 
                 // Acquire a credential if available
                 if (GetCurrentCredentials() is IWindowsCredentials creds)
@@ -539,8 +539,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                                 }
                                 catch (Exception e)
                                 {
-                                    aaa.Warn("Could not parse shortcut directly: " + e.Message);
-                                    aaa.Warn("Will attempt parsing flexapppackage locally...");
+                                    _logger.Warn("Could not parse shortcut directly: " + e.Message);
+                                    _logger.Warn("Will attempt parsing flexapppackage locally...");
 
                                     using (var file = new TemporaryCopiedFile(path))
                                     {
@@ -596,8 +596,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                             }
                             catch (Exception e)
                             {
-                                aaa.Warn("Could not parse shortcut directly: " + e.Message);
-                                aaa.Warn("Will attempt parsing shortcut locally...");
+                                _logger.Warn("Could not parse shortcut directly: " + e.Message);
+                                _logger.Warn("Will attempt parsing shortcut locally...");
                                 using (var file = new TemporaryCopiedFile(path))
                                 {
                                     shortcutFile = _fileManager.ParseShortcutFile(file.TemporaryFullPath);

@@ -112,7 +112,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 if (removeItem.Key != null)
                 {
                     _hostProuSettings.GlobalVariable.Variables.Remove(removeItem.Key);
-                    aaa.Info("*** SAVING SETTINGS ***");
+                    _logger.Info("*** SAVING SETTINGS ***");
                     _hostProuSettings.Save();
                     message.Tag = GetSettingsProxy();
                 }
@@ -241,7 +241,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             }
             catch (Exception)
             {
-                aaa.Debug("Setting not found by name: " + setting + "." + property);
+                _logger.Debug("Setting not found by name: " + setting + "." + property);
             }
 
             return StatusCode((int)HttpStatusCode.MethodNotAllowed);
@@ -295,7 +295,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 IList<Group> userGroups = _groupManager.GetAll(CurrentUserId());
                 IList<ILicense> licenses = _licenseManager.GetAll(null, out _, null);
                 IList<LicenseServerContactAddress> licenseServerContactInfo = LicenseServerHelpers
-                    .GetLicenseServersFromMongo(_prouDatabaseManager, aaa).ToList();
+                    .GetLicenseServersFromMongo(_prouDatabaseManager, _logger).ToList();
                 IList<ILicenseInfo> licenseInfo = _licenseManager.GetInfo();
 
                 ProxySettings key = _keyValueManager.GetByKey<ProxySettings>(null, "proxy-settings", false);
@@ -334,7 +334,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             }
             catch (Exception e)
             {
-                aaa.Error(e, "Get set rpt");
+                _logger.Error(e, "Get set rpt");
             }
 
             return null;
@@ -434,7 +434,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                                 break;
 
                             default:
-                                aaa.Error("Can't sort ProfileDiskAssignments by " + sidx);
+                                _logger.Error("Can't sort ProfileDiskAssignments by " + sidx);
                                 break;
                         }
                     }
@@ -535,7 +535,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                     if (existing == null && account == uname?.ToLower())
                     {
-                        aaa.Info($"User was not found in ProU database: {account}");
+                        _logger.Info($"User was not found in ProU database: {account}");
 
                         account = activeDirectoryUser.AccountName.ToLower();
                         User existingWithOldName = _userManager.GetByField(CurrentUserId(), Builders<User>.Filter.Where(u => u.Name.ToLower() == account));
@@ -564,7 +564,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                     message = CreateSuccessMessage("Role Service Account has been disabled. However, this user can still log in. You will have to remove manually from the user table.");
                 }
 
-                aaa.Info("*** SAVING SETTINGS ***");
+                _logger.Info("*** SAVING SETTINGS ***");
                 _hostProuSettings.Save();
             }
             catch (Exception e)
@@ -621,7 +621,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 MapSection(settings.AvdAppAttach, _hostProuSettings.AvdAppAttach);
                 MapSection(settings.Miscellaneous, _hostProuSettings.Miscellaneous);
 
-                aaa.Info("*** SAVING SETTINGS ***");
+                _logger.Info("*** SAVING SETTINGS ***");
                 _hostProuSettings.Save(true, false, initialSettingsPost);
 
                 if (flexDiskMessage.IsNotEmpty())
@@ -672,7 +672,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                         _hostProuSettings.ProfileDisk.Save();
                         break;
                     default:
-                        aaa.Info($"Handler for setting ({setting}) not implemented.");
+                        _logger.Info($"Handler for setting ({setting}) not implemented.");
                         throw new NotImplementedException();
                 }
 
@@ -719,12 +719,12 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                     SetSettingProperty(settingValue, property, valueAsType);
 
-                    aaa.Info("*** SAVING SETTINGS ***");
+                    _logger.Info("*** SAVING SETTINGS ***");
                     _hostProuSettings.Save();
                 }
                 catch (Exception e)
                 {
-                    aaa.Debug("Setting issue: {0}", e.Message);
+                    _logger.Debug("Setting issue: {0}", e.Message);
                     return StatusCode((int)HttpStatusCode.MethodNotAllowed);
                 }
             }
@@ -757,7 +757,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 }
 
                 _hostProuSettings.GlobalVariable.Variables.Add(variable, value);
-                aaa.Info("*** SAVING SETTINGS ***");
+                _logger.Info("*** SAVING SETTINGS ***");
                 _hostProuSettings.GlobalVariable.Save();
                 message.Tag = GetSettingsProxy();
             }
@@ -779,7 +779,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             {
                 PathOverrideSettingsProxy proxy = Request.Body.ReadToString().ParseJson<PathOverrideSettingsProxy>();
                 object _ = proxy.MapTo(_hostProuSettings.PathOverrides);
-                aaa.Info("*** SAVING SETTINGS ***");
+                _logger.Info("*** SAVING SETTINGS ***");
                 _hostProuSettings.PathOverrides.Save();
 
                 message.Tag = GetSettingsProxy();
@@ -812,7 +812,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 string output = command.ExpectOutput(LogLevel.Error).Run();
                 if (output.Contains("1060"))
                 {
-                    aaa.Error($"Unable to start FlexDisk service: {output}");
+                    _logger.Error($"Unable to start FlexDisk service: {output}");
 
                     string theMessage = "Unable to start FlexDisk service:";
                     theMessage += "<br><br>";

@@ -39,7 +39,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             catch (Exception ex)
             {
                 // The client only gets a fixed message about the remote server.
-                aaa.Error(ex, "Get sugg");
+                _logger.Error(ex, "Get sugg");
                 webMessage = CreateErrorMessage("Could not retrieve list of suggestions from remote server.");
             }
             return webMessage;

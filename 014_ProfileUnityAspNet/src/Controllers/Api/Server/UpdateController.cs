@@ -49,7 +49,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             }
             catch (Exception ex)
             {
-                aaa.Error(ex, "Get stat upd");
+                _logger.Error(ex, "Get stat upd");
                 webMessage = CreateErrorMessage(ex);
             }
 
@@ -81,7 +81,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             {
                 // A parse error, a malformed version string or a connection error all report the
                 // same could-not-connect message.
-                aaa.Error(ex, "Get upd");
+                _logger.Error(ex, "Get upd");
                 webMessage = CreateErrorMessage(Res.WmRemoteUpdateCouldNotConnect);
             }
             return webMessage;
@@ -105,7 +105,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                     }
                     catch (Exception ex)
                     {
-                        aaa.Error(ex, "Post run upd");
+                        _logger.Error(ex, "Post run upd");
                     }
                 });
             }

@@ -127,7 +127,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                             }
                             catch (Exception)
                             {
-                                aaa.Warn("There was a problem creating the database backup.");
+                                _logger.Warn("There was a problem creating the database backup.");
                                 throw;
                             }
                             finally
@@ -153,7 +153,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                         }
                         catch (Exception e)
                         {
-                            aaa.Error(e, "Get backup");
+                            _logger.Error(e, "Get backup");
                             // Failed to make a backup; remove ".processing" file so a new backup can occur.
                             processingFile.Delete();
                             //create failed file...
@@ -303,7 +303,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
             }
             catch (Exception e)
             {
-                aaa.Error(e, "Post connstr");
+                _logger.Error(e, "Post connstr");
                 message = CreateErrorMessage("Updating connection string failed.");
             }
             return message;
@@ -351,7 +351,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
 
                         // The enabled license-server entry for this machine is read before the
                         // restore replaces the data; it is used when High Availability is removed.
-                        var clusterInfo = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, aaa, true).FirstOrDefault(x =>
+                        var clusterInfo = LicenseServerHelpers.GetLicenseServersFromMongo(_prouDatabaseManager, _logger, true).FirstOrDefault(x =>
                             string.Equals(x.ServerAddress, EnvironmentUtility.Fqdn, StringComparison.CurrentCultureIgnoreCase) && !x.Disabled);
 
                         INtService service;
@@ -367,7 +367,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                             // Only the file-name part of the uploaded name is kept, so a name
                             // containing path segments cannot write outside the temp directory.
                             fileName = Path.GetFileName(fileName);
-                            aaa.Info(String.Format("Database restore filename: {0}", fileName));
+                            _logger.Info(String.Format("Database restore filename: {0}", fileName));
 
                             string filename = Path.Combine(tempDir.FullName, fileName);
 
@@ -386,7 +386,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                             }
                             catch (Exception e)
                             {
-                                aaa.Debug("Failed to decompress file: {0}", e.Message);
+                                _logger.Debug("Failed to decompress file: {0}", e.Message);
                                 throw;
                             }
 
@@ -454,12 +454,12 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                         // local mongod replication config with the restored cluster configuration.
                         if (dbInstanceConfiguration.Replication == null)
                         {
-                            aaa.Debug("The restored database was part of a cluster, but this machine is not; removing cluster information.");
+                            _logger.Debug("The restored database was part of a cluster, but this machine is not; removing cluster information.");
                             _hostProuSettings.Cluster.ClusterConfiguration = null;
                         }
                         else if (_hostProuSettings.Cluster.ClusterConfiguration == null)
                         {
-                            aaa.Debug("The restored database does not include a cluster configuration, but this machine is configured for High Availability; turning off High Availability.");
+                            _logger.Debug("The restored database does not include a cluster configuration, but this machine is configured for High Availability; turning off High Availability.");
 
                             _flexDiskManager.StopFlexDiskNtService();
 
@@ -469,7 +469,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                             //remove ReplicaSet From MongoDB Config File File
                             dbInstanceConfiguration.Replication = null;
                             dbInstanceConfiguration.Security.KeyFile = null;
-                            aaa.Debug("Removed replica inforation from the Mongo configuration.");
+                            _logger.Debug("Removed replica inforation from the Mongo configuration.");
                             _prouDatabaseManager.SaveConfigFile(dbInstanceConfiguration, dbServerConfiguration);
                             _windowsServiceManager.Start(service.ServiceName);
 
@@ -478,7 +478,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                             IMongoConnectionStringParams connectionStringParams = _mongoConnectionStringBuilder.GetConnectionStringParams(currentConnStr);
                             connectionStringParams.ReplicaSetName = null;
                             string newConnStr = _mongoConnectionStringBuilder.BuildConnectionString(connectionStringParams);
-                            aaa.Debug("Updating the connection string information.");
+                            _logger.Debug("Updating the connection string information.");
                             _hostProuSettings.Database.SetConnectionString(newConnStr);
                             _hostProuSettings.Database.Save(DatabaseKeyName.ConnectionString);
 
@@ -486,7 +486,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                             _flexDiskManager.UpdateFlexDiskServiceSettingsLocally();
 
                             // License Server
-                            LicenseServerHelpers.SetMongoConnStrForLicenseServer(aaa, _hostProuSettings.Database, clusterInfo.ServerAddress, clusterInfo.Port, newConnStr);
+                            LicenseServerHelpers.SetMongoConnStrForLicenseServer(_logger, _hostProuSettings.Database, clusterInfo.ServerAddress, clusterInfo.Port, newConnStr);
 
                             _flexDiskManager.StartFlexDiskNtService();
                         }
@@ -502,7 +502,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                         {
                             foreach (var license in licenses)
                             {
-                                aaa.Debug("DatabaseController::PostRestore => about to delete license " + license.Id);
+                                _logger.Debug("DatabaseController::PostRestore => about to delete license " + license.Id);
                                 _licenseManager.Delete(null, license.Id);
                             }
                         }
@@ -516,7 +516,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
                         var flexDiskServers = _prouDatabaseManager.GetAll<FlexDiskServer>().Where(x => !x.Address.Equals(fqdnHost, StringComparison.InvariantCultureIgnoreCase)).ToList();
                         if (flexDiskServers.Any())
                         {
-                            aaa.Info("DatabaseController::PostRestore => Remove non-Local FlexDiskServers: " + string.Join(",", flexDiskServers.Select(x => x.Address)));
+                            _logger.Info("DatabaseController::PostRestore => Remove non-Local FlexDiskServers: " + string.Join(",", flexDiskServers.Select(x => x.Address)));
                             _prouDatabaseManager.BulkDeleteAsync(flexDiskServers);
                         }
 
@@ -531,7 +531,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Database
             }
             catch (Exception e)
             {
-                aaa.Error(e, "Post rest");
+                _logger.Error(e, "Post rest");
                 message = CreateErrorMessage(Res.WmCouldNotRestoreDatabase);
             }
             return message;

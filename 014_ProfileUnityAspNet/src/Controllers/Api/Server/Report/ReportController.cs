@@ -100,7 +100,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report
             {
                 // On failure only a log entry is written and null is returned, so the client
                 // receives an empty response rather than an error message.
-                aaa.Error(e, "Get app rpt sum");
+                _logger.Error(e, "Get app rpt sum");
             }
             return null;
         }
@@ -134,7 +134,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report
             }
             catch (Exception e)
             {
-                aaa.Error(e, "Get app rpt det");
+                _logger.Error(e, "Get app rpt det");
             }
             return null;
         }
@@ -186,7 +186,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report
             }
             catch (Exception e)
             {
-                aaa.Error(e, "Get app rpt user sum");
+                _logger.Error(e, "Get app rpt user sum");
             }
             return null;
         }
@@ -240,7 +240,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report
             }
             catch (Exception e)
             {
-                aaa.Error(e, "Get app rpt usr det");
+                _logger.Error(e, "Get app rpt usr det");
             }
             return null;
         }
