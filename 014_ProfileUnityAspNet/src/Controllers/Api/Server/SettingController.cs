@@ -231,11 +231,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
             try
             {
-                object value = ((object)_hostProuSettings).GetPropertyValueByString(setting);
+                object value = _hostProuSettings.GetPropertyValueByString(setting);
                 if (property.IsNotEmpty())
                 {
-                    object propertyValue = value;
-                    value = propertyValue.GetPropertyValueByString(property);
+                    value = value.GetPropertyValueByString(property);
                 }
                 return Json(value);
             }
@@ -712,7 +711,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 try
                 {
-                    object settingValue = ((object)_hostProuSettings).GetPropertyValueByString(setting);
+                    object settingValue = _hostProuSettings.GetPropertyValueByString(setting);
                     object propertyValue = settingValue.GetPropertyValueByString(property);
 
                     object valueAsType = GetValueAsType(ref propertyValue, value, valueAsObject);

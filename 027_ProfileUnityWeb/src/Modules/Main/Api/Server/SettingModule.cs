@@ -299,11 +299,10 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 
             try
             {
-                object setting = ((object)_hostProuSettings).GetPropertyValueByString(name);
+                object setting = _hostProuSettings.GetPropertyValueByString(name);
                 if (property.IsNotEmpty())
                 {
-                    object propertyValue = setting;
-                    setting = propertyValue.GetPropertyValueByString(property);
+                    setting = setting.GetPropertyValueByString(property);
                 }
                 return Response.AsJson(setting);
 
@@ -710,7 +709,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
                 try
                 {
 
-                    object setting = ((object)_hostProuSettings).GetPropertyValueByString(name);
+                    object setting = _hostProuSettings.GetPropertyValueByString(name);
                     object propertyValue = setting.GetPropertyValueByString(property);
 
                     object valueAsType = GetValueAsType(ref propertyValue, value, valueAsObject);
