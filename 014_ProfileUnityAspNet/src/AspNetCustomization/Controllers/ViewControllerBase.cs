@@ -64,10 +64,9 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
 
             // Determine whether JWT is generated for login conditions, such as not logged in OR no authentication
             // Don't go any further if this isn't a valid login
-            var u = this.User;
             // Everything below depends on the signed-in user, so unauthenticated requests stop
             // here.
-            if (u == null || u.Identity?.IsAuthenticated == false)
+            if (User == null || User.Identity?.IsAuthenticated == false)
             {
                 return renderSettings;
             }

@@ -37,10 +37,9 @@ namespace ProfileUnity.AspNet.Controllers.Api
             var webMessage = CreateSuccessMessage();
             try
             {
-                var configId = id;
                 // Scoped to the calling user. The route id is passed through as a string without
                 // being parsed.
-                EntityLock data = _entityLockManager.GetByLockId(CurrentUserId(), configId);
+                EntityLock data = _entityLockManager.GetByLockId(CurrentUserId(), id);
                 webMessage.Tag = data;
             }
             catch (Exception ex)
@@ -58,8 +57,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
             var webMessage = CreateSuccessMessage();
             try
             {
-                var configId = id;
-                EntityLock data = _entityLockManager.GetByConfigurationId(CurrentUserId(), configId);
+                EntityLock data = _entityLockManager.GetByConfigurationId(CurrentUserId(), id);
                 webMessage.Tag = data;
             }
             catch (Exception ex)
