@@ -278,17 +278,17 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                 {
                     // we have a list of servers - but if local fqdn is not present within the list - need to add it.
 
-                    FlexDiskServer localhosthax = allFlexDiskServers.Where(x => x.Address.Equals("localhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
-                    if (localhosthax == null)
+                    FlexDiskServer localhostServer = allFlexDiskServers.Where(x => x.Address.Equals("localhost", StringComparison.OrdinalIgnoreCase)).FirstOrDefault();
+                    if (localhostServer == null)
                     {
                         FlexDiskServer defaultFlexDisk = new FlexDiskServer() { Address = EnvironmentUtility.Fqdn, Name = EnvironmentUtility.Fqdn, Port = 4443 };
                         _flexDiskServerManager.Update(CurrentUserId(), defaultFlexDisk);
                     }
                     else
                     {
-                        localhosthax.Address = EnvironmentUtility.Fqdn;
-                        localhosthax.Name = EnvironmentUtility.Fqdn;
-                        _flexDiskServerManager.Update(CurrentUserId(), localhosthax);
+                        localhostServer.Address = EnvironmentUtility.Fqdn;
+                        localhostServer.Name = EnvironmentUtility.Fqdn;
+                        _flexDiskServerManager.Update(CurrentUserId(), localhostServer);
                     }
                 }
 
