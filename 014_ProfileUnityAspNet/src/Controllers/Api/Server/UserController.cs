@@ -647,16 +647,16 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                         x.GroupId != prouAdministratorGroup.Id);
 
 
-                foreach (var naprouAdministrator in nonProuAdministrators)
+                foreach (var nonProuAdministrator in nonProuAdministrators)
                 {
-                    _logManager.Info("Checking non-administrative user " + (naprouAdministrator.Name) +
+                    _logManager.Info("Checking non-administrative user " + (nonProuAdministrator.Name) +
                               " for administrative rights");
-                    _logManager.Info("Checking non-administrative user group " + (naprouAdministrator.Group?.Name ?? "null") +
+                    _logManager.Info("Checking non-administrative user group " + (nonProuAdministrator.Group?.Name ?? "null") +
                               " for administrative rights");
                     // Each tag value may hold JSON with a GroupSids object; a user whose tag names
                     // an administrator account is shown in the administrators group, and the first
                     // match ends the search for that tag.
-                    foreach (var keyValue in naprouAdministrator.Tags)
+                    foreach (var keyValue in nonProuAdministrator.Tags)
                     {
                         _logManager.Info("Enabling Role '{0}'", String.Join(",", keyValue.Key + " " + keyValue.Value));
                         try
@@ -684,8 +684,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                                 {
                                     // The change only affects the response proxy; it is not saved
                                     // here.
-                                    naprouAdministrator.Group = prouAdministratorGroup;
-                                    naprouAdministrator.GroupId = naprouAdministrator.Group.Id;
+                                    nonProuAdministrator.Group = prouAdministratorGroup;
+                                    nonProuAdministrator.GroupId = nonProuAdministrator.Group.Id;
                                     break;
                                 }
                             }
