@@ -649,7 +649,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 foreach (var nonProuAdministrator in nonProuAdministrators)
                 {
-                    _logManager.Info("Checking non-administrative user " + (nonProuAdministrator.Name) +
+                    _logManager.Info("Checking non-administrative user " + nonProuAdministrator.Name +
                               " for administrative rights");
                     _logManager.Info("Checking non-administrative user group " + (nonProuAdministrator.Group?.Name ?? "null") +
                               " for administrative rights");
@@ -809,7 +809,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                 // Changing another user's password requires the admin claim and membership of the
                 // "administrators" group.
-                if (!(changePasswordProxy.UserId == user.Id))
+                if (changePasswordProxy.UserId != user.Id)
                 {
                     RequiresClaims("admin");
                     if (!user.Group.Name.EqualsIc("administrators"))
