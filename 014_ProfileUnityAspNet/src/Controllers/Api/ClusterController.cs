@@ -1509,7 +1509,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 string remoteHost = remoteNodeAddress.ToUri().Host;
 
                 // Do we need to transform?
-                var existingHosts = _clusterProuSettings.ClusterConfiguration?.GroupedNodeAddresses.SelectMany(g => g).Select(n => n) ?? new List<string>();
+                var existingHosts = _clusterProuSettings.ClusterConfiguration?.GroupedNodeAddresses.SelectMany(g => g) ?? new List<string>();
                 // Only an existing cluster with more than one node that already includes the
                 // caller's host is refused. A cluster with a single node is allowed to be
                 // transformed.

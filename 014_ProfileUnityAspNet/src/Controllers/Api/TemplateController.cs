@@ -221,7 +221,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 // Adds only the template filters whose name matches no existing filter, ignoring
                 // case. DistinctBy keeps the first filter for each exact name, so two template
                 // filters whose names differ only in case can both be added.
-                foreach (Filter item in configurationImport.Filters.Select(x => x).DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (Filter item in configurationImport.Filters.DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     // Clearing the Id lets Update store the filter under a new identity instead of
                     // overwriting one the template's Id points at.
@@ -229,7 +229,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     _filterManager.Update(CurrentUserId(), item);
                 }
 
-                foreach (PortabilityRuleset item in configurationImport.PortabilityRulesets.Select(x => x).DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (PortabilityRuleset item in configurationImport.PortabilityRulesets.DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     item.Id = "";
                     _portabilityManager.Update(CurrentUserId(), item);
@@ -293,13 +293,13 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 ConfigurationImportProxy configurationImport = template.Configuration.ParseJson<ConfigurationImportProxy>();
                 // As in deploy, the Id is cleared, so Update stores each filter under a new
                 // identity instead of overwriting one the template's Id points at.
-                foreach (Filter item in configurationImport.Filters.Select(x => x).DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (Filter item in configurationImport.Filters.DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     item.Id = "";
                     _filterManager.Update(CurrentUserId(), item);
                 }
 
-                foreach (PortabilityRuleset item in configurationImport.PortabilityRulesets.Select(x => x).DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (PortabilityRuleset item in configurationImport.PortabilityRulesets.DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     item.Id = "";
                     _portabilityManager.Update(CurrentUserId(), item);

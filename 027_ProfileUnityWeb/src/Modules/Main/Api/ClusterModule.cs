@@ -834,7 +834,7 @@ namespace ProfileUnity.Web.Modules.Main.Api
                 LogManager.Info(" ** CLUSTER:: Checking if node transformation needed...");
                 var remoteHost = remoteNodeAddress.ToUri().Host;
                 var allNodes = _clusterProuSettings.ClusterConfiguration?.GroupedNodeAddresses
-                    .SelectMany(g => g).Select(n => n) ?? new List<string>();
+                    .SelectMany(g => g) ?? new List<string>();
                 if (allNodes.Count() > 1 && allNodes.Any(x => remoteHost.EqualsIc(x.ToUri().Host)))
                 {
                     LogManager.Info(" ** CLUSTER:: This node already belongs to a cluster with more than 1 node.");

@@ -256,7 +256,7 @@ namespace ProfileUnity.Web.Modules.Main.Api
                 var importConfig = template.Configuration.ParseJson<ConfigurationImportProxy>(false);
 
                 // Create missing filters and portability rulesets.
-                foreach (var filter in importConfig.Filters.Select(x => x).DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (var filter in importConfig.Filters.DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     // Clearing the id before saving makes the manager treat the filter as new,
                     // rather than overwriting a filter that kept the same id in the source
@@ -265,7 +265,7 @@ namespace ProfileUnity.Web.Modules.Main.Api
                     _filterManager.Update(CurrentUserId, filter);
                 }
 
-                foreach (var ruleset in importConfig.PortabilityRulesets.Select(x => x).DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (var ruleset in importConfig.PortabilityRulesets.DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     ruleset.Id = "";
                     _portabilityManager.Update(CurrentUserId, ruleset);
@@ -340,13 +340,13 @@ namespace ProfileUnity.Web.Modules.Main.Api
 
                 // Create missing filters, portability rulesets.  
                 // Flexapps should be seen by the resolve function as existing, because they are in the target environment.
-                foreach (var filter in importConfig.Filters.Select(x => x).DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (var filter in importConfig.Filters.DistinctBy(x => x.Name).Where(x => filters.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     filter.Id = "";
                     _filterManager.Update(CurrentUserId, filter);
                 }
 
-                foreach (var ruleset in importConfig.PortabilityRulesets.Select(x => x).DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
+                foreach (var ruleset in importConfig.PortabilityRulesets.DistinctBy(x => x.Name).Where(x => portabilityRulesets.FirstOrDefault(y => y.Name.EqualsIc(x.Name)) == null))
                 {
                     ruleset.Id = "";
                     _portabilityManager.Update(CurrentUserId, ruleset);
