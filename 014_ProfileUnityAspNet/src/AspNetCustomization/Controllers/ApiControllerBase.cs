@@ -343,7 +343,7 @@ namespace ProfileUnity.AspNet.AspNetCustomization.Controllers
                 return null;
             }
 
-            //308561 - Use session windows credentials to interact with entities (for ServiceAccount nulls) 
+            // Use session windows credentials to interact with entities (for ServiceAccount nulls) 
             if (_roleManager.ServiceAccount is { } svcAccount)
             {
                 _logger.Info(" ** MainModule::GetCurrentCredentials-> ValidateServiceAccount true");
