@@ -256,8 +256,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
             {
                 var newDisks = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
 
-                var sq = new List<string>();
-                var ts = new List<string>();
+                var searchFields = new List<string>();
+                var searchValues = new List<string>();
 
                 IList<IDisk<IVirtualMachine, IMount, ILink, IDiskMirror>> disks;
                 int totalCount;
@@ -271,18 +271,18 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                     {
                         if (!term.IsEmpty())
                         {
-                            sq.Add("Assignees");
-                            ts.Add(term);
-                            sq.Add("DiskPath");
-                            ts.Add(term);
-                            sq.Add("Pools");
-                            ts.Add(term);
-                            sq.Add("VolumeLabel");
-                            ts.Add(term);
+                            searchFields.Add("Assignees");
+                            searchValues.Add(term);
+                            searchFields.Add("DiskPath");
+                            searchValues.Add(term);
+                            searchFields.Add("Pools");
+                            searchValues.Add(term);
+                            searchFields.Add("VolumeLabel");
+                            searchValues.Add(term);
                         }
                     }
 
-                    disks = _flexDiskManager.Web().Get.DiskSearch(new ResultsFilter() { SortField = sidx, SortOrder = sord, PageNumber = isAdmin ? 1 : page.GetValueOrDefault(), NumPerPage = isAdmin ? 99999 : rows.GetValueOrDefault() }, sq, ts, "dia", out totalCount);
+                    disks = _flexDiskManager.Web().Get.DiskSearch(new ResultsFilter() { SortField = sidx, SortOrder = sord, PageNumber = isAdmin ? 1 : page.GetValueOrDefault(), NumPerPage = isAdmin ? 99999 : rows.GetValueOrDefault() }, searchFields, searchValues, "dia", out totalCount);
                 }
                 else
                 {
@@ -383,8 +383,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
 
                 IList<IDisk<IVirtualMachine, IMount, ILink, IDiskMirror>> disks;
 
-                var sq = new List<string>();
-                var ts = new List<string>();
+                var searchFields = new List<string>();
+                var searchValues = new List<string>();
                 int totalCount;
 
                 if (searchTerm.IsNotEmpty())
@@ -395,18 +395,18 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                     {
                         if (!term.IsEmpty())
                         {
-                            sq.Add("VolumeLabel");
-                            ts.Add(term);
-                            sq.Add("DiskPath");
-                            ts.Add(term);
-                            sq.Add("Assignees");
-                            ts.Add(term);
-                            sq.Add("Pools");
-                            ts.Add(term);
+                            searchFields.Add("VolumeLabel");
+                            searchValues.Add(term);
+                            searchFields.Add("DiskPath");
+                            searchValues.Add(term);
+                            searchFields.Add("Assignees");
+                            searchValues.Add(term);
+                            searchFields.Add("Pools");
+                            searchValues.Add(term);
                         }
                     }
 
-                    disks = _flexDiskManager.Web().Get.DiskSearch(new ResultsFilter() { SortField = sidx, SortOrder = sord, PageNumber = page.GetValueOrDefault(), NumPerPage = rows.GetValueOrDefault() }, sq, ts, null, out totalCount);
+                    disks = _flexDiskManager.Web().Get.DiskSearch(new ResultsFilter() { SortField = sidx, SortOrder = sord, PageNumber = page.GetValueOrDefault(), NumPerPage = rows.GetValueOrDefault() }, searchFields, searchValues, null, out totalCount);
                 }
                 else
                 {
@@ -452,8 +452,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                 var newDisks = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
                 var filtered = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
 
-                var sq = new List<string>();
-                var ts = new List<string>();
+                var searchFields = new List<string>();
+                var searchValues = new List<string>();
 
                 var disks = _flexDiskManager.Web().Get.Disks(new ResultsFilter() { SortField = sidx, SortOrder = sord, PageNumber = 1, NumPerPage = 99999 }, "Udd");
                 var totalCount = _flexDiskManager.Web().Get.DiskInfo("Udd").TotalCount;
