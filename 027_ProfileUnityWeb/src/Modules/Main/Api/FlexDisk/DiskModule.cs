@@ -390,14 +390,14 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
 
                 diskList.AddRange(apps.Select(app => new Disk<VirtualMachine, Mount, Link, DiskMirror>() {FlexAppPackage = new FlexAppPackageLiteProxy(app)}));
                 diskList = diskList.OrderBy(SortBy + " " + SortOrder).ToList();
-                var diskList2 = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
+                var disksByPage = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
                 for (var i =(Page*Rows)-Rows;i<Page*Rows;i++)
                 {
                     if (i > diskList.Count-1)break;
-                    diskList2.Add(diskList[i]);
+                    disksByPage.Add(diskList[i]);
                 }
                 hitCount = diskList.Count;
-                webMessage.Tag = this.WrapGridResults(diskList2, Page, Rows, hitCount);
+                webMessage.Tag = this.WrapGridResults(disksByPage, Page, Rows, hitCount);
             }
 			catch (Exception ex)
 			{
