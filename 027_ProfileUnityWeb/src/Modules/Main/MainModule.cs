@@ -145,17 +145,15 @@ namespace ProfileUnity.Web.Modules.Main
                 return null;
             #endif
 
-            for (; ; ) //log once; a logging failure is skipped (deadlock protection);  Application must not crash or destabilize under any circumstance!
+            //log once; a logging failure is skipped (deadlock protection);  Application must not crash or destabilize under any circumstance!
+            try
             {
-                try
-                {
-                    LogAllAPIsSub(ctx, logFileName);
-                    return null;       // --EXIT normally
-                }
-                catch (Exception)
-                {
-                    return null;    //main logger exception? skip this entry so the request can proceed
-                }
+                LogAllAPIsSub(ctx, logFileName);
+                return null;       // --EXIT normally
+            }
+            catch (Exception)
+            {
+                return null;    //main logger exception? skip this entry so the request can proceed
             }
         }
 
