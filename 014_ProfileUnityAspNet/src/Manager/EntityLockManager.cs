@@ -24,7 +24,7 @@ namespace ProfileUnity.AspNet.Manager
     private readonly IWebProuSettings _webProuSettings;
     private Dictionary<string, Timer> _cachedLockExpirationTimers;
     private int _lockTimeoutInMinutes;
-    private int _lockExpirationInterval2;
+    private int _lockExpirationInterval;
 
     public EntityLockManager(ILogManager logManager, IProuDatabaseManager prouDatabaseManager, IWebProuSettings webProuSettings) : base(logManager, prouDatabaseManager)
     {
@@ -42,9 +42,9 @@ namespace ProfileUnity.AspNet.Manager
         if (_lockTimeoutInMinutes != _webProuSettings.ConfigLockTimeoutInMinutes)
         {
           _lockTimeoutInMinutes = (int)_webProuSettings.ConfigLockTimeoutInMinutes;
-          _lockExpirationInterval2 = (_lockTimeoutInMinutes + 1) * 60 * 1000;
+          _lockExpirationInterval = (_lockTimeoutInMinutes + 1) * 60 * 1000;
         }
-        return _lockExpirationInterval2;
+        return _lockExpirationInterval;
       }
     }
 

@@ -26,7 +26,7 @@ namespace ProfileUnity.Web.Entities
         /// </summary>
         private Dictionary<string, System.Timers.Timer> _cachedLockExpirationTimers;
         private int _lockTimeoutInMinutes;
-        private int _lockExpirationInterval2;
+        private int _lockExpirationInterval;
 
         public EntityLockManager(ILogManager logManager, IProuDatabaseManager prouDatabaseManager, IWebProuSettings webProuSettings)
             : base(logManager, prouDatabaseManager)
@@ -49,9 +49,9 @@ namespace ProfileUnity.Web.Entities
                     // The interval is one minute longer than the configured timeout, in
                     // milliseconds; for a timeout of 10 the timer gets (10 + 1) * 60000 = 660000
                     // ms, or 11 minutes.
-                    _lockExpirationInterval2 = (_lockTimeoutInMinutes + 1)*60000;
+                    _lockExpirationInterval = (_lockTimeoutInMinutes + 1)*60000;
                 }
-                return _lockExpirationInterval2;
+                return _lockExpirationInterval;
             }
         }
 
