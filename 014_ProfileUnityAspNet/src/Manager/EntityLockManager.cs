@@ -59,38 +59,38 @@ namespace ProfileUnity.AspNet.Manager
 
     public EntityLock GetByConfigurationId(string userId, string configId)
     {
-      EntityLock llock = null;
+      EntityLock entityLock = null;
       try
       {
         FilterDefinition<EntityLock> filter = null;
 
         filter = Builders<EntityLock>.Filter.Eq(f => f.EntityId, configId);
-        llock = this.ProuDatabaseManager.GetByField<EntityLock>(filter);
+        entityLock = this.ProuDatabaseManager.GetByField<EntityLock>(filter);
       }
       catch (Exception)
       {
         LogManager.Warn($"Could not find lock by configuration id ({configId})");
       }
 
-      return llock;
+      return entityLock;
     }
 
     public EntityLock GetByLockId(string lockId)
     {
-      EntityLock llock = null;
+      EntityLock entityLock = null;
       try
       {
         FilterDefinition<EntityLock> filter = null;
 
         filter = Builders<EntityLock>.Filter.Eq(f => f.LockId, lockId);
-        llock = this.ProuDatabaseManager.GetByField<EntityLock>(filter);
+        entityLock = this.ProuDatabaseManager.GetByField<EntityLock>(filter);
       }
       catch (Exception)
       {
         LogManager.Warn($"Could not find lock by lock id ({lockId})");
       }
 
-      return llock;
+      return entityLock;
     }
 
     public EntityLock GetByLockId(string userId, string configId)

@@ -65,39 +65,36 @@ namespace ProfileUnity.Web.Entities
 
         public EntityLock GetByConfigurationId(string userId, string configId)
         {
-            EntityLock entityLock1 = null;
+            EntityLock entityLock = null;
             try
             {
-                entityLock1 = ProuDatabaseManager.GetByField<EntityLock>(f => f.EntityId == configId);
+                entityLock = ProuDatabaseManager.GetByField<EntityLock>(f => f.EntityId == configId);
             }
             catch (Exception ex)
             {
                 LogManager.Warn("Could not find lock by configuration id (" + configId + ")");
             }
-            EntityLock entityLock2 = entityLock1;
-            return entityLock2;
+            return entityLock;
         }
 
         public EntityLock GetByLockId(string lockId)
         {
-            EntityLock entityLock1 = null;
+            EntityLock entityLock = null;
             try
             {
-                entityLock1 = ProuDatabaseManager.GetByField<EntityLock>(f => f.LockId == lockId);
+                entityLock = ProuDatabaseManager.GetByField<EntityLock>(f => f.LockId == lockId);
             }
             catch (Exception ex)
             {
                 LogManager.Warn("Could not find lock by lock id (" + lockId + ")");
             }
-            EntityLock entityLock2 = entityLock1;
-            return entityLock2;
+            return entityLock;
         }
 
         public EntityLock GetByLockId(string userId, string configId)
         {
             string lockId = GenerateLockId(userId, configId);
-            EntityLock byLockId = GetByLockId(lockId);
-            return byLockId;
+            return GetByLockId(lockId);
         }
 
         public List<EntityLock> GetAllLocalLocks()
@@ -112,8 +109,7 @@ namespace ProfileUnity.Web.Entities
             {
                 LogManager.Warn("Could not find locks by location: " + fqdn);
             }
-            List<EntityLock> entityLockList1 = entityLockList;
-            return entityLockList1;
+            return entityLockList;
         }
 
         public List<EntityLock> GetAllLocalLocksByUser(string userId)
@@ -128,8 +124,7 @@ namespace ProfileUnity.Web.Entities
             {
                 LogManager.Warn("Could not find locks by userId (" + userId + ") on " + fqdn);
             }
-            List<EntityLock> entityLockList1 = entityLockList;
-            return entityLockList1;
+            return entityLockList;
         }
 
         public void Create(string userId, string id)
