@@ -62,9 +62,7 @@ namespace ProfileUnity.AspNet.Manager
       EntityLock entityLock = null;
       try
       {
-        FilterDefinition<EntityLock> filter = null;
-
-        filter = Builders<EntityLock>.Filter.Eq(f => f.EntityId, configId);
+        FilterDefinition<EntityLock> filter = Builders<EntityLock>.Filter.Eq(f => f.EntityId, configId);
         entityLock = this.ProuDatabaseManager.GetByField<EntityLock>(filter);
       }
       catch (Exception)
@@ -80,9 +78,7 @@ namespace ProfileUnity.AspNet.Manager
       EntityLock entityLock = null;
       try
       {
-        FilterDefinition<EntityLock> filter = null;
-
-        filter = Builders<EntityLock>.Filter.Eq(f => f.LockId, lockId);
+        FilterDefinition<EntityLock> filter = Builders<EntityLock>.Filter.Eq(f => f.LockId, lockId);
         entityLock = this.ProuDatabaseManager.GetByField<EntityLock>(filter);
       }
       catch (Exception)
@@ -106,7 +102,6 @@ namespace ProfileUnity.AspNet.Manager
 
       try
       {
-        var allLocks = ProuDatabaseManager.GetAll<EntityLock>().ToList();
         entityLocks = ProuDatabaseManager.GetAll<EntityLock>().ToList().Where(f => f.MachineName == hostname).ToList();
       }
       catch (Exception)
@@ -124,7 +119,6 @@ namespace ProfileUnity.AspNet.Manager
 
       try
       {
-        var allLocks = ProuDatabaseManager.GetAll<EntityLock>().ToList();
         entityLocks = ProuDatabaseManager.GetAll<EntityLock>().ToList().Where(f => f.UserId == userId && f.MachineName == hostname).ToList();
       }
       catch (Exception)
