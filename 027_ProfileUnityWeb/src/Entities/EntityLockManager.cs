@@ -43,7 +43,7 @@ namespace ProfileUnity.Web.Entities
                 // Recomputes only when the configured timeout differs from the cached value, so a
                 // settings change takes effect at the next timer start or restart without
                 // restarting the site.
-                if ((long) _lockTimeoutInMinutes != (long) _webProuSettings.ConfigLockTimeoutInMinutes)
+                if (_lockTimeoutInMinutes != _webProuSettings.ConfigLockTimeoutInMinutes)
                 {
                     _lockTimeoutInMinutes = (int) _webProuSettings.ConfigLockTimeoutInMinutes;
                     // The interval is one minute longer than the configured timeout, in
@@ -151,12 +151,12 @@ namespace ProfileUnity.Web.Entities
             if (_cachedLockExpirationTimers.ContainsKey(entityLock.LockId))
             {
                 _cachedLockExpirationTimers[entityLock.LockId].Stop();
-                _cachedLockExpirationTimers[entityLock.LockId].Interval = (double) LockExpirationInterval;
+                _cachedLockExpirationTimers[entityLock.LockId].Interval = LockExpirationInterval;
                 _cachedLockExpirationTimers[entityLock.LockId].Start();
             }
             else
             {
-                System.Timers.Timer timer = new System.Timers.Timer((double)LockExpirationInterval);
+                System.Timers.Timer timer = new System.Timers.Timer(LockExpirationInterval);
                 // The handler captures the lock id, so a firing timer removes exactly the lock it
                 // was made for.
                 timer.Elapsed += (sender, e) => LockTimerExpired(sender, e, entityLock.LockId);
@@ -189,14 +189,14 @@ namespace ProfileUnity.Web.Entities
                 if (_cachedLockExpirationTimers.ContainsKey(byLockId.LockId))
                 {
                     _cachedLockExpirationTimers[byLockId.LockId].Stop();
-                    _cachedLockExpirationTimers[byLockId.LockId].Interval = (double) LockExpirationInterval;
+                    _cachedLockExpirationTimers[byLockId.LockId].Interval = LockExpirationInterval;
                     _cachedLockExpirationTimers[byLockId.LockId].Start();
                 }
                 else
                 {
                     // A lock can exist in the database without a cached timer, for example one
                     // created before the process started, so a new timer is made here.
-                    System.Timers.Timer timer = new System.Timers.Timer((double)LockExpirationInterval);
+                    System.Timers.Timer timer = new System.Timers.Timer(LockExpirationInterval);
                     timer.Elapsed += (sender, e) => LockTimerExpired(sender, e, byLockId.LockId);
                     timer.AutoReset = false;
                     timer.Start();
