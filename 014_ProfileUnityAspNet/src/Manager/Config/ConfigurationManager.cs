@@ -522,13 +522,13 @@ namespace ProfileUnity.AspNet.Manager.Config
         {
             // The configuration is read before the delete so that its name is still there for the
             // audit event.
-            var Id = GetById(userId, id);
+            var config = GetById(userId, id);
             var user = _userManager.GetById(null, userId);
             base.Delete(userId, id);
 
             if (OnAuditAction != null)
             {
-                OnAuditAction(this, new ConfigManagementArgs(user.Name, Id.Name, userId, Public.Enums.AuditEntryType.ConfigMgmt_Delete));
+                OnAuditAction(this, new ConfigManagementArgs(user.Name, config.Name, userId, Public.Enums.AuditEntryType.ConfigMgmt_Delete));
             }
         }
 
