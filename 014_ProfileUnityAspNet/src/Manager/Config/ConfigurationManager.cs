@@ -87,8 +87,8 @@ namespace ProfileUnity.AspNet.Manager.Config
             if (OnAuditAction != null)
             {
                 var config = GetById(userId, id);
-                var id_user = _userManager.GetById(null, userId);
-                OnAuditAction(this, new ConfigManagementArgs(id_user.Name, config.Name, userId, actionType));
+                var user = _userManager.GetById(null, userId);
+                OnAuditAction(this, new ConfigManagementArgs(user.Name, config.Name, userId, actionType));
             }
         }
 
