@@ -211,10 +211,10 @@ public class LogCollector : ILogCollector
         Directory.CreateDirectory(subLogDirPath);
 
         // Get all the matching log files in the base flexdisk directory.
-        string[] dbLogFiles = Directory.GetFiles(flexDiskFileInfo.DirectoryName, "flexdisk.log*");
-        foreach (string dbLogPath in dbLogFiles)
+        string[] flexDiskLogFiles = Directory.GetFiles(flexDiskFileInfo.DirectoryName, "flexdisk.log*");
+        foreach (string flexDiskLogPath in flexDiskLogFiles)
         {
-            FileInfo flexDiskFile = new(dbLogPath);
+            FileInfo flexDiskFile = new(flexDiskLogPath);
 
             // Copy each flex disk log file (including original and rolling versions)
             // into our temporary directory
@@ -232,8 +232,8 @@ public class LogCollector : ILogCollector
             return;
         }
 
-        FileInfo mqLogDir = new(mqLogPath);
-        if (mqLogDir.DirectoryName == null)
+        FileInfo mqLogFile = new(mqLogPath);
+        if (mqLogFile.DirectoryName == null)
         {
             return;
         }
@@ -243,7 +243,7 @@ public class LogCollector : ILogCollector
         Directory.CreateDirectory(subLogDirPath);
 
         // Get all the matching log files in the MQ log directory.
-        string[] engineLogFiles = Directory.GetFiles(mqLogDir.DirectoryName, mqLogDir.Name + "*");
+        string[] engineLogFiles = Directory.GetFiles(mqLogFile.DirectoryName, mqLogFile.Name + "*");
         foreach (string debugLogPath in engineLogFiles)
         {
             FileInfo debugMqLog = new(debugLogPath);
@@ -255,7 +255,7 @@ public class LogCollector : ILogCollector
 
         // Crash logs live in a "log" folder beside the main MQ log. If that folder is missing,
         // there are no crash logs to collect.
-        string mqCrashLogDirName = Path.Combine(mqLogDir.DirectoryName, "log");
+        string mqCrashLogDirName = Path.Combine(mqLogFile.DirectoryName, "log");
         string[] crashLogFiles = Directory.Exists(mqCrashLogDirName) ? Directory.GetFiles(mqCrashLogDirName, "crash.log*") : [];
         foreach (string crashLogPath in crashLogFiles)
         {
