@@ -102,7 +102,7 @@ public class LogCollector : ILogCollector
             {
                 // Remote archives are written straight into the temp root, next to the local
                 // staging zip, so the final compression picks up both.
-                taskAllNodes.AddRange(GetRemoteLogs(Path.Combine(tempRootDir.FullName), credentials));
+                taskAllNodes.AddRange(GetRemoteLogs(tempRootDir.FullName, credentials));
             }
 
             taskAll.Add(Task.Factory.StartNew(() => GetProuLogs(localNodeDir)));
