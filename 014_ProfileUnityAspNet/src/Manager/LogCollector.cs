@@ -447,8 +447,8 @@ public class LogCollector : ILogCollector
 
     private void GetLicensingLogs(string tempDir, ICredentials creds)
     {
-        string subLicenaingDir = Path.Combine(tempDir, "LicensingLogs");
-        Directory.CreateDirectory(subLicenaingDir);
+        string subLicensingDir = Path.Combine(tempDir, "LicensingLogs");
+        Directory.CreateDirectory(subLicensingDir);
 
         try
         {
@@ -467,7 +467,7 @@ public class LogCollector : ILogCollector
                     {
                         // Entries are flattened by file name into one folder, so entries with the
                         // same name in different folders clash.
-                        file.ExtractToFile(subLicenaingDir + "\\" + file.Name);
+                        file.ExtractToFile(subLicensingDir + "\\" + file.Name);
                     }
 
                     return true;
