@@ -412,12 +412,12 @@ namespace ProfileUnity.AspNet.Manager
         {
             lock (_lock)
             {
-                var secs = Settings.UserRoleCacheReloadTimeInMinutes > 0 ? Settings.UserRoleCacheReloadTimeInMinutes : 60;
-                _userCache.TryGetValue(user.Id, out var tple);
-                if (tple != null)
+                var reloadMinutes = Settings.UserRoleCacheReloadTimeInMinutes > 0 ? Settings.UserRoleCacheReloadTimeInMinutes : 60;
+                _userCache.TryGetValue(user.Id, out var cachedEntry);
+                if (cachedEntry != null)
                 {
-                    if (tple.Item2 > DateTime.UtcNow.AddMinutes(-secs))
-                        return tple.Item1;
+                    if (cachedEntry.Item2 > DateTime.UtcNow.AddMinutes(-reloadMinutes))
+                        return cachedEntry.Item1;
                 }
 
                 // Negative backoff: if the most recent AD lookup for this user failed,
@@ -426,8 +426,8 @@ namespace ProfileUnity.AspNet.Manager
                 if (_adLookupRetryAfter.TryGetValue(user.Id, out var retryAfter)
                     && retryAfter > DateTime.UtcNow)
                 {
-                    LogManager.Debug($"GetAdUser: skipping AD lookup for '{user.Name}' until {retryAfter:O} (recent failure); serving {(tple != null ? "previous cache entry" : "null")}.");
-                    return tple?.Item1;
+                    LogManager.Debug($"GetAdUser: skipping AD lookup for '{user.Name}' until {retryAfter:O} (recent failure); serving {(cachedEntry != null ? "previous cache entry" : "null")}.");
+                    return cachedEntry?.Item1;
                 }
 
                 // Fetch new AD user and put in cache
@@ -445,7 +445,7 @@ namespace ProfileUnity.AspNet.Manager
                 {
                     LogManager.Warn($"GetAdUser: AD lookup for '{user.Name}' returned no user; not caching. Serving previous cache entry if present.");
                     _adLookupRetryAfter[user.Id] = DateTime.UtcNow.Add(AdLookupNegativeCacheDuration);
-                    return tple?.Item1;
+                    return cachedEntry?.Item1;
                 }
 
                 // Successful lookup clears any backoff state.
