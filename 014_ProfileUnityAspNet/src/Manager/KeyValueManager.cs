@@ -53,8 +53,8 @@ public class KeyValueManager : EntityManager<KeyValue>, IKeyValueManager
     /// </summary>
     public TValueType GetByKey<TValueType>(string userId, string key, bool mask) where TValueType : IValue
     {
-        FilterDefinition<KeyValue> fKv = Builders<KeyValue>.Filter.Eq(kv => kv.Key, key);
-        KeyValue keyValue = GetByField(userId, fKv);
+        FilterDefinition<KeyValue> filter = Builders<KeyValue>.Filter.Eq(kv => kv.Key, key);
+        KeyValue keyValue = GetByField(userId, filter);
         if (keyValue == null)
         {
             return default(TValueType);
@@ -78,8 +78,8 @@ public class KeyValueManager : EntityManager<KeyValue>, IKeyValueManager
     /// </summary>
     public KeyValue GetByKey(string userId, string key, bool mask)
     {
-        FilterDefinition<KeyValue> fKv = Builders<KeyValue>.Filter.Eq(kv => kv.Key, key);
-        KeyValue keyValue = GetByField(userId, fKv);
+        FilterDefinition<KeyValue> filter = Builders<KeyValue>.Filter.Eq(kv => kv.Key, key);
+        KeyValue keyValue = GetByField(userId, filter);
         if (keyValue == null)
         {
             return null;
