@@ -68,8 +68,8 @@ public class KeyValueManager : EntityManager<KeyValue>, IKeyValueManager
             valueType = valueType?.Mask();
         }
 
-        // Cast through object to turn the interface back into the requested type.
-        return (TValueType)(object)valueType;
+        // Cast the interface back into the requested type.
+        return (TValueType)valueType;
     }
 
     /// <summary>
