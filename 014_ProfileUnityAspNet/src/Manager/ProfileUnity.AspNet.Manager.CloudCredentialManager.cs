@@ -62,12 +62,12 @@ namespace ProfileUnity.AspNet.Manager
             {
                 // Empty access and secret keys mark an IAM-role S3 credential; only one such
                 // record may exist, whatever its name.
-                var filter2 =
+                var roleCredentialFilter =
                     Builders <CloudCredential>.Filter.And(
                         Builders<CloudCredential>.Filter.Eq("Properties.AccessKey", ""),
                         Builders<CloudCredential>.Filter.Eq("Properties.SecretKey", ""),
                         Builders<CloudCredential>.Filter.Ne((CloudCredential c) => c.Id, entity.Id));
-                var duplicateRoleCredential = ProuDatabaseManager.GetByField(filter2);
+                var duplicateRoleCredential = ProuDatabaseManager.GetByField(roleCredentialFilter);
 
                 // The entity's own Id is excluded, so saving an existing role credential again
                 // does not find itself.
