@@ -274,8 +274,8 @@ namespace ProfileUnity.Web.Entities {
         }
 
         /// <summary>
-        /// Reading an unknown key inserts a null entry so that SetIndex can later combine handlers
-        /// onto it.
+        /// Reading an unknown key inserts a null entry for it. "+=" through OnChange combines the new
+        /// handler with what this returns, and SetIndex then stores the result.
         /// </summary>
         private EventHandler<KeyValue> GetIndex(string key) {
             if (_keyValueChange.ContainsKey(key)) return _keyValueChange[key];
