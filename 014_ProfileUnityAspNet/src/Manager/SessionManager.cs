@@ -385,8 +385,8 @@ namespace ProfileUnity.AspNet.Manager
                 var perms = Get.DefaultUserPermissions;
                 if (_roleManager.ServiceAccount != null)
                 {
-                    var perms1 = _roleManager.GetConfigurationPermissions(dbUser.Id);
-                    perms = perms1["*"].ToList();
+                    var configurationPermissions = _roleManager.GetConfigurationPermissions(dbUser.Id);
+                    perms = configurationPermissions["*"].ToList();
                 }
                 permissions.AddRange(perms);
 
