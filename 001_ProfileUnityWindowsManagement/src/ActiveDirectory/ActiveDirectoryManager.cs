@@ -294,10 +294,10 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
                     _logManager.Debug($"GetAllGroups - Found cached data.");
                     var cachedGroups = cachedValue.Item2;
 
-                    var cacheExpired = DateTime.UtcNow - cachedValue.Item1 < TimeSpan.FromMinutes(_cacheExpiration);
+                    var cacheNotExpired = DateTime.UtcNow - cachedValue.Item1 < TimeSpan.FromMinutes(_cacheExpiration);
                     var taskRunning = cachedValue.Item3?.Status == TaskStatus.Running;
-                    _logManager.Debug($"GetAllGroups - cache not expired: {cacheExpired} task running: {taskRunning}");
-                    if (cacheExpired || taskRunning)
+                    _logManager.Debug($"GetAllGroups - cache not expired: {cacheNotExpired} task running: {taskRunning}");
+                    if (cacheNotExpired || taskRunning)
                     {
                         _logManager.Debug($"GetAllGroups - Returning cached results.");
                         return cachedGroups;
@@ -2177,14 +2177,14 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
             {
                 username = username ?? "";
 
-                using (var mi = new WindowsIdentity(username))
+                using (var windowsIdentity = new WindowsIdentity(username))
                 {
-                    userSid = mi.User?.Value;
-                    if (mi.Groups == null)
+                    userSid = windowsIdentity.User?.Value;
+                    if (windowsIdentity.Groups == null)
                     {
                         throw  new Exception("Windows Identity returned null groups");
                     }
-                    var sids = string.Join("", mi.Groups.Select(g => $"(objectSID={g.Value})"));
+                    var sids = string.Join("", windowsIdentity.Groups.Select(g => $"(objectSID={g.Value})"));
                     using (var root = new DirectoryEntry("LDAP://" + domain))
                     using (var searcher = new DirectorySearcher(root) { Filter = "(|" + sids + ")" })
                     using (var results = searcher.FindAll())
@@ -2304,8 +2304,8 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
                     _logManager.Info("Groups found: " + string.Join(", ", groups));
                     if (ex == null) return groups;
 
-                    var uponSid = username + '@' + domain;
-                    ex = GetGroupsViaPrincipal(ctx, IdentityType.UserPrincipalName, uponSid, ref groups);
+                    var principalName = username + '@' + domain;
+                    ex = GetGroupsViaPrincipal(ctx, IdentityType.UserPrincipalName, principalName, ref groups);
                     _logManager.Debug("Second Credential Validation Attempt Completed {0}", sw.ElapsedMilliseconds);
                     _logManager.Info("Groups found: " + string.Join(", ", groups));
                     if (ex == null) return groups;
