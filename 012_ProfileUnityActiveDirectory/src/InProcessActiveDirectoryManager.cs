@@ -2291,7 +2291,7 @@ namespace ProfileUnity.ActiveDirectory
                         result.ForEach(r =>
                         {
                             var name = $"{r.Properties["Name"][0]}".ToLower();
-                            var sid = $@"{new SecurityIdentifier(((byte[])r.Properties["objectSID"][0]), 0)}".ToString();
+                            var sid = new SecurityIdentifier(((byte[])r.Properties["objectSID"][0]), 0).ToString();
                             if (!found.ContainsKey(name))
                             {
                                 found.Add(name, sid);

@@ -2194,7 +2194,7 @@ namespace ProfileUnity.WindowsManagement.ActiveDirectory
                         result.ForEach(r =>
                         {
                             var name = $"{r.Properties["Name"][0]}".ToLower();
-                            var sidGroup = $"{new SecurityIdentifier((byte[])r.Properties["objectSID"][0], 0)}".ToString();
+                            var sidGroup = new SecurityIdentifier((byte[])r.Properties["objectSID"][0], 0).ToString();
                             if (!found.ContainsKey(name))
                                 found.Add(name, sidGroup);
                         });
