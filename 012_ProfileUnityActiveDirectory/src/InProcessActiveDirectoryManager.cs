@@ -1588,11 +1588,11 @@ namespace ProfileUnity.ActiveDirectory
                         if (!groupsFound)
                         {
                             _logManager.Debug("UserPrincipal.GetAuthorizationGroups() produced no groups. Trying UserPrincipal.GetGroups instead");
-                            using (var resu = principal.GetGroups(domainContext))
+                            using (var groupPrincipals = principal.GetGroups(domainContext))
                             {
                                 CollectGroups(
                                     "GetUserByUsernameByUserPrincipal/GetGroups", user,
-                                    resu, groups, CollectGroupByName);
+                                    groupPrincipals, groups, CollectGroupByName);
                             }
                         }
                     }
@@ -2212,11 +2212,11 @@ namespace ProfileUnity.ActiveDirectory
                         TolerantEnumerationResult groupsEnumeration = null;
                         try
                         {
-                            using (var resu = user.GetGroups())
+                            using (var groupPrincipals = user.GetGroups())
                             {
                                 groupsEnumeration = CollectGroups(
                                     $"GetGroupsViaPrincipal({identityType})/GetGroups", username,
-                                    resu, groups, _collectGroup);
+                                    groupPrincipals, groups, _collectGroup);
                             }
                         }
                         catch (Exception ex1)
