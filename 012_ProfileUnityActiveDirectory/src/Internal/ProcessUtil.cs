@@ -115,7 +115,7 @@ namespace ProfileUnity.ActiveDirectory.Internal
                     // running child so it can be killed below.
                     taskTimedOut = !task.Wait(tryTimeoutMs);
                     log?.Invoke($"ProcessUtil.RetryProcess task wait end - Timed Out: {taskTimedOut}");
-                    if (!taskTimedOut && !taskFailed && !taskTimedOut)
+                    if (!taskTimedOut && !taskFailed)
                     {
                         var jsonOutput = output.ToString();
                         try
