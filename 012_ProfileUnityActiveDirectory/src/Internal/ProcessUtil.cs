@@ -22,8 +22,8 @@ namespace ProfileUnity.ActiveDirectory.Internal
             var sw = Stopwatch.StartNew();
             // Only the first 20 characters of args are logged, e.g. a 30-character argument string
             // is logged as its first 20 characters plus "...".
-            var abbrvArgs = args == null ? string.Empty : args.Length <= 20 ? args : args.Substring(0, 20) + "...";
-            log?.Invoke($"ProcessUtil.RetryProcess function start. args:'{abbrvArgs}' maxTries: '{maxTries}' tryTimeoutMs: '{tryTimeoutMs}' waitBetweenTriesMs: '{waitBetweenTriesMs}'");
+            var abbreviatedArgs = args == null ? string.Empty : args.Length <= 20 ? args : args.Substring(0, 20) + "...";
+            log?.Invoke($"ProcessUtil.RetryProcess function start. args:'{abbreviatedArgs}' maxTries: '{maxTries}' tryTimeoutMs: '{tryTimeoutMs}' waitBetweenTriesMs: '{waitBetweenTriesMs}'");
 
             var result = defaultValue;
             var success = false;
@@ -53,7 +53,7 @@ namespace ProfileUnity.ActiveDirectory.Internal
                         try
                         {
                             var swTask = Stopwatch.StartNew();
-                            log?.Invoke($"ProcessUtil.RetryProcess task start. exe: '{exe}' args: '{abbrvArgs}' iteration: '{triesSoFar}'");
+                            log?.Invoke($"ProcessUtil.RetryProcess task start. exe: '{exe}' args: '{abbreviatedArgs}' iteration: '{triesSoFar}'");
                             // With credentials, the child is started while impersonating that
                             // user; without them it runs as the current identity.
                             Impersonate(impersonationCreds, impersonationFactory, () =>
