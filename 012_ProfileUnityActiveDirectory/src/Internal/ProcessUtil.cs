@@ -173,7 +173,7 @@ namespace ProfileUnity.ActiveDirectory.Internal
                 }
                 catch (Exception)
                 {
-                    // n/a;
+                    // Ignored: cleanup is best effort.
                 }
                 try
                 {
@@ -181,7 +181,7 @@ namespace ProfileUnity.ActiveDirectory.Internal
                 }
                 catch (Exception)
                 {
-                    // n/a;
+                    // Ignored: cleanup is best effort.
                 }
             }
         }
