@@ -76,7 +76,7 @@ namespace ProfileUnity.Cluster.Setup
           LogManager.Info(" ** CLUSTER::EOSN Found Mongo Cert - thumbPrint: " + certThumbprint);
         }
         var machineName = EnvironmentUtility.MachineName.ToLower();
-        int hostIndex = -1;
+        int hostMemberId = -1;
         var response = CommandFactory.CreateMongoCommand(DatabaseProuSettings.DatabaseLocation)
           .MongoUsername(dbconnectionStringParams.Username)
           .MongoPassword(dbconnectionStringParams.Password)
@@ -98,13 +98,13 @@ namespace ProfileUnity.Cluster.Setup
           // first member whose host contains that name is the one kept.
           if ((member.host.Value as string).ContainsIc(machineName))
           {
-            hostIndex = (int)member._id.Value;
+            hostMemberId = (int)member._id.Value;
             break;
           }
         }
         // With no member matching this machine, the configuration is left unchanged rather than
         // guessing which entry to keep.
-        if (hostIndex == -1)
+        if (hostMemberId == -1)
         {
           LogManager.Info("Could not locate node by address: {0}", machineName);
           return;
@@ -116,7 +116,7 @@ namespace ProfileUnity.Cluster.Setup
           .MongoPassword(dbconnectionStringParams.Password)
           .UseTls(dbconnectionStringParams.UseSsl, certThumbprint)
           .AuthenticationDb("admin")
-          .Evaluate($"cfg=rs.config();cfg.members=cfg.members.filter(function(m){{return m._id=={hostIndex};}});rs.reconfig(cfg,{{force:1}});")
+          .Evaluate($"cfg=rs.config();cfg.members=cfg.members.filter(function(m){{return m._id=={hostMemberId};}});rs.reconfig(cfg,{{force:1}});")
           .ExpectOutput(LogLevel.Debug)
           .Run();
         response = CommandFactory.CreateMongoCommand(DatabaseProuSettings.DatabaseLocation)
