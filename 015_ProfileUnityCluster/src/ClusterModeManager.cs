@@ -2153,7 +2153,7 @@ namespace ProfileUnity.Cluster
                     return;
                 }
 
-                var found = true;
+                var notFound = true;
                 var allChecked = new List<string>();
                 foreach (var member in statusOutput.members)
                 {
@@ -2169,16 +2169,16 @@ namespace ProfileUnity.Cluster
                     if (host.EqualsIc(host1))
                     {
                         _logManager.Info("Node found: {0}", host1);
-                        // found is inverted: it means "not found". Setting it false marks a match,
+                        // Setting notFound false marks a match,
                         // and index then holds that member's array position.
-                        found = false;
+                        notFound = false;
                         break;
                     }
 
                     index++;
                 }
 
-                if (found)
+                if (notFound)
                 {
                     _logManager.Info(" ** CLUSTER:: Could not locate node by address: {0}", host);
                     _logManager.Info(" ** CLUSTER:: Nodes found: {0}".F(string.Join(",", allChecked)));
