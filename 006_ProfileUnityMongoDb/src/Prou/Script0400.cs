@@ -27,9 +27,9 @@ namespace ProfileUnity.Mongo.Db.Prou
                 // the swap finds nothing to change.
                 if (stateRepositoryService != null && tileDataModelServer != null && stateRepositoryService.Sequence > tileDataModelServer.Sequence)
                 {
-                    int lowerSequence = stateRepositoryService.Sequence;
+                    int higherSequence = stateRepositoryService.Sequence;
                     stateRepositoryService.Sequence = tileDataModelServer.Sequence;
-                    tileDataModelServer.Sequence = lowerSequence;
+                    tileDataModelServer.Sequence = higherSequence;
                     template.Configuration = proxy.ToJson();
                     mongoDatabaseManager.InternalSave(template);
                 }
