@@ -140,7 +140,7 @@ namespace ProfileUnity.Mongo.Db.Prou
             }
 
             // fix KB-4221
-            var setttings = JsonSerializer<List<WindowsOption>>.Deserialize(
+            var settings = JsonSerializer<List<WindowsOption>>.Deserialize(
                 Properties.Resources._684ConfigUpgradeForWinOptions);
             long totalCount;
             IList<Configuration> configurations =
@@ -152,7 +152,7 @@ namespace ProfileUnity.Mongo.Db.Prou
                 // time.
                 if (configuration.PortabilitySettings.Count > 0)
                 {
-                    configuration.WindowsOptions.AddRange(setttings);
+                    configuration.WindowsOptions.AddRange(settings);
                     mongoDatabaseManager.InternalSave(configuration);
                 }
             }
