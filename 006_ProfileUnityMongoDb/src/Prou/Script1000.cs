@@ -139,7 +139,6 @@ namespace ProfileUnity.Mongo.Db.Prou
                 mongoDatabaseManager.InternalSave(newTemplate);
             }
 
-            // fix KB-4221
             var settings = JsonSerializer<List<WindowsOption>>.Deserialize(
                 Properties.Resources._684ConfigUpgradeForWinOptions);
             long totalCount;

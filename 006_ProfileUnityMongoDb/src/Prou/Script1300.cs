@@ -6,7 +6,7 @@ using System.Linq;
 
 namespace ProfileUnity.Mongo.Db.Prou
 {
-    // DATASVCS-766: Add new fields 
+    // Add new fields
     internal class Script1300 : MongoDbUpgradeScript
     {
         private class AzureADSettings
