@@ -9,7 +9,7 @@ using System.Linq;
 namespace ProfileUnity.Mongo.Db.Prou
 {
     // AzureADSettings keyValueStore value changed: Renamed property renamed from Tenants to AppRegistrations
-    internal class Script1400  : MongoDbUpgradeScript
+    internal class Script1400 : MongoDbUpgradeScript
     {
         public override Version Run(MongoDatabaseManager mongoDatabaseManager)
         {
