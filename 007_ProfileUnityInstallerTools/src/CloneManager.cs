@@ -35,7 +35,7 @@ namespace ProfileUnity.Installer.Tools
             }
 
             TTo target;
-            bool completeIgnore;
+            bool retry;
             // Each AutoMapperMappingException registers the missing nested type pair and retries.
             // The loop ends when a map succeeds; a failure whose type pair already has a map is
             // rethrown.
@@ -43,7 +43,7 @@ namespace ProfileUnity.Installer.Tools
             {
                 try
                 {
-                    completeIgnore = false;
+                    retry = false;
                     target = Mapper.Map<TTo>(o);
                 }
                 catch (AutoMapperMappingException exception)
@@ -52,10 +52,10 @@ namespace ProfileUnity.Installer.Tools
                         throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
-                    completeIgnore = true;
+                    retry = true;
                     target = default(TTo);
                 }
-            } while (completeIgnore);
+            } while (retry);
 
             return target;
         }
@@ -77,12 +77,12 @@ namespace ProfileUnity.Installer.Tools
             }
 
             TTo target;
-            bool completeIgnore;
+            bool retry;
             do
             {
                 try
                 {
-                    completeIgnore = false;
+                    retry = false;
                     target = Mapper.Map<TTo>(o);
                 }
                 catch (AutoMapperMappingException exception)
@@ -91,10 +91,10 @@ namespace ProfileUnity.Installer.Tools
                         throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
-                    completeIgnore = true;
+                    retry = true;
                     target = default(TTo);
                 }
-            } while (completeIgnore);
+            } while (retry);
 
             return target;
         }
@@ -112,12 +112,12 @@ namespace ProfileUnity.Installer.Tools
             }
 
             object mapped;
-            bool completeIgnore;
+            bool retry;
             do
             {
                 try
                 {
-                    completeIgnore = false;
+                    retry = false;
                     mapped = Mapper.Map(source, target);
                 }
                 catch (AutoMapperMappingException exception)
@@ -126,10 +126,10 @@ namespace ProfileUnity.Installer.Tools
                         throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
-                    completeIgnore = true;
+                    retry = true;
                     mapped = default(object);
                 }
-            } while (completeIgnore);
+            } while (retry);
 
             return mapped;
         }
@@ -157,12 +157,12 @@ namespace ProfileUnity.Installer.Tools
             }
 
             object mapped;
-            bool completeIgnore;
+            bool retry;
             do
             {
                 try
                 {
-                    completeIgnore = false;
+                    retry = false;
                     mapped = Mapper.Map(source, target);
                 }
                 catch (AutoMapperMappingException exception)
@@ -171,10 +171,10 @@ namespace ProfileUnity.Installer.Tools
                         throw;
                     LogMapping(exception.Context.SourceType, exception.Context.DestinationType);
                     Mapper.CreateMap(exception.Context.SourceType, exception.Context.DestinationType);
-                    completeIgnore = true;
+                    retry = true;
                     mapped = default(object);
                 }
-            } while (completeIgnore);
+            } while (retry);
 
             return mapped;
         }
