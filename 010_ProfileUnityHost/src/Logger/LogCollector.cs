@@ -160,16 +160,16 @@ namespace ProfileUnity.Host.Logger
                 return;
             }
 
-            var directoryInfo = new FileInfo(service.ExecutablePath.Replace("\"", ""));
+            var executableFileInfo = new FileInfo(service.ExecutablePath.Replace("\"", ""));
 
-            if (directoryInfo.DirectoryName == null)
+            if (executableFileInfo.DirectoryName == null)
             {
                 return;
             }
 
             var newDbDir = Path.Combine(tempDir, "FlexDiskLogs");
             Directory.CreateDirectory(newDbDir);
-            foreach (var logFullPath in Directory.GetFiles(directoryInfo.DirectoryName, "flexdisk.log*"))
+            foreach (var logFullPath in Directory.GetFiles(executableFileInfo.DirectoryName, "flexdisk.log*"))
             {
                 var logFileInfo = new FileInfo(logFullPath);
                 var copiedLogFullPath = Path.Combine(newDbDir, logFileInfo.Name);
