@@ -49,7 +49,7 @@ namespace ProfileUnity.Notification
         /// This is true whenever the Enable setting disagrees with whether the manager is running,
         /// for example when it is enabled but stopped, or disabled but running.
         /// </summary>
-        public bool RestartRequired => Settings.Enable == (State == ManagerState.Running) ? false : true;
+        public bool RestartRequired => Settings.Enable != (State == ManagerState.Running);
         #endregion Interface - IProuServiceManager
 
         #region Interface - INotificationManager
