@@ -406,11 +406,11 @@ namespace ProfileUnity.Notification
             // The timer is disposed before the notice goes out, so no further down emails follow
             // the recovery email.
             DestroyClusterDownNotificationTimer();
-            string to1, subject1, body1;
-            GetEmailContent(NotificationType.ClusterServiceRecovery, out to1, out subject1, out body1);
-            var summary1 = PrintClusterSummary(pulseSummary, flattened);
-            var summaryHtml1 = PrintClusterSummaryAsHtml(pulseSummary, flattened);
-            SendNotification(to1, subject1, body1.F(summary1), body1.F(summaryHtml1));
+            string recoveryTo, recoverySubject, recoveryBody;
+            GetEmailContent(NotificationType.ClusterServiceRecovery, out recoveryTo, out recoverySubject, out recoveryBody);
+            var recoverySummary = PrintClusterSummary(pulseSummary, flattened);
+            var recoverySummaryHtml = PrintClusterSummaryAsHtml(pulseSummary, flattened);
+            SendNotification(recoveryTo, recoverySubject, recoveryBody.F(recoverySummary), recoveryBody.F(recoverySummaryHtml));
         }
 
         private async Task SendNotificationAsync(string to, string subject, string bodyText, string bodyHtml = null)
