@@ -263,11 +263,10 @@ namespace ProfileUnity.MessageBroker
             {
                 // The lock is taken inside the worker, so two ConnectionStrings messages run their
                 // bodies one after the other.
+                ThreadUtility.TryStart(() =>
                 {
-                    ThreadUtility.TryStart(() =>
+                    lock (_connectionStringLock)
                     {
-                        lock (_connectionStringLock)
-                        {
                         _prouSettingsDatabase.RefreshFromDatabase();
 
                         _logManager.Info("Updating connection strings from MQ.");
@@ -402,10 +401,9 @@ namespace ProfileUnity.MessageBroker
                             _logManager.Error("Error parsing connection string.");
                             _logManager.Error(e);
                         }
-                        }
+                    }
 
-                    }, 10, TimeSpan.FromSeconds(20), _logManager, false);
-                }
+                }, 10, TimeSpan.FromSeconds(20), _logManager, false);
             }
             else if (brokerMessage.Message is TestMessage testMessage)
             {
