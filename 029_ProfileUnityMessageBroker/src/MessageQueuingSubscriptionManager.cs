@@ -306,7 +306,7 @@ namespace ProfileUnity.MessageBroker
                                 }
                                 receivedDatabaseConnString = _mongoConnectionStringBuilder.BuildConnectionString(databaseParams);
 
-                                // [6.9.4] #4621 - Only update the MQ connection string if the DB host belongs to our site. We need to check the DB host because MQ doesn't always (in older installs of full servers) call itself 'localhost'.
+                                // Only update the MQ connection string if the DB host belongs to our site. We need to check the DB host because MQ doesn't always (in older installs of full servers) call itself 'localhost'.
                                 var matchingAddressGroup = _clusterProuSettings.ClusterConfiguration.GroupedNodeAddresses.FirstOrDefault(g => g.Any(n => n.ContainsIc("//" + EnvironmentUtility.Fqdn)));
                                 // The MQ host is added only when it sits in the same address group
                                 // as this machine's FQDN. Otherwise the received MQ string keeps
