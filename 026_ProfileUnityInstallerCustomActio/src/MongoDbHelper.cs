@@ -971,8 +971,6 @@ namespace ProfileUnity.Installer.CustomActions
         /* This is a hack because Msi is broken.  We need to change the DisplayName and
          * DisplayVersion properties in the registry so it says we are using the installed MongoDB version.
          * If this is not done then Msi will always try to upgrade MongoDB.
-         * 
-         * https://wix.codeplex.com/workitem/5537
          */
         private void UpgradeRegistryEntries(bool CanUpgradePast5)
         {
