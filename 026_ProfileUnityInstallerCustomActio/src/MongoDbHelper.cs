@@ -33,7 +33,6 @@ using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Enums;
 using Ninject;
 using System.Net;
-using ProfileUnity.Public.Utility;
 using ProfileUnity.Public.Interfaces.Web;
 
 namespace ProfileUnity.Installer.CustomActions
