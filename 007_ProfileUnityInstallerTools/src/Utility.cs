@@ -220,13 +220,13 @@ namespace ProfileUnity.Installer.Tools
             // Returns the mongod.exe path from the service command line, or empty when it does not
             // match.
             Match match = _exePathRegex.Match(GetExecutablePath(ntService, logManager));
-            return (false == match.Success) ? "" : Environment.ExpandEnvironmentVariables(match.Groups[1].Value);
+            return !match.Success ? "" : Environment.ExpandEnvironmentVariables(match.Groups[1].Value);
         }
 
         public static string GetDbPath(this ServiceController ntService, Session logManager)
         {
             Match match = _dbPathRegex.Match(GetExecutablePath(ntService, logManager));
-            return (false == match.Success) ? "" : Environment.ExpandEnvironmentVariables(match.Groups["dbPath"].Value);
+            return !match.Success ? "" : Environment.ExpandEnvironmentVariables(match.Groups["dbPath"].Value);
         }
 
         /// <summary>
@@ -256,7 +256,7 @@ namespace ProfileUnity.Installer.Tools
         public static string GetConfigurationPath(this ServiceController ntService, Session logManager)
         {
             Match match = _cfgRegex.Match(GetExecutablePath(ntService, logManager));
-            return (false == match.Success) ? "" : Environment.ExpandEnvironmentVariables(match.Groups["cfg"].Value);
+            return !match.Success ? "" : Environment.ExpandEnvironmentVariables(match.Groups["cfg"].Value);
         }
 
         /// <summary>
