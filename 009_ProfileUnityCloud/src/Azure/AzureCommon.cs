@@ -264,8 +264,7 @@ public class AzureCommon : IAzureCommon
             }
 
             // Blocks on the async MSAL call; callers run synchronously on the calling thread.
-            var result = _confidentialClientApplication.AcquireTokenForClient(_scopes).ExecuteAsync();
-            _authResult = result.Result;
+            _authResult = _confidentialClientApplication.AcquireTokenForClient(_scopes).ExecuteAsync().Result;
 
             return _authResult.AccessToken;
         }
@@ -318,9 +317,7 @@ public class AzureCommon : IAzureCommon
 
         // The scope must match the cloud of the authority built above, otherwise the token request
         // targets the wrong graph service.
-        var result = _confidentialClientApplication.AcquireTokenForClient(appRegistration.CloudType == AzureEntraCloudType.UsGov ? _usGovScopes : _scopes).ExecuteAsync();
-
-        return result.Result.AccessToken;
+        return _confidentialClientApplication.AcquireTokenForClient(appRegistration.CloudType == AzureEntraCloudType.UsGov ? _usGovScopes : _scopes).ExecuteAsync().Result.AccessToken;
     }
 
     public IEnumerable<AzureAppRegistration> GetAppRegistrations(out long totalCount, IQueryFilter queryFilter = null, bool mask = false)
