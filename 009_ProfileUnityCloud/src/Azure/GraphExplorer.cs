@@ -20,7 +20,6 @@ public class GraphExplorer : IGraphExplorer
     /// </summary>
     private readonly AzureAppRegistration _settingsBuilder = new();
     private AuthenticationResult _authResult;
-    private IGraphGet _getter;
     private IGraphPost _poster;
     private IConfidentialClientApplication _app;
 
@@ -40,7 +39,7 @@ public class GraphExplorer : IGraphExplorer
     /// <summary>
     /// Created on each use with the current token, so it follows WithSettings and token renewal.
     /// </summary>
-    public IGraphGet Get => _getter = new Get(LogManager, AccessToken);
+    public IGraphGet Get => new Get(LogManager, AccessToken);
 
     public bool IsConfigured
     {
