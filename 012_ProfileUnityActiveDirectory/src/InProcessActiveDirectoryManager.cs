@@ -53,7 +53,7 @@ namespace ProfileUnity.ActiveDirectory
 
         private readonly bool _useLegacyLogonUserSearchOrder;
 
-        // GROUPSET rollback switch: when true the tokenGroups read (PROU-1501) is skipped and only the
+        // GROUPSET rollback switch: when true the tokenGroups read is skipped and only the
         // legacy readers run.
         private readonly bool _useLegacyGroupResolution;
 
@@ -259,7 +259,7 @@ namespace ProfileUnity.ActiveDirectory
 
         /// <summary>
         /// Reads the user's tokenGroups attribute with a base-scope search on the user's own object and
-        /// returns the group SIDs it holds (PROU-1501).
+        /// returns the group SIDs it holds.
         /// </summary>
         private IList<SecurityIdentifier> GetTokenGroups(string domain, string userDistinguishedName)
         {
@@ -272,7 +272,7 @@ namespace ProfileUnity.ActiveDirectory
                 // Referrals are not followed. The object was addressed by its own DN in this
                 // domain, and chasing could only add delay.
                 searcher.ReferralChasing = ReferralChasingOption.None;
-                // Bound the read so that an unreachable directory cannot hang the logon (PROU-1501).
+                // Bound the read so that an unreachable directory cannot hang the logon.
                 searcher.ClientTimeout = CANONICAL_READ_CLIENT_TIMEOUT;
                 var result = searcher.FindOne();
                 if (result == null)
@@ -286,7 +286,7 @@ namespace ProfileUnity.ActiveDirectory
         }
 
         /// <summary>
-        /// Client-side time limit for the tokenGroups read and the SID name resolution (PROU-1501).
+        /// Client-side time limit for the tokenGroups read and the SID name resolution.
         /// </summary>
         private static readonly TimeSpan CANONICAL_READ_CLIENT_TIMEOUT = TimeSpan.FromSeconds(60);
 
@@ -1402,7 +1402,7 @@ namespace ProfileUnity.ActiveDirectory
             }
             else
             {
-                // Logon-path order (PROU-1457): identity translation first, the UPN search last.
+                // Logon-path order: identity translation first, the UPN search last.
                 identityMs = Resolve("Identity", () => GetUserByUsernameByIdentity(username, getUserGroups, domain));
                 userPrincipalMs = Resolve("UserPrincipal", () => GetUserByUsernameByUserPrincipal(username, getUserGroups, domain));
                 usernameExMs = Resolve("UsernameEx", () => GetUserByUsernameEx(username, getUserGroups, domain));
@@ -2648,7 +2648,7 @@ namespace ProfileUnity.ActiveDirectory
 
                 if (getUserGroups)
                 {
-                    // Canonical tokenGroups read from the user's own object (PROU-1501), legacy readers as
+                    // Canonical tokenGroups read from the user's own object, legacy readers as
                     // fallback.
                     var groups = GetUserGroupsInternal(user.Domain, user.AccountName, null,
                         DistinguishedNameFromAdsPath(user.Path));
