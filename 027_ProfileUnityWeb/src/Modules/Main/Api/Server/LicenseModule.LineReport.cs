@@ -11,7 +11,7 @@ using ProfileUnity.Public.Interfaces.Database;
 
 namespace ProfileUnity.Web.Modules.Main.Api.Server
 {
-	public class LicenseModule : AuthenticatedApiModule
+	public partial class LicenseModule : AuthenticatedApiModule
 	{
 		private dynamic GetLineData()
 		{
