@@ -276,7 +276,7 @@ public class Comparer
 
         // We now know they are different unless one value is null.
         // We have to determine which is null to properly track modification type.
-        var modificationType = (ObjectModificationType)
+        var modificationType =
                                (originalVal != null && updatedVal != null ? ObjectModificationType.Updated :
                                    originalVal == null ? ObjectModificationType.Added : ObjectModificationType.Removed);
         var result = new DifferenceItem()
