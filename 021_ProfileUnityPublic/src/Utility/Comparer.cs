@@ -77,7 +77,7 @@ public class Comparer
         var list = Instance.IgnoredProperties[type];
         // Names already present are skipped, so adding the same name twice keeps one entry; the
         // List itself is not locked.
-        list.AddRange(properties.Where(x => !list.Contains(x)).Select(x => x));
+        list.AddRange(properties.Where(x => !list.Contains(x)));
         return this;
     }
 
