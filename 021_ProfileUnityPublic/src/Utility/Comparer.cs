@@ -358,8 +358,7 @@ public class Comparer
 
     private Differential? InternalGetDifferential(object? original, object? updated, string? indexVal = null)
     {
-        Differential differential;
-        differential = indexVal != null ? new IndexedDifferential(original, updated, indexVal) : new Differential(original, updated);
+        Differential differential = indexVal != null ? new IndexedDifferential(original, updated, indexVal) : new Differential(original, updated);
 
         // Two nulls produce no differential.
         if (updated == null && original == null) return null;
