@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using GARRETEC.Public.Extensions;
 using ProfileUnity.Public.Enums;
+using ProfileUnity.Public.Extensions;
 
 namespace ProfileUnity.Public.Entities.KeyValueTypes
 {
@@ -16,7 +17,7 @@ namespace ProfileUnity.Public.Entities.KeyValueTypes
 
             if (includeCredentials && proxy.UseAuthentication)
             {
-                if (ProfileUnity.Public.Extensions.StringExtensions.IsNotEmpty(proxy.Domain)) { result.Append(proxy.Domain + @"\"); }
+                if (proxy.Domain.IsNotEmpty()) { result.Append(proxy.Domain + @"\"); }
                 // Username and decrypted password are percent-escaped, so characters like @ or : in
                 // them do not break the address.
                 result.Append(System.Uri.EscapeDataString(proxy.Username ?? "") + ":" + System.Uri.EscapeDataString(proxy.Password.AesDecrypt() ?? "") + "@");
