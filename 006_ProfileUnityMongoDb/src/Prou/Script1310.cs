@@ -3,7 +3,7 @@ using System;
 
 namespace ProfileUnity.Mongo.Db.Prou
 {
-    // DATASVCS-856 | DATASVCS-797 : Add new Value to OperatingSystems for AzureADUser support in Filters
+    // Add new Value to OperatingSystems for AzureADUser support in Filters
     internal class Script1310 : MongoDbUpgradeScript
     {
         /// <summary>
