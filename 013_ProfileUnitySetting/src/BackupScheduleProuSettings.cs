@@ -108,9 +108,6 @@ namespace ProfileUnity.Setting
                     return;
                 }
 
-                var file = new FileInfo(testPath);
-                var directory = file.Directory;
-                directory?.Create();
                 Directory.CreateDirectory(testPath);
 
                 // Attempt to create a file

@@ -67,7 +67,6 @@ namespace ProfileUnity.GpoUtility.Configuration
                 {
                     // Creates the folder, then creates and deletes temp.log inside the path
                     // as a write test.
-                    var fi = new FileInfo(pathToCheck);
                     Directory.CreateDirectory(pathToCheck);
                     var tempPath = System.IO.Path.Combine(pathToCheck, "temp.log");
                     File.Create(tempPath).Dispose();

@@ -341,16 +341,6 @@ public class Comparer
             return val1.Equals(val2);
         }
 
-        if (val1 is not IConvertible && val1 is not Guid)
-        {
-            throw new ArgumentException($"val1 must be IConvertible type");
-        }
-
-        if (val2 is not IConvertible && val2 is not Guid)
-        {
-            throw new ArgumentException($"val2 must be IConvertible type");
-        }
-
         var val2Converted = Convert.ChangeType(val2, val1.GetType());
         var result = val1.Equals(val2Converted);
         return result;
