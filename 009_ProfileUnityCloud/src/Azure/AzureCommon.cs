@@ -48,7 +48,7 @@ public class AzureCommon : IAzureCommon
         _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrEmpty(clientId) ? AccessToken : GetAccessToken(clientId));
 
         // The endpoint follows the cloud of the registration; no client id means the public cloud.
-        var url = GetDomainsUrl(clientId);
+        var url = GetGraphUrl(clientId, "domains");
         _logManager.Debug($"Call to Azure Graph API: {url}");
 
         using var response = _httpClient.GetAsync(url).Result;
@@ -80,7 +80,7 @@ public class AzureCommon : IAzureCommon
 
         _httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", string.IsNullOrEmpty(clientId) ? AccessToken : GetAccessToken(clientId));
 
-        var url = GetDomainsUrl(clientId);
+        var url = GetGraphUrl(clientId, "domains");
         _logManager.Debug($"Call to Azure Graph API: {url}");
 
         using var response = _httpClient.GetAsync(url).Result;
@@ -104,10 +104,14 @@ public class AzureCommon : IAzureCommon
         return domains;
     }
 
-    private string GetDomainsUrl(string clientId)
+    /// <summary>
+    /// The Graph address of the cloud the registration belongs to. No client id, or a client id
+    /// that is not registered, gives the public cloud endpoint.
+    /// </summary>
+    private string GetGraphUrl(string clientId, string path)
     {
         var appRegistration = string.IsNullOrEmpty(clientId) ? null : _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings").AppRegistrations.FirstOrDefault(x => x.ClientId == clientId);
-        return "https://graph.microsoft." + (appRegistration?.CloudType == AzureEntraCloudType.UsGov ? "us" : "com") + "/v1.0/domains";
+        return "https://graph.microsoft." + (appRegistration?.CloudType == AzureEntraCloudType.UsGov ? "us" : "com") + "/v1.0/" + path;
     }
 
     public async Task<IEnumerable<dynamic>> GetGroups(string ClientId = "", string contains = "")
@@ -120,20 +124,7 @@ public class AzureCommon : IAzureCommon
             contains = $"?$search=\"displayName:{contains}\"";
         }
 
-        var isUsGovCloud = false;
-
-        if (!string.IsNullOrEmpty(ClientId))
-        {
-            // A ClientId that is not registered falls back to the public cloud endpoint.
-            var appRegistration = _keyValueManager.GetByKey<Public.Entities.KeyValueTypes.AzureADSettings>(null, "azure-ad-settings").AppRegistrations.FirstOrDefault(x => x.ClientId == ClientId);
-
-            if (appRegistration != null)
-            {
-                isUsGovCloud = appRegistration.CloudType == AzureEntraCloudType.UsGov;
-            }
-        }
-
-        var url = "https://graph.microsoft." + (isUsGovCloud ? "us" : "com") + "/v1.0/groups" + contains;
+        var url = GetGraphUrl(ClientId, "groups" + contains);
         _logManager.Debug($"Call to Azure Graph API: {url}");
 
         try
