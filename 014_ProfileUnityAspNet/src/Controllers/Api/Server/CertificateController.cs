@@ -234,22 +234,22 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             {
                 x509Certificate2.MapTo(this);
                 var issuerParts = RegexUtility.DistinguishNameSplit.Split(Issuer).ToList(); // This turns the string into it's parts.
-                var foo = issuerParts.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
-                if (foo.IsEmpty()) foo = issuerParts.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
-                if (foo.IsEmpty()) foo = issuerParts.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
-                if (foo.IsNotEmpty())
+                var issuerPart = issuerParts.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
+                if (issuerPart.IsEmpty()) issuerPart = issuerParts.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
+                if (issuerPart.IsEmpty()) issuerPart = issuerParts.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
+                if (issuerPart.IsNotEmpty())
                 {
-                    var index = foo.IndexOf("=");
-                    Issuer = foo.Trim().Replace("\"", "").Substring(index + 1);
+                    var index = issuerPart.IndexOf("=");
+                    Issuer = issuerPart.Trim().Replace("\"", "").Substring(index + 1);
                 }
                 var subjectParts = RegexUtility.DistinguishNameSplit.Split(Subject).ToList(); // This turns the string into it's parts.
-                var bar = subjectParts.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
-                if (bar.IsEmpty()) bar = subjectParts.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
-                if (bar.IsEmpty()) bar = subjectParts.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
-                if (bar.IsNotEmpty())
+                var subjectPart = subjectParts.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
+                if (subjectPart.IsEmpty()) subjectPart = subjectParts.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
+                if (subjectPart.IsEmpty()) subjectPart = subjectParts.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
+                if (subjectPart.IsNotEmpty())
                 {
-                    var index = bar.IndexOf("=");
-                    Subject = bar.Trim().Replace("\"", "").Substring(index + 1);
+                    var index = subjectPart.IndexOf("=");
+                    Subject = subjectPart.Trim().Replace("\"", "").Substring(index + 1);
                 }
             }
 
