@@ -234,19 +234,19 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
                 #endregion
 
                 // _groupData has 'Users' and 'ChildGroup'
-                var tmp4 = new List<User>();
+                var users = new List<User>();
                 // The user cache is built from group memberships, so only users reachable from a
                 // filtered group ever appear in it.
                 foreach (var group in allGroupsSoFar)
                 {
-                    tmp4.AddRange(group.AllUsers);
+                    users.AddRange(group.AllUsers);
                 }
 
-                tmp4 = tmp4.Distinct().ToList();
+                users = users.Distinct().ToList();
 
                 // set caches used by AdManager
                 _groupData = allGroupsSoFar.OrderBy(x => x.Name).ToList();
-                _userData = tmp4.OrderBy(x => x.Name).ToList();
+                _userData = users.OrderBy(x => x.Name).ToList();
             }
             catch (Exception)
             {
