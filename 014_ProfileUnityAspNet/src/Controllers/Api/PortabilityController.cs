@@ -289,8 +289,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
 
                 // Encoding defaults to UTF-16 (Unicode); any other value, not only "UTF8", gives
                 // UTF-8.
-                var xx = EncodeString(s1, encoding);
-                var stream = new System.IO.MemoryStream(xx);
+                var bytes = EncodeString(s1, encoding);
+                var stream = new System.IO.MemoryStream(bytes);
                 return File(stream, "application/octet-stream", fname);
             }
             catch (Exception ex)
@@ -330,8 +330,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 exportObject.PortabilityRulesets.AddRange(list.Skip(1));
                 var s1 = exportObject.ToJson();
 
-                var xx = EncodeString(s1, encoding);
-                var stream = new System.IO.MemoryStream(xx);
+                var bytes = EncodeString(s1, encoding);
+                var stream = new System.IO.MemoryStream(bytes);
                 return File(stream, "application/octet-stream", fname);
             }
             catch (Exception ex)
@@ -400,8 +400,8 @@ namespace ProfileUnity.AspNet.Controllers.Api
                 var s1 = exportObject.ToJson();
 
                 // Same encoding rule as EncodeString.
-                byte[] xx = (encoding ?? "UNICODE").ToUpper() == "UNICODE" ? Encoding.Unicode.GetBytes(s1) : Encoding.UTF8.GetBytes(s1);
-                var stream = new System.IO.MemoryStream(xx);
+                byte[] bytes = (encoding ?? "UNICODE").ToUpper() == "UNICODE" ? Encoding.Unicode.GetBytes(s1) : Encoding.UTF8.GetBytes(s1);
+                var stream = new System.IO.MemoryStream(bytes);
                 // The ruleset name becomes part of the file name, so CleanFilename is applied to
                 // it; for example the name "A/B" would otherwise put a path separator into the
                 // name.
