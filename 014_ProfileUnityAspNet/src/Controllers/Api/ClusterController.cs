@@ -1389,9 +1389,9 @@ namespace ProfileUnity.AspNet.Controllers.Api
                         client.Credentials = new NetworkCredential(creds.Username, creds.Password, creds.Domain);
                         client.Authenticate();
 
-                        string results2 = client.DownloadString("api/cluster/rabbit/settings");
+                        string responseText = client.DownloadString("api/cluster/rabbit/settings");
                         WebMessage<RabbitMqSettings> webMessage =
-                            results2.ParseJson<WebMessage<RabbitMqSettings>>();
+                            responseText.ParseJson<WebMessage<RabbitMqSettings>>();
 
                         var settings = webMessage.Tag;
 
