@@ -1129,7 +1129,7 @@ namespace ProfileUnity.AspNet.Controllers.Api
                     }
                     // Use AddConfirmKey for new nodes; fall back to ClusterConfiguration.Key for legacy
                     var signingKey = _clusterModeManager.GetAddConfirmKey() ?? _clusterProuSettings.ClusterConfiguration?.Key ?? string.Empty;
-                    _logger.Debug($" ** CLUSTER:: add/confirm (sender): {ClusterSecurityUtility.GetDebugClusterKeyDescription(string.IsNullOrEmpty(signingKey) ? (string)null : signingKey)}");
+                    _logger.Debug($" ** CLUSTER:: add/confirm (sender): {ClusterSecurityUtility.GetDebugClusterKeyDescription(string.IsNullOrEmpty(signingKey) ? null : signingKey)}");
                     var signature = ClusterSecurityUtility.ComputeLocalSettingsHmac(normalizedForSignature, signingKey);
 
                     _logger.Debug(
