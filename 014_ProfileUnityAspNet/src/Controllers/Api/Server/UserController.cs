@@ -679,7 +679,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
 
                             foreach (var groupSid in groupSids)
                             {
-                                if (prouAdministrators.Any(x => x.Name.Equals(groupSid.Name.ToString(),
+                                if (prouAdministrators.Any(x => x.Name.Equals(groupSid.Name,
                                         StringComparison.OrdinalIgnoreCase)))
                                 {
                                     // The change only affects the response proxy; it is not saved
