@@ -210,7 +210,7 @@ namespace ProfileUnity.AspNet.Manager
                 _logManager.Debug("Authentication Domain: " + _cachedAuthenticationDomain);
 
                 // Pre-Startup 
-                _firewallManager.OpenPort((int)BaseUri.Port);
+                _firewallManager.OpenPort(BaseUri.Port);
 
                 // Cache off info for determining if restart is required.
                 _forceCertificateOverwrite = forceCertificateOverwrite;
