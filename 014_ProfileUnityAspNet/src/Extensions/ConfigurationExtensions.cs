@@ -85,12 +85,12 @@ namespace ProfileUnity.AspNet.Extensions
 
         public static Configuration ResolveFilters(this Configuration configuration, IList<Filter> filters, ref List<string> warnings)
         {
-            var found = warnings;
+            var warningList = warnings;
             Filter Find(Filter filter, string id)
             {
                 if (filter == null && id.IsEmpty()) return null;
                 var match = filter?.Name != null ? filters.FirstOrDefault(f => f.Name.EqualsIc(filter.Name)) : filters.FirstOrDefault(f => f.Id == id);
-                if (match == null) found.Add($"Filter '{filter?.Name ?? id}' could not be found.");
+                if (match == null) warningList.Add($"Filter '{filter?.Name ?? id}' could not be found.");
                 return match;
             }
 
