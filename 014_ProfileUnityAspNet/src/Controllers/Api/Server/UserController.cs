@@ -200,8 +200,8 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                                 // The signed-in name is split into domain and account parts, for
                                 // example "corp\\jdoe" into "corp" and "jdoe", before the by-name
                                 // search.
-                                LdapUtility.ParseDomainAndUser(name, out var domain, out var user_);
-                                adUser = _activeDirectoryManager.GetUserByUsername(domain, user_, false, windowsCredentials);
+                                LdapUtility.ParseDomainAndUser(name, out var accountName, out var domain);
+                                adUser = _activeDirectoryManager.GetUserByUsername(accountName, domain, false, windowsCredentials);
                             }
                             
                         }
