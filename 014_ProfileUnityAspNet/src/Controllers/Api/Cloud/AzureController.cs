@@ -312,7 +312,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
                     SameSite = SameSiteMode.Lax
                 };
 
-                Response.Cookies.Append("_onBehalfOfToken", token.ToString(), options);
+                Response.Cookies.Append("_onBehalfOfToken", token, options);
                 Response.Cookies.Append("_isAzureAuthenticated", "true", optionsUi);
             }
 
