@@ -359,10 +359,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
 
                 //--- Set the user list (and count) for this detail
                 detail.Users = users;
-                var tmpCount = users.Count();
+                var userCount = users.Count();
                 // A blank count marks an unfiltered rule with no computed users, which applies to
                 // everyone, unlike a filtered rule that matched 0 users.
-                detail.UserCount = (detail.Filter == null && tmpCount == 0 ? "" : tmpCount.ToString() );
+                detail.UserCount = (detail.Filter == null && userCount == 0 ? "" : userCount.ToString() );
             }
 
             //--- Determine the distinct detail list
@@ -394,10 +394,10 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
             foreach (var summary in summaryData)
             {
                 summary.Users = summary.Users?.Distinct().ToList();
-                var tmpCount = summary.Users?.Count() ?? 0;
+                var userCount = summary.Users?.Count() ?? 0;
                 var numNonFilterDetails = summary.Details.Count(x => x.Filter == null);
                 // A summary is blank when it has an unfiltered detail and no users.
-                summary.UserCount = (numNonFilterDetails > 0 && tmpCount == 0 ? "" : tmpCount.ToString());
+                summary.UserCount = (numNonFilterDetails > 0 && userCount == 0 ? "" : userCount.ToString());
             }
 
             //--- Sort the user details by rule, ruleType and userCount (blank at top)
