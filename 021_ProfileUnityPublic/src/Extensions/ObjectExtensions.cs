@@ -28,7 +28,7 @@ namespace ProfileUnity.Public.Extensions
             )
         {
             var diffs = Comparer.GetDifferential(
-                    (object) original,
+                    original,
                     updated
                 );
 
