@@ -96,10 +96,10 @@ namespace ProfileUnity.Public.Utility
         /// </summary>
         public static void WriteAllText(string path, string contents)
         {
-            var parentDirectoryInfo = new FileInfo(path);
-            if (!Directory.Exists(parentDirectoryInfo.DirectoryName))
+            var fileInfo = new FileInfo(path);
+            if (!Directory.Exists(fileInfo.DirectoryName))
             {
-                Directory.CreateDirectory(parentDirectoryInfo.DirectoryName);
+                Directory.CreateDirectory(fileInfo.DirectoryName);
             }
 
             File.WriteAllText(path, contents);
@@ -145,8 +145,8 @@ namespace ProfileUnity.Public.Utility
             // Copy carries the source attributes over. The read-only flag is cleared first and
             // restored on both files afterwards. SetAttributes replaces all attributes, so any
             // other flags on the source are dropped.
-            var prouFile = new FileInfo(sourceFileName);
-            var isReadOnly = prouFile.IsReadOnly;
+            var sourceFile = new FileInfo(sourceFileName);
+            var isReadOnly = sourceFile.IsReadOnly;
             if (isReadOnly)
             {
                 File.SetAttributes(sourceFileName, FileAttributes.Normal);
