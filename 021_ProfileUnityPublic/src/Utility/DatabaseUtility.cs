@@ -141,37 +141,37 @@ namespace ProfileUnity.Public.Utility
             backupArchives.AddRange(GetBackupArchives(baseBackupDir));
             // With includeProcessing false, files ending in ".processing" are dropped, compared
             // case-insensitively under the current culture.
-            Directory.GetFiles(baseBackupDir).Where(x => includeProcessing || !x.EndsWith(".processing", System.StringComparison.CurrentCultureIgnoreCase)).ForEach(di =>
+            Directory.GetFiles(baseBackupDir).Where(x => includeProcessing || !x.EndsWith(".processing", System.StringComparison.CurrentCultureIgnoreCase)).ForEach(filePath =>
              {
                  // The whole path returned by GetFiles is parsed against the timestamp format, so
                  // an entry is only taken up when that full string matches exactly.
-                 if (DateTime.TryParseExact(di, @"yyyyMMdd\THHmmss",
+                 if (DateTime.TryParseExact(filePath, @"yyyyMMdd\THHmmss",
                          CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal,
                          out var date) == false) return;
 
                  //If the folder has a Failed marker file then return a failed backup
-                 if (File.Exists(Path.Combine(di, ".failed")))
+                 if (File.Exists(Path.Combine(filePath, ".failed")))
                  {
                      backupArchives.Add(new BackupArchive { Created = date, State = "Failed - See Logs" });
                      return;
                  }
 
-                 var filename = $"ProU-Backup-{di}.zip";
+                 var filename = $"ProU-Backup-{filePath}.zip";
 
                  // A .path marker takes precedence over .cloud; when present, its first line is
                  // the local folder and the second line is read and discarded.
-                 var folderInfo = new FileInfo(Path.Combine(di, ".path"));
-                 if (folderInfo.Exists)
+                 var pathFile = new FileInfo(Path.Combine(filePath, ".path"));
+                 if (pathFile.Exists)
                  {
                      var localPath = "";
-                     using (var sr = folderInfo.OpenText())
+                     using (var sr = pathFile.OpenText())
                      {
                          localPath = sr.ReadLine();
                          sr.ReadLine();
                      }
                      backupArchives.Add(new BackupArchive
                      {
-                         Id = di,
+                         Id = filePath,
                          Created = date,
                          Filename = filename,
                          Fullpath = (string.IsNullOrEmpty(localPath) ? Path.Combine(baseBackupDir, filename) : localPath + "/" + filename),
@@ -180,7 +180,7 @@ namespace ProfileUnity.Public.Utility
                      return;
                  }
 
-                 var cloudFilePath = Path.Combine(di, ".cloud");
+                 var cloudFilePath = Path.Combine(filePath, ".cloud");
                  var cloudFile = new FileInfo(cloudFilePath);
                  if (cloudFile.Exists)
                  {
@@ -195,7 +195,7 @@ namespace ProfileUnity.Public.Utility
                      // GetBackupArchives stores the id read from that file.
                      backupArchives.Add(new BackupArchive
                      {
-                         Id = di,
+                         Id = filePath,
                          Created = date,
                          Filename = filename,
                          Fullpath = (string.IsNullOrEmpty(cloudPath) ? Path.Combine(baseBackupDir, filename) : cloudPath + "/" + filename),
