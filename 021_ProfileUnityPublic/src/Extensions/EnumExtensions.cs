@@ -30,11 +30,11 @@ namespace ProfileUnity.Public.Extensions {
 		public static string GetDescription(this Enum value) {
 			// Looks up the field by the value's name and reads only attributes declared directly
 			// on it. Without one, the plain member name is returned.
-			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
+			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] attributes) || attributes.Length == 0) {
 				return value.ToString();
 			}
 
-			return fi[0].Description;
+			return attributes[0].Description;
 		}
 
 		/// <summary>
@@ -43,11 +43,11 @@ namespace ProfileUnity.Public.Extensions {
 		/// <param name="value">The enum field</param>
 		/// <returns>The example</returns>
 		public static string GetExample(this Enum value) {
-			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
+			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] attributes) || attributes.Length == 0) {
 				return value.ToString();
 			}
 
-			return fi[0].Example;
+			return attributes[0].Example;
 		}
 
 		/// <summary>
@@ -126,12 +126,12 @@ namespace ProfileUnity.Public.Extensions {
 		/// <param name="value">The enum field</param>
 		/// <returns>The order</returns>
 		public static int GetOrder(this Enum value) {
-			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi) || fi.Length == 0) {
+			if (!(GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] attributes) || attributes.Length == 0) {
 				// 0 when the field has no EnumDescriptionAttribute.
 				return 0;
 			}
 
-			return fi[0].Order;
+			return attributes[0].Order;
 		}
 
 		/// <summary>
@@ -141,7 +141,7 @@ namespace ProfileUnity.Public.Extensions {
 		/// <returns>True if disabled</returns>
 		public static bool IsDisabled(this Enum value) {
 			// False when the field has no EnumDescriptionAttribute.
-			return GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] fi && fi.Length != 0 && fi[0].Disabled;
+			return GetDeclaredField(value).GetCustomAttributes(typeof(EnumDescriptionAttribute), false) is EnumDescriptionAttribute[] attributes && attributes.Length != 0 && attributes[0].Disabled;
 		}
 
 		/// <summary>
