@@ -150,7 +150,7 @@ namespace ProfileUnity.Public.Extensions {
 		/// <param name="value">The source to use for enhanced formatting</param>
 		/// <returns>A more friendly version of the enumeration name</returns>
 		public static string ToFriendlyString(this Enum value) {
-			var source = new StringBuilder();
+			var result = new StringBuilder();
 			var str = value.ToString();
 			var start = 0;
 			var end = 0;
@@ -158,12 +158,12 @@ namespace ProfileUnity.Public.Extensions {
 			// "User Profile", and "ABC" gives "A B C", because every capital starts a new word.
 			for (int p = 0; p <= str.Length; p++) {
 				if (p == str.Length) {
-					source.Append(str.Substring(start, end));
+					result.Append(str.Substring(start, end));
 					break;
 				}
 
 				if (Char.IsUpper(str[p]) && p > 0) {
-					source.Append(str.Substring(start, end) + " ");
+					result.Append(str.Substring(start, end) + " ");
 					end = 0;
 					start = p;
 				}
@@ -171,7 +171,7 @@ namespace ProfileUnity.Public.Extensions {
 				end++;
 			}
 
-			return source.ToString();
+			return result.ToString();
 		}
 
 		/// <summary>
