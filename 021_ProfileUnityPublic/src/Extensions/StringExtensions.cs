@@ -405,12 +405,12 @@ namespace ProfileUnity.Public.Extensions
         {
             // Null input throws at value.Length. The SecureString is not made read-only, and the
             // caller owns and disposes it.
-            var str = new SecureString();
+            var secureString = new SecureString();
             var length = value.Length;
             foreach (var c in value.ToCharArray(0, length))
-                str.AppendChar(c);
+                secureString.AppendChar(c);
 
-            return str;
+            return secureString;
         }
 
         /// <summary>
@@ -453,7 +453,7 @@ namespace ProfileUnity.Public.Extensions
         {
             // Empty, whitespace-only or "0" yields the current UTC time instead of throwing.
             if (value.IsEmpty() || value == "0") return DateTime.UtcNow;
-            var _epoch = EnvironmentUtility.EpochConstant;
+            var epoch = EnvironmentUtility.EpochConstant;
             var epochStrLength = 8;
             // The first 8 hex digits are a count of seconds. Strings shorter than 8 characters
             // throw here.
@@ -462,7 +462,7 @@ namespace ProfileUnity.Public.Extensions
             // Seconds times 10,000,000 gives ticks added to EpochConstant. Prefix "5f000000" is
             // 1,593,835,520 s, which is 15,938,355,200,000,000 ticks. The result's Kind is
             // Unspecified.
-            var createdDate = new DateTime(_epoch + (unixTime * 10000000));
+            var createdDate = new DateTime(epoch + (unixTime * 10000000));
             return createdDate;
         }
 
@@ -661,10 +661,10 @@ namespace ProfileUnity.Public.Extensions
         /// <returns></returns>
         public static Uri ToUri(this string value)
         {
-            var aValue = "";
-            if (!value.Contains("://")) aValue = "http://";
+            var schemePrefix = "";
+            if (!value.Contains("://")) schemePrefix = "http://";
 
-            var uribuilder = new UriBuilder(aValue + value);
+            var uribuilder = new UriBuilder(schemePrefix + value);
             return uribuilder.Uri;
         }
 
@@ -833,11 +833,11 @@ namespace ProfileUnity.Public.Extensions
             while ((foundAt = str.IndexOf(oldValue, currentPos, comparisonType)) != valueNotFound)
             {
                 // Append all characters until the found replacement.
-                int charsUntilReplacment = foundAt - currentPos;
-                bool isNothingToAppend = charsUntilReplacment == 0;
+                int charsUntilReplacement = foundAt - currentPos;
+                bool isNothingToAppend = charsUntilReplacement == 0;
                 if (!isNothingToAppend)
                 {
-                    resultStrBuilder.Append(str, currentPos, charsUntilReplacment);
+                    resultStrBuilder.Append(str, currentPos, charsUntilReplacement);
                 }
 
                 // Process the replacement.
