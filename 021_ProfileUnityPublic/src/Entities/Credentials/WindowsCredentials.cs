@@ -112,10 +112,10 @@ public class WindowsCredentials : IWindowsCredentials
         // Splits at the first backslash. "CORP\bob" becomes "bob@CORP", using the NetBIOS name
         // rather than a DNS suffix.
         var slashIndex = Username.IndexOf( @"\", StringComparison.Ordinal );
-        var u = Username.Substring( slashIndex + 1);
-        var d = Username.Substring(0, slashIndex);
+        var user = Username.Substring( slashIndex + 1);
+        var domain = Username.Substring(0, slashIndex);
 
-        return "{0}@{1}".F(u, d);
+        return "{0}@{1}".F(user, domain);
     }
     
     public string Username => _username;
