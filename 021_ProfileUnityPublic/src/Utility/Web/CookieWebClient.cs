@@ -156,11 +156,11 @@ namespace ProfileUnity.Public.Utility.Web
             if (uri.Query == string.Empty && QueryString != null)
             {
                 var b = new StringBuilder();
-                var delimeter = string.Empty;
+                var delimiter = string.Empty;
                 for (var i = 0; i < QueryString.Count; i++)
                 {
-                    b.Append(delimeter + QueryString.AllKeys[i] + "=" + QueryString[i]);
-                    delimeter = "&";
+                    b.Append(delimiter + QueryString.AllKeys[i] + "=" + QueryString[i]);
+                    delimiter = "&";
                 }
                 uri = new UriBuilder(uri) { Query = b.ToString() }.Uri;
             }
