@@ -321,7 +321,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 var parms = new List<string>();
                 var criteria = new List<string>();
                 var iFilter = true;
-                IList<IDisk<IVirtualMachine, IMount, ILink, IDiskMirror>> dic;
+                IList<IDisk<IVirtualMachine, IMount, ILink, IDiskMirror>> disks;
                 int hitCount;
 
                 if (SearchTerm.IsNotEmpty())
@@ -337,7 +337,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                         parms.Add("VolumeLabel"); criteria.Add(term);
                     }
 
-                    dic = FlexDiskManager.Web().Get.DiskSearch(new ResultsFilter
+                    disks = FlexDiskManager.Web().Get.DiskSearch(new ResultsFilter
                     {
                         SortField = SortBy,
                         SortOrder = SortOrder,
@@ -347,7 +347,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 }
                 else
                 {
-                    dic = FlexDiskManager.Web().Get.Disks(new ResultsFilter
+                    disks = FlexDiskManager.Web().Get.Disks(new ResultsFilter
                     {
                         SortField = SortBy,
                         SortOrder = SortOrder,
@@ -357,7 +357,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                     hitCount = FlexDiskManager.Web().Get.DiskInfo("Dia").TotalCount;
                 }
 
-                diskList.AddRange(dic.Where(d => (d.HostVm != null && (d.HostVm.Kind == "Dia" || d.HostVm.Kind == "Edit")) || (!d.Udd && !d.Writable && !d.Template)).Select(d => d.MapTo<Disk<VirtualMachine, Mount, Link, DiskMirror>>()));
+                diskList.AddRange(disks.Where(d => (d.HostVm != null && (d.HostVm.Kind == "Dia" || d.HostVm.Kind == "Edit")) || (!d.Udd && !d.Writable && !d.Template)).Select(d => d.MapTo<Disk<VirtualMachine, Mount, Link, DiskMirror>>()));
 
             
                 var apps = FlexAppPackageManager.GetAll(CurrentUserId, f => f.PackageType == FlexAppPackageType.Flexapp).ToList();
@@ -450,7 +450,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 var diskList = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
                 var parms = new List<string>();
                 var criteria = new List<string>();
-                IList<IDisk<IVirtualMachine, IMount, ILink, IDiskMirror>> dic;
+                IList<IDisk<IVirtualMachine, IMount, ILink, IDiskMirror>> disks;
                 int hitCount;
 
                 if (SearchTerm.IsNotEmpty())
@@ -466,7 +466,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                         parms.Add("Pools"); criteria.Add(term);
                     }
 
-                    dic = FlexDiskManager.Web().Get.DiskSearch(new ResultsFilter
+                    disks = FlexDiskManager.Web().Get.DiskSearch(new ResultsFilter
                     {
                         SortField = SortBy,
                         SortOrder = SortOrder,
@@ -476,7 +476,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
 			    }
 			    else
                 {
-			        dic = FlexDiskManager.Web().Get.Disks(new ResultsFilter
+			        disks = FlexDiskManager.Web().Get.Disks(new ResultsFilter
 			        {
 			            SortField = SortBy,
 			            SortOrder = SortOrder,
@@ -486,7 +486,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
 			        hitCount = FlexDiskManager.Web().Get.DiskInfo().TotalCount;
                 }
 
-                diskList.AddRange(dic.Select(x => x.MapTo<Disk<VirtualMachine, Mount, Link, DiskMirror>>()));
+                diskList.AddRange(disks.Select(x => x.MapTo<Disk<VirtualMachine, Mount, Link, DiskMirror>>()));
 			
                 var apps = FlexAppPackageManager.GetAll(CurrentUserId, f => f.PackageType == FlexAppPackageType.Flexapp).ToList();
 
@@ -530,13 +530,13 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
             try
             {
                 var diskList = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
-                var tmpList = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
+                var filtered = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
                 var parms = new List<string>();
                 var criteria = new List<string>();
 
 
                 //Filter out dia disks but keep udd disks and applications
-                var dic = FlexDiskManager.Web().Get.Disks(new ResultsFilter
+                var disks = FlexDiskManager.Web().Get.Disks(new ResultsFilter
                 {
                     SortField = SortBy,
                     SortOrder = SortOrder,
@@ -546,7 +546,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
 
                 var hitCount = FlexDiskManager.Web().Get.DiskInfo("Udd").TotalCount;
 
-                diskList.AddRange(dic.Where(d => (d.HostVm != null && d.HostVm.Kind != "Dia" && d.HostVm.Kind != "Edit") || d.Udd).Select(d => d.MapTo<Disk<VirtualMachine, Mount, Link, DiskMirror>>()));
+                diskList.AddRange(disks.Where(d => (d.HostVm != null && d.HostVm.Kind != "Dia" && d.HostVm.Kind != "Edit") || d.Udd).Select(d => d.MapTo<Disk<VirtualMachine, Mount, Link, DiskMirror>>()));
 
                 // Retrieve assigness
                 foreach (var fdDisk in diskList.Where(fdDisk => fdDisk.Id.IsNotEmpty()))
@@ -554,8 +554,8 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
 
                 if (SearchTerm.IsNotEmpty())
 			    {
-                    //save terms in tmp list
-                    foreach (var df in diskList)
+                    //save matching disks in filtered
+                    foreach (var disk in diskList)
                     {
                         var terms = SearchTerm.Trim().Split(' ');
                         foreach (var term in terms)
@@ -563,40 +563,40 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                             if (term.IsEmpty()) continue;
 
                             // DiskPath
-                            if (CultureInfo.CurrentCulture.CompareInfo.IndexOf(df.DiskPath, term, CompareOptions.IgnoreCase) >= 0)
+                            if (CultureInfo.CurrentCulture.CompareInfo.IndexOf(disk.DiskPath, term, CompareOptions.IgnoreCase) >= 0)
                             {
-                                 tmpList.Add(df);
+                                 filtered.Add(disk);
                                 break;
                             }
 
                             // Assignee name
-                            if (df.Assignees.Any(a => CultureInfo.CurrentCulture.CompareInfo.IndexOf(a.Name, term, CompareOptions.IgnoreCase) >= 0))
+                            if (disk.Assignees.Any(a => CultureInfo.CurrentCulture.CompareInfo.IndexOf(a.Name, term, CompareOptions.IgnoreCase) >= 0))
                             {
-                                 tmpList.Add(df);
+                                 filtered.Add(disk);
                                 break;
                             }
 
                             // Pool Names with "All" filter
                             if (term == "All")
                             {
-                                if (df.Assignees.Any(a => a.Pools.Any(p => p.DisplayName.Contains(String.Empty))))
+                                if (disk.Assignees.Any(a => a.Pools.Any(p => p.DisplayName.Contains(String.Empty))))
                                 {
-                                     tmpList.Add(df);
+                                     filtered.Add(disk);
                                     break;
                                 }
                             }
 
                             // Pool Names
-                            if (df.Assignees.Any(a => a.Pools.Any(p => CultureInfo.CurrentCulture.CompareInfo.IndexOf(p.DisplayName, term, CompareOptions.IgnoreCase) >= 0)))
+                            if (disk.Assignees.Any(a => a.Pools.Any(p => CultureInfo.CurrentCulture.CompareInfo.IndexOf(p.DisplayName, term, CompareOptions.IgnoreCase) >= 0)))
                             {
-                                 tmpList.Add(df);
+                                 filtered.Add(disk);
                                  break;
                             }
 
                             // Datastore name
-                            if (df.HostVm != null && !String.IsNullOrEmpty(df.HostVm.DataStoreMoRef) && df.HostVm.DataStoreMoRef.Contains(term))
+                            if (disk.HostVm != null && !String.IsNullOrEmpty(disk.HostVm.DataStoreMoRef) && disk.HostVm.DataStoreMoRef.Contains(term))
                             {
-                                 tmpList.Add(df);
+                                 filtered.Add(disk);
                                 break;
                             }
                         }
@@ -604,16 +604,16 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 }
 			    else
                 {
-                    tmpList.AddRange(diskList);;
+                    filtered.AddRange(diskList);;
                 }
 
                 diskList = new List<Disk<VirtualMachine, Mount, Link, DiskMirror>>();
                 for (var i =(Page*Rows)-Rows;i<Page*Rows;i++)
                 {
-                    if (i > tmpList.Count-1)break;
-                    diskList.Add(tmpList[i]);
+                    if (i > filtered.Count-1)break;
+                    diskList.Add(filtered[i]);
                 }
-                hitCount = tmpList.Count;
+                hitCount = filtered.Count;
 
                 webMessage.Tag = this.WrapGridResults(diskList, Page, Rows, hitCount);
             }
