@@ -152,13 +152,13 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
 
         private List<Rule> Translate(IList<FlexAppDia> flexAppDias)
         {
-            var return_ = new List<Rule>();
+            var rules = new List<Rule>();
             if (flexAppDias == null)
-                return return_;
+                return rules;
 
             foreach (var flexAppDia in flexAppDias)
-                return_.AddRange(Translate(flexAppDia));
-            return return_;
+                rules.AddRange(Translate(flexAppDia));
+            return rules;
         }
 
         /// <summary>
@@ -167,7 +167,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
         /// </summary>
         private List<Rule> Translate(FlexAppDia flexAppDia)
         {
-            var return_ = new List<Rule>();
+            var rules = new List<Rule>();
             foreach (var package in flexAppDia.FlexAppPackages)
             {
                 // The package is loaded by id. If GetById returns null, the property access on the
@@ -176,7 +176,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                 var version = BuildVersion(flexAppPackage.VersionMajor.ToString(), flexAppPackage.VersionMinor.ToString(), flexAppPackage.VersionBuild.ToString(), flexAppPackage.VersionRevision.ToString());
                 if (!string.IsNullOrEmpty(version))
                     version = " " + version;
-                return_.Add(new Rule
+                rules.Add(new Rule
                 {
                     Name = flexAppPackage.Name + version,
                     Description = flexAppDia.Description,
@@ -184,7 +184,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                     Filter = Translate(flexAppDia.Filter),
                 });
             }
-            return return_;
+            return rules;
         }
 
         /// <summary>Joins the version together in the appropriate places.</summary>
