@@ -256,17 +256,17 @@ namespace ProfileUnity.Web.Modules.Main
 
                 var links = ((SAMLHttpResponse)Saml.Context.Response).URL;
 
-                var resposnse = Response.AsRedirect(links);
+                var response = Response.AsRedirect(links);
 
 
-                resposnse.Cookies.AddRange(Request.Cookies.Select(c => new NancyCookie(c.Key, c.Value)));
+                response.Cookies.AddRange(Request.Cookies.Select(c => new NancyCookie(c.Key, c.Value)));
 
                 var samlCookies = Saml.Context.Response.Cookies;
 
-                resposnse.Cookies.AddRange(samlCookies.AllKeys.Select(k => samlCookies[k].MapTo<NancyCookie>()));
+                response.Cookies.AddRange(samlCookies.AllKeys.Select(k => samlCookies[k].MapTo<NancyCookie>()));
 
 
-                foreach (var c in resposnse.Cookies.Where(x => x.Expires == DateTime.MinValue))
+                foreach (var c in response.Cookies.Where(x => x.Expires == DateTime.MinValue))
                     c.Expires = null;
 
 
@@ -275,7 +275,7 @@ namespace ProfileUnity.Web.Modules.Main
 
 
 
-                return resposnse;
+                return response;
 
             }
 
