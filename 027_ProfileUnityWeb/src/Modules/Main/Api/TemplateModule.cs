@@ -422,13 +422,13 @@ namespace ProfileUnity.Web.Modules.Main.Api
                         {
                             // Just in case they send over a configuration artifact.  This is no longer advertised, but may show up anyway.
                             // It seems silly, but one could export a configuration from any ProfileUnity machine.  This will improve compatibility.
-                            var tmp = json.ParseJson<Template>(false);
+                            var bareTemplate = json.ParseJson<Template>(false);
                             // A bare upload with no configuration body cannot be used as a
                             // template and is rejected.
-                            if (tmp?.Configuration == null)
+                            if (bareTemplate?.Configuration == null)
                                 throw new InvalidTemplateImportException(Res.InvalidTemplateImport);
 
-                            templates.Add(UpdateTemplate(tmp, allTemplates));
+                            templates.Add(UpdateTemplate(bareTemplate, allTemplates));
                         }  
                         message.Tag = templates;
                     }
