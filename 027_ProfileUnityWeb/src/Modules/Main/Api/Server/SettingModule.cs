@@ -863,9 +863,9 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
             Type propertyType = property.GetType();
             if (valueAsObject)
             {
-                string valueash = value as string;
+                string valueAsString = value as string;
 
-                value = valueash.ParseJson(propertyType);
+                value = valueAsString.ParseJson(propertyType);
             }
 
             TType valueAsType = (TType)Convert.ChangeType(value, propertyType);
