@@ -79,27 +79,27 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
                 x509Certificate2.MapTo(this);
 
                 var infoSplit = RegexUtility.DistinguishNameSplit.Split(Issuer).ToList();
-                var commonName = infoSplit.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
-                if (commonName.IsEmpty())
-                    commonName = infoSplit.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
-                if (commonName.IsEmpty())
-                    commonName = infoSplit.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
-                if (commonName.IsNotEmpty())
+                var issuerPart = infoSplit.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
+                if (issuerPart.IsEmpty())
+                    issuerPart = infoSplit.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
+                if (issuerPart.IsEmpty())
+                    issuerPart = infoSplit.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
+                if (issuerPart.IsNotEmpty())
                 {
-                    var index = commonName.IndexOf("=");
-                    Issuer = commonName.Trim().Replace("\"", "").Substring(index + 1);
+                    var index = issuerPart.IndexOf("=");
+                    Issuer = issuerPart.Trim().Replace("\"", "").Substring(index + 1);
                 }
 
                 var subjectSplit = RegexUtility.DistinguishNameSplit.Split(Subject).ToList();
-                var commonName2 = subjectSplit.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
-                if (commonName2.IsEmpty())
-                    commonName2 = subjectSplit.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
-                if (commonName2.IsEmpty())
-                    commonName2 = subjectSplit.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
-                if (commonName2.IsNotEmpty())
+                var subjectPart = subjectSplit.FirstOrDefault(s => s.Trim().StartsWith("CN=", StringComparison.InvariantCultureIgnoreCase));
+                if (subjectPart.IsEmpty())
+                    subjectPart = subjectSplit.FirstOrDefault(s => s.Trim().StartsWith("OU=", StringComparison.InvariantCultureIgnoreCase));
+                if (subjectPart.IsEmpty())
+                    subjectPart = subjectSplit.FirstOrDefault(s => s.Trim().StartsWith("O=", StringComparison.InvariantCultureIgnoreCase));
+                if (subjectPart.IsNotEmpty())
                 {
-                    var index = commonName2.IndexOf("=");
-                    Subject = commonName2.Trim().Replace("\"", "").Substring(index + 1);
+                    var index = subjectPart.IndexOf("=");
+                    Subject = subjectPart.Trim().Replace("\"", "").Substring(index + 1);
                 }
             }
 
