@@ -227,9 +227,9 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
                     }
                 }
 
-                var template2 = _fileManager.ServerSideTemplateToClientSide(serverTemplate);
+                var updatedTemplate = _fileManager.ServerSideTemplateToClientSide(serverTemplate);
 
-                msg.Tag = template2;
+                msg.Tag = updatedTemplate;
 
             }
             catch (Exception ex)
