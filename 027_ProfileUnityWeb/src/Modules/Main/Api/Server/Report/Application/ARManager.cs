@@ -544,20 +544,19 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                 }
             }
 
-            var details2 = new List<ApplicationReportDetail>();
-            details2 = details;
+            var matchingDetails = details;
 
             // Intersect compares by the detail's own equality. The details all come from the same
             // cached list, so each is matched against itself.
-            details2 = details2.Intersect(detailsGroup).ToList();
-            details2 = details2.Intersect(detailsUser).ToList();
-            details2 = details2.Intersect(detailsConfig).ToList();
-            details2 = details2.Distinct().OrderBy(x => x.Rule).ThenBy(x => x.RuleType).ThenBy(x => x.UserCount).ToList();
+            matchingDetails = matchingDetails.Intersect(detailsGroup).ToList();
+            matchingDetails = matchingDetails.Intersect(detailsUser).ToList();
+            matchingDetails = matchingDetails.Intersect(detailsConfig).ToList();
+            matchingDetails = matchingDetails.Distinct().OrderBy(x => x.Rule).ThenBy(x => x.RuleType).ThenBy(x => x.UserCount).ToList();
 
 
             // pick the summaries
             var summaries = new List<ApplicationReportSummary>();
-            foreach (var detail in details2)
+            foreach (var detail in matchingDetails)
             {
                 // A summary is kept when it holds any surviving detail. It still shows all its
                 // users and details, not only the ones that matched.
@@ -572,7 +571,7 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server.Report.Application
                 // Summary of report for each rule, details of each group that is part of that rule
                 //
                 Summary = summaries,
-                Detail = details2
+                Detail = matchingDetails
             };
 
             _logManager.Info($"{nameof(ARManager)}.{nameof(BuildReport)} elapsed:{sw.Elapsed} details:{r.Detail.Count} summaries:{r.Summary.Count}");
