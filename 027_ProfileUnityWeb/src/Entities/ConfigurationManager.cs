@@ -579,12 +579,12 @@ namespace ProfileUnity.Web.Entities
             var previousName = entity.Name;
             var title = $"{previousName}{" - Copy"}{""}";
             const string copy = " - Copy";
-            var found = 1;
+            var suffix = 1;
 
             while (configurations.FirstOrDefault(x => x.Name == title) != null)
             {
-                title = $"{previousName}{copy}{$" ({found})"}";
-                found++;
+                title = $"{previousName}{copy}{$" ({suffix})"}";
+                suffix++;
             }
 
             entity.Name = title;
