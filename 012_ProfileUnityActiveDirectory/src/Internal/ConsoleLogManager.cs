@@ -115,16 +115,14 @@ internal class ConsoleLogManager : ILogManager
 
     public void LogException(Public.Enums.LogLevel logLevel, string message, Exception exception)
     {
-        string message2 = message;
-        Console.Error.WriteLine($"{logLevel} {message2}");
+        Console.Error.WriteLine($"{logLevel} {message}");
         Console.Error.WriteLine($"{logLevel} Exception: {exception.GetType().Name} {exception.Message}");
         Console.Error.WriteLine($"{logLevel} StackTrace: {exception.StackTrace}");
     }
 
     public void LogMessage(Public.Enums.LogLevel logLevel, string message)
     {
-        string message2 = message;
-        Console.Error.WriteLine($"{logLevel} {message2}");
+        Console.Error.WriteLine($"{logLevel} {message}");
     }
 
     public string ReadLastLines(int numberOfLinesFromEnd)
