@@ -99,16 +99,16 @@ internal class ConsoleLogManager : ILogManager
     {
         // Formatting happens only when arguments are given, so a message with literal braces and
         // no arguments is printed unchanged.
-        string message2 = ((args.Length != 0) ? string.Format(message, args) : message);
-        Console.Error.WriteLine($"{logLevel} {message2}");
+        string formattedMessage = ((args.Length != 0) ? string.Format(message, args) : message);
+        Console.Error.WriteLine($"{logLevel} {formattedMessage}");
     }
 
     public void Log(Public.Enums.LogLevel logLevel, Exception exception, string message, params object[] args)
     {
         // With arguments, braces in the message must be valid format placeholders or string.Format
         // throws.
-        string message2 = ((args.Length != 0) ? string.Format(message, args) : message);
-        Console.Error.WriteLine($"{logLevel} {message2}");
+        string formattedMessage = ((args.Length != 0) ? string.Format(message, args) : message);
+        Console.Error.WriteLine($"{logLevel} {formattedMessage}");
         Console.Error.WriteLine($"{logLevel} Exception: {exception.GetType().Name} {exception.Message}");
         Console.Error.WriteLine($"{logLevel} StackTrace: {exception.StackTrace}");
     }
