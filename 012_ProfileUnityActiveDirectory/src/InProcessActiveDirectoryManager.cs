@@ -953,12 +953,12 @@ namespace ProfileUnity.ActiveDirectory
                 try
                 {
                     domain = domain.Coalesce(SettingsDomain.Coalesce(EnvironmentUtility.DomainName));
-                    var tmp = ouName.ToLower().Replace("ldap://", "");
-                    if (tmp.Length > domain.Length && tmp.StartsWith(domain.ToLower()))
+                    var ouDistinguishedName = ouName.ToLower().Replace("ldap://", "");
+                    if (ouDistinguishedName.Length > domain.Length && ouDistinguishedName.StartsWith(domain.ToLower()))
                     {
-                        tmp = tmp.Substring(domain.Length + 1); // +1 removes the '/' character as well
+                        ouDistinguishedName = ouDistinguishedName.Substring(domain.Length + 1); // +1 removes the '/' character as well
                     }
-                    var filter = $"(&(objectCategory=organizationalUnit)(distinguishedName={EscapeLdapFilter(tmp)}))";
+                    var filter = $"(&(objectCategory=organizationalUnit)(distinguishedName={EscapeLdapFilter(ouDistinguishedName)}))";
                     var searchResult = GetOneObject(filter, domain);
                     return GetOrganizationalUnit(searchResult);
                 }
