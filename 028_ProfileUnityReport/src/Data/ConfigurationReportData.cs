@@ -1483,7 +1483,7 @@ namespace ProfileUnity.Report.Data
             var objDict = new Dictionary<string, string>();
             foreach (var item in vars)
             {
-                objDict[(string)item.Key] = (string)item.Value;
+                objDict[item.Key] = item.Value;
             }
 
             rs.Objects.Add(objDict);
