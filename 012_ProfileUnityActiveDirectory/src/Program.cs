@@ -202,7 +202,7 @@ namespace ProfileUnity.ActiveDirectory
                 else if (methodName.Equals("GetObjectBySid", StringComparison.OrdinalIgnoreCase))
                 {
                     var t = manager.GetObjectBySid(args[i++]);
-                    string json = JsonConvert.SerializeObject((object)t);
+                    string json = JsonConvert.SerializeObject(t);
                     Console.Out.WriteLine(json);
                 }
                 else if (methodName.Equals("GetAdTree", StringComparison.OrdinalIgnoreCase))
@@ -230,7 +230,7 @@ namespace ProfileUnity.ActiveDirectory
                     var credentials = Decrypt(args[i++]);
                     var t = manager.StartTLS(credentials.Username, credentials.Password, credentials.Domain,
                         int.Parse(args[i++]), bool.Parse(args[i++]));
-                    string json = JsonConvert.SerializeObject((object)t);
+                    string json = JsonConvert.SerializeObject(t);
                     Console.Out.WriteLine(json);
                 }
 
