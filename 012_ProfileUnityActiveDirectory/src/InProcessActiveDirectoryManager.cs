@@ -2765,7 +2765,7 @@ namespace ProfileUnity.ActiveDirectory
 
                 using (var cn = new LdapConnection(new LdapDirectoryIdentifier(serverName, ldapPort, false, false)))
                 {
-                    var username_ = new NetworkCredential(username, password, sanitizedDomain);
+                    var networkCredential = new NetworkCredential(username, password, sanitizedDomain);
                     cn.SessionOptions.ProtocolVersion = 3;
                     cn.SessionOptions.VerifyServerCertificate += (sender, certificate) =>
                     {
@@ -2803,7 +2803,7 @@ namespace ProfileUnity.ActiveDirectory
                         _logManager.Debug($"LDAP failed to start TLS on login {ex.GetType().Name} {ex.Message} {ex.StackTrace}");
                         throw;
                     }
-                    cn.Bind(username_);
+                    cn.Bind(networkCredential);
                     _logManager.Debug("StartTLS::Binding successful");
                     return true;
                 }
