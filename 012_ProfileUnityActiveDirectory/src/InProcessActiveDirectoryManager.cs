@@ -1635,8 +1635,8 @@ namespace ProfileUnity.ActiveDirectory
                 throw new Exception("User could not be retrieved from Active Directory");
             }
             _logManager.Debug("Found user: " + result.Path);
-            var k = result.Properties.Cast<DictionaryEntry>().ToArray().ToJson();
-            _logManager.Debug("Found properties: " + k);
+            var propertiesJson = result.Properties.Cast<DictionaryEntry>().ToArray().ToJson();
+            _logManager.Debug("Found properties: " + propertiesJson);
             return ParseAdResult(result, getUserGroups) as User;
         }
 
