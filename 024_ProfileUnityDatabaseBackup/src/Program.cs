@@ -172,7 +172,7 @@ namespace ProfileUnity.DatabaseBackup
         /// </summary>
         internal static DatabaseBackup LoadDatabaseBackupArgs(string[] args)
         {
-            string argumentValue = "";
+            string pendingArgumentName = "";
             var rv = new DatabaseBackup();
 
             foreach (var arg in args)
@@ -181,7 +181,7 @@ namespace ProfileUnity.DatabaseBackup
 
                 // Names are matched without regard to case. A second value for the same name
                 // throws, but only once the first value is non-empty.
-                if (argumentValue.Equals("folder", StringComparison.InvariantCultureIgnoreCase))
+                if (pendingArgumentName.Equals("folder", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (!string.IsNullOrEmpty(rv.Path))
                     {
@@ -190,35 +190,35 @@ namespace ProfileUnity.DatabaseBackup
                     // Surrounding single or double quotes are removed from the folder path only;
                     // the other values keep any quotes.
                     rv.Path = argTrim.Trim(new[] { '"', '\'' });
-                    argumentValue = "";
+                    pendingArgumentName = "";
                     continue;
                 }
 
-                if (argumentValue.Equals("username", StringComparison.InvariantCultureIgnoreCase))
+                if (pendingArgumentName.Equals("username", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (!string.IsNullOrEmpty(rv.Username))
                     {
                         throw new ArgumentException("Invalid argument, multiple instances found in the argument list", arg);
                     }
                     rv.Username = argTrim;
-                    argumentValue = "";
+                    pendingArgumentName = "";
                     continue;
                 }
 
-                if (argumentValue.Equals("password", StringComparison.InvariantCultureIgnoreCase))
+                if (pendingArgumentName.Equals("password", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (!string.IsNullOrEmpty(rv.Password))
                     {
                         throw new ArgumentException("Invalid argument, multiple instances found in the argument list", arg);
                     }
                     rv.Password = argTrim;
-                    argumentValue = "";
+                    pendingArgumentName = "";
                     continue;
                 }
 
                 // CloudCredential is never filled here; only folder, username, password and
                 // cloudId are read.
-                if (argumentValue.Equals("cloudId", StringComparison.InvariantCultureIgnoreCase))
+                if (pendingArgumentName.Equals("cloudId", StringComparison.InvariantCultureIgnoreCase))
                 {
                     if (!string.IsNullOrEmpty(rv.CloudId))
                     {
@@ -226,7 +226,7 @@ namespace ProfileUnity.DatabaseBackup
                     }
 
                     rv.CloudId = argTrim;
-                    argumentValue = "";
+                    pendingArgumentName = "";
                     continue;
                 }
 
@@ -234,7 +234,7 @@ namespace ProfileUnity.DatabaseBackup
                 // stays null.
                 if (argTrim.StartsWith("/"))
                 {
-                    argumentValue = argTrim.Substring(1);
+                    pendingArgumentName = argTrim.Substring(1);
                 }
                 else
                 {
