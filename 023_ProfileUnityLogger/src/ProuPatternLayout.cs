@@ -82,9 +82,9 @@ namespace ProfileUnity.Logger
                 {
                     // The identity is disposed after reading its name and SID.
                     using var windowsIdentity = WindowsIdentity.GetCurrent();
-                    var principalName = windowsIdentity.User?.ToString() ?? "unknown";
+                    var userSid = windowsIdentity.User?.ToString() ?? "unknown";
                     // Compares the account SID to the well-known Local System SID.
-                    return $"{windowsIdentity.Name} - {principalName} - Is Local System service account: {principalName == "S-1-5-18"}";
+                    return $"{windowsIdentity.Name} - {userSid} - Is Local System service account: {userSid == "S-1-5-18"}";
                 })
                 + SafeGet("DateTime", () => DateTime.Now.ToPreferredLabel())
                 + headerHeader + Environment.NewLine;
