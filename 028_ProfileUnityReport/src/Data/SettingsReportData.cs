@@ -84,10 +84,10 @@ namespace ProfileUnity.Report.Data
             });
 
             var tabCloud = new ReportSection { Header = "Cloud" };
-            var cc = CloudCredentials.Select(c => $"{c.Name} [{c.Type.GetName()}]");
+            var cloudCredentialEntries = CloudCredentials.Select(c => $"{c.Name} [{c.Type.GetName()}]");
             tabCloud.Objects.Add(new Dictionary<string, string>()
             {
-                {"Cloud Credentials", string.Join(Environment.NewLine, cc)},
+                {"Cloud Credentials", string.Join(Environment.NewLine, cloudCredentialEntries)},
             });
 
             var tabGlobalVariables = new ReportSection { Header = "Global Variables" };
@@ -108,7 +108,7 @@ namespace ProfileUnity.Report.Data
             var tabClientSettings = new ReportSection { Header = "Client Settings" };
             // A group with no assignments applies to everyone, so it is shown as "All Users". The
             // storage type is a fixed label and is not read from the settings.
-            var ag = Settings.ProfileDisk.GroupSettings.Select(i => $"Groups: {(i.Assignments.Count < 1 ? "All Users" : string.Join(", ", i.Assignments.Select(a => a.Name)))}{Environment.NewLine}" +
+            var groupSettingEntries = Settings.ProfileDisk.GroupSettings.Select(i => $"Groups: {(i.Assignments.Count < 1 ? "All Users" : string.Join(", ", i.Assignments.Select(a => a.Name)))}{Environment.NewLine}" +
                                                                                      $"Storage Type: Microsoft VHDX Image{Environment.NewLine}" +
                                                                                      $"Path: {i.Path.Coalesce("None")}{Environment.NewLine}" +
                                                                                      $"Secondary Path: {i.SecondaryPath.Coalesce("None")}{Environment.NewLine}" +
@@ -117,7 +117,7 @@ namespace ProfileUnity.Report.Data
                                                                                      $"Disk Type: {i.Type}");
             tabClientSettings.Objects.Add(new Dictionary<string, string>()
             {
-                {"Assignments", string.Join($"{Environment.NewLine}{Environment.NewLine}", ag)},
+                {"Assignments", string.Join($"{Environment.NewLine}{Environment.NewLine}", groupSettingEntries)},
                 {"Communication Type", Settings.MessageQueuing.CommunicationType.GetName()},
                 {"Deployment Path", Settings.ProfileDisk.DeploymentPath},
                 {"Overwrite On Deploy", Settings.ProfileDisk.OverwriteOnDeploy.ToString()},
