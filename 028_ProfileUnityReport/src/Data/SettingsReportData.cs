@@ -274,8 +274,8 @@ namespace ProfileUnity.Report.Data
                 {"How Many Days of Records to Keep", Settings.License.DaysToKeep.ToString()},
             });
 
-            var tabNotifcations = new ReportSection { Header = "Notifications" };
-            tabNotifcations.Objects.Add(new Dictionary<string, string>()
+            var tabNotifications = new ReportSection { Header = "Notifications" };
+            tabNotifications.Objects.Add(new Dictionary<string, string>()
             {
                 {"Enable Notifications", Settings.Notification.Enable.ToString()},
                 {"Subject Prefix", Settings.Notification.SubjectPrefix},
@@ -394,7 +394,7 @@ namespace ProfileUnity.Report.Data
                 tabFlexDisk,
                 tabAvdAppAttach,
                 tabLicenseReporting,
-                tabNotifcations,
+                tabNotifications,
                 tabReporting,
                 tabLicServers,
                 tabTemplate,
