@@ -21,11 +21,11 @@ namespace ProfileUnity.WindowsManagement.Commands
 
         public ICommand WithCredentials(IWindowsCredentials windowsCredentials)
         {
-            Arguments.Append(((ICredentials) windowsCredentials).Password.ToNormalString() + " ");
+            Arguments.Append(windowsCredentials.Password.ToNormalString() + " ");
             if (windowsCredentials.Domain.IsEmpty())
-                Arguments.Append("/user:" + ((ICredentials) windowsCredentials).Username);
+                Arguments.Append("/user:" + windowsCredentials.Username);
             else
-                Arguments.Append("/user:" + windowsCredentials.Domain + "\\" + ((ICredentials) windowsCredentials).Username);
+                Arguments.Append("/user:" + windowsCredentials.Domain + "\\" + windowsCredentials.Username);
             return this;
         }
 
