@@ -141,7 +141,7 @@ namespace ProfileUnity.ActiveDirectory
         /// Only enabled searchable domains count. Disabled ones are rejected by GetAllGroups.
         /// </summary>
         private List<string> SettingsSearchableDomains =>
-            (_activeDirectoryProuSettings as IActiveDirectoryProuSettings)
+            _activeDirectoryProuSettings
             ?.SearchableDomains.Where(d => !d.Disabled).Select(d => d.Name).ToList()
             ?? _settingsSearchableDomains;
 
