@@ -44,18 +44,18 @@ namespace ProfileUnity.Report.Data
 					{ "Date Last Modified", filter.DateLastModified.ToPreferredLabel() },
 					{
 						"Rule Aggregate",
-						((FilterRuleAggregateType)filter.RuleAggregate).GetName()
+						filter.RuleAggregate.GetName()
 					},
 					{
 						"Filter Rules",
 						string.Join(Environment.NewLine,
-							filter.FilterRules.Select(x => "{0} {1} {2}".F(((FilterConditionType)x.ConditionType).GetName(),
+							filter.FilterRules.Select(x => "{0} {1} {2}".F(x.ConditionType.GetName(),
 								x.MatchType, x.Value)))
 					},
-					{ "Machine Classes", ((MachineClassFlag)filter.MachineClasses).GetName() },
-					{ "System Events", ((SystemEventFlag)filter.SystemEvents).GetName() },
-					{ "Operating Systems", ((OperatingSystemFlag)filter.OperatingSystems).GetName() },
-					{ "Connections", ((ConnectionFlag)filter.Connections).GetName() },
+					{ "Machine Classes", filter.MachineClasses.GetName() },
+					{ "System Events", filter.SystemEvents.GetName() },
+					{ "Operating Systems", filter.OperatingSystems.GetName() },
+					{ "Connections", filter.Connections.GetName() },
 					{ "Disabled", filter.Disabled.ToString() }
 				};
 
@@ -80,14 +80,14 @@ namespace ProfileUnity.Report.Data
 					{
 						"Registry Rules",
 						string.Join(Environment.NewLine,
-							portabilityRuleset.RegistryRules.Select(x => "{0} {1} {2} {3}".F(((RuleOperationType)x.Operation).GetName(),
-								((RegistryScopeType)x.Scope).GetName(), ((PortabilityRegistryHiveType?)x.Hive).GetName() ?? "", x.Path)))
+							portabilityRuleset.RegistryRules.Select(x => "{0} {1} {2} {3}".F(x.Operation.GetName(),
+								x.Scope.GetName(), ((PortabilityRegistryHiveType?)x.Hive).GetName() ?? "", x.Path)))
 					},
 					{
 						"Filesystem Rules",
 						string.Join(Environment.NewLine,
-							portabilityRuleset.FilesystemRules.Select(x => "{0} {1} {2}".F(((RuleOperationType)x.Operation).GetName(),
-								((FilesystemFolderType)x.Folder).GetName(), x.Path)))
+							portabilityRuleset.FilesystemRules.Select(x => "{0} {1} {2}".F(x.Operation.GetName(),
+								x.Folder.GetName(), x.Path)))
 					},
 					{ "Disabled", portabilityRuleset.Disabled.ToString() }
 				};
