@@ -172,9 +172,9 @@ namespace ProfileUnity.ActiveDirectory
         }
         public IList<IDirectoryObject> SearchAdObjects(string pattern, string domain, IWindowsCredentials impersonationCreds)
         {
-            List<DirectoryObject> objectes =
+            List<DirectoryObject> directoryObjects =
                 RetryProcess<List<DirectoryObject>>($"SearchAdObjects {CommonArgs()} \"{EscapeArg(pattern)}\" \"{EscapeArg(domain)}\"",impersonationCreds, new List<DirectoryObject>());
-            return objectes?.Cast<IDirectoryObject>().ToList();
+            return directoryObjects?.Cast<IDirectoryObject>().ToList();
         }
 
         /// <summary>
