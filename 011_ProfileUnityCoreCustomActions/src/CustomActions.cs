@@ -391,8 +391,8 @@ namespace ProfileUnity.Core.CustomActions
                     return (int)Error.SUCCESS;
                 }
 
-                var hostPath = Path.Combine(prouFolder, "settings.json");
-                bool fileExists = File.Exists(hostPath);
+                var settingsPath = Path.Combine(prouFolder, "settings.json");
+                bool fileExists = File.Exists(settingsPath);
 
                 session.SetProperty("SETTINGS_FILE_EXISTS", fileExists ? "TRUE" : "FALSE");
             }
@@ -431,8 +431,8 @@ namespace ProfileUnity.Core.CustomActions
             // having no settings file.
             try
             {
-                var hostPath = Path.Combine(prouFolder, "settings.json");
-                hasSettingsFile = File.Exists(hostPath);
+                var settingsPath = Path.Combine(prouFolder, "settings.json");
+                hasSettingsFile = File.Exists(settingsPath);
             }
             catch (Exception)
             {
