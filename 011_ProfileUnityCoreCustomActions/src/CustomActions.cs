@@ -721,7 +721,7 @@ namespace ProfileUnity.Core.CustomActions
         {
             MsiSession session = new MsiSession(aMsiHandle);
             session.Log("Begin UpdateMongoConfigIpSettingAction", MsiSession.InstallMessage.INFO);
-            bool isInclude = true;
+            bool includeIpv6 = true;
 
             try
             {
@@ -733,10 +733,10 @@ namespace ProfileUnity.Core.CustomActions
                 if (prouVersion == null || prouVersion < new Version("6.8.6"))
                 {
                     session.Log($"UpdateMongoConfigIpSettingAction 2", MsiSession.InstallMessage.INFO);
-                    isInclude = false;                    
+                    includeIpv6 = false;                    
                 }
 
-                session.Log($"UpdateMongoConfigIpSettingAction include:" + isInclude.ToString(), MsiSession.InstallMessage.INFO);
+                session.Log($"UpdateMongoConfigIpSettingAction include:" + includeIpv6.ToString(), MsiSession.InstallMessage.INFO);
 
                 //If MongoDB service is installed set the ip settings
                 string prouFolder = GetProuDirectoryProperty(session, "SetupMongoAction");
@@ -747,7 +747,7 @@ namespace ProfileUnity.Core.CustomActions
 
                     // The service is restarted only when the helper reports that the config
                     // changed.
-                    if (helper.UpdateConfigIpSettings(isInclude))
+                    if (helper.UpdateConfigIpSettings(includeIpv6))
                     {
                         helper.Restart();
                     }
