@@ -213,7 +213,7 @@ namespace ProfileUnity.Core.CustomActions
                     configFilePath = Path.Combine(miFolder, "mongod.cfg");
                     fileExists = File.Exists(configFilePath);
 
-                    if (fileExists == true)
+                    if (fileExists)
                     {
                         Version mongoVersion = helper.GetMongoDbVersion(null);
 
