@@ -1332,8 +1332,7 @@ namespace ProfileUnity.Mongo.Db
 			}
 			else
 			{
-				var cursor2 = query;
-				return cursor2.ToListAsync().Result;
+				return query.ToListAsync().Result;
 			}
 	    }
 
@@ -1525,9 +1524,7 @@ namespace ProfileUnity.Mongo.Db
 			}
 			else
 			{
-				var cursor2 = findFluent;
-				var t = cursor2.ToListAsync().Result;
-				return t;
+				return findFluent.ToListAsync().Result;
 			}
 		}
 
