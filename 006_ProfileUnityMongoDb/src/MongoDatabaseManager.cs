@@ -1489,7 +1489,7 @@ namespace ProfileUnity.Mongo.Db
 				query = "{{$and:[{0},{1}]}}".F(otherFilter, query);
 			}
 
-			FilterDefinition<TType> filter2 = new JsonFilterDefinition<TType>(query);
+			FilterDefinition<TType> searchFilter = new JsonFilterDefinition<TType>(query);
 
 			IFindFluent<TType, TType> findFluent;
 			if (string.IsNullOrEmpty(queryFilter.SortBy) == false)
@@ -1509,11 +1509,11 @@ namespace ProfileUnity.Mongo.Db
 				{
 					Collation = GetNormalizedCollation() // Use language-based collation for case-insensitive & normalized sorting
 				};
-				var cursor1 = collection.Find(filter2, findOptions);
+				var cursor1 = collection.Find(searchFilter, findOptions);
 				findFluent = cursor1.Sort(sort);
 			}
 			else
-				findFluent = collection.Find(filter2);
+				findFluent = collection.Find(searchFilter);
 
 			totalCount = findFluent.CountDocumentsAsync().Result;
 			if (queryFilter.CurrentPage > 0 && queryFilter.ItemsPerPage > 0)
