@@ -776,10 +776,10 @@ namespace ProfileUnity.Mongo.Db
 		internal IList<TResults> InternalAggregateQuery<TType, TResults>(params string[] queries)
 		{
 			var type = IsValidMongoEntityType<TType>();
-			var querable = queries.Aggregate(Database.GetCollection<TResults>(Collections[type])
+			var pipeline = queries.Aggregate(Database.GetCollection<TResults>(Collections[type])
 			                       .Aggregate(),
 			                       (current, query) => current.AppendStage<TResults>(BsonDocument.Parse(query)));
-			return querable.ToListAsync().Result;
+			return pipeline.ToListAsync().Result;
 		}
 		public IList<TResults> AggregateQuery<TType, TResults>(params string[] queries)
 		{
