@@ -383,8 +383,8 @@ namespace ProfileUnity.Installer.CustomActions
             {
                 /* initialize the Ninject kernel which manages all the dependency injection. */
                 _kernel = new StandardKernel(new InstallerOnlySetup(true));
-                var om = _kernel.Get<IProuDatabaseManager>();
-                ConnectionString = om.Settings.GetConnectionString();
+                var prouDbManager = _kernel.Get<IProuDatabaseManager>();
+                ConnectionString = prouDbManager.Settings.GetConnectionString();
 
                 var l = _kernel.Get<InstallerSessionLogManager>();
                 l.Session = _session;
