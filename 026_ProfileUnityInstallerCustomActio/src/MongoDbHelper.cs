@@ -1739,13 +1739,13 @@ namespace ProfileUnity.Installer.CustomActions
                 var flexDiskConnectionString = _mongoConnectionStringBuilder.BuildConnectionString(connectionStringParams);
                 // FlexDisk receives the unescaped form of the built string; both forms are logged
                 // with the password masked.
-                string un = flexDiskConnectionString.UnescapeUriString();
-                _session.Log("UpdateDbConnectionString-> Sending connection string to FlexDisk: before " + Utility.MaskUri(flexDiskConnectionString, "<masked_pwd>") + " after " + Utility.MaskUri(un, "<masked_pwd>"), MsiSession.InstallMessage.INFO);
+                string unescapedConnectionString = flexDiskConnectionString.UnescapeUriString();
+                _session.Log("UpdateDbConnectionString-> Sending connection string to FlexDisk: before " + Utility.MaskUri(flexDiskConnectionString, "<masked_pwd>") + " after " + Utility.MaskUri(unescapedConnectionString, "<masked_pwd>"), MsiSession.InstallMessage.INFO);
 
                 using (var command = _commandFactory.CreateFlexDiskServiceCommand(_session, _prouDirectory))
                 {
                     command
-                        .SetDbConnectionString(un)
+                        .SetDbConnectionString(unescapedConnectionString)
                         .ExpectOutput(LogLevel.Debug)
                         .Run();
                 }
