@@ -1088,27 +1088,27 @@ namespace ProfileUnity.Installer.CustomActions
                         _session.Log($@"The key {localKey}\{subKeyName} was null.", MsiSession.InstallMessage.INFO);
                         return false;
                     }
-                    var oldValuesDN = regKey.GetValue("DisplayName");
-                    var oldValuesDV = regKey.GetValue("DisplayVersion");
-                    var oldValuesID = regKey.GetValue("InstallDate");
+                    var oldDisplayName = regKey.GetValue("DisplayName");
+                    var oldDisplayVersion = regKey.GetValue("DisplayVersion");
+                    var oldInstallDate = regKey.GetValue("InstallDate");
                     // Only entries whose current name mentions mongo are rewritten, so a reused
                     // key belonging to another product is left alone.
-                    if (oldValuesDN != null && oldValuesDN.ToString().ToLowerInvariant().Contains("mongo"))
+                    if (oldDisplayName != null && oldDisplayName.ToString().ToLowerInvariant().Contains("mongo"))
                     {
-                        _session.Log($"Changing MongoDB installer registry entry DisplayName from {oldValuesDN} to {newDisplayName}", MsiSession.InstallMessage.INFO);
+                        _session.Log($"Changing MongoDB installer registry entry DisplayName from {oldDisplayName} to {newDisplayName}", MsiSession.InstallMessage.INFO);
                         regKey.SetValue("DisplayName", newDisplayName, RegistryValueKind.String);
-                        _session.Log($"Changing MongoDB installer registry entry DisplayVersion from {oldValuesDV} to {newDisplayVersion}", MsiSession.InstallMessage.INFO);
+                        _session.Log($"Changing MongoDB installer registry entry DisplayVersion from {oldDisplayVersion} to {newDisplayVersion}", MsiSession.InstallMessage.INFO);
                         regKey.SetValue("DisplayVersion", newDisplayVersion, RegistryValueKind.String);
                         // InstallDate uses the registry's yyyyMMdd form in local time, for example
                         // 20240131.
-                        var newID = DateTime.Now.ToString("yyyyMMdd");
-                        _session.Log($"Changing MongoDb installer registry entry InstallDate from {oldValuesID} to {newID}", MsiSession.InstallMessage.INFO);
-                        regKey.SetValue("InstallDate", newID, RegistryValueKind.String);
+                        var newInstallDate = DateTime.Now.ToString("yyyyMMdd");
+                        _session.Log($"Changing MongoDb installer registry entry InstallDate from {oldInstallDate} to {newInstallDate}", MsiSession.InstallMessage.INFO);
+                        regKey.SetValue("InstallDate", newInstallDate, RegistryValueKind.String);
                     }
-                    var oldValuesPN = regKey.GetValue("ProductName");
-                    if (oldValuesPN != null && oldValuesPN.ToString().ToLowerInvariant().Contains("mongo"))
+                    var oldProductName = regKey.GetValue("ProductName");
+                    if (oldProductName != null && oldProductName.ToString().ToLowerInvariant().Contains("mongo"))
                     {
-                        _session.Log($"Changing MongoDB installer registry entry ProductName from {oldValuesPN} to {newDisplayName}", MsiSession.InstallMessage.INFO);
+                        _session.Log($"Changing MongoDB installer registry entry ProductName from {oldProductName} to {newDisplayName}", MsiSession.InstallMessage.INFO);
                         regKey.SetValue("ProductName", newDisplayName, RegistryValueKind.String);
                     }
                     return true;
