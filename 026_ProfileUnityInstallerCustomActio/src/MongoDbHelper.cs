@@ -558,8 +558,8 @@ namespace ProfileUnity.Installer.CustomActions
             canContinueUpgrade = false;
             try
             {
-                string proudPath = Utility.GetExecutablePath(PROU_SERVICE_NAME, _session).TrimStart('"').TrimEnd('"');
-                string sourceVersion = FileVersionInfo.GetVersionInfo(proudPath).FileVersion;
+                string prouExecutablePath = Utility.GetExecutablePath(PROU_SERVICE_NAME, _session).TrimStart('"').TrimEnd('"');
+                string sourceVersion = FileVersionInfo.GetVersionInfo(prouExecutablePath).FileVersion;
                 Version sourceVer = new Version(sourceVersion);
                 // The host product version gates the 6.0 and 7.0 stages. If it cannot be read the
                 // flag stays false and the upgrade stops at 5.0.31.
