@@ -793,8 +793,7 @@ namespace ProfileUnity.Installer.CustomActions
                     var cs = oldSettings.DatabaseConnectionString;
                     // The stored value is encrypted; `Decrypt(true)` yields the plain connection
                     // string.
-                    var _connectionString = cs.Decrypt(true);
-                    ConnectionString = _connectionString;
+                    ConnectionString = cs.Decrypt(true);
                 }
             }
             catch (InvalidOperationException)
