@@ -1713,8 +1713,8 @@ namespace ProfileUnity.Installer.CustomActions
             try
             {
                 String connectionString = ConnectionString;
-                string sub = Utility.MaskUri(connectionString, "<masked_pwd>");
-                _session.Log("UpdateDbConnectionString-> Escaping connection string " + sub, MsiSession.InstallMessage.INFO);
+                string maskedConnectionString = Utility.MaskUri(connectionString, "<masked_pwd>");
+                _session.Log("UpdateDbConnectionString-> Escaping connection string " + maskedConnectionString, MsiSession.InstallMessage.INFO);
 
                 IProuSettingsFile prouSettings = _kernel.Get<IProuSettingsFile>();
                 prouSettings.Database.SetConnectionString(ConnectionString);
