@@ -63,9 +63,9 @@ namespace ProfileUnity.Mongo.Db.Prou
             {
                 // each el should be a BsonDocument that has 4 keys: 'Id', 'Description', 'ConfigurationJson', 'DateCreated'
                 if (el.BsonType != BsonType.Document) continue;
-                var el2 = el.AsBsonDocument;
-                if (!el2.Contains("ConfigurationJson")) continue;
-                var configJson = el2["ConfigurationJson"];
+                var revision = el.AsBsonDocument;
+                if (!revision.Contains("ConfigurationJson")) continue;
+                var configJson = revision["ConfigurationJson"];
                 if (configJson.BsonType != BsonType.String) continue;
                 // must match logic in Configuration.SetConfigurationJson and Revision object in Configuration.cs of the
                 // ProfileUnity.Public package, except this doesn't impose a maximum length to the resulting zipped string
@@ -80,7 +80,7 @@ namespace ProfileUnity.Mongo.Db.Prou
                     // modified.
                     if (zipped != unzipped)
                     {
-                        el2["ConfigurationJson"] = zipped;
+                        revision["ConfigurationJson"] = zipped;
                         compressedAny = true;
                     }
                 }
