@@ -220,22 +220,22 @@ namespace ProfileUnity.Mongo.Db
 
         public IMongoConnectionStringParams GetConnectionStringParams(string connectionString)
         {
-            MongoConnectionStringParams params1 = new MongoConnectionStringParams();
+            MongoConnectionStringParams connectionStringParams = new MongoConnectionStringParams();
 
             // An empty string gives a parameter object with every field unset.
-            if (connectionString.IsEmpty()) { return params1; }
+            if (connectionString.IsEmpty()) { return connectionStringParams; }
             MongoUrlBuilder builder = new MongoUrlBuilder(connectionString);
             if (UseSsl) { builder.UseTls = true; }
 
-            params1.ReplicaSetName = builder.ReplicaSetName;
-            params1.Username = builder.Username;
-            params1.Password = builder.Password;
-            params1.DatabaseName = builder.DatabaseName;
-            params1.AuthenticationSource = builder.AuthenticationSource;
-            params1.Servers = builder.Servers.ConvertAll(x => x.ToString()).ToArray();
-            params1.UseSsl = builder.UseTls;
+            connectionStringParams.ReplicaSetName = builder.ReplicaSetName;
+            connectionStringParams.Username = builder.Username;
+            connectionStringParams.Password = builder.Password;
+            connectionStringParams.DatabaseName = builder.DatabaseName;
+            connectionStringParams.AuthenticationSource = builder.AuthenticationSource;
+            connectionStringParams.Servers = builder.Servers.ConvertAll(x => x.ToString()).ToArray();
+            connectionStringParams.UseSsl = builder.UseTls;
 
-            return params1;
+            return connectionStringParams;
         }
     }
 }
