@@ -22,7 +22,7 @@ namespace ProfileUnity.Mongo.Db.Prou
             // Only filters whose OS set exactly equals all or oldAll gain WindowsServer2025, so
             // filters with a narrower OS set are left alone. The function returns whether the
             // filter was changed.
-            Func<Filter, bool> xref = filter =>
+            Func<Filter, bool> addWin2025 = filter =>
             {
                 if (filter.OperatingSystems != all && filter.OperatingSystems != oldAll)
                 {
@@ -36,7 +36,7 @@ namespace ProfileUnity.Mongo.Db.Prou
             // Update all filters in the database
             foreach (Filter filter in mongoDatabaseManager.InternalGetAll<Filter>(out count))
             {
-                if (xref(filter))
+                if (addWin2025(filter))
                 {
                     mongoDatabaseManager.InternalSave(filter);
                 }
@@ -67,7 +67,7 @@ namespace ProfileUnity.Mongo.Db.Prou
                 ConfigurationImportProxy proxy = template.Configuration.ParseJson<ConfigurationImportProxy>(false);
                 foreach (Filter filter in proxy.Filters)
                 {
-                    xref(filter);
+                    addWin2025(filter);
                 }
 
                 template.Configuration = proxy.ToJson();
