@@ -1047,9 +1047,9 @@ namespace ProfileUnity.Installer.Tools
             {
                 // Values come from CustomActionData, which is only filled in for deferred actions.
                 // A missing key is logged and returns null, and callers pass that null on.
-                var var = session.CustomActionData[propertyName];
-                session.Log($"ProfileUnity.Installer.Tools::{actionName}-> {propertyName} variable: {(hideValueFromLog ? "*****" : var)}");
-                return var;
+                var propertyValue = session.CustomActionData[propertyName];
+                session.Log($"ProfileUnity.Installer.Tools::{actionName}-> {propertyName} variable: {(hideValueFromLog ? "*****" : propertyValue)}");
+                return propertyValue;
             }
             catch (Exception)
             {
@@ -1060,11 +1060,11 @@ namespace ProfileUnity.Installer.Tools
 
         private static Version GetProductVersion(WindowsInstaller.Session session, string actionName)
         {
-            var var = session["ProductVersion"];
-            session.Log($"ProfileUnity.Installer.Tools::{actionName}-> ProductVersion: {var}");
+            var productVersion = session["ProductVersion"];
+            session.Log($"ProfileUnity.Installer.Tools::{actionName}-> ProductVersion: {productVersion}");
             // ProductVersion must parse as a System.Version. If it does not, this throws, and
             // CanUpgrade has no catch around it.
-            return new Version(var);
+            return new Version(productVersion);
         }
 
         private static string GetProuDirectoryProperty(WindowsInstaller.Session session, string actionName)
