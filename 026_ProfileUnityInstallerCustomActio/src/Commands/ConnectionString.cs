@@ -236,10 +236,10 @@ namespace ProfileUnity.Installer.CustomActions.Commands
                         // A digit run too long for int makes int.Parse throw OverflowException
                         // instead of returning false.
                         var portNum = port.Length == 0 ? 5672 : int.Parse(port, System.Globalization.CultureInfo.InvariantCulture);
-                        IPAddress address2;
-                        if (IPAddress.TryParse(address, out address2))
+                        IPAddress ipAddress;
+                        if (IPAddress.TryParse(address, out ipAddress))
                         {
-                            endPoint = new IPEndPoint(address2, portNum);
+                            endPoint = new IPEndPoint(ipAddress, portNum);
                             return true;
                         }
 
