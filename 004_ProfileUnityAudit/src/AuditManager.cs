@@ -224,7 +224,7 @@ namespace ProfileUnity.Audit
                         _prouDatabaseManager.OnUpdate += ProuDatabaseManagerOnUpdate;
                         _prouDatabaseManager.OnAdd += ProuDatabaseManagerOnAdd;
                         _prouDatabaseManager.OnDelete += ProuDatabaseManagerOnDelete;
-                        _flexDiskManager.OnSuccess += FlexDiskOnSucessMethod;
+                        _flexDiskManager.OnSuccess += FlexDiskOnSuccessMethod;
                         _configurationManager.OnAuditAction += ConfigurationManagerOnAuditAction;
                         _entityLockManager.OnAuditAction += EntityLockManagerOnAuditAction;
                         if (_purgeTimer.Enabled == false)
@@ -291,7 +291,7 @@ namespace ProfileUnity.Audit
                 _prouDatabaseManager.OnUpdate -= ProuDatabaseManagerOnUpdate;
                 _prouDatabaseManager.OnAdd -= ProuDatabaseManagerOnAdd;
                 _prouDatabaseManager.OnDelete -= ProuDatabaseManagerOnDelete;
-                _flexDiskManager.OnSuccess -= FlexDiskOnSucessMethod;
+                _flexDiskManager.OnSuccess -= FlexDiskOnSuccessMethod;
                 _configurationManager.OnAuditAction -= ConfigurationManagerOnAuditAction;
                 _entityLockManager.OnAuditAction -= EntityLockManagerOnAuditAction;
                 if (_purgeTimer.Enabled)
@@ -350,7 +350,7 @@ namespace ProfileUnity.Audit
 
         #endregion
 
-        private void FlexDiskOnSucessMethod(object sender, FlexDiskMethodWebApiArg flexDiskMethodWebApiArg)
+        private void FlexDiskOnSuccessMethod(object sender, FlexDiskMethodWebApiArg flexDiskMethodWebApiArg)
         {
             // Only calls that change something are logged; read-only GET calls are skipped.
             if (flexDiskMethodWebApiArg.Type == "GET")
