@@ -306,7 +306,7 @@ namespace ProfileUnity.Audit
         /// A restart is needed whenever the enabled setting and the running state disagree: enabled
         /// but not running, or disabled but still running.
         /// </summary>
-        public bool RestartRequired => !(Settings.Enable == (State == ManagerState.Running));
+        public bool RestartRequired => Settings.Enable != (State == ManagerState.Running);
 
         public void Restart()
         {
