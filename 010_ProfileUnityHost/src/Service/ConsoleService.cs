@@ -309,7 +309,7 @@ namespace ProfileUnity.Host.Service
                         if (optionValue.IsEmpty())
                         {
                             var loggingSettingsLogLevel = _hostProuSettings.Logging.Level;
-                            option = loggingSettingsLogLevel.ToString(CultureInfo.InvariantCulture);
+                            option = loggingSettingsLogLevel;
                         }
                         else
                         {
