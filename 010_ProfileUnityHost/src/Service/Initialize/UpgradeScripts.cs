@@ -353,7 +353,7 @@ namespace ProfileUnity.Host.Service.Initialize
                 var ofl = builder.ElemMatch(configuration => configuration.OfficeFileLocations, Builders<OfficeFileLocation>.Filter.Eq(m => m.FilterId, id));
                 var oo = builder.ElemMatch(configuration => configuration.OfficeOptions, Builders<OfficeOption>.Filter.Eq(m => m.FilterId, id));
                 var ol = builder.ElemMatch(configuration => configuration.Outlooks, Builders<Outlook>.Filter.Eq(m => m.FilterId, id));
-                var dvs = builder.ElemMatch(configuration => configuration.Paths, Builders<ProfileUnity.Public.Entities.Modules.Path>.Filter.Eq(m => m.FilterId, id));
+                var paths = builder.ElemMatch(configuration => configuration.Paths, Builders<ProfileUnity.Public.Entities.Modules.Path>.Filter.Eq(m => m.FilterId, id));
                 var ps = builder.ElemMatch(configuration => configuration.PortabilitySettings, Builders<PortabilitySetting>.Filter.Eq(m => m.FilterId, id));
                 var pt = builder.ElemMatch(configuration => configuration.Printers, Builders<Printer>.Filter.Eq(m => m.FilterId, id));
                 var pe = builder.ElemMatch(configuration => configuration.PrivilegeElevations, Builders<PrivilegeElevation>.Filter.Eq(m => m.FilterId, id));
@@ -397,7 +397,7 @@ namespace ProfileUnity.Host.Service.Initialize
                 filters.Add(ofl);
                 filters.Add(oo);
                 filters.Add(ol);
-                filters.Add(dvs);
+                filters.Add(paths);
                 filters.Add(ps);
                 filters.Add(pt);
                 filters.Add(pe);
@@ -414,8 +414,8 @@ namespace ProfileUnity.Host.Service.Initialize
                 filters.Add(vd);
                 filters.Add(w);
                 filters.Add(pi);
-                var both = builder.Or(filters);
-                return _prouDatabaseManager.GetAll<Configuration>(both);
+                var usingId = builder.Or(filters);
+                return _prouDatabaseManager.GetAll<Configuration>(usingId);
             }
             if (type == typeof(PortabilityRuleset))
             {
