@@ -37,10 +37,10 @@ namespace ProfileUnity.Host.Legacy
             {
                 case ("ClusterConfiguration"):
                     {
-                        var newClusterConfig = new XmlSerializer(typeof(ClusterConfiguration));
+                        var clusterConfigurationSerializer = new XmlSerializer(typeof(ClusterConfiguration));
                         using (StringReader sr = new StringReader(e.Element.OuterXml))
                         {
-                            ClusterConfiguration result = (ClusterConfiguration)newClusterConfig.Deserialize(sr);
+                            ClusterConfiguration result = (ClusterConfiguration)clusterConfigurationSerializer.Deserialize(sr);
                             if (result != null)
                             {
                                 newClusterProuSettings.ClusterConfiguration = result;
