@@ -9,7 +9,7 @@ namespace ProfileUnity.Host.Prerequisite
 {
     internal class PrerequisitesInstaller
     {
-        private readonly IFeatureManager _featureMananger;
+        private readonly IFeatureManager _featureManager;
         private readonly ILogManager _logManager;
         private readonly IList<string> _winDesktopFeats = new List<string>(new[]
         {
@@ -24,7 +24,7 @@ namespace ProfileUnity.Host.Prerequisite
         public PrerequisitesInstaller(ILogManager logManager, IFeatureManager featureManager)
         {
             _logManager = logManager;
-            _featureMananger = featureManager;
+            _featureManager = featureManager;
         }
 
         /// <summary>
@@ -62,7 +62,7 @@ namespace ProfileUnity.Host.Prerequisite
                     // Such failures are only warned about and leave the state Successful.
                     try
                     {
-                        _featureMananger.EnableFeature(feat);
+                        _featureManager.EnableFeature(feat);
                     }
                     catch(Exception ex)
                     {
