@@ -167,12 +167,12 @@ namespace ProfileUnity.Host.Logger
                 return;
             }
 
-            var newDbDir = Path.Combine(tempDir, "FlexDiskLogs");
-            Directory.CreateDirectory(newDbDir);
+            var newFlexDiskDir = Path.Combine(tempDir, "FlexDiskLogs");
+            Directory.CreateDirectory(newFlexDiskDir);
             foreach (var logFullPath in Directory.GetFiles(executableFileInfo.DirectoryName, "flexdisk.log*"))
             {
                 var logFileInfo = new FileInfo(logFullPath);
-                var copiedLogFullPath = Path.Combine(newDbDir, logFileInfo.Name);
+                var copiedLogFullPath = Path.Combine(newFlexDiskDir, logFileInfo.Name);
                 FileUtility.TryCopyFile(logFileInfo.FullName, copiedLogFullPath);
             }
         }
