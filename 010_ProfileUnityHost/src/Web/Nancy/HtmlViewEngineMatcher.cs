@@ -10,11 +10,9 @@ namespace ProfileUnity.Host.Web.Nancy
 
         public string Invoke(string content, object model, IViewEngineHost host)
 		{
-			string str = content;
 			// The host is asked for a token once per occurrence, so a template with two tokens
 			// gets two separate calls.
-			str = _htmlRegEx.Replace(str, match => host.AntiForgeryToken());
-			return str;
+			return _htmlRegEx.Replace(content, match => host.AntiForgeryToken());
 		}
 	}
 }
