@@ -197,16 +197,16 @@ namespace ProfileUnity.Setting
             // Unboxes directly, so a value that is not a uint throws InvalidCastException instead
             // of the configuration exception. Only active TCP connections are looked at.
             var port = (uint)value;
-            var portInUse = true;
+            var portFree = true;
             foreach (var tcpConnection in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
             {
                 if ((long)(ulong)port == tcpConnection.LocalEndPoint.Port)
                 {
-                    portInUse = false;
+                    portFree = false;
                     break;
                 }
             }
-            if (!portInUse)
+            if (!portFree)
                 throw new InvalidConfigurationValueException(nameof(Port), $"{value} already in use");
         }
 
