@@ -200,7 +200,7 @@ namespace ProfileUnity.Setting
             var portFree = true;
             foreach (var tcpConnection in IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpConnections())
             {
-                if ((long)(ulong)port == tcpConnection.LocalEndPoint.Port)
+                if (port == tcpConnection.LocalEndPoint.Port)
                 {
                     portFree = false;
                     break;
