@@ -340,7 +340,7 @@ namespace ProfileUnity.Cluster
                 _logManager.Info(" ** CLUSTER:: Communicating to remote node '{0}' to notify service restart request.".F(remoteAddress));
 
                 webClient.BaseAddress = remoteAddress;
-                string tpw = null;
+                string plainPassword = null;
                 IntPtr pw_ptr = IntPtr.Zero;
                 try 
                 {
@@ -348,12 +348,12 @@ namespace ProfileUnity.Cluster
                     // credential, then the copy is zeroed and the native buffer freed. It is
                     // URL-encoded because the credential is sent in that form.
                     pw_ptr = Marshal.SecureStringToGlobalAllocUnicode(creds.Password);
-                    tpw = Marshal.PtrToStringUni(pw_ptr);
-                    webClient.Credentials = new NetworkCredential(creds.Username, HttpUtility.UrlEncode(tpw), creds.Domain);
+                    plainPassword = Marshal.PtrToStringUni(pw_ptr);
+                    webClient.Credentials = new NetworkCredential(creds.Username, HttpUtility.UrlEncode(plainPassword), creds.Domain);
                 }
                 finally
                 {
-                    tpw?.ZeroSensitiveString();
+                    plainPassword?.ZeroSensitiveString();
                     if (pw_ptr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(pw_ptr);
                 }
                 webClient.Authenticate();
@@ -373,20 +373,20 @@ namespace ProfileUnity.Cluster
 
         public void NotifyClusterOfRemoval(IWindowsCredentials creds, string remoteAddress, string removeAddress)
         {
-            string tpw = null;
+            string plainPassword = null;
             IntPtr pw_ptr = IntPtr.Zero;
             using (CookieWebClient webClient = new CookieWebClient())
             {
                 try 
                 {
                     pw_ptr = Marshal.SecureStringToGlobalAllocUnicode(creds.Password);
-                    tpw = Marshal.PtrToStringUni(pw_ptr);
+                    plainPassword = Marshal.PtrToStringUni(pw_ptr);
                 
-                    webClient.Credentials = new NetworkCredential(creds.Username, HttpUtility.UrlEncode(tpw), creds.Domain);
+                    webClient.Credentials = new NetworkCredential(creds.Username, HttpUtility.UrlEncode(plainPassword), creds.Domain);
                 }
                 finally
                 {
-                    tpw?.ZeroSensitiveString();
+                    plainPassword?.ZeroSensitiveString();
                     if (pw_ptr != IntPtr.Zero) Marshal.ZeroFreeGlobalAllocUnicode(pw_ptr);
                 }
 
@@ -408,12 +408,12 @@ namespace ProfileUnity.Cluster
 
         public void NotifyRemoteNodeOfRemoval(IWindowsCredentials creds, string remoteAddress)
         {
-            string tpw;
+            string plainPassword;
             IntPtr pw_ptr = IntPtr.Zero;
             try 
             {
                 pw_ptr = Marshal.SecureStringToGlobalAllocUnicode(creds.Password);
-                tpw = Marshal.PtrToStringUni(pw_ptr);
+                plainPassword = Marshal.PtrToStringUni(pw_ptr);
             }
             finally
             {
@@ -425,7 +425,7 @@ namespace ProfileUnity.Cluster
                 _logManager.Info(" ** CLUSTER:: Communicating to remote node to remove.");
 
                 webClient.BaseAddress = remoteAddress;
-                webClient.Credentials = new NetworkCredential(creds.Username, HttpUtility.UrlEncode(tpw), creds.Domain);
+                webClient.Credentials = new NetworkCredential(creds.Username, HttpUtility.UrlEncode(plainPassword), creds.Domain);
 
                 webClient.Authenticate();
 
@@ -1415,12 +1415,12 @@ namespace ProfileUnity.Cluster
             }
             _logManager.Info(" ** CLUSTER:: NotifyNodesToRebuild creds " + creds.Domain + "-" + creds.Username);
                         
-            string tpw;
+            string plainPassword;
             IntPtr pw_ptr = IntPtr.Zero;
             try 
             {
                 pw_ptr = Marshal.SecureStringToGlobalAllocUnicode(creds.Password);
-                tpw = Marshal.PtrToStringUni(pw_ptr);
+                plainPassword = Marshal.PtrToStringUni(pw_ptr);
             }
             finally
             {
@@ -1454,7 +1454,7 @@ namespace ProfileUnity.Cluster
                             {
                                 webClient.BaseAddress = node;
                                 webClient.Credentials = new NetworkCredential(creds.Username,
-                                    HttpUtility.UrlEncode(tpw), creds.Domain);
+                                    HttpUtility.UrlEncode(plainPassword), creds.Domain);
 
                                 try
                                 {
