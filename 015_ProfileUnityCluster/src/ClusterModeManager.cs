@@ -2001,18 +2001,18 @@ namespace ProfileUnity.Cluster
             
             _logManager.Info(" ** CLUSTER:: *** SAVING SETTINGS (RN)***");
             
-            var temp = this.Settings.ClusterConfiguration.GroupedNodeAddresses;
+            var groupedNodeAddresses = this.Settings.ClusterConfiguration.GroupedNodeAddresses;
 
             // Entries are removed by exact string match. SettingsUpdateOnRemoteNodeRemove, called
             // above, already removed them and dropped the empty groups, so this is normally a
             // no-op.
-            foreach (List<string> nodeList in temp)
+            foreach (List<string> nodeList in groupedNodeAddresses)
             {
                 var test = nodeList.FirstOrDefault(x => x == remoteAddress);
                 _logManager.Debug(" ** CLUSTER:: RemoteClusterNodeReference from local GroupedNodeAddresses settings: " + test);
                 nodeList.Remove(remoteAddress);
             }
-            this.Settings.ClusterConfiguration.GroupedNodeAddresses = temp;
+            this.Settings.ClusterConfiguration.GroupedNodeAddresses = groupedNodeAddresses;
             // The version bump lets other nodes see that this configuration supersedes theirs.
             this.Settings.ClusterConfiguration.Version =
                 this.Settings.ClusterConfiguration.Version + 1; //Up the cluster version so other nodes know
