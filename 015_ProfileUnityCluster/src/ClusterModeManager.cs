@@ -2008,8 +2008,8 @@ namespace ProfileUnity.Cluster
             // no-op.
             foreach (List<string> nodeList in groupedNodeAddresses)
             {
-                var test = nodeList.FirstOrDefault(x => x == remoteAddress);
-                _logManager.Debug(" ** CLUSTER:: RemoteClusterNodeReference from local GroupedNodeAddresses settings: " + test);
+                var matchingAddress = nodeList.FirstOrDefault(x => x == remoteAddress);
+                _logManager.Debug(" ** CLUSTER:: RemoteClusterNodeReference from local GroupedNodeAddresses settings: " + matchingAddress);
                 nodeList.Remove(remoteAddress);
             }
             this.Settings.ClusterConfiguration.GroupedNodeAddresses = groupedNodeAddresses;
@@ -2462,8 +2462,8 @@ namespace ProfileUnity.Cluster
 
             foreach (List<string> nodeList in groupedNodeAddresses)
             {
-                var test = nodeList.FirstOrDefault(x => x == address);
-                _logManager.Debug(" ** CLUSTER:: SettingsUpdateOnRemoteNodeRemove from local GroupedNodeAddresses settings: " + test);
+                var matchingAddress = nodeList.FirstOrDefault(x => x == address);
+                _logManager.Debug(" ** CLUSTER:: SettingsUpdateOnRemoteNodeRemove from local GroupedNodeAddresses settings: " + matchingAddress);
                 nodeList.Remove(address);
             }
 
