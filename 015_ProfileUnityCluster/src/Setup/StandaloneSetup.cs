@@ -246,13 +246,13 @@ namespace ProfileUnity.Cluster.Setup
             if (originalNodeSettings != null)
             {
                 var addressesToRemove = new List<string>();
-                foreach (var x in originalNodeSettings)
+                foreach (var nodeGroup in originalNodeSettings)
                 {
                     // Addresses are compared by URI host only, so the same host listed with a
                     // different scheme or port still counts as local.
-                    foreach (var y in x.Where(n => !n.ToUri().Host.Equals(fqdnHost, StringComparison.OrdinalIgnoreCase)))
+                    foreach (var address in nodeGroup.Where(n => !n.ToUri().Host.Equals(fqdnHost, StringComparison.OrdinalIgnoreCase)))
                     {
-                        addressesToRemove.Add(y.ToUri().Host);
+                        addressesToRemove.Add(address.ToUri().Host);
                     }
                 }
 
