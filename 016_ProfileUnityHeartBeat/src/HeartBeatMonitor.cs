@@ -285,10 +285,10 @@ namespace ProfileUnity.HeartBeat
                 {
                     // On a first insert a summary from before the last Initialize takes
                     // precedence, so a restart shows the old state rather than an empty one.
-                    var oldPulseSummarry = _oldPulseSummaries.FirstOrDefault(x => x.Key == host);
+                    var oldPulseSummary = _oldPulseSummaries.FirstOrDefault(x => x.Key == host);
                     // A default KeyValuePair has a null Key, which is how a missing entry is told
                     // apart.
-                    _pulseSummaries.Add(host, oldPulseSummarry.Key != null ? oldPulseSummarry.Value : pulseSummary);
+                    _pulseSummaries.Add(host, oldPulseSummary.Key != null ? oldPulseSummary.Value : pulseSummary);
                 }
             }
         }
