@@ -100,7 +100,7 @@ namespace ProfileUnity.HeartBeat
                         _logManager.Info("Removing " + monitor.Key + " from monitor list.");
                         // Disarm before Dispose so no further callback is queued for a node being
                         // dropped.
-                        monitor.Value.Change(-1, -1);
+                        monitor.Value.Change(Timeout.Infinite, Timeout.Infinite);
                         monitor.Value.Dispose();
                         oldKeys.Add(monitor.Key);
                     }
@@ -207,7 +207,7 @@ namespace ProfileUnity.HeartBeat
                 // can still be read after a stop.
                 foreach (var timer in _monitors.Values.Where(timer => timer != null))
                 {
-                    timer.Change(-1, -1);
+                    timer.Change(Timeout.Infinite, Timeout.Infinite);
                     timer.Dispose();
                 }
                 _monitors.Clear();
@@ -262,9 +262,9 @@ namespace ProfileUnity.HeartBeat
                 // The node may have been removed while it was pulsing; re-arming a disposed timer
                 // would throw.
                 if (_monitors.ContainsKey(node))
-                    _monitors[node].Change(Settings.IntervalInMs, -1);
+                    _monitors[node].Change(Settings.IntervalInMs, Timeout.Infinite);
 
-            }, null, 0, -1);
+            }, null, 0, Timeout.Infinite);
             _monitors.Add(node, timer);
 
         }
@@ -346,7 +346,7 @@ namespace ProfileUnity.HeartBeat
                 {
                     foreach (var timer in _monitors.Values.Where(timer => timer != null))
                     {
-                        timer.Change(-1, -1);
+                        timer.Change(Timeout.Infinite, Timeout.Infinite);
                         timer.Dispose();
                     }
                     _monitors.Clear();
@@ -418,7 +418,7 @@ namespace ProfileUnity.HeartBeat
                     if (_monitors.ContainsKey(node))
                     {
                         var timer = _monitors[node];
-                        timer.Change(-1, -1);
+                        timer.Change(Timeout.Infinite, Timeout.Infinite);
                         timer.Dispose();
                         _monitors.Remove(node);
                     }
