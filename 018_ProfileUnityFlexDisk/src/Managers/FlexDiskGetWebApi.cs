@@ -560,9 +560,9 @@ namespace ProfileUnity.FlexDisk.Managers
                 {
                     string uri = "/api/hostvms/existing";
 
-                    var virutalMachines = webClient.DownloadString(uri).ParseJson<IList<VirtualMachineProxy>>();
+                    var virtualMachines = webClient.DownloadString(uri).ParseJson<IList<VirtualMachineProxy>>();
 
-                    return virutalMachines.ToList<IVirtualMachine>();
+                    return virtualMachines.ToList<IVirtualMachine>();
                 }
             }, System.Reflection.MethodInfo.GetCurrentMethod().Name);
         }
