@@ -59,8 +59,8 @@ namespace ProfileUnity.GpoUtility
             {
                 // Ninject container
                 Logger.LogManager.LogToConsole = false;
-                var container = new NinjectSetup { LogToFile = Debug, LogLevel = DebugLevel, LogPath = LogPath };
-                using (var kernel = new StandardKernel(container))
+                var setup = new NinjectSetup { LogToFile = Debug, LogLevel = DebugLevel, LogPath = LogPath };
+                using (var kernel = new StandardKernel(setup))
                 {
                     LogManager = kernel.Get<ILogManager>();
                     GpoManager = kernel.Get<IGpoManager>();
