@@ -133,7 +133,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
             foreach (var group in groups)
             {
                 // all parent groups
-                group.AllParentGroups = zz(group).Distinct().ToList();
+                group.AllParentGroups = GetAllParentGroups(group).Distinct().ToList();
             }
 
             // Must run after AllParentGroups is filled, because the user closure below reads the
@@ -183,11 +183,11 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server.Report.Application
         /// Recursive ancestor walk with no cycle check, so a cyclic ParentGroups graph would
         /// recurse until the stack overflows. Repeats are kept, and callers apply Distinct.
         /// </summary>
-        internal static List<Group> zz(Group group)
+        internal static List<Group> GetAllParentGroups(Group group)
         {
             var list = new List<Group>();
             list.AddRange(group.ParentGroups);
-            foreach (var parentGroup in group.ParentGroups) list.AddRange(zz(parentGroup));
+            foreach (var parentGroup in group.ParentGroups) list.AddRange(GetAllParentGroups(parentGroup));
             return list;
         }
     }
