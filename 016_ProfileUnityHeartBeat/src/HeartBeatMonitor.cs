@@ -41,9 +41,9 @@ namespace ProfileUnity.HeartBeat
         private readonly object _serviceLock = new object();
         /// <summary>
         /// Snapshot taken on each Initialize so a restart can show the last known summary for a
-        /// node until its first new pulse lands.
+        /// node until its first new pulse lands. Empty until the first Initialize.
         /// </summary>
-        private System.Collections.Generic.KeyValuePair<string, IPulseSummary>[] _oldPulseSummaries;
+        private System.Collections.Generic.KeyValuePair<string, IPulseSummary>[] _oldPulseSummaries = new System.Collections.Generic.KeyValuePair<string, IPulseSummary>[0];
         private ManagerState _state;
 
         public HeartBeatMonitor(ILogManager logManager, IHeartBeatMonitorProuSettings heartBeatMonitorProuSettings,

@@ -77,5 +77,26 @@ namespace ProfileUnity.Tests.HeartBeat
             Assert.All(offline.Pulses, p => Assert.Equal(PulseState.Offline, p.State));
             Assert.All(Assert.Single(Assert.Single(monitor.GetClusterSummary())).Pulses, p => Assert.Equal(PulseState.Offline, p.State));
         }
+
+        [Fact]
+        public void ClusterSummaryBeforeStartListsTheConfiguredNode()
+        {
+            var monitor = NewMonitor(new ClusterConfiguration { GroupedNodeAddresses = [["http://127.0.0.1:1/"]] }, 600000);
+
+            var summary = Assert.Single(Assert.Single(monitor.GetClusterSummary()));
+            monitor.Start();
+            monitor.Stop();
+
+            Assert.Equal("http://127.0.0.1:1/", summary.Server);
+        }
+
+        private static IHeartBeatMonitor NewMonitor(ClusterConfiguration configuration, long intervalInMs)
+        {
+            var webService = Substitute.For<IWebServiceManager>();
+            webService.BaseUri.Returns(new Uri("http://h013-local.test:8000/"));
+            return new HeartBeatMonitor(Substitute.For<ILogManager>(), new HeartBeatMonitorProuSettings { IntervalInMs = intervalInMs },
+                new ClusterProuSettings { ClusterConfiguration = configuration }, Substitute.For<IProuDatabaseManager>(), Substitute.For<IFlexDiskManager>(),
+                Substitute.For<ILicenseServerManager>(), Substitute.For<IMessageQueuingManager>(), webService, Substitute.For<ICommandFactory>());
+        }
     }
 }
