@@ -85,6 +85,8 @@ namespace ProfileUnity.HeartBeat
                     // summary.
                     var currentClusterNodes = _clusterProuSettings.ClusterConfiguration.GroupedNodeAddresses.SelectMany(g => g).ToList();
                     _logManager.Debug("Nodes in cluster settings " + string.Join(",", currentClusterNodes));
+                    // As in Initialize, with no configured nodes the local node alone is monitored.
+                    if (currentClusterNodes.Count == 0) currentClusterNodes.Add(LocalNode);
 
                     foreach (var node in currentClusterNodes)
                     {
@@ -306,6 +308,7 @@ namespace ProfileUnity.HeartBeat
                 {
                     var pulseKeys = _pulseSummaries.Keys;
                     var currentClusterNodes = _clusterProuSettings.ClusterConfiguration.GroupedNodeAddresses.SelectMany(g => g).ToList();
+                    if (currentClusterNodes.Count == 0) currentClusterNodes.Add(LocalNode);
                     // Any difference between the monitored keys and the configured nodes, in
                     // either direction, triggers a Rescan before grouping.
                     if (pulseKeys.Except(currentClusterNodes).Union(currentClusterNodes.Except(pulseKeys)).ToList().Count > 0)

@@ -90,6 +90,23 @@ namespace ProfileUnity.Tests.HeartBeat
             Assert.Equal("http://127.0.0.1:1/", summary.Server);
         }
 
+        [Fact]
+        public void LocalNodeStaysMonitoredWhenTheClusterListsNoNodes()
+        {
+            var monitor = NewMonitor(new ClusterConfiguration(), 100);
+            var summaries = new BlockingCollection<IPulseSummary>();
+            monitor.SummaryCollected += (sender, summary) => summaries.Add(summary);
+
+            monitor.Start();
+            summaries.Take(new CancellationTokenSource(10000).Token);
+            monitor.GetClusterSummary();
+            while (summaries.TryTake(out _)) { }
+            var next = summaries.Take(new CancellationTokenSource(10000).Token);
+            monitor.Stop();
+
+            Assert.Equal("http://h013-local.test:8000/", next.Server);
+        }
+
         private static IHeartBeatMonitor NewMonitor(ClusterConfiguration configuration, long intervalInMs)
         {
             var webService = Substitute.For<IWebServiceManager>();
