@@ -35,6 +35,28 @@ namespace ProfileUnity.Tests.Legacy
             Assert.Contains("TEAM", script);
         }
 
+        [Fact]
+        public void An_rdp_client_redirects_the_resources_its_columns_name()
+        {
+            var configuration = new Configuration { Name = "h6 Rdp" };
+            configuration.RdpClients.Add(new RdpClient { Name = "desk", Computer = "ts01", Resources = RdpResourceFlag.OpenPrinters });
+            var factory = new LegacyScriptFactory(
+                Answers<IWebServiceManager>.With("get_BaseUri", new Uri("https://prou.example.test:8000/")),
+                Answers<IGlobalVariableProuSettings>.With("get_Variables", new Dictionary<string, string>()),
+                Answers<IAdministrativeTemplateManager>.With("ToRegistryEntries", new List<AdministrativeTemplateRegistry>()),
+                Answers<IPathOverrideProuSettings>.With("get_OverrideSettings", new List<IPathOverrideSetting>()),
+                Answers<IKeyValueManager>.With(),
+                Answers<IAzureCommon>.With());
+
+            var lines = factory.Load(configuration).Run(false).Split('\n');
+            var names = lines.First(l => l.StartsWith("$scriptstart_rdp_field")).Split('"').Where((_, i) => i % 2 == 1).ToList();
+            var values = lines.First(l => l.StartsWith("$scriptstart_rdp_0")).Split('"').Where((_, i) => i % 2 == 1).ToList();
+
+            Assert.Equal("1", values[names.IndexOf("rdp_connect_printer")]);
+            Assert.Equal("0", values[names.IndexOf("rdp_connect_smartcard")]);
+            Assert.Equal("0", values[names.IndexOf("rdp_connect_pnp")]);
+        }
+
         /// <summary>An implementation of T answering the named members with the given values, the rest with defaults.</summary>
         public class Answers<T> : DispatchProxy
         {
