@@ -1,8 +1,10 @@
 using System.IO;
 using System.Text;
 using ProfileUnity.Public.Entities;
+using ProfileUnity.Public.Interfaces.License;
 using ProfileUnity.Public.Interfaces.Report;
 using ProfileUnity.Report;
+using ProfileUnity.Setting;
 
 namespace ProfileUnity.Tests.Report
 {
@@ -32,6 +34,17 @@ namespace ProfileUnity.Tests.Report
             Assert.Contains("| Filter ", text);
             Assert.Contains("Name: h009 sales laptops", text);
             Assert.Contains("Comments: laptops of the sales team", text);
+        }
+
+        [Fact]
+        public void A_configuration_report_lists_the_configurations_own_filter()
+        {
+            var own = new Filter { Id = "65a1b2c3d4e5f60718293a4b", Name = "h6 own filter" };
+            var configuration = new Configuration { Name = "h6 config", EnableFilter = true, Filter = own, FilterId = own.Id };
+
+            using var reader = new StreamReader(new ReportFactory().CreateReport<ITextReport>(configuration, new GlobalVariableProuSettings(), new PathOverrideProuSettings(), new List<ILicenseInfo>(), false, null).Run());
+
+            Assert.Contains("Name: h6 own filter", reader.ReadToEnd());
         }
 
         [Fact]

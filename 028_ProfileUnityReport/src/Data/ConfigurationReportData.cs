@@ -1619,15 +1619,14 @@ namespace ProfileUnity.Report.Data
 
             #endregion
 
+            // Must run before GetFilters: it adds the configuration's own filters to _filters, so
+            // a filter referenced only by the configuration is listed in the Filters section too.
+            ReportSection configurationDetails = GetConfigurationDetails(new[] { configuration });
             // Runs after every module builder, so this lists each distinct filter referenced
             // anywhere in the configuration exactly once, keyed by Id. A filter shared by ten
             // drive mappings appears once here.
             ReportSection uFilters = GetFilters(_filters.Values);
             ReportSection rulesets = GetPortabilityRulesets(_portabilityRulesets.Values);
-            // Must also run after the module builders: it adds the configuration's own filters to
-            // _filters, and because GetFilters has already captured _filters.Values, a filter
-            // referenced only by the configuration is not listed in the Filters section.
-            ReportSection configurationDetails = GetConfigurationDetails(new[] { configuration });
             ReportSection systemDetails = GetSystemDetails();
             ReportSection hostSettings = GetConsoleEnvironmentVariables();
             ReportSection pathOverrides = GetPathOverrides();
