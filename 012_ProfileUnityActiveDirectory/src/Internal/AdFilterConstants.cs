@@ -15,10 +15,10 @@ internal class AdFilterConstants
     /// </summary>
     public const string ALL_GROUPS = "(&(objectCategory=group){0}(groupType:1.2.840.113556.1.4.803:=2147483648))";
     /// <summary>
-    /// Unlike ALL_GROUPS, this uses equality, so only groups whose groupType is exactly 2147483648
-    /// match.
+    /// Like ALL_GROUPS, this uses the bitwise-AND matching rule, so any group whose groupType has the
+    /// security bit 2147483648 set matches.
     /// </summary>
-    public const string ALL_SEC_GROUPS = "(&(objectCategory=group)(groupType=2147483648){0})";
+    public const string ALL_SEC_GROUPS = "(&(objectCategory=group)(groupType:1.2.840.113556.1.4.803:=2147483648){0})";
     public const string ALL_OU = "(&(objectCategory=organizationalUnit){0})";
     public const string ALL_COMPUTER = "(&(objectCategory=Computer){0})";
     public const string ALL_USER = "(&(objectCategory=person)(objectClass=user){0})";
