@@ -1,4 +1,5 @@
 using ProfileUnity.Public.Entities;
+using ProfileUnity.Public.Entities.KeyValueTypes;
 using ProfileUnity.Public.Extensions;
 using ProfileUnity.Public.Utility;
 
@@ -42,6 +43,18 @@ namespace ProfileUnity.Tests.Public
             var masked = "mongodb://prou:s3cr3t@db1.example.local:27017/ProfileUnity".MaskUri("<masked_pwd>");
 
             Assert.Equal("mongodb://prou:<masked_pwd>@db1.example.local:27017/ProfileUnity", masked);
+        }
+
+        [Fact]
+        public void MaskingAzureSettingsLeavesTheStoredSecretsAlone()
+        {
+            ObjectExtensions.SetCloneManager(new CloneManager());
+            var settings = new AzureADSettings { AppRegistrations = new List<AzureAppRegistration> { new AzureAppRegistration { ClientId = "app1", ClientSecret = "s3cret-value" } } };
+
+            var masked = (AzureADSettings)settings.Mask();
+
+            Assert.Equal("s3c******************", masked.AppRegistrations[0].ClientSecret);
+            Assert.Equal("s3cret-value", settings.AppRegistrations[0].ClientSecret);
         }
     }
 }

@@ -11,21 +11,23 @@ namespace ProfileUnity.Public.Entities.KeyValueTypes
     {
         public IList<AzureAppRegistration> AppRegistrations { get; set; }
         /// <summary>
-        /// Masking changes this instance in place and returns it, so the caller's stored secrets
-        /// are replaced by the masked text. With a secret longer than three characters, the first
-        /// three are kept and asterisks added; a shorter one is kept whole plus the asterisks.
+        /// Masking works on a mapped copy and returns it, so the stored secrets on this instance
+        /// are kept. With a secret longer than three characters, the first three are kept and
+        /// asterisks added; a shorter one is kept whole plus the asterisks.
         /// </summary>
         public IValue Mask()
         {
-            if (AppRegistrations != null)
+            var model = this.MapTo<AzureADSettings>();
+
+            if (model.AppRegistrations != null)
             {
-                foreach (AzureAppRegistration appRegistration in AppRegistrations)
+                foreach (AzureAppRegistration appRegistration in model.AppRegistrations)
                 {
                     if (!string.IsNullOrEmpty(appRegistration.ClientSecret))
                     {
                         // This decrypts the secrets of all registrations, not just the current
                         // one, so it runs again for each registration that has a secret.
-                        TryDecryptClientSecret();
+                        model.TryDecryptClientSecret();
                         if (appRegistration.ClientSecret.Length > 3)
                             appRegistration.ClientSecret = appRegistration.ClientSecret.Substring(0, 3);
 			            appRegistration.ClientSecret += "******************";
@@ -33,7 +35,7 @@ namespace ProfileUnity.Public.Entities.KeyValueTypes
                 }
             }
 
-            return this;
+            return model;
         }
 
         /// <summary>
