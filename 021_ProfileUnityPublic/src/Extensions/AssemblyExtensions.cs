@@ -63,10 +63,10 @@ namespace ProfileUnity.Public.Extensions {
 						}
 					}
 				}
-			}
 
-			// Null when no resource matches the name in any casing.
-			return !_resourceMap.ContainsKey(key) ? null : value.GetManifestResourceStream(_resourceMap[key]);
+				// Null when no resource matches the name in any casing.
+				return !_resourceMap.ContainsKey(key) ? null : value.GetManifestResourceStream(_resourceMap[key]);
+			}
 		}
 	}
 }
