@@ -62,6 +62,23 @@ namespace ProfileUnity.Tests.FlexDisk
         }
 
         [Fact]
+        public void HorizonCredentialsOfAStoredBrokerAreUpdatedUnderTheSameHost()
+        {
+            using var flexDisk = new FlexDiskStandIn(SignedInConsole.DatabaseUser, SignedInConsole.DatabasePassword);
+            var server = _console.Send(HttpMethod.Get, "api/flexdisk?rows=10&page=1")["Tag"]["Rows"].Single();
+            var serverId = (string)server["Id"];
+            _console.Send(HttpMethod.Post, "api/flexdisk", new { Id = serverId, Name = (string)server["Name"], Address = "localhost", flexDisk.Port });
+
+            var host = $"h021-{Guid.NewGuid()}.local";
+            Assert.Equal("Success", (string)_console.Send(HttpMethod.Post, $"api/flexdisk/{serverId}/horizon", new { Host = host, User = "first", Password = "Pass1", Domain = "h021" })["Type"]);
+            var id = (string)_console.Send(HttpMethod.Get, $"api/flexdisk/{serverId}/horizon")["Tag"].Single(h => (string)h["Host"] == host)["Id"];
+
+            var updated = _console.Send(HttpMethod.Post, $"api/flexdisk/{serverId}/horizon", new { Id = id, Host = host, User = "second", Password = "Pass1", Domain = "h021", Encrypted = true });
+            Assert.Equal("Success", (string)updated["Type"]);
+            Assert.Equal("second", (string)_console.Send(HttpMethod.Get, $"api/flexdisk/{serverId}/horizon")["Tag"].Single(h => (string)h["Host"] == host)["User"]);
+        }
+
+        [Fact]
         public void ListingServersWithASearchThatMatchesNoneSavesNoServer()
         {
             var servers = _console.Send(HttpMethod.Get, "api/flexdisk?rows=50&page=1")["Tag"]["Rows"].Count();

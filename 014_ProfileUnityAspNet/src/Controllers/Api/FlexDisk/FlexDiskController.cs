@@ -559,10 +559,9 @@ namespace ProfileUnity.AspNet.Controllers.Api.FlexDisk
                 // one last check on the host - for duplicates
                 var horizonList = _flexDiskManager.Web(null).Get.HorizonCredentials(false);
                 // Hosts are compared case-insensitively against all stored brokers, including
-                // hidden ones, since false is passed for the hide flag. Because every existing
-                // host is rejected, this endpoint only adds; it cannot update a broker already in
-                // the list.
-                if (horizonList.Any(c => c.Host.Equals(flexDiskHorizonCredentials.Host, StringComparison.InvariantCultureIgnoreCase)))
+                // hidden ones, since false is passed for the hide flag. The broker being updated
+                // (the same Id) is not counted, so it may keep its host.
+                if (horizonList.Any(c => c.Id != flexDiskHorizonCredentials.Id && c.Host.Equals(flexDiskHorizonCredentials.Host, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     throw new Exception("Duplicate host found: '" + flexDiskHorizonCredentials.Host + "' is already in the list");
                 }
