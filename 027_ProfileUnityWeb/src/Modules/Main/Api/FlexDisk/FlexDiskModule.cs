@@ -516,9 +516,9 @@ namespace ProfileUnity.Web.Modules.Main.Api.FlexDisk
                 var results = FlexDiskManager.Web().Get.HorizonCredentials();
 
                 // Hosts are compared after trimming and with case ignored, so " HOST " and "host"
-                // count as duplicates. Posting the same host again is rejected, even for an
-                // update.
-                if (results.Any(c => c.Host.Equals(creds.Host, StringComparison.InvariantCultureIgnoreCase)))
+                // count as duplicates. The entry being updated (the same Id) is not counted, so it
+                // may keep its host.
+                if (results.Any(c => c.Id != creds.Id && c.Host.Equals(creds.Host, StringComparison.InvariantCultureIgnoreCase)))
                 {
                     throw new Exception("Duplicate host found: '" + creds.Host + "' is already in the list");
                 }
