@@ -290,5 +290,32 @@ namespace ProfileUnity.Tests.AspNet
 
             _console.Send(HttpMethod.Delete, "api/cloud/credential/" + id);
         }
+
+        [Fact]
+        public void UnsavedS3CredentialIsTestedWithTheSecretKeyFromTheBody()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            using var storage = new HttpListener();
+            storage.Prefixes.Add($"http://127.0.0.1:{port}/");
+            storage.Start();
+            _ = Task.Run(() =>
+            {
+                while (storage.IsListening)
+                {
+                    var context = storage.GetContext();
+                    context.Response.Headers["ETag"] = "\"h014\"";
+                    context.Response.Close();
+                }
+            });
+
+            using var request = _console.Request(HttpMethod.Post, $"api/cloud/credential/test/credentials?name=h014c&type=0&path=s3://h014-bucket/deploy&accessKey=AKIDH014&accountType=CustomStorage&customEndpoint=http://127.0.0.1:{port}");
+            request.Content = new FormUrlEncodedContent(new Dictionary<string, string> { { "secretKey", "h014-secret" } });
+            using var response = _console.Client.SendAsync(request).GetAwaiter().GetResult();
+            var reply = JObject.Parse(response.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+            Assert.Equal("Success", (string)reply["Type"]);
+        }
     }
 }

@@ -227,7 +227,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Cloud
         /// Create a new cloud credential for unsaved test
         /// </summary>
         [HttpPost("test/credentials")]
-        public WebMessage PostTestCredentials([FromQuery] string name, [FromQuery] string path, [FromQuery] int? type, [FromQuery] string accessKey, [FromQuery] string secretKey, [FromQuery] string? accountType, [FromQuery] string? customEndpoint, [FromQuery] string? accountName, [FromQuery] string? accountKey, [FromQuery] string? domainType, [FromQuery] string? credentialsJson)
+        public WebMessage PostTestCredentials([FromQuery] string name, [FromQuery] string path, [FromQuery] int? type, [FromQuery] string accessKey, [FromForm] string secretKey, [FromQuery] string? accountType, [FromQuery] string? customEndpoint, [FromQuery] string? accountName, [FromForm] string? accountKey, [FromQuery] string? domainType, [FromForm] string? credentialsJson)
         {
             var message = CreateSuccessMessage();
             var testCredential = new CloudCredential
