@@ -236,13 +236,13 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
 
             credential.Properties = new Dictionary<string, string>();
             credential.Properties.Add("AccessKey", this.Request.Query.AccessKey);
-            credential.Properties.Add("SecretKey", this.Request.Query.SecretKey);
+            credential.Properties.Add("SecretKey", this.Request.Form.SecretKey);
             credential.Properties.Add("AccountType", this.Request.Query.AccountType);
             credential.Properties.Add("CustomEndpoint", this.Request.Query.CustomEndpoint);
             credential.Properties.Add("AccountName", this.Request.Query.AccountName);
-            credential.Properties.Add("AccountKey", this.Request.Query.AccountKey);
+            credential.Properties.Add("AccountKey", this.Request.Form.AccountKey);
             credential.Properties.Add("DomainType", this.Request.Query.DomainType);
-            credential.Properties.Add("CredentialsJson", this.Request.Query.CredentialsJson);
+            credential.Properties.Add("CredentialsJson", this.Request.Form.CredentialsJson);
             try
             {
                 string path = this.Request.Query.path;
