@@ -1790,7 +1790,11 @@ namespace ProfileUnity.Mongo.Db
 				clientSettings.SslSettings.ClientCertificateSelectionCallback = SelectClientCertificate;
 			}
 
-			clientSettings.SslSettings.ServerCertificateValidationCallback = ValidateServerCertificate;
+			// With tlsInsecure in the connection string the driver accepts any server certificate.
+			if (!clientSettings.AllowInsecureTls)
+			{
+				clientSettings.SslSettings.ServerCertificateValidationCallback = ValidateServerCertificate;
+			}
 		}
 
 		private List<X509Certificate2> GetMongoClientCertificates()
@@ -1865,12 +1869,12 @@ namespace ProfileUnity.Mongo.Db
 				return true;
 			}
 
-			// If SSL policy errors exist, log them and allow with warning
+			// If SSL policy errors exist, log them and refuse the certificate
 			LogManager.Warn($"Server certificate validation error: {sslPolicyErrors}");
 
-			// Allow connections with SSL policy errors
-			// This is acceptable for self-signed certificates in Mongo management scenarios
-			return true;
+			// An untrusted, expired or mismatched certificate is refused; the database's own
+			// self-signed certificate is trusted through the machine's Root store
+			return false;
 		}
 
 		private MongoUrl GetMongoUrl()

@@ -1,6 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using ProfileUnity.Logger;
@@ -97,6 +103,44 @@ namespace ProfileUnity.Tests.Mongo
             _database.ValidateDatabaseVersion();
 
             Assert.Equal(latest, versions.Find(FilterDefinition<BsonDocument>.Empty).Single()["Version"]);
+        }
+
+        [Fact]
+        public void CanConnectRefusesAServerWhoseCertificateIsNotTrusted()
+        {
+            // A TLS front on the stand-in with a self-signed certificate this machine does not trust.
+            using var key = RSA.Create(2048);
+            using var selfSigned = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                .CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
+            using var certificate = X509CertificateLoader.LoadPkcs12(selfSigned.Export(X509ContentType.Pfx), null);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            _ = Task.Run(async () =>
+            {
+                while (true)
+                {
+                    var client = await listener.AcceptTcpClientAsync();
+                    _ = Task.Run(async () =>
+                    {
+                        using var tls = new SslStream(client.GetStream());
+                        using var server = new TcpClient("127.0.0.1", _mongod.Port);
+                        await tls.AuthenticateAsServerAsync(certificate);
+                        await Task.WhenAny(tls.CopyToAsync(server.GetStream()), server.GetStream().CopyToAsync(tls));
+                    });
+                }
+            });
+            var settings = new DatabaseProuSettings(false);
+            settings.SetConnectionString($"mongodb://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}/?tls=true");
+            var database = new ProuDatabaseManager(_logManager, null, settings, null, null);
+            try
+            {
+                Assert.False(database.CanConnect(5));
+            }
+            finally
+            {
+                database.Dispose();
+                listener.Stop();
+            }
         }
 
         private class QueryFilter : IQueryFilter
