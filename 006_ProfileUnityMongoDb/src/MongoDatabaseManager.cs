@@ -1002,6 +1002,7 @@ namespace ProfileUnity.Mongo.Db
 			lock (_serviceLock)
 			{
 				_startServiceCancellationTokenSource = new CancellationTokenSource();
+				var cancellationToken = _startServiceCancellationTokenSource.Token;
 				_startServiceTask = Task.Run(
 					() =>
 						{
@@ -1024,7 +1025,7 @@ namespace ProfileUnity.Mongo.Db
 
 								while (State == ManagerState.START_PENDING || State == ManagerState.STOP_PENDING)
 								{
-									_startServiceCancellationTokenSource.Token.ThrowIfCancellationRequested();
+									cancellationToken.ThrowIfCancellationRequested();
 									try
 									{
 										var mongoUrl            = GetMongoUrl();
@@ -1037,7 +1038,7 @@ namespace ProfileUnity.Mongo.Db
 										ValidateDatabaseVersion();
 										break;
 									}
-									catch (OperationCanceledException) when (_startServiceCancellationTokenSource.Token.IsCancellationRequested)
+									catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
 									{
 										State = ManagerState.NOT_STARTED;
 										LogManager.Info($" ** Database start cancelled ** ", DatabaseName);
@@ -1074,8 +1075,14 @@ namespace ProfileUnity.Mongo.Db
 											_abortStart.Reset();
 										}
 
-										_startServiceCancellationTokenSource.Token.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(interval));
+										cancellationToken.WaitHandle.WaitOne(TimeSpan.FromMilliseconds(interval));
 									}
+								}
+
+								// A start that Stop cancelled keeps the state Stop left.
+								if (cancellationToken.IsCancellationRequested)
+								{
+									return;
 								}
 
 								State = ManagerState.STARTED;
@@ -1099,9 +1106,13 @@ namespace ProfileUnity.Mongo.Db
 							throw new AbortRequestedException();
 						}
 
-						_startServiceTask = null;
-						_startServiceCancellationTokenSource?.Dispose();
-						_startServiceCancellationTokenSource = null;
+						// A start still trying after the wait keeps its token source, so Stop can cancel it.
+						if (_startServiceTask?.IsCompleted ?? true)
+						{
+							_startServiceTask = null;
+							_startServiceCancellationTokenSource?.Dispose();
+							_startServiceCancellationTokenSource = null;
+						}
 					}
 				}
 				catch (AbortRequestedException)

@@ -6,6 +6,7 @@ using System.Net.Security;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Driver;
@@ -103,6 +104,26 @@ namespace ProfileUnity.Tests.Mongo
             _database.ValidateDatabaseVersion();
 
             Assert.Equal(latest, versions.Find(FilterDefinition<BsonDocument>.Empty).Single()["Version"]);
+        }
+
+        [Fact]
+        public void StartGoesOnTryingAfterItsThirtySecondWaitAndStartsOnceTheLoginIsRight()
+        {
+            using var mongod = new MongodStandIn("h006", "Standin-Db-Pass1");
+            var settings = new DatabaseProuSettings(false);
+            settings.SetConnectionString($"mongodb://nobody:Standin-Db-Pass1@127.0.0.1:{mongod.Port}");
+            using var database = new ProuDatabaseManager(_logManager, null, settings, null, null);
+
+            // The unknown user is refused past Start's 30 second wait; the login is then put right.
+            database.Start();
+            settings.SetConnectionString($"mongodb://h006:Standin-Db-Pass1@127.0.0.1:{mongod.Port}");
+            for (var i = 0; i < 60 && database.State != ManagerState.Started; i++)
+            {
+                Thread.Sleep(500);
+            }
+
+            Assert.Equal(ManagerState.Started, database.State);
+            database.Stop();
         }
 
         [Fact]
