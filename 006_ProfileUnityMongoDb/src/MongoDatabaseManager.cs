@@ -1219,7 +1219,7 @@ namespace ProfileUnity.Mongo.Db
 			}
 			
 			var collection = Database.GetCollection<TType>(Collections[type]);
-			collection.BulkWriteAsync(insertArray.Select(x => new InsertOneModel<TType>(x)));
+			collection.BulkWriteAsync(insertArray.Select(x => new InsertOneModel<TType>(x))).Wait();
 		}
 
 		/// <summary>

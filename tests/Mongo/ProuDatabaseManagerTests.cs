@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Security;
+using System.Reflection;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
@@ -11,6 +12,7 @@ using System.Threading.Tasks;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using ProfileUnity.Logger;
+using ProfileUnity.Mongo.Db;
 using ProfileUnity.Mongo.Db.Prou;
 using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Enums;
@@ -77,6 +79,16 @@ namespace ProfileUnity.Tests.Mongo
             _database.BulkDelete(new[] { deleted });
 
             Assert.Equal(kept.Id, Assert.Single(_database.GetAll<LicenseUser>()).Id);
+        }
+
+        [Fact]
+        public void InsertBatchReportsAnInsertThatFails()
+        {
+            // The seeding's batch insert (internal) with a group whose id is already stored.
+            var insertBatch = typeof(MongoDatabaseManager).GetMethod("InsertBatch", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(typeof(Group));
+            var administrators = Assert.Single(_database.GetAll<Group>(), g => g.Name == "Administrators");
+
+            Assert.Throws<TargetInvocationException>(() => insertBatch.Invoke(_database, new object[] { new[] { new Group { Id = administrators.Id, Name = "h006 copy" } } }));
         }
 
         [Fact]
