@@ -10,6 +10,7 @@ using Newtonsoft.Json.Linq;
 using Ninject;
 using ProfileUnity.AspNet;
 using ProfileUnity.Host.Service.Initialize;
+using ProfileUnity.Public.Entities;
 using ProfileUnity.Public.Entities.KeyValueTypes;
 using ProfileUnity.Public.Interfaces.Certificate;
 using ProfileUnity.Public.Interfaces.Database;
@@ -229,6 +230,18 @@ namespace ProfileUnity.Tests.AspNet
 
             var reply = _console.Send(HttpMethod.Post, "api/server/user", new { Id = (string)admin["Id"], Name = "h014g admin", GroupId = (string)admin["GroupId"] });
             Assert.Equal("Error", (string)reply["Type"]);
+        }
+
+        [Fact]
+        public void ALocalUserOfTheUsersGroupGetsUserPermissionsOnAConfigurationAndTheBuiltInAdminKeepsAdminOnes()
+        {
+            var users = _console.Kernel.Get<IGroupManager>().GetAll(null).Single(g => g.Name == "Users");
+            var user = _console.Kernel.Get<IUserManager>().Update(null, new User { Name = "h014h " + Guid.NewGuid(), GroupId = users.Id });
+            var admin = _console.Kernel.Get<IUserManager>().GetAll(null).Single(u => u.Name == "admin");
+            var roles = _console.Kernel.Get<IRoleManager>();
+
+            Assert.Equal(roles.GetConfigurationPermissions(user.Id)["*"], roles.GetEntityPermissions(user.Id, new Configuration { Id = "h014h" }));
+            Assert.Equal(Roles.Get.DefaultAdminPermissions, roles.GetEntityPermissions(admin.Id, new Configuration { Id = "h014h" }));
         }
 
         [Fact]

@@ -161,6 +161,12 @@ namespace ProfileUnity.AspNet.Manager
             var user = _userManager.GetById(null, userId);
             LogManager.Debug("GetEntityPermissions-> userId: " + userId);
             var samlUser = user.Tags.ContainsKey("saml-user-cache");
+            if (!user.LinkToLdap && !samlUser && !IsAdmin(user, null))
+            {
+                LogManager.Debug("GetEntityPermissions-> defaultU");
+                return Get.DefaultUserPermissions;
+            }
+
             if (!user.LinkToLdap && !samlUser || (ServiceAccount == null && !_impersonationFactory.IsGovMode) ||
                 IsAdmin(user, null))
             {
