@@ -143,6 +143,19 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void KeyValueNamedAsAPortabilityRulesetIsSavedAndSavedAgain()
+        {
+            var key = "h-" + string.Concat(Guid.NewGuid().ToString("N").Select(c => (char)('a' + c % 16)));
+            var rulesetId = (string)_console.Send(HttpMethod.Post, "api/portability", new { Name = key })["Tag"]["Id"];
+
+            Assert.Equal("Success", (string)_console.Send(HttpMethod.Post, "api/server/setting/keyvalue", new { Key = key, Value = "one" })["Type"]);
+            Assert.Equal("Success", (string)_console.Send(HttpMethod.Post, "api/server/setting/keyvalue", new { Key = key, Value = "two" })["Type"]);
+            Assert.Equal("two", _console.Kernel.Get<IProuDatabaseManager>().GetKeyValue(key));
+
+            _console.Send(HttpMethod.Delete, "api/portability/" + rulesetId);
+        }
+
+        [Fact]
         public void TemplateIsSavedFromAConfigurationListedAndDeleted()
         {
             var name = "h014c " + Guid.NewGuid();

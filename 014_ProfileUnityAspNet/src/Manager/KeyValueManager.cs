@@ -259,12 +259,13 @@ public class KeyValueManager : EntityManager<KeyValue>, IKeyValueManager
 
         string nameToCheck = entity.Key.ToLower();
 
-        // Check for conflicting names (case insensitive, trim the names in there)
-        FilterDefinition<PortabilityRuleset> filterPortName = Builders<PortabilityRuleset>.Filter.Regex(c => c.Name, new BsonRegularExpression("^" + Regex.Escape(nameToCheck) + "$", "i"));
-        PortabilityRuleset conflictingPortName = ProuDatabaseManager.GetByField<PortabilityRuleset>(filterPortName);
-        if (conflictingPortName != null && conflictingPortName.Id != entity.Id)
+        // Check for conflicting keys (case insensitive, trim the names in there). The write goes by
+        // key, so the record stored under this very key is this entity.
+        FilterDefinition<KeyValue> filterKey = Builders<KeyValue>.Filter.Regex(c => c.Key, new BsonRegularExpression("^" + Regex.Escape(nameToCheck) + "$", "i"));
+        KeyValue conflictingKey = ProuDatabaseManager.GetByField<KeyValue>(filterKey);
+        if (conflictingKey != null && conflictingKey.Key != entity.Key)
         {
-            exceptions.Add("'{0}' already exists.".F(conflictingPortName.Name));
+            exceptions.Add("'{0}' already exists.".F(conflictingKey.Key));
         }
 
         return exceptions;

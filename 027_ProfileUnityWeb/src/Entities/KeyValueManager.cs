@@ -263,11 +263,11 @@ namespace ProfileUnity.Web.Entities {
             }
 
             //Enforce ensuring that no other object exists with the same key, and not this exact object
-            //because our current entity will already exist in database with same name and will find itself.
+            //because our current entity will already exist in database with same key and will find itself.
             string find = entity.Key.ToLower();
-            PortabilityRuleset other = ProuDatabaseManager.GetByField<PortabilityRuleset>(c => c.Name.ToLower() == find);
-            if (other != null && other.Id != entity.Id)
-                errors.Add($"'{other.Name}' already exists.");
+            KeyValue other = ProuDatabaseManager.GetByField<KeyValue>(c => c.Key.ToLower() == find);
+            if (other != null && other.Key != entity.Key)
+                errors.Add($"'{other.Key}' already exists.");
 
             //Return errors if any exist
             return errors;
