@@ -185,6 +185,19 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void SmtpPasswordIsNotReadBackAndIsKeptWhenTheSettingsAreSavedAgain()
+        {
+            var settings = _console.Send(HttpMethod.Get, "api/server/setting")["Tag"];
+            settings["Notification"]["SmtpPassword"] = "h014h-Smtp1";
+            _console.Send(HttpMethod.Post, "api/server/setting", settings);
+
+            var read = _console.Send(HttpMethod.Get, "api/server/setting")["Tag"];
+            Assert.NotEqual("h014h-Smtp1", (string)read["Notification"]["SmtpPassword"]);
+            _console.Send(HttpMethod.Post, "api/server/setting", read);
+            Assert.Equal("h014h-Smtp1", _console.Kernel.Get<IHostProuSettings>().Notification.GetSmtpPassword());
+        }
+
+        [Fact]
         public void BeforeSignInOnlyTheListedSettingsAreReadable()
         {
             using var listed = _console.Client.GetAsync("api/server/setting/ActiveDirectory/DeploymentPath").GetAwaiter().GetResult();

@@ -51,6 +51,7 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
     public class SettingController : ApiControllerBase
     {
         private const string FLEXDISK_SERVICE_NAME = "FlexDiskService";
+        private const string SMTP_PASSWORD_MASK = "<masked_pwd>";
 
         private readonly IActiveDirectoryManager _activeDirectoryManager;
         private readonly IAzureCommon _azureCommon;
@@ -611,7 +612,14 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
                 MapSection(settings.License, _hostProuSettings.License);
                 MapSection(settings.Logging, _hostProuSettings.Logging);
                 MapSection(settings.MessageQueuing, _hostProuSettings.MessageQueuing);
+                // The form gets the SMTP password masked: the mask sent back keeps the stored
+                // password, any other value is a new password and is stored encrypted.
+                string smtpPassword = _hostProuSettings.Notification.SmtpPassword;
                 MapSection(settings.Notification, _hostProuSettings.Notification);
+                if (settings.Notification != null && settings.Notification.SmtpPassword == SMTP_PASSWORD_MASK)
+                    _hostProuSettings.Notification.SmtpPassword = smtpPassword;
+                else if (settings.Notification != null)
+                    _hostProuSettings.Notification.SetSmtpPassword(settings.Notification.SmtpPassword);
                 MapSection(settings.ProfileDisk, _hostProuSettings.ProfileDisk);
                 MapSection(settings.PathOverrides, _hostProuSettings.PathOverrides);
                 MapSection(settings.Retention, _hostProuSettings.Retention);
@@ -870,6 +878,9 @@ namespace ProfileUnity.AspNet.Controllers.Api.Server
             }
             proxy.LocalNode = _webServiceManager.BaseUri.ToString();
             proxy.EnableHaMode = _hostProuSettings.Cluster.ClusterConfiguration != null;
+            // The SMTP password stays on the server; a stored one is sent as the mask.
+            if (proxy.Notification != null && proxy.Notification.SmtpPassword.IsNotEmpty())
+                proxy.Notification.SmtpPassword = SMTP_PASSWORD_MASK;
             return proxy;
         }
 

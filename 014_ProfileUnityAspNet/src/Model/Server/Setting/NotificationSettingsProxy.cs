@@ -16,7 +16,8 @@ namespace ProfileUnity.AspNet.Model.Server.Setting
         public string SenderName { get; set; }
         public string SmtpHost { get; set; }
         /// <summary>
-        /// Carries the SMTP password in plain text between server and browser.
+        /// Sent to the browser as a mask when a password is stored; a new password comes back in
+        /// plain text and the mask keeps the stored one.
         /// </summary>
         public string SmtpPassword { get; set; }
         public int SmtpPort { get; set; }

@@ -885,6 +885,9 @@ namespace ProfileUnity.Web.Modules.Main.Api.Server
             proxy.Web.CurrentCertificateIssuer = _certificateManager.CurrentCertificate.IssuerName.Name;
             proxy.LocalNode = WebServiceManager.BaseUri.ToString();
             proxy.EnableHaMode = _clusterProuSettings.ClusterConfiguration != null;
+            // The SMTP password stays on the server; a stored one is sent as the mask.
+            if (proxy.Notification != null && proxy.Notification.SmtpPassword.IsNotEmpty())
+                proxy.Notification.SmtpPassword = "<masked_pwd>";
             return proxy;
         }
 
