@@ -351,6 +351,9 @@ public partial class ProuHost
 
         App.UseRouting();
         App.UseAuthentication();
+        // The certificate pre-auth runs on the authenticated user and before authorization, whose
+        // fallback policy would otherwise refuse a request that carries only a certificate.
+        App.UseMiddleware<ClientCertificatePreAuthMiddleware>();
         App.UseAuthorization();
 
         // Serve StaticResources directory as files without controller
@@ -373,7 +376,6 @@ public partial class ProuHost
         App.UseMiddleware<CsrfMiddleware>();
         App.UseMiddleware<ApiLoggingMiddleware>();
         App.UseMiddleware<RouteHandlerMiddleware>();
-        App.UseMiddleware<ClientCertificatePreAuthMiddleware>();
         App.UseMiddleware<ExceptionHandlingMiddleWare>();
 
         // This is not awaited. Run returns while the host keeps serving until Stop is called.

@@ -209,6 +209,23 @@ namespace ProfileUnity.Tests.AspNet
         }
 
         [Fact]
+        public void WithClientCertificatesEnforcedACallWithoutSignInIsAnsweredByTheCertificateCheck()
+        {
+            var web = _console.Kernel.Get<IWebProuSettings>();
+            web.EnforceClientCertificate = true;
+            try
+            {
+                using var reply = _console.Client.GetAsync("api/server/user/current").GetAwaiter().GetResult();
+                Assert.Equal(HttpStatusCode.Forbidden, reply.StatusCode);
+                Assert.Equal("A valid client certificate is required for authorization.", reply.Content.ReadAsStringAsync().GetAwaiter().GetResult());
+            }
+            finally
+            {
+                web.EnforceClientCertificate = false;
+            }
+        }
+
+        [Fact]
         public void AuditRecordsAreSearchedFromOneEpochMillisecondsDate()
         {
             var since = DateTimeOffset.UtcNow.AddDays(-1).ToUnixTimeMilliseconds();
