@@ -19,13 +19,7 @@ namespace ProfileUnity.Tests.Legacy
             var configuration = new Configuration { Name = "h009 Sales Desktop", Comments = "sales floor" };
             configuration.DriveMappings.Add(new DriveMapping { DriveLetter = "S:", UncPath = @"\\files\sales", ExplorerLabel = "Sales", Action = DriveMappingActionType.Map });
             configuration.EnvironmentVariables.Add(new EnvironmentVariable { Variable = "TEAM", Value = "sales" });
-            var factory = new LegacyScriptFactory(
-                Answers<IWebServiceManager>.With("get_BaseUri", new Uri("https://prou.example.test:8000/")),
-                Answers<IGlobalVariableProuSettings>.With("get_Variables", new Dictionary<string, string>()),
-                Answers<IAdministrativeTemplateManager>.With("ToRegistryEntries", new List<AdministrativeTemplateRegistry>()),
-                Answers<IPathOverrideProuSettings>.With("get_OverrideSettings", new List<IPathOverrideSetting>()),
-                Answers<IKeyValueManager>.With(),
-                Answers<IAzureCommon>.With());
+            var factory = NewFactory();
 
             var script = factory.Load(configuration).Run(false);
 
@@ -40,13 +34,7 @@ namespace ProfileUnity.Tests.Legacy
         {
             var configuration = new Configuration { Name = "h6 Rdp" };
             configuration.RdpClients.Add(new RdpClient { Name = "desk", Computer = "ts01", Resources = RdpResourceFlag.OpenPrinters });
-            var factory = new LegacyScriptFactory(
-                Answers<IWebServiceManager>.With("get_BaseUri", new Uri("https://prou.example.test:8000/")),
-                Answers<IGlobalVariableProuSettings>.With("get_Variables", new Dictionary<string, string>()),
-                Answers<IAdministrativeTemplateManager>.With("ToRegistryEntries", new List<AdministrativeTemplateRegistry>()),
-                Answers<IPathOverrideProuSettings>.With("get_OverrideSettings", new List<IPathOverrideSetting>()),
-                Answers<IKeyValueManager>.With(),
-                Answers<IAzureCommon>.With());
+            var factory = NewFactory();
 
             var lines = factory.Load(configuration).Run(false).Split('\n');
             var names = lines.First(l => l.StartsWith("$scriptstart_rdp_field")).Split('"').Where((_, i) => i % 2 == 1).ToList();
@@ -56,6 +44,14 @@ namespace ProfileUnity.Tests.Legacy
             Assert.Equal("0", values[names.IndexOf("rdp_connect_smartcard")]);
             Assert.Equal("0", values[names.IndexOf("rdp_connect_pnp")]);
         }
+
+        private static LegacyScriptFactory NewFactory() => new LegacyScriptFactory(
+            Answers<IWebServiceManager>.With("get_BaseUri", new Uri("https://prou.example.test:8000/")),
+            Answers<IGlobalVariableProuSettings>.With("get_Variables", new Dictionary<string, string>()),
+            Answers<IAdministrativeTemplateManager>.With("ToRegistryEntries", new List<AdministrativeTemplateRegistry>()),
+            Answers<IPathOverrideProuSettings>.With("get_OverrideSettings", new List<IPathOverrideSetting>()),
+            Answers<IKeyValueManager>.With(),
+            Answers<IAzureCommon>.With());
 
         /// <summary>An implementation of T answering the named members with the given values, the rest with defaults.</summary>
         public class Answers<T> : DispatchProxy
