@@ -706,7 +706,7 @@ namespace ProfileUnity.Mongo.Db
 			// If the settings have changed and the server has been previously run then restart required is true.
 			get
 			{
-				return !Settings.GetConnectionString().Equals(_cachedConnectionString.ToNormalString()) && (
+				return !Settings.GetConnectionString().Equals(_cachedConnectionString?.ToNormalString()) && (
 					State == ManagerState.START_PENDING || State == ManagerState.STARTED || State == ManagerState.STOP_PENDING);
 			}
 		}
@@ -1028,6 +1028,7 @@ namespace ProfileUnity.Mongo.Db
 									cancellationToken.ThrowIfCancellationRequested();
 									try
 									{
+										_cachedConnectionString = Settings.GetConnectionString().ToSecureString();
 										var mongoUrl            = GetMongoUrl();
 										LogManager.Info("Connecting to database '" + DatabaseName + "' with: " + mongoUrl.Url.MaskUri("<masked_pwd>"));
 										var mongoClientSettings = GetMongoClientSettings();
@@ -1361,7 +1362,7 @@ namespace ProfileUnity.Mongo.Db
 
 			var update = Builders<TType>.Update.Rename(oldFieldName, newFieldName);
 
-			var result = collection.UpdateOne(filter, update);
+			var result = collection.UpdateMany(filter, update);
 
 			Console.WriteLine($"Matched {result.MatchedCount} document(s), Modified {result.ModifiedCount} document(s).");
 		}
@@ -1890,9 +1891,8 @@ namespace ProfileUnity.Mongo.Db
 
 		private MongoUrl GetMongoUrl()
 		{
-			_cachedConnectionString = Settings.GetConnectionString().ToSecureString();
 			// Set default timeouts if not already specified in connection string
-			var connectionString = _cachedConnectionString.ToNormalString();
+			var connectionString = Settings.GetConnectionString();
 			var url              = new MongoUrlBuilder(connectionString);
 			
 			// Set sensible timeout and read preference defaults when the connection string does not specify them

@@ -92,6 +92,29 @@ namespace ProfileUnity.Tests.Mongo
         }
 
         [Fact]
+        public void RenamingAFieldRenamesItInEveryDocumentThatHasIt()
+        {
+            var rename = typeof(MongoDatabaseManager).GetMethod("InternalRename", BindingFlags.NonPublic | BindingFlags.Instance).MakeGenericMethod(typeof(Group));
+            var groups = new MongoClient($"mongodb://127.0.0.1:{_mongod.Port}").GetDatabase("ProfileUnityDotNet").GetCollection<BsonDocument>("Groups");
+            var named = groups.CountDocuments(Builders<BsonDocument>.Filter.Exists("Name"));
+
+            rename.Invoke(_database, new object[] { "Name", "h006Name" });
+
+            Assert.True(named > 1);
+            Assert.Equal(0, groups.CountDocuments(Builders<BsonDocument>.Filter.Exists("Name")));
+            Assert.Equal(named, groups.CountDocuments(Builders<BsonDocument>.Filter.Exists("h006Name")));
+        }
+
+        [Fact]
+        public void ChangedSettingsStillAskForARestartAfterAConnectivityCheck()
+        {
+            _database.Settings.SetConnectionString($"mongodb://127.0.0.1:{_mongod.Port}/?connectTimeoutMS=20000");
+
+            Assert.True(_database.CanConnect(5));
+            Assert.True(_database.RestartRequired);
+        }
+
+        [Fact]
         public void AggregateQueryMatchesTheSearchTermAndSortsByTheFilter()
         {
             var search = _database.AggregateQuery<Group, BsonDocument>(new QueryFilter { SearchTerm = "administrators" });
