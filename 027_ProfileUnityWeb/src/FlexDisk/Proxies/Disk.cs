@@ -6,15 +6,6 @@ using ProfileUnity.Web.Prou.Proxies;
 namespace ProfileUnity.Web.FlexDisk.Proxies
 {
 
-    interface IDiskWithAssignees
-    {
-        List<ProfileUnity.Public.Interfaces.FlexDisk.IAssignee> Assignees { get; set; }
-    }
-    interface IDiskWithFlexAppPackage
-    {
-        FlexAppPackageLiteProxy FlexAppPackage { get; set; }
-    }
-
     /// <summary>
     /// The two extra interfaces let callers reach the FlexApp package and assignees without knowing
     /// the type arguments.
